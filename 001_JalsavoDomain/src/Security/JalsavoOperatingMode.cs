@@ -1,0 +1,14 @@
+namespace Jalsavo.Domain.Security;
+
+/// <summary>
+/// Defines the available jalsavo operating mode values.
+/// </summary>
+public enum JalsavoOperatingMode
+{
+    /// <summary>
+    /// LocalSingleUser is zero, so an unset mode defaults to it.
+    /// </summary>
+    LocalSingleUser = 0,
+    TeamServerConnected = 1,
+    TeamServerOfflineCache = 2
+}

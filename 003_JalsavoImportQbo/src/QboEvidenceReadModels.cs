@@ -1,0 +1,46 @@
+namespace Jalsavo.Import.Qbo;
+
+/// <summary>
+/// Immutable result of reading one evidence window; records compare by value, so two results with
+/// equal fields, including list references, are equal.
+/// </summary>
+public sealed record QboEvidenceWindowReadResult(
+	string RootPath,
+	string ManifestJson,
+	string ManifestSha256,
+	string ContractVersion,
+	string SourceDialect,
+	string ExportMode,
+	string SelectionBasis,
+	Guid AttachmentId,
+	int GardeVoCompanyId,
+	string SourceOrganisationRef,
+	string WindowStartCursor,
+	string WindowEndCursor,
+	QboEvidenceExportProfile ExportProfile,
+	IReadOnlyList<QboEvidenceRunReadResult> Runs);
+
+/// <summary>
+/// Export options recorded for the window.
+/// </summary>
+public sealed record QboEvidenceExportProfile(
+	bool AttachmentsRequested,
+	bool AttachmentBlobsIncluded,
+	bool SupplementalHistoryRequested,
+	bool SupplementalHistorySupported,
+	string SupplementalHistoryStatus);
+
+/// <summary>
+/// One export run within the window, with its own package and manifest hashes.
+/// </summary>
+public sealed record QboEvidenceRunReadResult(
+	Guid RunId,
+	DateTimeOffset CompletedAtUtc,
+	string CaptureProfile,
+	string PackagePath,
+	string PackageSha256,
+	string ManifestJson,
+	string ManifestSha256,
+	IReadOnlyList<QboEvidenceStreamOutcome> Streams,
+	IReadOnlyList<QboEvidenceObject> Objects,
+	IReadOnlyList<QboEvidenceAttachmentBlob> AttachmentBlobs);

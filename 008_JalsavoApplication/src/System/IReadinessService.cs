@@ -1,0 +1,9 @@
+namespace Jalsavo.Application.System;
+
+/// <summary>
+/// Reports system readiness for the given mode as a contract response.
+/// </summary>
+public interface IReadinessService
+{
+    Jalsavo.Contracts.System.ReadinessResponse GetReadiness(string mode);
+}

@@ -1,0 +1,153 @@
+using System.Collections.Generic;
+using System.Linq;
+using Jalsavo.Application.Payroll;
+using Jalsavo.Persistence.Sqlite;
+
+namespace Jalsavo.App.ViewModels;
+
+internal static class PayrollWorkspaceHydrator {
+    public static void ApplyRows(
+        LocalCompanyFileDatabase database,
+        IDictionary<string, WorkspaceSectionViewModel> sections,
+        string temporalSourceSystem,
+        string companyId,
+        int sensitiveRevealAuditCount) {
+        var snapshots = LoadSnapshots(
+            database,
+            temporalSourceSystem,
+            companyId,
+            "XeroPayrollEmployee",
+            "XeroPayrollCalendar",
+            "XeroPayrollEmployeeBankAccount",
+            "XeroPayrollSalaryAndWage",
+            "XeroPayrollLeaveApplication",
+            "XeroPayrollPayRun",
+            "XeroPayrollPayslip",
+            "XeroPayrollPayTemplate",
+            "XeroPayrollPayItem",
+            "XeroPayrollTimesheet",
+            "XeroPayrollSuperFund",
+            "XeroPayrollSetting");
+        foreach (var (iaDesk, rows) in new PayrollProjectionService().ProjectRows(snapshots)) {
+            // A section is only replaced when the projection yields at least one row, so an empty
+            // projection leaves the section's existing rows in place; sections with no matching
+            // key are skipped.
+            if (sections.TryGetValue(iaDesk, out var section) && rows.Count > 0) {
+                section.Rows.Clear();
+                foreach (var row in rows.Select(ToWorkItemRow)) {
+                    section.Rows.Add(row);
+                }
+            }
+        }
+
+        ApplyReportRows(sections, snapshots, sensitiveRevealAuditCount);
+    }
+
+    /// <summary>
+    /// Snapshots are gathered per entity type in the order given, so the projection and the counts
+    /// both see the same combined list, loaded once.
+    /// </summary>
+    private static IReadOnlyList<PayrollEntitySnapshot> LoadSnapshots(LocalCompanyFileDatabase database, string temporalSourceSystem, string companyId, params string[] entityTypes) {
+        return entityTypes
+            .SelectMany(entityType => database.LoadLatestEntitySnapshots(companyId, temporalSourceSystem, entityType))
+            .Select(snapshot => new PayrollEntitySnapshot(snapshot.EntityType, snapshot.EntityId, snapshot.PayloadJson))
+            .ToArray();
+    }
+
+    private static WorkItemRowViewModel ToWorkItemRow(PayrollProjectionRow row) {
+        return new WorkItemRowViewModel(
+            reference: row.Reference,
+            name: row.Name,
+            type: row.Type,
+            amount: row.Amount,
+            status: row.Status,
+            tone: row.Tone,
+            sourceStatus: row.SourceStatus,
+            localOperationalStatus: row.LocalOperationalStatus,
+            sentState: row.SentState,
+            paymentState: row.PaymentState,
+            amountPaid: row.AmountPaid,
+            amountDue: row.AmountDue,
+            dueState: row.DueState,
+            remoteSyncStatus: row.RemoteSyncStatus,
+            capabilityState: row.CapabilityState,
+            pnlRank: 0,
+            displayReference: row.DisplayReference);
+    }
+
+    private static void ApplyReportRows(
+        IDictionary<string, WorkspaceSectionViewModel> sections,
+        IReadOnlyList<PayrollEntitySnapshot> snapshots,
+        int sensitiveRevealAuditCount) {
+        // Without a reports section there is nothing to fill, so the counts are never computed.
+        if (!sections.TryGetValue("Payroll:Payroll Reports", out var reports)) {
+            return;
+        }
+
+        var employeeCount = CountSnapshots(snapshots, "XeroPayrollEmployee");
+        var bankAccountCount = CountSnapshots(snapshots, "XeroPayrollEmployeeBankAccount");
+        var salaryAndWageCount = CountSnapshots(snapshots, "XeroPayrollSalaryAndWage");
+        var leaveCount = CountSnapshots(snapshots, "XeroPayrollLeaveApplication");
+        var payRunCount = CountSnapshots(snapshots, "XeroPayrollPayRun");
+        var payslipCount = CountSnapshots(snapshots, "XeroPayrollPayslip");
+        var payTemplateCount = CountSnapshots(snapshots, "XeroPayrollPayTemplate");
+        var payItemCount = CountSnapshots(snapshots, "XeroPayrollPayItem");
+        var calendarCount = CountSnapshots(snapshots, "XeroPayrollCalendar");
+        var timesheetCount = CountSnapshots(snapshots, "XeroPayrollTimesheet");
+        var superFundCount = CountSnapshots(snapshots, "XeroPayrollSuperFund");
+        var settingCount = CountSnapshots(snapshots, "XeroPayrollSetting");
+        // Sum of all twelve entity counts; for example 3 employees, 2 pay runs and 6 payslips with
+        // nothing else gives 11.
+        var totalSourceRows = employeeCount + bankAccountCount + salaryAndWageCount + leaveCount + payRunCount + payslipCount + payTemplateCount + payItemCount + calendarCount + timesheetCount + superFundCount + settingCount;
+        // With no imported payroll rows of any listed type, the reports section keeps whatever
+        // rows it already had rather than being cleared.
+        if (totalSourceRows == 0) {
+            return;
+        }
+
+        // Each report's count is the sum of the source types it draws on, so one snapshot can
+        // count towards several reports; a payslip adds to Summary, Earnings, Superannuation,
+        // Payslip Evidence and Audit Trail.
+        var rows = new[] {
+            ("PAYR-SUMMARY", "Payroll Summary", "Payroll report", totalSourceRows, "Requires imported payroll source rows", "DASHBOARD"),
+            ("PAYR-EARNINGS", "Employee Earnings", "Payroll report", payslipCount + salaryAndWageCount, "Requires payslip or earnings source rows", "ENTITY_STATEMENT"),
+            ("PAYR-LEAVE", "Leave Liability", "Payroll report", leaveCount, "Requires leave balance/application source rows", "ACTIVITY"),
+            ("PAYR-SUPER", "Superannuation Summary", "Payroll report", superFundCount + payTemplateCount + payslipCount, "Requires superannuation source rows", "ACTIVITY"),
+            ("PAYR-RUNS", "Pay Run History", "Payroll report", payRunCount, "Requires pay-run source rows", "ACTIVITY"),
+            ("PAYR-SLIPS", "Payslip Evidence", "Evidence report", payslipCount, "Requires payslip source evidence", "EVIDENCE"),
+            ("PAYR-SNAPSHOT", "Employee Snapshot History", "Evidence report", employeeCount, "Requires employee source snapshots", "TEMPORAL"),
+            ("PAYR-AUDIT", "Payroll Audit Trail", "Audit report", totalSourceRows + sensitiveRevealAuditCount, "Shows source import and sensitive reveal events", "EVIDENCE")};
+
+        reports.Rows.Clear();
+        foreach (var (reference, name, type, amount, status, route) in rows) {
+            reports.Rows.Add(new WorkItemRowViewModel(
+                reference,
+                name,
+                type,
+                amount > 0 ? $"{amount:N0} source row(s)" : "No projection",
+                "Planned",
+                "warning",
+                "Report registry",
+                "Legacy projection disabled",
+                "Not applicable",
+                "Report",
+                "-",
+                "-",
+                "Harness pending: " + status,
+                "NotMapped",
+                "Planned",
+                0,
+                "",
+                route,
+                ""));
+        }
+    }
+
+    /// <summary>
+    /// Entity types are matched ignoring case, so a stored type differing only in letter case still
+    /// counts.
+    /// </summary>
+    private static int CountSnapshots(IReadOnlyList<PayrollEntitySnapshot> snapshots, string entityType) {
+        return snapshots.Count(snapshot => snapshot.EntityType.Equals(entityType, System.StringComparison.OrdinalIgnoreCase));
+    }
+}

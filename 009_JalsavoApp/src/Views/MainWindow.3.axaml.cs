@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Jalsavo.App.Views;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,14 @@
+using Jalsavo.App.Dialogs;
+using Avalonia.Controls;
+using Avalonia.Input;
+
+namespace Jalsavo.App.Views;
+
+public partial class ReferenceDetailWorkspaceView : UserControl
+{
+    public ReferenceDetailWorkspaceView()
+    {
+        // Loads the XAML layout; named controls stay null until this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,181 @@
+using Microsoft.Data.Sqlite;
+namespace Jalsavo.Persistence.Sqlite;
+
+internal static class EncryptedSqliteConnectionFactory
+{
+    private static readonly ICompanyFileEncryptionKeyProvider KeyProvider = new CompanyFileEncryptionKeyProvider();
+
+    static EncryptedSqliteConnectionFactory()
+    {
+        SQLitePCL.Batteries_V2.Init();
+    }
+
+    public static SqliteConnection Open(string databasePath)
+    {
+        var expandedPath = ExpandHome(databasePath);
+        var databaseAlreadyExisted = File.Exists(expandedPath);
+        var password = KeyProvider.GetPassword(expandedPath);
+        try
+        {
+            // Pooled connections are opened with the derived password, so a wrong key or a
+            // plaintext file surfaces here as a SqliteException.
+            return OpenEncrypted(expandedPath, password, pooling: true);
+        }
+        catch (SqliteException) when (databaseAlreadyExisted && CanOpenPlaintext(expandedPath))
+        {
+            MigratePlaintextDatabase(expandedPath, password);
+            return OpenEncrypted(expandedPath, password, pooling: true);
+        }
+    }
+
+    private static SqliteConnection OpenEncrypted(string databasePath, string password, bool pooling)
+    {
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+            Cache = SqliteCacheMode.Private,
+            Pooling = pooling,
+            Password = password
+        }.ToString());
+        connection.Open();
+        EnsureSqlCipher(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = "pragma foreign_keys = on;";
+        command.ExecuteNonQuery();
+        return connection;
+    }
+
+    private static bool CanOpenPlaintext(string databasePath)
+    {
+        try
+        {
+            using var connection = OpenPlaintext(databasePath);
+            using var command = connection.CreateCommand();
+            command.CommandText = "select count(*) from sqlite_master;";
+            command.ExecuteScalar();
+            return true;
+        }
+        catch (SqliteException)
+        {
+            return false;
+        }
+    }
+
+    private static void MigratePlaintextDatabase(string databasePath, string password)
+    {
+        // A unique temporary name beside the database keeps the export on the same volume, so the
+        // final move does not cross devices.
+        var temporaryPath = $"{databasePath}.encrypted-{Guid.NewGuid():N}.tmp";
+        try
+        {
+            using (var plaintext = OpenPlaintext(databasePath))
+            {
+                // Path and password are quoted by SQLite itself because ATTACH takes no bound
+                // parameters for the KEY clause.
+                var temporaryLiteral = QuoteSqlLiteral(plaintext, temporaryPath);
+                var passwordLiteral = QuoteSqlLiteral(plaintext, password);
+                ExecuteNonQuery(plaintext, $"attach database {temporaryLiteral} as encrypted key {passwordLiteral};");
+                // sqlcipher_export copies schema and data from the plaintext main database into
+                // the attached encrypted one.
+                ExecuteNonQuery(plaintext, "select sqlcipher_export('encrypted');");
+                ExecuteNonQuery(plaintext, "detach database encrypted;");
+            }
+        }
+        catch
+        {
+            // A failed export leaves no half-written temporary database or its -wal and -shm
+            // companions behind.
+            TryDeleteDatabaseFiles(temporaryPath);
+            throw;
+        }
+
+        // The encrypted copy is reopened with its key and read before the plaintext file is
+        // removed, so an unreadable copy never replaces it. Pooling is off so no handle stays open
+        // on the temporary path before the move.
+        using (var encrypted = OpenEncrypted(temporaryPath, password, pooling: false))
+        using (var command = encrypted.CreateCommand())
+        {
+            command.CommandText = "select count(*) from sqlite_master;";
+            command.ExecuteScalar();
+        }
+
+        // The original and its journal files are deleted before the move because File.Move does
+        // not overwrite an existing target.
+        TryDeleteDatabaseFiles(databasePath);
+        File.Move(temporaryPath, databasePath);
+    }
+
+    private static SqliteConnection OpenPlaintext(string databasePath)
+    {
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+            Cache = SqliteCacheMode.Private,
+            Pooling = false
+        }.ToString());
+        connection.Open();
+        return connection;
+    }
+
+    private static void EnsureSqlCipher(SqliteConnection connection)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = "pragma cipher_version;";
+        // A provider without SQLCipher ignores the key and returns no cipher version, so this
+        // check stops the file being used unencrypted.
+        if (string.IsNullOrWhiteSpace(command.ExecuteScalar()?.ToString()))
+        {
+            throw new InvalidOperationException("The native SQLite provider does not support SQLCipher encryption.");
+        }
+    }
+
+    private static string QuoteSqlLiteral(SqliteConnection connection, string value)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = "select quote($value);";
+        command.Parameters.AddWithValue("$value", value);
+        return command.ExecuteScalar()?.ToString() ?? throw new InvalidOperationException("Could not quote SQLite literal.");
+    }
+
+    private static void ExecuteNonQuery(SqliteConnection connection, string commandText)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = commandText;
+        command.ExecuteNonQuery();
+    }
+
+    private static string ExpandHome(string path)
+    {
+        if (!path.StartsWith("~/", StringComparison.Ordinal) && path != "~")
+        {
+            return path;
+        }
+
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        // Only "~" and "~/..." are expanded; "~user" forms and other paths pass through unchanged.
+        return path == "~" ? home : Path.Combine(home, path[2..]);
+    }
+
+    private static void TryDeleteDatabaseFiles(string path)
+    {
+        TryDelete(path);
+        TryDelete(path + "-wal");
+        TryDelete(path + "-shm");
+    }
+
+    private static void TryDelete(string path)
+    {
+        try
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+        catch
+        {
+        }
+    }
+}
