@@ -55,7 +55,7 @@ public sealed class LedgerReportBuilder
                     AccountType: group.Key.Type,
                     Debit: netAmount > 0m ? netAmount : 0m,
                     Credit: netAmount < 0m ? Math.Abs(netAmount) : 0m,
-                    Net: netAmount);
+                    NetAmount: netAmount);
             })
             .OrderBy(row => row.AccountCode)
             .ThenBy(row => row.AccountName)
@@ -93,7 +93,7 @@ public sealed class LedgerReportBuilder
                         Description: line.Description,
                         Debit: netAmount > 0m ? netAmount : 0m,
                         Credit: netAmount < 0m ? Math.Abs(netAmount) : 0m,
-                        Net: netAmount);
+                        NetAmount: netAmount);
                 }))
             .OrderBy(row => row.JournalDate)
             .ThenBy(row => row.JournalNumber)
@@ -109,7 +109,7 @@ public sealed class LedgerReportBuilder
             Rows: rows,
             TotalDebits: debits,
             TotalCredits: credits,
-            Net: RoundMoney(debits - credits));
+            NetAmount: RoundMoney(debits - credits));
     }
 
     private static IEnumerable<GardeVoJournalLineRecord> FlattenLines(IEnumerable<GardeVoJournalRecord> journals) =>

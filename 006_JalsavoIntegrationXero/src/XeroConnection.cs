@@ -16,5 +16,5 @@ public sealed record XeroTenantConnection(
 
 public sealed record XeroSyncCursor(
     string Resource,
-    DateTime? ModifiedSinceUtc,
-    int? JournalOffset);
+    DateTime? ModifiedSinceUtc = null,
+    int? JournalOffset = null);

@@ -1,33 +1,5 @@
 namespace Jalsavo.Contracts.Accounting;
 
-public sealed record DraftAccountingDocumentLineResponse
-{
-    public required Guid DraftLineId { get; init; }
-
-    public required Guid AccountId { get; init; }
-
-    public required string AccountCode { get; init; }
-
-    public required string AccountName { get; init; }
-
-    /// <summary>
-    /// Required but nullable: the member must always be assigned, though null is allowed.
-    /// </summary>
-    public required string? Description { get; init; }
-
-    public required decimal Quantity { get; init; }
-
-    public required decimal UnitAmount { get; init; }
-
-    public required decimal TaxAmount { get; init; }
-
-    public required decimal NetAmount { get; init; }
-
-    public required decimal GrossAmount { get; init; }
-
-    public required int LineNumber { get; init; }
-}
-
 public sealed record DraftAccountingDocumentResponse
 {
     public required Guid DraftId { get; init; }

@@ -1,0 +1,28 @@
+using System.Globalization;
+using Avalonia.Data.Converters;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+
+namespace Jalsavo.App.Converters;
+
+/// <summary>
+/// Turns an asset path (avares://Jalsavo.App/Assets/... or /Assets/...) into a bitmap; null when the asset is missing.
+/// </summary>
+public sealed class AssetImageConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is not string path || string.IsNullOrWhiteSpace(path))
+        {
+            return null;
+        }
+
+        var uri = path.StartsWith("avares://", StringComparison.OrdinalIgnoreCase)
+            ? new Uri(path)
+            : new Uri("avares://Jalsavo.App/" + path.TrimStart('/'));
+        return AssetLoader.Exists(uri) ? new Bitmap(AssetLoader.Open(uri)) : null;
+    }
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}
