@@ -1,4 +1,4 @@
-namespace Jalsavo.Application.System;
+namespace Jalsavo.Application.Readiness;
 
 /// <summary>
 /// Reports system readiness for the given mode as a contract response.

@@ -1,7 +1,7 @@
 using System;
 using Jalsavo.Contracts.System;
 
-namespace Jalsavo.Application.System;
+namespace Jalsavo.Application.Readiness;
 
 public sealed class JalsavoReadinessService : IReadinessService
 {
