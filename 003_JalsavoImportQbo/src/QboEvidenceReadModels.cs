@@ -44,3 +44,39 @@ public sealed record QboEvidenceRunReadResult(
 	IReadOnlyList<QboEvidenceStreamOutcome> Streams,
 	IReadOnlyList<QboEvidenceObject> Objects,
 	IReadOnlyList<QboEvidenceAttachmentBlob> AttachmentBlobs);
+
+/// <summary>
+/// Terminal outcome of one stream in a run manifest.
+/// </summary>
+public sealed record QboEvidenceStreamOutcome(
+	string StreamName,
+	string Status,
+	bool IsSelected,
+	bool IsSupported,
+	bool IsEntitled,
+	int RecordsCaptured,
+	string? ReasonCode);
+
+/// <summary>
+/// One captured source object with its raw JSON as read from the run package.
+/// </summary>
+public sealed record QboEvidenceObject(
+	Guid CaptureId,
+	string StreamName,
+	string EntityType,
+	string? SourceId,
+	string PackagePath,
+	string ContentSha256,
+	DateTimeOffset CapturedAtUtc,
+	string RawJson);
+
+/// <summary>
+/// One attachment blob with its verified bytes.
+/// </summary>
+public sealed record QboEvidenceAttachmentBlob(
+	Guid BlobCaptureId,
+	string SourceId,
+	string PackagePath,
+	string ContentSha256,
+	long Size,
+	byte[] Content);

@@ -11,12 +11,19 @@ public enum CanonicalSourceDocumentKind
     PurchaseCredit,
     SalesReceipt,
     CustomerRefund,
+    CustomerInvoice = SalesInvoice,
+    SupplierInvoice = PurchaseBill,
+    CustomerCredit = SalesCredit,
+    SupplierCredit = PurchaseCredit,
+    CashSale = SalesReceipt,
+    Refund = CustomerRefund,
 }
 
 public enum CanonicalSettlementKind
 {
     CustomerPayment,
     SupplierPayment,
+    CustomerReceipt = CustomerPayment,
 }
 
 public enum CanonicalBankTransactionKind
@@ -24,6 +31,7 @@ public enum CanonicalBankTransactionKind
     Spend,
     Deposit,
     Transfer,
+    Purchase = Spend,
 }
 
 public enum CanonicalContactRole
