@@ -97,7 +97,7 @@ public sealed class JalsavoDatapackReader
             Path.GetFileName(rootPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)),
             rootPath,
             manifestJson,
-            manifestChecksum,
+            manifestHash,
             generatedAtUtc,
             organisationJson,
             exportMode,
@@ -219,8 +219,8 @@ public sealed class JalsavoDatapackReader
 }
 
 /// <summary>
-/// ManifestChecksumSha256 is the checksum from manifest.sha256, which the reader has matched
-/// against the manifest bytes.
+/// ManifestChecksumSha256 is the lowercase hash of the manifest bytes, which the reader has matched
+/// against manifest.sha256.
 /// </summary>
 public sealed record JalsavoDatapackReadResult(
     string PackageName,
