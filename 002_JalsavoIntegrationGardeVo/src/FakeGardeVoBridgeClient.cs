@@ -189,18 +189,18 @@ public sealed class FakeGardeVoBridgeClient : IGardeVoBridgeClient
         return new GardeVoBridgeEvidenceExportJobResponse(
             JobId: Guid.NewGuid(),
             AttachmentId: request.AttachmentId,
-            GardeVoOrganisationId: 12,
+            XeroOrganisationId: 12,
             Status: GardeVoBridgeJobStatus.Pending,
             Mode: request.Mode,
             CorrelationId: request.CorrelationId,
-            BackupLibraryId: null,
-            BackupLibraryIds: null,
-            CompletedSelectionBasis: GardeVoBridgeEvidenceSelectionBasis.BackupLibraryCompletionTime,
-            SnapshotReference: null,
+            WindowStartCursor: request.Cursor,
+            WindowEndCursor: null,
+            SelectionBasis: GardeVoBridgeEvidenceSelectionBasis.BackupLibraryCompletionTime,
             ArtifactHash: null,
-            ArtifactFileName: null,
-            Libraries: [],
-            XeroBrandKey: "xero-blue");
+            FileName: null,
+            DownloadUrl: null,
+            Warnings: [],
+            SourceDialect: "xero-blue");
     }
 
     public async Task<GardeVoBridgeEvidenceExportStatusResponse> GetEvidenceExportAsync(
@@ -220,22 +220,24 @@ public sealed class FakeGardeVoBridgeClient : IGardeVoBridgeClient
         // Without queued status responses, every poll reports Completed at once, so polling loops
         // finish on their first call.
         await EnsureArtifactBytesAsync(cancellationToken);
+        // The window starts at the cursor of the latest export request and ends at the fake
+        // datapack's backup completion time.
         return new GardeVoBridgeEvidenceExportStatusResponse(
             JobId: jobId,
             AttachmentId: LastAttachmentResponse?.AttachmentId,
-            GardeVoOrganisationId: 12,
+            XeroOrganisationId: 12,
             Status: GardeVoBridgeJobStatus.Completed,
             Mode: GardeVoBridgeEvidenceExportMode.FullLatest,
             CorrelationId: null,
-            BackupLibraryId: null,
-            BackupLibraryIds: null,
-            CompletedSelectionBasis: GardeVoBridgeEvidenceSelectionBasis.BackupLibraryCompletionTime,
+            WindowStartCursor: EvidenceExportRequests.LastOrDefault()?.Cursor,
+            WindowEndCursor: "2026-07-09T10:00:00Z",
+            SelectionBasis: GardeVoBridgeEvidenceSelectionBasis.BackupLibraryCompletionTime,
             ArtifactHash: $"sha256:{Convert.ToHexString(SHA256.HashData(_artifactBytes!))}",
-            ArtifactFileName: "jalsavo-datapack.zip",
-            ArtifactDownloadPath: "api/v1/jalsavo/evidence-exports/fake/download",
-            Libraries: [],
-            ChangedSinceJobIds: [],
-            XeroBrandKey: "xero-blue");
+            FileName: "jalsavo-datapack.zip",
+            DownloadUrl: "api/v1/jalsavo/evidence-exports/fake/download",
+            IncludedLibraries: [],
+            Warnings: [],
+            SourceDialect: "xero-blue");
     }
 
     public async Task DownloadEvidenceExportAsync(

@@ -49,3 +49,23 @@ public sealed record GardeVoBridgeEvidenceExportStatusResponse(
 public sealed record GardeVoBridgeEvidenceExportLibraryResponse(
     string LibraryReference,
     System.DateTimeOffset CompletedAtUtc);
+
+public enum GardeVoBridgeJobStatus
+{
+    None,
+    Pending,
+    Running,
+    Completed,
+    Failed,
+    Cancelled
+}
+
+/// <summary>
+/// How the bridge chose what an export holds: XB by backup library completion time, QBO by the
+/// accepted run frontier.
+/// </summary>
+public enum GardeVoBridgeEvidenceSelectionBasis
+{
+    BackupLibraryCompletionTime,
+    AcceptedQboRunFrontier
+}

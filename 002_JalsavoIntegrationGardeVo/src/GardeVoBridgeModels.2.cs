@@ -14,7 +14,9 @@ public enum GardeVoBridgeAttachmentStatus
     SnapshotRequired,
     Rejected,
     Revoked,
-    Detached
+    Detached,
+    None,
+    Active
 }
 
 /// <summary>
@@ -40,7 +42,11 @@ public enum GardeVoBridgeEvidenceExportMode
     FullSnapshot,
     Page,
     DeltaSince,
-    ResendAsAt
+    ResendAsAt,
+    None,
+    FullLatest,
+    FullCurrent,
+    FullAsAt
 }
 
 /// <summary>

@@ -50,3 +50,19 @@ public sealed record GardeVoPublishingOperationRequest(
     string PayloadHash,
     string PayloadJson,
     string CorrelationId);
+
+/// <summary>
+/// The bridge's answer for one publishing operation; Status is the bridge's own status name.
+/// </summary>
+public sealed record GardeVoPublishingOperationResponse(
+    Guid OperationId,
+    Guid AttachmentId,
+    string SourceOrganisationRef,
+    string OperationKind,
+    string Status,
+    string? RemoteEntityId,
+    string? RemoteRevision,
+    string? ProviderRequestId,
+    string? ErrorCode,
+    string? ErrorMessage,
+    DateTime UpdatedAtUtc);

@@ -26,13 +26,14 @@ public sealed class GardeVoPartnerSessionService
 
     public async Task<GardeVoPartnerTokenSet> GetTokensAsync(
         Guid localOrganisationId,
-        bool allowInteractiveSignIn,
-        CancellationToken cancellationToken)
+        bool forceInteractive = false,
+        CancellationToken cancellationToken = default)
     {
         if (localOrganisationId == Guid.Empty)
             throw new ArgumentException("A local Jalsavo organisation ID is required.", nameof(localOrganisationId));
 
-        var stored = await _tokenStore.GetAsync(localOrganisationId, cancellationToken);
+        // forceInteractive skips the stored tokens, so the user can pick or re-consent the account.
+        var stored = forceInteractive ? null : await _tokenStore.GetAsync(localOrganisationId, cancellationToken);
         // A token expiring at 12:00:30 is not reused at 11:59:45 because that time plus the skew
         // passes the expiry.
         if (stored is not null && stored.AccessTokenExpiresUtc > _timeProvider.GetUtcNow().Add(RefreshSkew))
@@ -65,16 +66,15 @@ public sealed class GardeVoPartnerSessionService
                 // Any other refresh failure clears the stored tokens, so later calls do not retry
                 // a dead refresh token.
                 await _tokenStore.ClearAsync(localOrganisationId, cancellationToken);
-                if (!allowInteractiveSignIn)
+                if (!forceInteractive)
                     throw new GardeVoPartnerReauthenticationRequiredException();
             }
         }
 
-        if (!allowInteractiveSignIn)
+        if (!forceInteractive)
             throw new GardeVoPartnerReauthenticationRequiredException();
 
-        // Reached only when interactive sign-in is allowed and there was no usable stored token or
-        // the refresh failed.
+        // Reached only when interactive sign-in is asked for.
         var signedIn = await _authorizationClient.SignInAsync(cancellationToken);
         await _tokenStore.SaveAsync(localOrganisationId, signedIn, cancellationToken);
         return signedIn;

@@ -7,8 +7,8 @@ using System.Text.Json;
 namespace Jalsavo.Integration.GardeVo;
 
 /// <summary>
-/// Publishes one queued operation's newest sealed artifact to GardeVo, records each attempt and
-/// keeps the operation status and failure task in step with the outcome.
+/// Publishes one queued operation's payload to GardeVo, records each attempt and keeps the
+/// operation status and failure task in step with the outcome.
 /// </summary>
 public sealed class GardeVoPublishingOutboxDispatcher
 {
@@ -33,51 +33,32 @@ public sealed class GardeVoPublishingOutboxDispatcher
             ?? throw new InvalidOperationException($"Provider operation {operationId:D} was not found.");
         // Only operations still queued are sent; any other status is returned unchanged, so a
         // repeated call does not send the operation again.
-        if (!string.Equals(operation.Status, "QueuedLocally", StringComparison.Ordinal))
+        if (operation.Status is not ("Pending" or "Ready"))
             return operation;
 
-        var credentialSnapshot = _store.LoadProviderCredentialSnapshot(operation.OrganisationId, operationId)
-            ?? throw new InvalidOperationException("The provider operation has no wrapped Jalsavo credential snapshot.");
-        var attachment = _store.LoadDocumentAttachments(operation.OrganisationId, operation.BindingId, operation.EntityType, operation.LocalEntityId)
-            .SingleOrDefault(item => item.AttachmentId == attachmentId && item.State == "Active")
-            ?? throw new InvalidOperationException("The reviewed document attachment is no longer active.");
-        // The highest sealed version in the attachment's version group is used; newer unsealed
-        // versions are skipped.
-        var artifact = _store.ListDocumentArtifacts(operation.OrganisationId)
-            .Where(item => item.VersionGroupId == attachment.VersionGroupId)
-            .OrderByDescending(item => item.VersionNumber)
-            .FirstOrDefault(item => string.Equals(item.State, "Sealed", StringComparison.Ordinal))
-            ?? throw new InvalidOperationException("No sealed document artifact is available for the reviewed attachment.");
+        var attemptId = Guid.NewGuid();
         var payload = new GardeVoPublishingOperationRequest(
             operation.OperationId,
-            operation.ReviewedCommandSha256,
-            operation.WorkItemId,
-            operation.OrganisationId,
-            remoteSystem,
+            attachmentId,
             remoteOrganisationId,
-            operation.EntityType,
-            operation.LocalEntityId,
-            operation.OperationType,
-            credentialSnapshot,
-            new GardeVoPublicationPayload(
-                operation.Name,
-                artifact.ArtifactId,
-                artifact.ArtifactSha256,
-                artifact.MediaType,
-                artifact.ByteLength,
-                artifact.MutabilityReason));
+            operation.OperationKind.ToString(),
+            operation.IdempotencyKey,
+            operation.PayloadHash,
+            operation.PayloadJson,
+            attemptId.ToString("D"));
 
-        var attemptId = Guid.NewGuid();
         // Attempt numbers start at 1 and count the attempts already recorded, e.g. two earlier
         // attempts make this attempt 3.
         var attemptNumber = _store.LoadProviderOutboundAttempts(operation.OperationId).Count + 1;
         var startedAtUtc = DateTime.UtcNow;
-        // The operation is marked Dispatching before the call, so a crash during the request does
-        // not leave it QueuedLocally and it is not sent again.
-        _store.UpdateProviderOperationStatus(operation.OperationId, "Dispatching", completedAtUtc: null);
+        // The operation is marked Submitted before the call, so a crash during the request does
+        // not leave it Ready and it is not sent again.
+        if (operation.Status == "Pending")
+            _store.UpdateProviderOperationStatus(operation.OperationId, "Ready", null, startedAtUtc);
+        _store.UpdateProviderOperationStatus(operation.OperationId, "Submitted", null, startedAtUtc);
         try
         {
-            var response = await _client.PublishAsync(payload, idempotencyKey: null, accessToken, cancellationToken);
+            var response = await _client.CreatePublishingOperationAsync(payload, accessToken, cancellationToken);
             var finalStatus = ApplyResponse(operation, response, remoteSystem, remoteOrganisationId, DateTime.UtcNow);
             _store.SaveProviderOutboundAttempt(new ProviderOutboundAttemptRecord(
                 attemptId,
@@ -86,8 +67,11 @@ public sealed class GardeVoPublishingOutboxDispatcher
                 finalStatus,
                 startedAtUtc,
                 DateTime.UtcNow,
-                ProviderRequestId: response.ProviderRequestId.ToString("D"),
-                ErrorMessage: response.ErrorCode));
+                null,
+                response.ProviderRequestId,
+                response.ErrorCode,
+                response.ErrorMessage,
+                null));
         }
         catch (HttpRequestException exception) when (exception.StatusCode.HasValue)
         {
@@ -160,7 +144,7 @@ public sealed class GardeVoPublishingOutboxDispatcher
         DateTime completedAtUtc)
     {
         var localStatus = MapStatus(response.Status);
-        _store.UpdateProviderOperationStatus(operation.OperationId, localStatus, response.ErrorMessage, completedAtUtc);
+        MoveTo(operation.OperationId, localStatus, response.ErrorMessage, completedAtUtc);
         // A remote mapping is saved only when GardeVo reports execution and returns a remote
         // entity ID.
         if (localStatus == "ExecutedAwaitingConfirmation" && !string.IsNullOrWhiteSpace(response.RemoteEntityId))
@@ -171,12 +155,12 @@ public sealed class GardeVoPublishingOutboxDispatcher
                 operation.BindingId,
                 operation.EntityType,
                 operation.LocalEntityId,
-                ProviderRecordAuthority.Provider,
+                operation.RecordAuthority,
                 remoteSystem,
                 remoteOrganisationId,
                 response.RemoteEntityId,
                 response.RemoteRevision,
-                RemoteMappingState.Active,
+                RemoteMappingState.AwaitingConfirmation,
                 completedAtUtc,
                 completedAtUtc));
         }
@@ -210,7 +194,7 @@ public sealed class GardeVoPublishingOutboxDispatcher
         // The status code cannot be null here because the catch filter requires HasValue.
         var (status, code, summary) = Classify(exception.StatusCode!.Value);
         var detail = string.IsNullOrWhiteSpace(exception.Message) ? summary : $"{summary} {exception.Message}";
-        _store.UpdateProviderOperationStatus(operation.OperationId, status, detail, completedAtUtc);
+        MoveTo(operation.OperationId, status, detail, completedAtUtc);
         _store.SaveProviderOutboundAttempt(new ProviderOutboundAttemptRecord(
             attemptId,
             operation.OperationId,
@@ -218,9 +202,11 @@ public sealed class GardeVoPublishingOutboxDispatcher
             status,
             startedAtUtc,
             completedAtUtc,
-            HttpStatus: (int)exception.StatusCode.Value,
-            ErrorCode: code,
-            ErrorMessage: exception.Message));
+            (int)exception.StatusCode.Value,
+            null,
+            code,
+            exception.Message,
+            null));
         SaveFailureTask(operation, status, code, detail, completedAtUtc);
     }
 
@@ -307,8 +293,24 @@ public sealed class GardeVoPublishingOutboxDispatcher
             "UnknownOutcome",
             startedAtUtc,
             completedAtUtc,
-            ErrorCode: "gardevo_request_failed",
-            ErrorMessage: exception.Message));
+            null,
+            null,
+            "gardevo_request_failed",
+            exception.Message,
+            null));
+    }
+
+    /// <summary>
+    /// The store allows only listed status moves; an answer from GardeVo to a submitted operation
+    /// passes through Executing on its way to Rejected, Conflict or ExecutedAwaitingConfirmation.
+    /// </summary>
+    private void MoveTo(Guid operationId, string status, string? lastError, DateTime nowUtc)
+    {
+        var current = _store.GetProviderOperation(operationId)!.Status;
+        if (!ProviderOutboundOperationStatuses.CanTransition(current, status) &&
+            ProviderOutboundOperationStatuses.CanTransition(current, "Executing"))
+            _store.UpdateProviderOperationStatus(operationId, "Executing", null, nowUtc);
+        _store.UpdateProviderOperationStatus(operationId, status, lastError, nowUtc);
     }
 
     /// <summary>
@@ -318,9 +320,9 @@ public sealed class GardeVoPublishingOutboxDispatcher
     private static string MapStatus(string status) => status switch
     {
         "Accepted" or "Executing" => "UnknownOutcome",
-        "ExecutedAwaitingConfirmation" => "ExecutedAwaitingConfirmation",
+        "ExecutedAwaitingConfirmation" or "Succeeded" => "ExecutedAwaitingConfirmation",
         "Confirmed" => "Confirmed",
-        "Rejected" => "Rejected",
+        "Rejected" or "Failed" => "Rejected",
         "Conflict" => "Conflict",
         "RetryableFailure" => "RetryableFailure",
         "UnknownOutcome" => "UnknownOutcome",

@@ -115,3 +115,19 @@ public sealed class GardeVoPublishingSyncCycle
     private IReadOnlyList<ProviderOutboundOperationRecord> CurrentOperations(Guid organisationId) =>
         ProviderPublishingOperationSupersession.Current(_store.ListProviderOperations(organisationId));
 }
+
+/// <summary>
+/// Stages a publishing cycle reports; the second name of each pair is the one the app shows.
+/// </summary>
+public enum GardeVoPublishingSyncStage
+{
+    Publishing,
+    RecoveringUnknownOutcomes,
+    RefreshingConfirmationEvidence,
+    VerifyingConfirmation,
+    Complete,
+    Dispatching = Publishing,
+    RepairingOutcome = RecoveringUnknownOutcomes,
+    BootstrappingEvidence = RefreshingConfirmationEvidence,
+    Reconciling = VerifyingConfirmation
+}
