@@ -37,9 +37,6 @@ public sealed class GardeVoPublishingSyncCycle
 
         reportStage?.Invoke(GardeVoPublishingSyncStage.Publishing);
         var dispatchedCount = 0;
-        // The recovery stage is reported before dispatch starts, so a Publishing callback is
-        // immediately followed by RecoveringUnknownOutcomes.
-        reportStage?.Invoke(GardeVoPublishingSyncStage.RecoveringUnknownOutcomes);
         // The list is re-read after the reset to pick up the Ready statuses just written, and is
         // materialised so dispatch status changes cannot alter what is being iterated.
         var operationsToDispatch = CurrentOperations(organisationId)
@@ -55,6 +52,7 @@ public sealed class GardeVoPublishingSyncCycle
             dispatchedCount++;
         }
 
+        reportStage?.Invoke(GardeVoPublishingSyncStage.RecoveringUnknownOutcomes);
         // The list is read again after dispatch, so operations whose dispatch just ended as
         // UnknownOutcome are recovered in this same run.
         var operationsWithUnknownOutcome = CurrentOperations(organisationId)
