@@ -10,5 +10,6 @@ public enum JalsavoSourceDialect
     /// </summary>
     None = 0,
     XeroBlue = 1,
-    Qbo = 2
+    Qbo = 2,
+    QuickBooksOnline = 3
 }

@@ -10,5 +10,10 @@ public enum JalsavoOperatingMode
     /// </summary>
     LocalSingleUser = 0,
     TeamServerConnected = 1,
-    TeamServerOfflineCache = 2
+    TeamServerOfflineCache = 2,
+    LocalOnly = 3,
+    ThisDevice = 4,
+    OfflineCache = 5,
+    TeamServer = 6,
+    CustomerSupervisedPosting = 7
 }

@@ -13,5 +13,6 @@ public enum JalsavoUserRole
     Accountant = 2,
     Bookkeeper = 3,
     ReadOnly = 4,
-    Auditor = 5
+    Auditor = 5,
+    AccountantAdmin = 6
 }
