@@ -1,5 +1,3 @@
-using Jalsavo.Domain.Accounting.Enums;
-using Jalsavo.Domain.Identity.Enums;
 
 namespace Jalsavo.Application.Accounting;
 

@@ -120,15 +120,15 @@ public sealed class DashboardProjectionQuery
         }).ToArray();
 
         return new DashboardChartsProjection(
-            CashFlowSeries: cashFlowSeries,
-            AgedReceivablesSeries: BuildAgedBuckets(openReceivables, request.AsAtDate),
-            AgedPayablesSeries: BuildAgedBuckets(openPayables, request.AsAtDate),
-            CashBalanceSeries: cashBuckets.Select(bucket => bucket.Net).ToArray(),
-            RevenueSeries: incomeBuckets,
-            ExpensesSeries: expenseBuckets,
-            RevenueNetTrendSeries: revenueBucketsNet,
-            CashBalancePoints: cashBalanceSeries,
-            TradingTrendPoints: tradingTrendSeries);
+            CashFlow: cashFlowSeries,
+            AgedReceivables: BuildAgedBuckets(openReceivables, request.AsAtDate),
+            AgedPayables: BuildAgedBuckets(openPayables, request.AsAtDate),
+            CashTrend: cashBuckets.Select(bucket => bucket.Net).ToArray(),
+            RevenueTrend: incomeBuckets,
+            ExpenseTrend: expenseBuckets,
+            ProfitTrend: revenueBucketsNet,
+            CashBalance: cashBalanceSeries,
+            TradingTrend: tradingTrendSeries);
     }
 
     private static IReadOnlyList<DashboardCashBalancePoint> BuildCashBalancePoints(

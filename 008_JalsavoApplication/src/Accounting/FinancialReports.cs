@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jalsavo.Contracts.Common;
-using Jalsavo.Domain.Accounting.Ledger;
 
 namespace Jalsavo.Application.Accounting;
 

@@ -1,4 +1,3 @@
-using Jalsavo.Contracts.Interaction;
 
 namespace Jalsavo.Application.Interaction;
 

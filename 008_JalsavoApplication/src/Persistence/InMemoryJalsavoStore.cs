@@ -7,7 +7,6 @@ using Jalsavo.Domain.Audit;
 using Jalsavo.Domain.Contacts;
 using Jalsavo.Domain.Identity;
 using Jalsavo.Domain.Organisations;
-using Jalsavo.Domain.Products;
 using Jalsavo.Domain.Security;
 
 namespace Jalsavo.Application.Persistence;

@@ -1,4 +1,3 @@
-using Jalsavo.Contracts.V1.Sync;
 
 namespace Jalsavo.Application.Sync;
 

@@ -2,9 +2,6 @@ namespace Jalsavo.Application.Sync;
 
 using System.Text.Json;
 
-using Jalsavo.Application.Abstractions;
-using Jalsavo.Domain.Models.Sync;
-
 public sealed record ProviderPublishingInvoiceLineCandidate(
     string Description,
     string AccountCode,

@@ -1,7 +1,3 @@
-using Jalsavo.Contracts.Documents;
-using Jalsavo.Contracts.EvidenceBags;
-using Jalsavo.Domain.Common;
-using Jalsavo.Domain.EvidenceBags;
 
 namespace Jalsavo.Application.Timeline;
 
