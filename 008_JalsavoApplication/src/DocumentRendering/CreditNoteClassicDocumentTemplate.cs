@@ -1,5 +1,3 @@
-using InvoiceDocumentRenderer = Jalsavo.Application.Realtime.InvoiceDocumentRenderer;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>

@@ -38,7 +38,7 @@ internal sealed class CreditNoteMinimalDocumentTemplate : ICreditNoteDocumentCom
                 MinimalDocumentRenderingPrimitives.Field("Re", model.OriginalInvoiceNumber)
             ],
             [
-                new ModernDocumentCard("Issued to", PartyBody(model.Customer, settings.ShowCustomerAddress), Highlight: model.Customer.Name),
+                new ModernDocumentCard("Issued to", PartyBody(model.Customer, settings.ShowCustomerAddress), Emphasis: model.Customer.Name),
                 new ModernDocumentCard("Reason for credit", MinimalDocumentRenderingPrimitives.Lines(model.ReasonDescription, model.AdjustmentReason))
             ],
             new ModernDocumentTable(["Description", "Qty", "Unit Price", "Amount"], rows),

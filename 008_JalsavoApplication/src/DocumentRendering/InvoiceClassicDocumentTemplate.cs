@@ -9,8 +9,8 @@ internal sealed class InvoiceClassicDocumentTemplate : IInvoiceDocumentCompositi
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.Invoice, DocumentStyle.Classic),
         DisplayName: "Invoice / Classic",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using Jalsavo.Application.Infrastructure;
 
 namespace Jalsavo.Application.DocumentRendering;
 

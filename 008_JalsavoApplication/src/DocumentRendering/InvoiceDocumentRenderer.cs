@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Jalsavo.Contracts.DocumentRendering;
 
 namespace Jalsavo.Application.DocumentRendering;
 
@@ -27,7 +26,7 @@ public sealed class InvoiceDocumentRenderer
         DateTimeOffset? renderedAtUtc = null)
     {
         template ??= InvoiceLayoutTemplate.Default;
-        var bytes = QuestPdfInvoiceDocumentRenderer.RenderPdf(model, template);
+        var bytes = SimplePdfWriter.Write(InvoiceDocumentCompositionRegistry.Resolve(template).RenderPdfPages(model, template));
         return CreateDocument("Pdf", "application/pdf", bytes, template, renderedAtUtc, EstimatePageCount(model));
     }
 
@@ -299,7 +298,7 @@ public sealed class InvoiceDocumentRenderer
     }
 
     private static double ClampedFontScale(InvoiceTemplateSettings settings) =>
-        Math.Clamp(settings.FontScale, 0.75d, 1.35d);
+        Math.Clamp((double)settings.FontScale, 0.75d, 1.35d);
 
     private static string CssColour(string? colour) =>
         new string((colour ?? string.Empty)

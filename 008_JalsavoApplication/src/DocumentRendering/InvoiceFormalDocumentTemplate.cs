@@ -12,7 +12,8 @@ internal sealed class InvoiceFormalDocumentTemplate : IInvoiceDocumentCompositio
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.Invoice, DocumentStyle.Formal),
         "Invoice / Formal",
-        1);
+        1,
+        true);
 
     /// <summary>
     /// Reads the id from the static registration so the instance id and the registered id cannot
@@ -44,7 +45,8 @@ internal sealed class QuoteFormalDocumentTemplate : IQuoteDocumentCompositionRen
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.Quote, DocumentStyle.Formal),
         "Quote / Formal",
-        1);
+        1,
+        true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -68,7 +70,8 @@ internal sealed class CreditNoteFormalDocumentTemplate : ICreditNoteDocumentComp
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.CreditNote, DocumentStyle.Formal),
         "Credit Note / Formal",
-        1);
+        1,
+        true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -88,7 +91,8 @@ internal sealed class PurchaseRequestFormalDocumentTemplate : IPurchaseRequestDo
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.PurchaseRequest, DocumentStyle.Formal),
         "Purchase Request / Formal",
-        1);
+        1,
+        true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -108,7 +112,8 @@ internal sealed class PurchaseOrderFormalDocumentTemplate : IPurchaseOrderDocume
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.PurchaseOrder, DocumentStyle.Formal),
         "Purchase Order / Formal",
-        1);
+        1,
+        true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 

@@ -11,8 +11,8 @@ internal sealed class InvoiceFriendlyDocumentTemplate : IInvoiceDocumentComposit
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.Invoice, DocumentStyle.Friendly),
         "Invoice / Friendly",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -30,8 +30,8 @@ internal sealed class QuoteFriendlyDocumentTemplate : IQuoteDocumentCompositionR
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.Quote, DocumentStyle.Friendly),
         "Quote / Friendly",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -70,8 +70,8 @@ internal sealed class CreditNoteFriendlyDocumentTemplate : ICreditNoteDocumentCo
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.CreditNote, DocumentStyle.Friendly),
         "Credit Note / Friendly",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -100,8 +100,8 @@ internal sealed class PurchaseRequestFriendlyDocumentTemplate : IPurchaseRequest
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.PurchaseRequest, DocumentStyle.Friendly),
         "Purchase Request / Friendly",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -139,8 +139,8 @@ internal sealed class PurchaseOrderFriendlyDocumentTemplate : IPurchaseOrderDocu
     public static DocumentTemplateRegistration Registration { get; } = new(
         new DocumentTemplateId(DocumentType.PurchaseOrder, DocumentStyle.Friendly),
         "Purchase Order / Friendly",
-        TemplateVersion: 1,
-        Editable: true);
+        Version: 1,
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 

@@ -45,7 +45,7 @@ internal sealed class InvoiceMinimalDocumentTemplate : IInvoiceDocumentCompositi
                 MinimalDocumentRenderingPrimitives.Field("Terms", $"{terms:0} Days"),
                 MinimalDocumentRenderingPrimitives.Field("Status", InvoiceStatus(model))
             ],
-            [new ModernDocumentCard("Bill to", PartyBody(model.Customer, settings.ShowCustomerAddress), Highlight: model.Customer.Name)],
+            [new ModernDocumentCard("Bill to", PartyBody(model.Customer, settings.ShowCustomerAddress), Emphasis: model.Customer.Name)],
             new ModernDocumentTable(["Description", "Qty", "Unit Price", "Amount"], rows),
             [
                 MinimalDocumentRenderingPrimitives.Field("Subtotal", MinimalDocumentRenderingPrimitives.Money(model.Totals.Subtotal, model.CurrencyCode)),

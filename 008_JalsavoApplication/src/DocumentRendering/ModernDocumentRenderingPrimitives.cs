@@ -1,6 +1,3 @@
-using Jalsavo.Application.Abstractions;
-using Jalsavo.Contracts.BusinessConfiguration;
-using Jalsavo.Domain.Entities;
 using System.Globalization;
 using System.Text;
 

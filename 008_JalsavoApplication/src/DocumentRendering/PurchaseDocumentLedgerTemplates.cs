@@ -8,8 +8,8 @@ internal sealed class PurchaseRequestLedgerDocumentTemplate : IPurchaseRequestDo
     /// </summary>
     public static DocumentTemplateRegistration Registration { get; } = new(
         TemplateId: new DocumentTemplateId(DocumentType.PurchaseRequest, DocumentStyle.Ledger),
-        TemplateName: "Purchase Request / Ledger",
-        Version: 1, IsCurrent: true);
+        DisplayName: "Purchase Request / Ledger",
+        Version: 1, IsImplemented: true);
     /// <summary>
     /// Read from Registration so the id used for lookup always matches the registered one.
     /// </summary>
@@ -55,8 +55,8 @@ internal sealed class PurchaseRequestLedgerDocumentTemplate : IPurchaseRequestDo
                 LedgerDocumentRenderingPrimitives.Field("Reference", model.Reference)
             ], model.Status,
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Title: model.Supplier.Name),
-                new ModernDocumentCard("Delivery Destination", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Title: model.DeliveryTo.Name),
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Delivery Destination", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Emphasis: model.DeliveryTo.Name),
                 new ModernDocumentCard("Request Summary", model.SummaryDescription, [
                     LedgerDocumentRenderingPrimitives.Field("Department", model.Department),
                     LedgerDocumentRenderingPrimitives.Field("Requested By", model.RequestedBy)
@@ -104,8 +104,8 @@ internal sealed class PurchaseOrderLedgerDocumentTemplate : IPurchaseOrderDocume
     /// </summary>
     public static DocumentTemplateRegistration Registration { get; } = new(
         TemplateId: new DocumentTemplateId(DocumentType.PurchaseOrder, DocumentStyle.Ledger),
-        TemplateName: "Purchase Order / Ledger",
-        Version: 1, IsCurrent: true);
+        DisplayName: "Purchase Order / Ledger",
+        Version: 1, IsImplemented: true);
     /// <summary>
     /// Read from Registration so the id used for lookup always matches the registered one.
     /// </summary>
@@ -149,8 +149,8 @@ internal sealed class PurchaseOrderLedgerDocumentTemplate : IPurchaseOrderDocume
                 LedgerDocumentRenderingPrimitives.Field("Reference", model.Reference)
             ], model.Status,
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Title: model.Supplier.Name),
-                new ModernDocumentCard("Delivery Destination", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Title: model.DeliverTo.Name),
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Delivery Destination", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Emphasis: model.DeliverTo.Name),
                 new ModernDocumentCard("Order Summary", model.OrderSummary, [
                     LedgerDocumentRenderingPrimitives.Field("Department", model.Department), LedgerDocumentRenderingPrimitives.Field("Buyer", model.Buyer),
                     LedgerDocumentRenderingPrimitives.Field("Payment Terms", model.PaymentTerms)

@@ -1,5 +1,3 @@
-using InvoiceDocumentRenderer = Jalsavo.Application.Realtime.InvoiceDocumentRenderer;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>
@@ -97,12 +95,12 @@ internal sealed class PurchaseOrderCompactDocumentTemplate : IPurchaseOrderDocum
                 new ModernDocumentCard(
                     "Supplier",
                     PartyBody(model.Supplier, settings.ShowCustomerAddress),
-                    Title: model.Supplier.Name),
+                    Emphasis: model.Supplier.Name),
                 new ModernDocumentCard(
                     "Deliver To",
                     PartyBody(model.DeliverTo, settings.ShowCustomerAddress),
-                    Title: model.DeliverTo.Name),
-                new ModernDocumentCard("Order Summary", model.OrderSummary, Title: model.SummaryTitle),
+                    Emphasis: model.DeliverTo.Name),
+                new ModernDocumentCard("Order Summary", model.OrderSummary, Emphasis: model.SummaryTitle),
                 new ModernDocumentCard(
                     "Order Total",
                     null,

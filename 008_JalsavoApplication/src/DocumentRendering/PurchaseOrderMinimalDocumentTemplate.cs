@@ -40,8 +40,8 @@ internal sealed class PurchaseOrderMinimalDocumentTemplate : IPurchaseOrderDocum
                 MinimalDocumentRenderingPrimitives.Field("Status", model.Status)
             ],
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Highlight: model.Supplier.Name),
-                new ModernDocumentCard("Deliver to", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Highlight: model.DeliverTo.Name),
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Deliver to", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Emphasis: model.DeliverTo.Name),
                 new ModernDocumentCard("Order contact", MinimalDocumentRenderingPrimitives.Lines(model.Buyer, model.Department))
             ],
             new ModernDocumentTable(["Description", "Qty", "Unit", "Unit Price", "Amount"], rows),

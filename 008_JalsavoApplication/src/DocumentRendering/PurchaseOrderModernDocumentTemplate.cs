@@ -12,7 +12,7 @@ internal sealed class PurchaseOrderModernDocumentTemplate : IPurchaseOrderDocume
         new DocumentTemplateId(DocumentType.PurchaseOrder, DocumentStyle.Modern),
         "Purchase Order / Modern",
         1,
-        RendererAvailable: true);
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 
@@ -95,8 +95,8 @@ internal sealed class PurchaseOrderModernDocumentTemplate : IPurchaseOrderDocume
             ],
             model.Status,
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Title: model.Supplier.Name),
-                new ModernDocumentCard("Deliver To", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Title: model.DeliverTo.Name)
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Deliver To", PartyBody(model.DeliverTo, settings.ShowCustomerAddress), Emphasis: model.DeliverTo.Name)
             ],
             new ModernDocumentHeroCard(
                 "Order Total",
@@ -114,7 +114,7 @@ internal sealed class PurchaseOrderModernDocumentTemplate : IPurchaseOrderDocume
                     ModernDocumentRenderingPrimitives.Field("Order Total", ModernDocumentRenderingPrimitives.Money(model.Totals.OrderTotalIncTax, model.CurrencyCode))
                 ]),
             [
-                new ModernDocumentCard("Order Summary", model.OrderSummary, Title: model.SummaryTitle),
+                new ModernDocumentCard("Order Summary", model.OrderSummary, Emphasis: model.SummaryTitle),
                 new ModernDocumentCard("Order Terms", model.OrderTerms),
                 new ModernDocumentCard("Supplier Instructions", model.SupplierInstructions),
                 new ModernDocumentCard("Approval Evidence", Fields: [

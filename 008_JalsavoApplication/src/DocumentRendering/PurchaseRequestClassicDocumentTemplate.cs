@@ -12,7 +12,7 @@ internal sealed class PurchaseRequestClassicDocumentTemplate : IPurchaseRequestD
         new DocumentTemplateId(DocumentType.PurchaseRequest, DocumentStyle.Classic),
         "Purchase Request / Classic",
         1,
-        RendererAvailable: true);
+        IsImplemented: true);
 
     public DocumentTemplateId TemplateId => Registration.TemplateId;
 

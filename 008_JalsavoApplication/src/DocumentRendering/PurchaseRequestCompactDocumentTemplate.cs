@@ -1,5 +1,3 @@
-using InvoiceDocumentRenderer = Jalsavo.Application.Realtime.InvoiceDocumentRenderer;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>
@@ -74,11 +72,11 @@ internal sealed class PurchaseRequestCompactDocumentTemplate : IPurchaseRequestD
                 new ModernDocumentCard(
                     "Supplier",
                     PartyBody(model.Supplier, settings.ShowCustomerAddress),
-                    Title: model.Supplier.Name),
+                    Emphasis: model.Supplier.Name),
                 new ModernDocumentCard(
                     "Delivery To",
                     PartyBody(model.DeliveryTo, settings.ShowCustomerAddress),
-                    Title: model.DeliveryTo.Name),
+                    Emphasis: model.DeliveryTo.Name),
                 new ModernDocumentCard(
                     "Request Summary",
                     model.SummaryDescription,

@@ -43,8 +43,8 @@ internal sealed class PurchaseRequestMinimalDocumentTemplate : IPurchaseRequestD
                 MinimalDocumentRenderingPrimitives.Field("Status", model.Status)
             ],
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Highlight: model.Supplier.Name),
-                new ModernDocumentCard("Deliver to", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Highlight: model.DeliveryTo.Name),
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Deliver to", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Emphasis: model.DeliveryTo.Name),
                 new ModernDocumentCard("Purpose", model.SummaryDescription)
             ],
             new ModernDocumentTable(["Description", "Qty", "Unit", "Unit Price", "Amount"], rows),

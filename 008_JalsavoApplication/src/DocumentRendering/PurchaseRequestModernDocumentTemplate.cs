@@ -94,8 +94,8 @@ internal sealed class PurchaseRequestModernDocumentTemplate : IPurchaseRequestDo
             ],
             model.Status,
             [
-                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Title: model.Supplier.Name),
-                new ModernDocumentCard("Delivery To", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Title: model.DeliveryTo.Name)
+                new ModernDocumentCard("Supplier", PartyBody(model.Supplier, settings.ShowCustomerAddress), Emphasis: model.Supplier.Name),
+                new ModernDocumentCard("Delivery To", PartyBody(model.DeliveryTo, settings.ShowCustomerAddress), Emphasis: model.DeliveryTo.Name)
             ],
             new ModernDocumentHeroCard("Estimated Total", ModernDocumentRenderingPrimitives.Money(model.Totals.EstimatedTotalIncTax, model.CurrencyCode), [
                 ModernDocumentRenderingPrimitives.Field("Estimated Subtotal", ModernDocumentRenderingPrimitives.Money(model.Totals.SubtotalExTax, model.CurrencyCode)),
@@ -110,7 +110,7 @@ internal sealed class PurchaseRequestModernDocumentTemplate : IPurchaseRequestDo
                     ModernDocumentRenderingPrimitives.Field("Estimated Total", ModernDocumentRenderingPrimitives.Money(model.Totals.EstimatedTotalIncTax, model.CurrencyCode))
                 ]),
             [
-                new ModernDocumentCard("Request Summary", model.SummaryDescription, Title: model.SummaryTitle),
+                new ModernDocumentCard("Request Summary", model.SummaryDescription, Emphasis: model.SummaryTitle),
                 new ModernDocumentCard("Requested By / Department", Fields: [
                     ModernDocumentRenderingPrimitives.Field("Requested By", model.RequestedBy),
                     ModernDocumentRenderingPrimitives.Field("Department", model.Department),

@@ -1,5 +1,3 @@
-using Jalsavo.Domain.DocumentRendering.Requests;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using Jalsavo.Application.Quotes;
-using Jalsavo.Contracts.DocumentRendering;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 internal sealed class QuoteClassicDocumentTemplate : IQuoteDocumentCompositionRenderer

@@ -39,7 +39,7 @@ internal sealed class QuoteMinimalDocumentTemplate : IQuoteDocumentCompositionRe
                 MinimalDocumentRenderingPrimitives.Field(string.Empty, MinimalDocumentRenderingPrimitives.Date(model.QuoteDate)),
                 MinimalDocumentRenderingPrimitives.Field("Valid until", MinimalDocumentRenderingPrimitives.Date(model.ValidUntil))
             ],
-            [new ModernDocumentCard("Prepared for", PartyBody(model.Customer, settings.ShowCustomerAddress), [MinimalDocumentRenderingPrimitives.Field("Attention", model.AttentionTo)], model.Customer.Name), new ModernDocumentCard("Project", model.ProjectDescription, Highlight: model.ProjectTitle)],
+            [new ModernDocumentCard("Prepared for", PartyBody(model.Customer, settings.ShowCustomerAddress), [MinimalDocumentRenderingPrimitives.Field("Attention", model.AttentionTo)], model.Customer.Name), new ModernDocumentCard("Project", model.ProjectDescription, Emphasis: model.ProjectTitle)],
             new ModernDocumentTable(["Description", "Qty", "Unit Price", "Amount"], rows),
             [
                 MinimalDocumentRenderingPrimitives.Field("Subtotal", MinimalDocumentRenderingPrimitives.Money(model.Totals.SubtotalExTax, model.CurrencyCode)),

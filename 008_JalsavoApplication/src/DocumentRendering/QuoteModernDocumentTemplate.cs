@@ -1,5 +1,3 @@
-using Jalsavo.Domain.Finance;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>
@@ -79,14 +77,14 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
         }).ToArray();
 
         return new ModernDocumentSpec(
-            TemplateKey: template.DocumentTemplateId.ToString(),
+            TemplateId: template.DocumentTemplateId.ToString(),
             TemplateVersion: template.Version,
-            DocumentTitle: DocumentType.Quote.ToString().ToUpperInvariant(),
-            DisplayNumber: model.QuoteNumber,
+            Title: DocumentType.Quote.ToString().ToUpperInvariant(),
+            DocumentNumber: model.QuoteNumber,
             CurrencyCode: model.CurrencyCode,
             Company: model.Company,
             Settings: settings,
-            HeaderFields:
+            Metadata:
             [
                 ModernDocumentRenderingPrimitives.Field("Quote Number", model.QuoteNumber),
                 ModernDocumentRenderingPrimitives.Field("Quote Date", ModernDocumentRenderingPrimitives.Date(model.QuoteDate)),
@@ -95,7 +93,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                 ModernDocumentRenderingPrimitives.Field("Prepared By", model.PreparedBy)
             ],
             Status: model.Status,
-            Cards:
+            LeadCards:
             [
                 new ModernDocumentCard(
                     "Customer",
@@ -104,7 +102,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                         ModernDocumentRenderingPrimitives.Field("Attention", model.AttentionTo),
                         ModernDocumentRenderingPrimitives.Field("Email", model.CustomerEmail)
                     ],
-                    HeaderValue: model.Customer.Name),
+                    Emphasis: model.Customer.Name),
                 new ModernDocumentCard(
                     "Quote Summary",
                     model.ProjectDescription,
@@ -113,7 +111,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                         ModernDocumentRenderingPrimitives.Field("Terms", model.Terms)
                     ])
             ],
-            HeroCard: new ModernDocumentHeroCard(
+            Hero: new ModernDocumentHeroCard(
                 "Valid Until",
                 ModernDocumentRenderingPrimitives.Date(model.ValidUntil),
                 [
@@ -122,7 +120,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                     ModernDocumentRenderingPrimitives.Field("Quote Total", ModernDocumentRenderingPrimitives.Money(model.Totals.TotalIncTax, model.CurrencyCode))
                 ]),
             Table: new ModernDocumentTable(columns, rows),
-            TotalsCard: new ModernDocumentCard(
+            Totals: new ModernDocumentCard(
                 "Quote Totals",
                 null,
                 [
@@ -131,7 +129,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                     ModernDocumentRenderingPrimitives.Field("GST", ModernDocumentRenderingPrimitives.Money(model.Totals.TaxTotal, model.CurrencyCode)),
                     ModernDocumentRenderingPrimitives.Field("Total", ModernDocumentRenderingPrimitives.Money(model.Totals.TotalIncTax, model.CurrencyCode))
                 ]),
-            SideCards:
+            FooterCards:
             [
                 new ModernDocumentCard(
                     "Acceptance",
@@ -143,7 +141,7 @@ internal sealed class QuoteModernDocumentTemplate : IQuoteDocumentCompositionRen
                 new ModernDocumentCard("Deposit / Payment Terms", ModernDocumentRenderingPrimitives.Lines(model.PaymentTerms, model.DepositTerms)),
                 new ModernDocumentCard("Notes", model.Notes)
             ],
-            BottomNotice: "This is a quote only and not a tax invoice.",
+            Disclaimer: "This is a quote only and not a tax invoice.",
             FooterText: settings.FooterText,
             Watermark: model.Watermark);
     }

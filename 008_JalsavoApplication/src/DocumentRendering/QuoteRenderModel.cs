@@ -1,5 +1,3 @@
-using Jalsavo.Contracts.Quotes;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>

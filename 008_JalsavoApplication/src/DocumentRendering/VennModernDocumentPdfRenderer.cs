@@ -1,8 +1,3 @@
-using Jalsavo.Contracts.Sales;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
-
 namespace Jalsavo.Application.DocumentRendering;
 
 /// <summary>
