@@ -25,9 +25,12 @@ public static class JalsavoApplicationServiceCollectionExtensions
         services.AddSingleton<TaxCalculationService>();
         services.AddSingleton<ContactApplicationService>();
         services.AddSingleton<ILocalContactClient, LocalContactClient>();
-        // This adapter gets its own store from a fresh CreateStore call, not the singleton
+        // This client gets its own store from a fresh CreateStore call, not the singleton
         // registered above, so the two never share state.
-        services.AddSingleton<IAccountingClient>(_ => new LedgerAccountingClient(new LocalLedgerPostingAdapter(JalsavoDemoSeed.CreateStore())));
+        services.AddSingleton<IAccountingClient>(_ => new LocalAccountingClient(
+            JalsavoDemoSeed.CreateStore(),
+            new Organisation(JalsavoDemoSeed.OrganisationId, "Jalsavo Demo Organisation"),
+            JalsavoDemoSeed.UserId));
         return services;
     }
 }

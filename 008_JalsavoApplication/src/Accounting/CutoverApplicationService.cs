@@ -110,7 +110,7 @@ public sealed class CutoverApplicationService
             command.IdempotencyKey,
             cancellationToken);
         var cutoverState = posted.CutoverState;
-        var entry = posted.Entry;
+        var entry = posted.LedgerEntry;
         // Rows are built from the posted entry, grouped by code and name together; one code with
         // two names gives two rows.
         var rows = entry.Lines

@@ -30,10 +30,10 @@ public sealed class InvoiceActionCapabilityService
             RecordPayment: EvaluateRecordPayment(request, isPaid),
             AllocatePayment: EvaluateAllocatePayment(request, isPaid),
             CreateCreditNote: EvaluateCreateCreditNote(request),
-            WriteOff: EvaluateWriteOff(request),
+            WriteOffBalance: EvaluateWriteOff(request),
             Void: EvaluateVoid(request, hasSettlementEvidence),
             Reverse: EvaluateReverse(request, hasSettlementEvidence),
-            ViewSettlement: hasSettlementEvidence
+            ViewSettlementEvidence: hasSettlementEvidence
                 ? InvoiceAccountingActionCapability.Available("View imported settlement evidence.", "Projection", "Source payment totals and preserved settlement evidence")
                 : InvoiceAccountingActionCapability.Unavailable("No imported settlement evidence exists for this invoice.", "Phase 6A", "Payment allocation projection"));
     }

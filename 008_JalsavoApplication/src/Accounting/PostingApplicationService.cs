@@ -410,10 +410,10 @@ public sealed class PostingApplicationService
         var cutover = await _store.GetCutoverStateAsync(organisationId, cancellationToken);
         return new LedgerReportBasis(
             "Local posted ledger",
-            LocalPostedData: true,
-            AmbientDataSource: false,
-            SafeForTaxDecisions: true,
-            BlockerSummary: cutover is { PostingAllowed: false } ? cutover.PostingBlocker : null);
+            LocalPostedLedger: true,
+            ImportedSourceProjectionIncluded: false,
+            LocalOverlaysExcluded: true,
+            CutoverWarning: cutover is { PostingAllowed: false } ? cutover.PostingBlocker : null);
     }
 
     /// <summary>

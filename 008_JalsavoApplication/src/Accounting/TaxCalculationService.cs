@@ -83,7 +83,7 @@ public sealed class TaxCalculationService
     {
         // Journals are always valid with no warnings. Expected tax is 0, and any entered tax
         // appears only as that line's variance.
-        if (draft.DocumentType == AccountingDocumentType.Journal)
+        if (draft.DocumentType == AccountingDocumentType.ManualJournal)
         {
             return new TaxCalculationRecord(
                 draft.Id.Value,

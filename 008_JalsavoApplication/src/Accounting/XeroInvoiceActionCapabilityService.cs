@@ -29,31 +29,31 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "No remote Xero invoice ID is available for this invoice.",
-                missingPrerequisite: "Remote invoice mapping",
-                plannedPhase: "Phase 7");
+                requiredCapability: "Remote invoice mapping",
+                requiredMilestone: "Phase 7");
         }
 
         if (!request.HasTenantConnection)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Remote invoice ID is preserved, but no Xero tenant is connected.",
-                missingPrerequisite: "Xero tenant connection",
-                plannedPhase: "Phase 7");
+                requiredCapability: "Xero tenant connection",
+                requiredMilestone: "Phase 7");
         }
 
         if (!request.HasTenantUrlOrDeepLinkPattern)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Xero tenant is connected, but Jalsavo has no tenant URL or deep-link pattern configured.",
-                missingPrerequisite: "Xero tenant URL/deep-link configuration",
-                plannedPhase: "Phase 7");
+                requiredCapability: "Xero tenant URL/deep-link configuration",
+                requiredMilestone: "Phase 7");
         }
 
         // Even when available, the result names the deep-link configuration it relies on.
         return XeroRemoteActionCapability.Available(
             "Open the preserved remote invoice ID in the configured Xero tenant.",
-            prerequisite: "Xero tenant URL/deep-link configuration",
-            plannedPhase: "Phase 7");
+            requiredCapability: "Xero tenant URL/deep-link configuration",
+            requiredMilestone: "Phase 7");
     }
 
     private static XeroRemoteActionCapability EvaluateQueuePush(XeroInvoiceActionCapabilityRequest request)
@@ -62,24 +62,24 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Queue Push requires a connected Xero tenant. Xero remains a sidecar; local accounting truth is unchanged.",
-                missingPrerequisite: "Xero tenant connection",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Xero tenant connection",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasOutbox)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Queue Push requires a sync outbox with idempotency.",
-                missingPrerequisite: "Xero outbox",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Xero outbox",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasConflictCheck)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Queue Push requires remote state verification/conflict checks before any remote mutation.",
-                missingPrerequisite: "Remote conflict check",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Remote conflict check",
+                requiredMilestone: "Phase 8");
         }
 
         // An imported source-only invoice is rejected here unless a supported operational sync
@@ -89,8 +89,8 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Imported source-only invoices are not pushed as edits. Only supported operational sync actions, such as future send-state push, may be queued.",
-                missingPrerequisite: "Supported invoice sync operation",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Supported invoice sync operation",
+                requiredMilestone: "Phase 8");
         }
 
         // A non-posted invoice, such as a draft overlay, can still be queued, but only through a
@@ -99,14 +99,14 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Queue Push requires a posted local invoice or a supported operational sync action. Draft overlays are local workflow state.",
-                missingPrerequisite: "Posted local invoice or supported operational sync operation",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Posted local invoice or supported operational sync operation",
+                requiredMilestone: "Phase 8");
         }
 
         return XeroRemoteActionCapability.Available(
             "Queue this eligible local invoice operation to the Xero sidecar outbox.",
-            prerequisite: "Xero outbox and conflict check",
-            plannedPhase: "Phase 8");
+            requiredCapability: "Xero outbox and conflict check",
+            requiredMilestone: "Phase 8");
     }
 
     /// <summary>
@@ -121,30 +121,30 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Payment Allocation requires local payment allocation/posting support before anything can be sent to Xero.",
-                missingPrerequisite: "Local payment allocation and posting support",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Local payment allocation and posting support",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasTenantConnection)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Payment Allocation requires a connected Xero tenant.",
-                missingPrerequisite: "Xero tenant connection",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Xero tenant connection",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasConflictCheck)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Payment Allocation requires remote state verification before push.",
-                missingPrerequisite: "Remote conflict check",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Remote conflict check",
+                requiredMilestone: "Phase 8");
         }
 
         return XeroRemoteActionCapability.Available(
             "Queue payment allocation push to the Xero sidecar.",
-            prerequisite: "Payment allocation push workflow",
-            plannedPhase: "Phase 8");
+            requiredCapability: "Payment allocation push workflow",
+            requiredMilestone: "Phase 8");
     }
 
     private static XeroRemoteActionCapability EvaluatePushVoid(XeroInvoiceActionCapabilityRequest request)
@@ -154,30 +154,30 @@ public sealed class XeroInvoiceActionCapabilityService
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Void requires local void/reversal posting support before anything can be sent to Xero.",
-                missingPrerequisite: "Local void/reversal posting support",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Local void/reversal posting support",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasTenantConnection)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Void requires a connected Xero tenant.",
-                missingPrerequisite: "Xero tenant connection",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Xero tenant connection",
+                requiredMilestone: "Phase 8");
         }
 
         if (!request.HasConflictCheck)
         {
             return XeroRemoteActionCapability.Unavailable(
                 "Push Void requires remote state verification/conflict checks before push.",
-                missingPrerequisite: "Remote conflict check",
-                plannedPhase: "Phase 8");
+                requiredCapability: "Remote conflict check",
+                requiredMilestone: "Phase 8");
         }
 
         return XeroRemoteActionCapability.Available(
             "Queue void/reversal push to the Xero sidecar.",
-            prerequisite: "Void/reversal push workflow",
-            plannedPhase: "Phase 8");
+            requiredCapability: "Void/reversal push workflow",
+            requiredMilestone: "Phase 8");
     }
 }
 

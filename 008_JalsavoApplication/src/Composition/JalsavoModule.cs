@@ -21,5 +21,7 @@ public enum JalsavoModule
     Evidence,
     Reports,
     Sync,
-    Settings
+    Settings,
+    Employees,
+    Timesheets
 }

@@ -9,7 +9,7 @@ public enum InteractionActionSignificance { Routine, Financial, Destructive }
 public enum InteractionActionAvailability
 {
     Available, NeedsSelection, NeedsLocalRecord, NeedsPermission, NeedsConnection,
-    TemporarilyBlocked, NotApplicable, NotSupported
+    TemporarilyBlocked, NotApplicable, NotSupported, HiddenByChoice, HiddenByLicense
 }
 
 public enum RecordAuthorityKind

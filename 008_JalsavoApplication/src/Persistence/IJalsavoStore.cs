@@ -36,7 +36,7 @@ public interface IJalsavoStore
     Task<Contact> AddContactAsync(Contact contact, AuditEvent auditEvent, CancellationToken cancellationToken = default);
 
     /// <summary>Returns a contact only when it belongs to the requested organisation.</summary>
-    Task<Contact> GetContactAsync(OrganisationId organisationId, ContactId contactId, CancellationToken cancellationToken = default);
+    Task<Contact?> GetContactAsync(OrganisationId organisationId, ContactId contactId, CancellationToken cancellationToken = default);
 
     /// <summary>Updates a contact under an optimistic revision.</summary>
     Task<Contact> UpdateContactAsync(
@@ -55,7 +55,7 @@ public interface IJalsavoStore
         CancellationToken cancellationToken = default);
 
     /// <summary>Retrieves a draft of the requested organisation.</summary>
-    Task<DraftAccountingDocument> GetDraftAccountingDocumentAsync(
+    Task<DraftAccountingDocument?> GetDraftAccountingDocumentAsync(
         OrganisationId organisationId,
         DraftAccountingDocumentId draftId,
         CancellationToken cancellationToken = default);
@@ -135,13 +135,13 @@ public interface IJalsavoStore
         CancellationToken cancellationToken = default);
 
     /// <summary>Resolves the current settlement state of a source document.</summary>
-    Task<SettlementStateRecord> GetSettlementStateAsync(
+    Task<SettlementStateRecord?> GetSettlementStateAsync(
         OrganisationId organisationId,
         DraftAccountingDocumentId sourceDraftId,
         CancellationToken cancellationToken = default);
 
     /// <summary>Returns the organisation-scoped connection and opening-balance state.</summary>
-    Task<CutoverStateRecord> GetCutoverStateAsync(
+    Task<CutoverStateRecord?> GetCutoverStateAsync(
         OrganisationId organisationId,
         CancellationToken cancellationToken = default);
 

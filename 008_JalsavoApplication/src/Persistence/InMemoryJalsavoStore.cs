@@ -771,7 +771,7 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
                 organisationId.Value,
                 connectionMode,
                 cutoverDateUtc,
-                openingBalancesAccepted: true,
+                OpeningBalancesAccepted: true,
                 string.IsNullOrWhiteSpace(openingBalanceBasis) ? null : openingBalanceBasis.Trim(),
                 nowUtc);
             // A system entry tied to no document, dated at the cutover date rather than at the

@@ -41,11 +41,11 @@ public sealed record JalsavoUserContext(
                 role.ToString(),
                 role.ToString().ToLowerInvariant() + "@jalsavo.local",
                 role,
-                LocalDeviceIdentity:
+                IsLocalOwner:
                     operatingMode == JalsavoOperatingMode.ThisDevice &&
                     role == JalsavoUserRole.Owner,
                 IsServerAuthenticated: isServerAuthenticated,
-                AuthenticatedAtUtc: isServerAuthenticated
+                LastAuthenticatedAt: isServerAuthenticated
                     ? DateTime.UtcNow
                     : null),
             new OrganisationMembership(

@@ -12,15 +12,15 @@ public sealed record DocumentTimelineEvent(
     string Category,
     string Description,
     DocumentTimelineEvidenceLayer EvidenceLayer,
-    string Actor,
-    string Origin,
-    string SourceSnapshotReference,
-    string SourceImportReference,
-    string EvidenceFrontier,
-    int? LocalRevision,
-    string ProviderOperationReference,
-    string ProviderMappingReference,
-    DocumentTimelineCompletenessState CompletenessState)
+    string? Actor = null,
+    string? Origin = null,
+    string? SourceSnapshotReference = null,
+    string? SourceImportReference = null,
+    string? EvidenceFrontier = null,
+    int? LocalRevision = null,
+    string? ProviderOperationReference = null,
+    string? ProviderMappingReference = null,
+    DocumentTimelineCompletenessState CompletenessState = DocumentTimelineCompletenessState.Complete)
 {
     /// <summary>
     /// Falls back from occurrence to capture time; with neither set it yields DateTime.MinValue, so

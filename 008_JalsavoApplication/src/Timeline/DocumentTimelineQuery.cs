@@ -37,7 +37,7 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
 
     private static DocumentTimelineEvent ToSnapshotEvent(DocumentTimelineSourceSnapshotFact fact)
     {
-        // A snapshot whose source gave no occurrence time is marked TimestampUnavailable instead
+        // A snapshot whose source gave no occurrence time is marked OccurrenceTimeUnavailable instead
         // of Complete, and its description says so.
         var hasSourceTime = fact.SourceUpdatedAtUtc.HasValue;
         return new DocumentTimelineEvent(
@@ -57,7 +57,7 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
             null,
             null,
             null,
-            hasSourceTime ? DocumentTimelineCompletenessState.Complete : DocumentTimelineCompletenessState.TimestampUnavailable);
+            hasSourceTime ? DocumentTimelineCompletenessState.Complete : DocumentTimelineCompletenessState.OccurrenceTimeUnavailable);
     }
 
     private static DocumentTimelineEvent ToLocalEvent(DocumentTimelineLocalEventFact fact)
@@ -70,7 +70,7 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
             fact.Description,
             ParseLocalLayer(fact.Layer),
             Actor: fact.Actor,
-            SourceSystem: "Jalsavo",
+            Origin: "Jalsavo",
             LocalRevision: fact.LocalRevision,
             CompletenessState: DocumentTimelineCompletenessState.Complete);
     }
@@ -91,9 +91,9 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                 ? $"A provider-owned record operation ({operation.OperationKind}) was queued for local revision {operation.LocalRevision}."
                 : $"Jalsavo queued {operation.OperationKind} for its local revision {operation.LocalRevision}.",
             DocumentTimelineEvidenceLayer.LocalOverlay,
-            SourceSystem: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
+            Origin: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
             LocalRevision: operation.LocalRevision,
-            ProviderOperationId: operation.OperationId.ToString("D"),
+            ProviderOperationReference: operation.OperationId.ToString("D"),
             CompletenessState: DocumentTimelineCompletenessState.Complete);
 
         // The status event is emitted only when the operation changed after it was queued.
@@ -108,9 +108,9 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                     ? $"Provider operation status is {operation.Status}."
                     : $"Provider operation status is {operation.Status}: {operation.LastError}",
                 DocumentTimelineEvidenceLayer.LocalOverlay,
-                SourceSystem: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
+                Origin: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
                 LocalRevision: operation.LocalRevision,
-                ProviderOperationId: operation.OperationId.ToString("D"),
+                ProviderOperationReference: operation.OperationId.ToString("D"),
                 CompletenessState: DocumentTimelineCompletenessState.Complete);
 
         foreach (var attempt in fact.Attempts)
@@ -162,7 +162,7 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                 null,
                 "Provider confirmation",
                 $"Provider round-trip confirmation for the {source.ToLowerInvariant()} record is {confirmation.Status}.",
-                DocumentTimelineEvidenceLayer.ConfiguredPeriodLive,
+                DocumentTimelineEvidenceLayer.ProviderConfirmation,
                 null,
                 fact.Mapping?.RemoteSystem ?? "Provider evidence pull",
                 null,
