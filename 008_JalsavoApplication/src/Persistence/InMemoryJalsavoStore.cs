@@ -438,15 +438,15 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
                 draft.DocumentType.ToString(),
                 draft.Reference,
                 lines);
+            // The draft is marked posted before the ledger entry is stored, so a status that
+            // refuses posting leaves no entry behind; both change together under the lock.
+            draft.MarkPosted(postedAtUtc, documentNumber);
             _postedLedgerEntries.Add(postedLedgerEntry.Id, postedLedgerEntry);
             if (normalizedIdempotencyKey is not null)
             {
                 _postingIdempotencyKeys[(organisationId, normalizedIdempotencyKey)] = postedLedgerEntry.Id;
             }
 
-            // The draft is marked posted only after the ledger entry is stored, so the document
-            // and its ledger entry change together under the lock.
-            draft.MarkPosted(postedAtUtc, documentNumber);
             _auditEvents.Add(new AuditEvent(
                 Guid.NewGuid(),
                 organisationId,
