@@ -7,7 +7,6 @@ using Jalsavo.Domain.Audit;
 using Jalsavo.Domain.Contacts;
 using Jalsavo.Domain.Identity;
 using Jalsavo.Domain.Organisations;
-using Jalsavo.Domain.Products;
 using Jalsavo.Domain.Security;
 
 namespace Jalsavo.Application.Persistence;
@@ -439,15 +438,15 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
                 draft.DocumentType.ToString(),
                 draft.Reference,
                 lines);
+            // The draft is marked posted before the ledger entry is stored, so a status that
+            // refuses posting leaves no entry behind; both change together under the lock.
+            draft.MarkPosted(postedAtUtc, documentNumber);
             _postedLedgerEntries.Add(postedLedgerEntry.Id, postedLedgerEntry);
             if (normalizedIdempotencyKey is not null)
             {
                 _postingIdempotencyKeys[(organisationId, normalizedIdempotencyKey)] = postedLedgerEntry.Id;
             }
 
-            // The draft is marked posted only after the ledger entry is stored, so the document
-            // and its ledger entry change together under the lock.
-            draft.MarkPosted(postedAtUtc, documentNumber);
             _auditEvents.Add(new AuditEvent(
                 Guid.NewGuid(),
                 organisationId,
@@ -772,7 +771,7 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
                 organisationId.Value,
                 connectionMode,
                 cutoverDateUtc,
-                openingBalancesAccepted: true,
+                OpeningBalancesAccepted: true,
                 string.IsNullOrWhiteSpace(openingBalanceBasis) ? null : openingBalanceBasis.Trim(),
                 nowUtc);
             // A system entry tied to no document, dated at the cutover date rather than at the

@@ -2,7 +2,6 @@ namespace Jalsavo.Application.Sync;
 
 using System.Text.Json;
 
-
 public sealed record ProviderPublishingInvoiceLineCandidate(
     string Description,
     string AccountCode,
