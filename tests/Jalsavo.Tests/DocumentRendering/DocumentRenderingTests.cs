@@ -116,4 +116,31 @@ public class DocumentRenderingTests
         var renderer = new CustomerStatementDocumentRenderer();
         AssertRendered(renderer.RenderHtml(model), renderer.RenderPdf(model), "ST-0300", "statement");
     }
+
+    [Fact]
+    public void Every_template_font_is_embedded_in_the_html()
+    {
+        string[] fonts = ["Inter", "Source Sans 3", "Roboto", "Nunito", "Montserrat", "Outfit", "Poppins", "Raleway", "Oswald", "Merriweather",
+            "Lora", "Libre Baskerville", "Playfair Display", "Source Serif 4", "IBM Plex Mono", "JetBrains Mono"];
+        foreach (var font in fonts)
+        {
+            var template = InvoiceTemplateCatalog.ToLayoutTemplate(InvoiceTemplateSettings.Modern with { FontFamily = font });
+            var html = Encoding.UTF8.GetString(new InvoiceDocumentRenderer().RenderHtml(Invoice(), template).Bytes);
+            Assert.Contains($"@font-face {{\r\n  font-family: \"{font}\";\r\n  src: url(\"data:font/truetype;base64,", html);
+        }
+    }
+
+    [Fact]
+    public void Unknown_template_falls_back_to_the_registry_default()
+    {
+        // An invoice id that does not parse renders as Classic; a purchase order style with no renderer renders as Modern.
+        var invoice = new InvoiceDocumentRenderer();
+        var unknownInvoice = invoice.RenderHtml(Invoice(), InvoiceLayoutTemplate.Default with { TemplateId = "invoice/unknown" });
+        Assert.Equal(Encoding.UTF8.GetString(invoice.RenderHtml(Invoice(), InvoiceLayoutTemplate.Default).Bytes),
+            Encoding.UTF8.GetString(unknownInvoice.Bytes).Replace("invoice/unknown", "invoice/classic"));
+        var order = new PurchaseOrderDocumentRenderer();
+        var unknownOrder = order.RenderHtml(PurchaseOrder(), PurchaseOrderLayoutTemplate.Modern with { TemplateId = "purchase-order/classic" });
+        Assert.Equal(Encoding.UTF8.GetString(order.RenderHtml(PurchaseOrder(), PurchaseOrderLayoutTemplate.Modern).Bytes),
+            Encoding.UTF8.GetString(unknownOrder.Bytes).Replace("purchase-order/classic", "purchase-order/modern"));
+    }
 }
