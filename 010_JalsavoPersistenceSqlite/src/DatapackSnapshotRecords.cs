@@ -29,11 +29,3 @@ public sealed record DatapackSnapshotRecord(
     string MetadataJson,
     string? XmlContentHash,
     string? XmlPackageHash);
-
-public sealed record CompanyFileSnapshotHistoryRecord(
-    string SourceKind,
-    string SnapshotNumber,
-    DateTime CapturedAtUtc,
-    string BackupType,
-    string ContentHash,
-    int SourceRecordCount);

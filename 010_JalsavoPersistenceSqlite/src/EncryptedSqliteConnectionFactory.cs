@@ -64,27 +64,23 @@ internal static class EncryptedSqliteConnectionFactory
 
     private static void MigratePlaintextDatabase(string databasePath, string password)
     {
-        // A unique temporary name beside the database keeps the export on the same volume, so the
+        // A unique temporary name beside the database keeps the copy on the same volume, so the
         // final move does not cross devices.
         var temporaryPath = $"{databasePath}.encrypted-{Guid.NewGuid():N}.tmp";
         try
         {
-            using (var plaintext = OpenPlaintext(databasePath))
-            {
-                // Path and password are quoted by SQLite itself because ATTACH takes no bound
-                // parameters for the KEY clause.
-                var temporaryLiteral = QuoteSqlLiteral(plaintext, temporaryPath);
-                var passwordLiteral = QuoteSqlLiteral(plaintext, password);
-                ExecuteNonQuery(plaintext, $"attach database {temporaryLiteral} as encrypted key {passwordLiteral};");
-                // sqlcipher_export copies schema and data from the plaintext main database into
-                // the attached encrypted one.
-                ExecuteNonQuery(plaintext, "select sqlcipher_export('encrypted');");
-                ExecuteNonQuery(plaintext, "detach database encrypted;");
-            }
+            // The copy is encrypted in place by rekeying it, so the plaintext original stays
+            // untouched until the encrypted copy has been verified.
+            File.Copy(databasePath, temporaryPath);
+            using var plaintext = OpenPlaintext(temporaryPath);
+            // Rekey refuses a database in WAL mode, so the copy is switched to a rollback journal first.
+            ExecuteNonQuery(plaintext, "pragma journal_mode = delete;");
+            // The password is quoted by SQLite itself because pragma takes no bound parameters.
+            ExecuteNonQuery(plaintext, $"pragma rekey = {QuoteSqlLiteral(plaintext, password)};");
         }
         catch
         {
-            // A failed export leaves no half-written temporary database or its -wal and -shm
+            // A failed rekey leaves no half-written temporary database or its -wal and -shm
             // companions behind.
             TryDeleteDatabaseFiles(temporaryPath);
             throw;
@@ -122,12 +118,12 @@ internal static class EncryptedSqliteConnectionFactory
     private static void EnsureSqlCipher(SqliteConnection connection)
     {
         using var command = connection.CreateCommand();
-        command.CommandText = "pragma cipher_version;";
-        // A provider without SQLCipher ignores the key and returns no cipher version, so this
+        command.CommandText = "pragma cipher;";
+        // A provider without the cipher library ignores the key and names no cipher, so this
         // check stops the file being used unencrypted.
         if (string.IsNullOrWhiteSpace(command.ExecuteScalar()?.ToString()))
         {
-            throw new InvalidOperationException("The native SQLite provider does not support SQLCipher encryption.");
+            throw new InvalidOperationException("The native SQLite provider does not support company file encryption.");
         }
     }
 

@@ -2,9 +2,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using Jalsavo.Application.Backups;
-using Jalsavo.Application.Imports;
-using Jalsavo.Application.Reports;
 using Jalsavo.Import.GardeVo;
 using Microsoft.Data.Sqlite;
 

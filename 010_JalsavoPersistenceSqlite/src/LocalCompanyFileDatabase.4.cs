@@ -1,20 +1,11 @@
 using System.Globalization;
 using System.Text.Json;
 using Jalsavo.Application.Accounting;
-using Jalsavo.Application.Diagnostics;
-using Jalsavo.Application.Demo;
-using Jalsavo.Application.Interoperability;
-using Jalsavo.Application.Storage;
 using Jalsavo.Application.Sync;
 using Jalsavo.Application.Temporal;
 using Jalsavo.Application.Timeline;
-using Jalsavo.Domain.Diagnostics;
 using Jalsavo.Domain.Accounting;
-using Jalsavo.Domain.Accounting.Invoicing;
 using Jalsavo.Domain.Contacts;
-using Jalsavo.Domain.Interoperability;
-using Jalsavo.Domain.Temporal;
-using Jalsavo.Domain.Timeline;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
 using System.Text.Json;
-using Jalsavo.Application.ApplicationServices;
 using Jalsavo.Application.Sync;
 using Jalsavo.Application.Temporal;
 using Jalsavo.Application.Timeline;

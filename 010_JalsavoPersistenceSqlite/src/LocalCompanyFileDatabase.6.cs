@@ -1,9 +1,6 @@
 using Jalsavo.Application.Temporal;
 using Jalsavo.Application.Timeline;
 using Jalsavo.Application.Sync;
-using Jalsavo.Domain.Temporal;
-using Jalsavo.Domain.Sync;
-using Jalsavo.Domain.Timeline;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Import.Qbo;
 using System.Globalization;

@@ -4,9 +4,6 @@ using Jalsavo.Application.Timeline;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Domain.Accounting;
 using Jalsavo.Domain.Integration;
-using Jalsavo.Domain.Models.Financial;
-using Jalsavo.Domain.Models.Reference;
-using Jalsavo.Domain.Provenance;
 using Jalsavo.Domain.Security;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
@@ -70,7 +67,7 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
         // Null columns fall back to fixed defaults, for example "AU", "AUD", financial-year start
         // month 7 and "AU-GST".
         return new LocalCompanyFileHeader(
-            OrganisationId: Guid.TryParse(reader.IsDBNull(0) ? Guid.NewGuid().ToString("D") : reader.GetString(0), out var orgGuid) ? orgGuid : Guid.NewGuid(),
+            CompanyGuid: Guid.TryParse(reader.IsDBNull(0) ? Guid.NewGuid().ToString("D") : reader.GetString(0), out var orgGuid) ? orgGuid : Guid.NewGuid(),
             CompanySlug: reader.GetString(1),
             CompanyName: reader.GetString(2),
             DatabasePath: reader.GetString(3),
@@ -79,10 +76,10 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
             FinancialYearStartMonth: reader.IsDBNull(6) ? 7 : reader.GetInt32(6),
             TaxModeRegion: reader.IsDBNull(7) ? "AU-GST" : reader.GetString(7),
             OperatingMode: Enum.TryParse<JalsavoOperatingMode>(reader.IsDBNull(8) ? null : reader.GetString(8), out var mode) ? mode : JalsavoOperatingMode.LocalIndividual,
-            OwnerUserGuid: Guid.TryParse(reader.IsDBNull(9) ? null : reader.GetString(9), out var userGuid) ? userGuid : Guid.NewGuid(),
-            OwnerDisplayName: reader.IsDBNull(10) ? "Local Owner" : reader.GetString(10),
-            OwnerEmail: reader.IsDBNull(11) ? "local-owner@jalsavo.local" : reader.GetString(11),
-            OwnerRole: Enum.TryParse<JalsavoUserRole>(reader.IsDBNull(12) ? null : reader.GetString(12), out var role) ? role : JalsavoUserRole.Owner,
+            LocalOwnerUserId: Guid.TryParse(reader.IsDBNull(9) ? null : reader.GetString(9), out var userGuid) ? userGuid : Guid.NewGuid(),
+            LocalOwnerDisplayName: reader.IsDBNull(10) ? "Local Owner" : reader.GetString(10),
+            LocalOwnerEmail: reader.IsDBNull(11) ? "local-owner@jalsavo.local" : reader.GetString(11),
+            LocalOwnerRole: Enum.TryParse<JalsavoUserRole>(reader.IsDBNull(12) ? null : reader.GetString(12), out var role) ? role : JalsavoUserRole.Owner,
             CreatedAtUtc: DateTime.Parse(reader.GetString(13), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
             UpdatedAtUtc: DateTime.Parse(reader.GetString(14), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
             LastOpenedAtUtc: reader.IsDBNull(15) ? null : DateTime.Parse(reader.GetString(15), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
@@ -237,6 +234,12 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
         // different key for the same record.
         return $"{sectionName}:{recordElementName}:raw:{ComputeSha256(rawXml)}";
     }
+
+    private static readonly string[] StableProjectionIdentityFieldNames =
+    [
+        "XeroId", "AccountID", "ContactID", "InvoiceID", "CreditNoteID", "BankTransactionID", "PaymentID",
+        "ManualJournalID", "JournalID", "ItemID", "TrackingCategoryID", "CurrencyCode", "Code",
+    ];
 
     private static string? ReadStableProjectionIdentity(string rawXml)
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Text.Json;
 using Jalsavo.Application.Sync;
 using Jalsavo.Application.Timeline;
@@ -500,4 +501,373 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
             ParseUtc(reader.GetString(11)),
             ParseUtc(reader.GetString(12))) : null;
     }
+
+    /// <summary>
+    /// One confirmation per operation: saving again replaces the stored one.
+    /// </summary>
+    public void SaveProviderConfirmation(ProviderConfirmationRecord confirmation)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        UpsertProviderConfirmation(command, confirmation);
+    }
+
+    public ProviderConfirmationRecord? GetProviderConfirmation(Guid operationId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select ConfirmationId, OperationId, EvidenceImportId, EvidenceFrontier, Status, DetailJson,
+               CreatedAtUtc, UpdatedAtUtc
+        from ProviderConfirmation
+        where OperationId = $operation
+        limit 1;
+        """;
+        command.Parameters.AddWithValue("$operation", operationId);
+        using var reader = command.ExecuteReader();
+        return reader.Read() ? new ProviderConfirmationRecord(
+            reader.GetGuid(0),
+            reader.GetGuid(1),
+            ReadNullableGuid(reader, 2),
+            reader.IsDBNull(3) ? string.Empty : reader.GetString(3),
+            reader.GetString(4),
+            reader.GetString(5),
+            ParseUtc(reader.GetString(6)),
+            ParseUtc(reader.GetString(7))) : null;
+    }
+
+    /// <summary>
+    /// Saves the confirmation, moves the operation to Confirmed and marks its remote mapping
+    /// confirmed at the accepted revision, all in one transaction.
+    /// </summary>
+    public void AcceptProviderConfirmation(ProviderConfirmationAcceptance acceptance)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var transaction = connection.BeginTransaction();
+        using (var current = connection.CreateCommand())
+        {
+            current.Transaction = transaction;
+            current.CommandText = "select Status from ProviderOutboundOperation where OperationId = $id;";
+            current.Parameters.AddWithValue("$id", acceptance.OperationId);
+            var currentStatus = current.ExecuteScalar()?.ToString() ??
+                throw new InvalidOperationException($"Provider operation {acceptance.OperationId:D} was not found.");
+            if (!ProviderOutboundOperationStatuses.CanTransition(currentStatus, ProviderOutboundOperationStatuses.Confirmed))
+                throw new InvalidOperationException(
+                    $"Provider operation cannot transition from {currentStatus} to {ProviderOutboundOperationStatuses.Confirmed}.");
+        }
+
+        using (var confirmation = connection.CreateCommand())
+        {
+            confirmation.Transaction = transaction;
+            UpsertProviderConfirmation(confirmation, acceptance.Confirmation);
+        }
+
+        using (var update = connection.CreateCommand())
+        {
+            update.Transaction = transaction;
+            update.CommandText = """
+            update ProviderOutboundOperation
+            set Status = $status, LastError = null, UpdatedAtUtc = $updated
+            where OperationId = $id;
+
+            update ProviderRemoteMapping
+            set State = $state, RemoteRevision = $revision, UpdatedAtUtc = $updated
+            where OrganisationId = $org and BindingId = $binding
+              and EntityType = $entityType and LocalEntityId = $localEntityId;
+            """;
+            update.Parameters.AddWithValue("$id", acceptance.OperationId);
+            update.Parameters.AddWithValue("$status", ProviderOutboundOperationStatuses.Confirmed);
+            update.Parameters.AddWithValue("$updated", FormatUtc(acceptance.AcceptedAtUtc));
+            update.Parameters.AddWithValue("$state", RemoteMappingState.Confirmed.ToString());
+            update.Parameters.AddWithValue("$revision", acceptance.RemoteRevision);
+            update.Parameters.AddWithValue("$org", acceptance.OrganisationId);
+            update.Parameters.AddWithValue("$binding", acceptance.BindingId);
+            update.Parameters.AddWithValue("$entityType", acceptance.EntityType);
+            update.Parameters.AddWithValue("$localEntityId", acceptance.LocalEntityId);
+            update.ExecuteNonQuery();
+        }
+
+        transaction.Commit();
+    }
+
+    public void SaveProviderSyncTask(ProviderSyncTaskRecord task)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        insert into ProviderSyncTask (
+            TaskId, OrganisationId, OperationId, TaskType, Status, Summary, DetailJson, CreatedAtUtc, UpdatedAtUtc)
+        values ($id, $org, $operation, $type, $status, $summary, $detail, $created, $updated)
+        on conflict(TaskId) do update set
+            Status = excluded.Status,
+            Summary = excluded.Summary,
+            DetailJson = excluded.DetailJson,
+            UpdatedAtUtc = excluded.UpdatedAtUtc;
+        """;
+        command.Parameters.AddWithValue("$id", task.TaskId);
+        command.Parameters.AddWithValue("$org", task.OrganisationId);
+        command.Parameters.AddWithValue("$operation", (object?)task.OperationId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$type", task.TaskType);
+        command.Parameters.AddWithValue("$status", task.Status);
+        command.Parameters.AddWithValue("$summary", task.Summary);
+        command.Parameters.AddWithValue("$detail", task.DetailJson);
+        command.Parameters.AddWithValue("$created", FormatUtc(task.CreatedAtUtc));
+        command.Parameters.AddWithValue("$updated", FormatUtc(task.UpdatedAtUtc));
+        command.ExecuteNonQuery();
+    }
+
+    public IReadOnlyList<ProviderSyncTaskRecord> LoadProviderSyncTasks(Guid organisationId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select TaskId, OrganisationId, OperationId, TaskType, Status, Summary, DetailJson, CreatedAtUtc, UpdatedAtUtc
+        from ProviderSyncTask
+        where OrganisationId = $org
+        order by CreatedAtUtc, TaskId;
+        """;
+        command.Parameters.AddWithValue("$org", organisationId);
+        using var reader = command.ExecuteReader();
+        var tasks = new List<ProviderSyncTaskRecord>();
+        while (reader.Read()) tasks.Add(new ProviderSyncTaskRecord(
+            reader.GetGuid(0),
+            reader.GetGuid(1),
+            ReadNullableGuid(reader, 2),
+            reader.GetString(3),
+            reader.GetString(4),
+            reader.GetString(5),
+            reader.GetString(6),
+            ParseUtc(reader.GetString(7)),
+            ParseUtc(reader.GetString(8))));
+        return tasks;
+    }
+
+    /// <summary>
+    /// Accepted evidence is an entity snapshot landed by a completed GardeVo evidence sync run for
+    /// the remote organisation; the latest capture wins and the run's end cursor is the frontier.
+    /// </summary>
+    public AcceptedProviderEvidenceRecord? FindAcceptedProviderEvidence(
+        string provider,
+        string remoteOrganisationId,
+        string entityType,
+        string remoteEntityId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select es.SourceUpdatedAtUtc, ds.DatapackImportId, run.CandidateEndCursor, run.CompletedAtUtc
+        from EntitySnapshot es
+        join DatapackSnapshot ds on ds.DatapackSnapshotId = es.DatapackSnapshotId
+        join DatapackImport di on di.DatapackImportId = ds.DatapackImportId
+        join GardeVoEvidenceSyncRun run on run.DatapackImportId = ds.DatapackImportId and run.Status = $completed
+        where lower(es.EntityType) = lower($entityType)
+          and lower(es.EntityId) in (lower($remoteId), lower('xero:' || $remoteId))
+          and $remoteOrg in (json_extract(di.OrganisationJson, '$.xeroTenantId'), json_extract(di.OrganisationJson, '$.orgId'))
+        order by es.CapturedAtUtc desc, run.CompletedAtUtc desc
+        limit 1;
+        """;
+        command.Parameters.AddWithValue("$completed", GardeVoEvidenceSyncRunStatus.Completed.ToString());
+        command.Parameters.AddWithValue("$entityType", entityType);
+        command.Parameters.AddWithValue("$remoteId", remoteEntityId);
+        command.Parameters.AddWithValue("$remoteOrg", remoteOrganisationId);
+        using var reader = command.ExecuteReader();
+        return reader.Read() ? new AcceptedProviderEvidenceRecord(
+            provider,
+            remoteOrganisationId,
+            entityType,
+            remoteEntityId,
+            reader.IsDBNull(0) ? null : reader.GetString(0),
+            reader.GetGuid(1),
+            reader.IsDBNull(2) ? string.Empty : reader.GetString(2),
+            reader.IsDBNull(3) ? DateTime.UtcNow : ParseUtc(reader.GetString(3))) : null;
+    }
+
+    public IReadOnlyList<ProviderPublishingContactCandidate> LoadLocalContactPublishingCandidates(Guid organisationId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select ContactId, Revision, DisplayName, Email
+        from LocalContact
+        where OrganisationId = $org
+        order by CreatedAtUtc, ContactId;
+        """;
+        command.Parameters.AddWithValue("$org", organisationId);
+        using var reader = command.ExecuteReader();
+        var contacts = new List<ProviderPublishingContactCandidate>();
+        while (reader.Read()) contacts.Add(new ProviderPublishingContactCandidate(
+            reader.GetString(0),
+            reader.GetInt32(1),
+            reader.GetString(2),
+            reader.IsDBNull(3) ? null : reader.GetString(3)));
+        return contacts;
+    }
+
+    /// <summary>
+    /// Posted sales invoices with their draft lines; the local invoice id is the posted document id.
+    /// </summary>
+    public IReadOnlyList<ProviderPublishingInvoiceCandidate> LoadPostedSalesInvoicePublishingCandidates(Guid organisationId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        var lines = new Dictionary<string, List<ProviderPublishingInvoiceLineCandidate>>(StringComparer.OrdinalIgnoreCase);
+        using (var lineCommand = connection.CreateCommand())
+        {
+            lineCommand.CommandText = """
+            select l.DraftId, l.Description, l.AccountCode, l.Quantity, l.UnitAmount, l.TaxAmount
+            from AccountingDraftLine l
+            join PostedDocument p on p.SourceDraftId = l.DraftId
+            where p.OrganisationId = $org and p.DocumentType = $type
+            order by l.DraftId, l.LineNumber;
+            """;
+            lineCommand.Parameters.AddWithValue("$org", organisationId);
+            lineCommand.Parameters.AddWithValue("$type", nameof(Jalsavo.Domain.Accounting.AccountingDocumentType.SalesInvoice));
+            using var reader = lineCommand.ExecuteReader();
+            while (reader.Read())
+            {
+                if (!lines.TryGetValue(reader.GetString(0), out var draftLines)) lines[reader.GetString(0)] = draftLines = [];
+                draftLines.Add(new ProviderPublishingInvoiceLineCandidate(
+                    reader.GetString(1),
+                    reader.GetString(2),
+                    decimal.Parse(reader.GetString(3), CultureInfo.InvariantCulture),
+                    decimal.Parse(reader.GetString(4), CultureInfo.InvariantCulture),
+                    decimal.Parse(reader.GetString(5), CultureInfo.InvariantCulture)));
+            }
+        }
+
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select p.PostedDocumentId, p.SourceDraftId, d.Revision, coalesce(p.DocumentNumber, ''), coalesce(d.ContactId, ''),
+               d.TransactionDate, d.DueDate, p.CurrencyCode, p.GrossTotal
+        from PostedDocument p
+        join AccountingDraftDocument d on d.DraftId = p.SourceDraftId
+        where p.OrganisationId = $org and p.DocumentType = $type
+        order by p.PostedAtUtc, p.PostedDocumentId;
+        """;
+        command.Parameters.AddWithValue("$org", organisationId);
+        command.Parameters.AddWithValue("$type", nameof(Jalsavo.Domain.Accounting.AccountingDocumentType.SalesInvoice));
+        using var invoiceReader = command.ExecuteReader();
+        var invoices = new List<ProviderPublishingInvoiceCandidate>();
+        while (invoiceReader.Read()) invoices.Add(new ProviderPublishingInvoiceCandidate(
+            invoiceReader.GetString(0),
+            Guid.Parse(invoiceReader.GetString(1)),
+            invoiceReader.GetInt32(2),
+            invoiceReader.GetString(3),
+            invoiceReader.GetString(4),
+            invoiceReader.IsDBNull(5) ? null : DateOnly.FromDateTime(ParseUtc(invoiceReader.GetString(5))),
+            invoiceReader.IsDBNull(6) ? null : DateOnly.FromDateTime(ParseUtc(invoiceReader.GetString(6))),
+            invoiceReader.GetString(7),
+            decimal.Parse(invoiceReader.GetString(8), CultureInfo.InvariantCulture),
+            lines.GetValueOrDefault(invoiceReader.GetString(1)) ?? []));
+        return invoices;
+    }
+
+    /// <summary>
+    /// Resolves an account code to the remote account id in accepted evidence. Several accounts
+    /// with the same code make the reference ambiguous, which returns null.
+    /// </summary>
+    public ProviderPublishingLineReferences? ResolveProviderLineReferences(string provider, string remoteOrganisationId, string accountCode)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+        select distinct es.EntityId, es.PayloadJson
+        from EntitySnapshot es
+        join DatapackSnapshot ds on ds.DatapackSnapshotId = es.DatapackSnapshotId
+        join DatapackImport di on di.DatapackImportId = ds.DatapackImportId
+        where es.EntityType = 'Account' and es.ValidToObservedUtc is null
+          and $remoteOrg in (json_extract(di.OrganisationJson, '$.xeroTenantId'), json_extract(di.OrganisationJson, '$.orgId'));
+        """;
+        command.Parameters.AddWithValue("$remoteOrg", remoteOrganisationId);
+        using var reader = command.ExecuteReader();
+        var matches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        while (reader.Read())
+        {
+            using var payload = JsonDocument.Parse(reader.GetString(1));
+            var rawXml = ReadJsonString(payload.RootElement, "RawXml");
+            if (rawXml is null) continue;
+            var account = System.Xml.Linq.XElement.Parse(rawXml);
+            if (string.Equals(ReadElementText(account, "Code"), accountCode, StringComparison.OrdinalIgnoreCase))
+                matches.Add(ReadElementText(account, "AccountID") ?? reader.GetString(0));
+        }
+
+        return matches.Count == 1 ? new ProviderPublishingLineReferences(matches.Single(), null) : null;
+    }
+
+    private static void UpsertProviderConfirmation(SqliteCommand command, ProviderConfirmationRecord confirmation)
+    {
+        command.CommandText = """
+        insert into ProviderConfirmation (
+            ConfirmationId, OperationId, EvidenceImportId, EvidenceFrontier, Status, DetailJson, CreatedAtUtc, UpdatedAtUtc)
+        values ($id, $operation, $import, $frontier, $status, $detail, $created, $updated)
+        on conflict(OperationId) do update set
+            EvidenceImportId = excluded.EvidenceImportId,
+            EvidenceFrontier = excluded.EvidenceFrontier,
+            Status = excluded.Status,
+            DetailJson = excluded.DetailJson,
+            UpdatedAtUtc = excluded.UpdatedAtUtc;
+        """;
+        command.Parameters.AddWithValue("$id", confirmation.ConfirmationId);
+        command.Parameters.AddWithValue("$operation", confirmation.OperationId);
+        command.Parameters.AddWithValue("$import", (object?)confirmation.EvidenceImportId ?? DBNull.Value);
+        command.Parameters.AddWithValue("$frontier", confirmation.EvidenceFrontier);
+        command.Parameters.AddWithValue("$status", confirmation.Status);
+        command.Parameters.AddWithValue("$detail", confirmation.DetailJson ?? "{}");
+        command.Parameters.AddWithValue("$created", FormatUtc(confirmation.CreatedAtUtc));
+        command.Parameters.AddWithValue("$updated", FormatUtc(confirmation.UpdatedAtUtc));
+        command.ExecuteNonQuery();
+    }
+
+    private static ProviderOutboundOperationRecord ReadOperation(SqliteDataReader reader) => new(
+        reader.GetGuid(0),
+        reader.GetGuid(1),
+        reader.GetGuid(2),
+        reader.GetString(3),
+        reader.GetString(4),
+        reader.GetInt32(5),
+        Enum.Parse<ProviderRecordAuthority>(reader.GetString(6)),
+        Enum.Parse<ProviderPublishingOperationKind>(reader.GetString(7)),
+        reader.GetString(8),
+        reader.GetString(9),
+        reader.GetString(10),
+        reader.GetString(11),
+        reader.GetString(12),
+        ParseUtc(reader.GetString(13)),
+        ParseUtc(reader.GetString(14)),
+        reader.IsDBNull(15) ? null : reader.GetString(15));
+
+    private static void AddOperationParameters(SqliteCommand command, ProviderOutboundOperationRecord operation)
+    {
+        command.Parameters.AddWithValue("$id", operation.OperationId);
+        command.Parameters.AddWithValue("$org", operation.OrganisationId);
+        command.Parameters.AddWithValue("$binding", operation.BindingId);
+        command.Parameters.AddWithValue("$entityType", operation.EntityType);
+        command.Parameters.AddWithValue("$localEntityId", operation.LocalEntityId);
+        command.Parameters.AddWithValue("$localRevision", operation.LocalRevision);
+        // Enums are stored as their names, like the remote mapping's authority and state.
+        command.Parameters.AddWithValue("$authority", operation.RecordAuthority.ToString());
+        command.Parameters.AddWithValue("$operationKind", operation.OperationKind.ToString());
+        command.Parameters.AddWithValue("$dependencyGroup", operation.DependencyGroup);
+        command.Parameters.AddWithValue("$idempotencyKey", operation.IdempotencyKey);
+        command.Parameters.AddWithValue("$payloadHash", operation.PayloadHash);
+        command.Parameters.AddWithValue("$payloadJson", operation.PayloadJson);
+        command.Parameters.AddWithValue("$status", operation.Status);
+        command.Parameters.AddWithValue("$created", FormatUtc(operation.CreatedAtUtc));
+        command.Parameters.AddWithValue("$updated", FormatUtc(operation.UpdatedAtUtc));
+        command.Parameters.AddWithValue("$lastError", (object?)operation.LastError ?? DBNull.Value);
+    }
+
+    private static string FormatUtc(DateTime value) =>
+        value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
+
+    private static DateTime ParseUtc(string value) =>
+        DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 }

@@ -16,7 +16,8 @@ public sealed partial class LocalCompanyFileDatabase :
     IAcceptedProviderEvidenceLookup,
     Application.Timeline.IDocumentTimelineEvidenceStore,
     Application.Sync.IProviderPublishingStore,
-    Application.Sync.IProviderPublishingCandidateSource
+    Application.Sync.IProviderPublishingCandidateSource,
+    IDisposable
 {
     private const int CurrentSchemaVersion = 17;
 
@@ -31,6 +32,12 @@ public sealed partial class LocalCompanyFileDatabase :
     }
 
     public string DatabasePath => _databasePath;
+
+    /// <summary>
+    /// Every call opens its own connection, so disposing only returns the pooled connections, which
+    /// releases the file handles.
+    /// </summary>
+    public void Dispose() => SqliteConnection.ClearAllPools();
 
     public static string DefaultCompanyFilePath(string companySlug)
     {

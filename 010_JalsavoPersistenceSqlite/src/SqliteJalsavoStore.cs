@@ -1088,7 +1088,7 @@ public sealed class SqliteJalsavoStore : IJalsavoStore
         return Task.FromResult(state);
     }
 
-    public Task<(Application.Accounting.CutoverStateRecord State, PostedLedgerEntry Entry)> PostOpeningBalancesAsync(
+    public Task<(Application.Accounting.CutoverStateRecord CutoverState, PostedLedgerEntry LedgerEntry)> PostOpeningBalancesAsync(
         OrganisationId organisationId,
         string connectionMode,
         DateTime cutoverDateUtc,

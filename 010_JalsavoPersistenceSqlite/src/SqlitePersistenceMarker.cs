@@ -36,6 +36,7 @@ public enum LocalContactOverlayType
     Note = 0,
     ReviewState = 1,
     EditableFields = 2,
+    LocalContact = 3,
 }
 
 public enum LocalItemOverlayType

@@ -1,9 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Jalsavo.Domain.Contracts;
-using Jalsavo.Domain.Entities;
-using Jalsavo.Domain.Entities.Iam;
-using Jalsavo.Domain.Entities.Ledger;
 using Microsoft.Data.Sqlite;
 
 namespace Jalsavo.Persistence.Sqlite;

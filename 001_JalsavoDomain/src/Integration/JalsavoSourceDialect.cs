@@ -11,5 +11,6 @@ public enum JalsavoSourceDialect
     None = 0,
     XeroBlue = 1,
     Qbo = 2,
-    QuickBooksOnline = 3
+    QuickBooksOnline = 3,
+    Unknown = 4
 }

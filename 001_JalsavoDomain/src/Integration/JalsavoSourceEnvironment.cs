@@ -11,5 +11,6 @@ public enum JalsavoSourceEnvironment
     Unspecified = 0,
     Production = 1,
     Uat = 2,
-    Local = 3
+    Local = 3,
+    Unknown = 4
 }

@@ -15,5 +15,7 @@ public enum JalsavoOperatingMode
     ThisDevice = 4,
     OfflineCache = 5,
     TeamServer = 6,
-    CustomerSupervisedPosting = 7
+    CustomerSupervisedPosting = 7,
+    LocalIndividual = 8,
+    CleanRoomManual = 9
 }

@@ -40,6 +40,6 @@ public sealed record DocumentTimelineSourceSnapshotFact(
     DateTime? SourceUpdatedAtUtc,
     DateTime CapturedAtUtc,
     Guid? ImportBatchId,
-    Guid? DatapackSnapshotId,
-    Guid? WebhookEventId,
-    Guid? EvidenceRunId);
+    Guid? DatapackSnapshotId = null,
+    Guid? WebhookEventId = null,
+    Guid? EvidenceRunId = null);
