@@ -1,6 +1,7 @@
 using System.Net;
 using Jalsavo.Application.Sync;
 using Jalsavo.Integration.GardeVo;
+using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.Tests.Integration;
 
@@ -41,16 +42,13 @@ public sealed class GardeVoSessionAndPublishingTests
         var cycle = Cycle(store, () => StubHandler.Json($$"""{"jobId":"{{jobId}}","status":3,"operations":[{"status":8,"remoteEntityId":"remote-1","remoteUpdatedUtc":"2026-07-09T10:00:00Z","message":""}]}"""));
         var stages = new List<GardeVoPublishingSyncStage>();
 
-        var result = await cycle.RunAsync(Org, Guid.NewGuid(), "XB", "tenant-1", "token", _ =>
-        {
-            store.Evidence = new("XB", "tenant-1", "Contact", "remote-1", "r2", Guid.NewGuid(), "cursor-2", DateTime.UtcNow);
-            return Task.CompletedTask;
-        }, default, stages.Add);
+        var result = await cycle.RunAsync(Org, Guid.NewGuid(), "XB", "tenant-1", "token", _ => LandEvidenceAsync(store, "remote-1", "cursor-2"), default, stages.Add);
 
         Assert.Equal((1, 1, 0, 0), (result.DispatchedCount, result.ConfirmedCount, result.AwaitingConfirmationCount, result.FailedCount));
         Assert.Equal("Confirmed", store.GetProviderOperation(operation.OperationId)!.Status);
-        Assert.Equal(jobId.ToString("D"), store.Attempts.Single().ProviderRequestId);
+        Assert.Equal(jobId.ToString("D"), store.LoadProviderOutboundAttempts(operation.OperationId).Single().ProviderRequestId);
         Assert.Equal("cursor-2", store.GetProviderConfirmation(operation.OperationId)!.EvidenceFrontier);
+        Assert.Equal(RemoteMappingState.Confirmed, store.GetProviderRemoteMapping(Org, operation.BindingId, "Contact", "contact-1")!.State);
         Assert.Equal([GardeVoPublishingSyncStage.Dispatching, GardeVoPublishingSyncStage.RepairingOutcome,
             GardeVoPublishingSyncStage.BootstrappingEvidence, GardeVoPublishingSyncStage.Reconciling, GardeVoPublishingSyncStage.Complete], stages);
     }
@@ -65,21 +63,38 @@ public sealed class GardeVoSessionAndPublishingTests
 
         Assert.Equal(1, result.FailedCount);
         Assert.Equal("Conflict", store.GetProviderOperation(operation.OperationId)!.Status);
-        Assert.Equal((409, "gardevo_conflict"), (store.Attempts.Single().HttpStatusCode, store.Attempts.Single().ErrorCode));
+        var attempt = store.LoadProviderOutboundAttempts(operation.OperationId).Single();
+        Assert.Equal((409, "gardevo_conflict"), (attempt.HttpStatusCode, attempt.ErrorCode));
         Assert.Equal("Open", store.LoadProviderSyncTasks(Org).Single().Status);
     }
 
-    private static GardeVoPublishingSyncCycle Cycle(OutboxStore store, Func<HttpResponseMessage> respond) =>
+    private static GardeVoPublishingSyncCycle Cycle(LocalCompanyFileDatabase store, Func<HttpResponseMessage> respond) =>
         new(store, new HttpGardeVoBridgeClient(new HttpClient(new StubHandler(_ => respond())) { BaseAddress = new Uri("https://bridge.test/") }), store);
 
-    private static (OutboxStore, ProviderOutboundOperationRecord) Queue()
+    private static (LocalCompanyFileDatabase, ProviderOutboundOperationRecord) Queue()
     {
-        var store = new OutboxStore();
+        Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Persistence.CompanyFileTests.Key);
+        var store = new LocalCompanyFileDatabase(Path.Combine(Directory.CreateTempSubdirectory("jalsavo-outbox-").FullName, "outbox.jalsavo"));
+        store.OpenOrCreate("Outbox Co", "outbox-co");
         var now = DateTime.UtcNow;
         var operation = store.EnqueueProviderOperation(new(Guid.NewGuid(), Org, Guid.NewGuid(), "Contact", "contact-1", 1,
             ProviderRecordAuthority.JalsavoOwned, ProviderPublishingOperationKind.CreateContact, "contacts", "key-1", "hash",
             """{"displayName":"Ann Lee","localContactId":"contact-1","localRevision":1}""", "Pending", now, now, null));
         return (store, operation);
+    }
+
+    // Lands one datapack holding the remote contact and accepts it through a completed evidence sync run.
+    private static async Task LandEvidenceAsync(LocalCompanyFileDatabase store, string remoteId, string cursor)
+    {
+        var now = DateTime.UtcNow;
+        var import = store.SaveDatapackImport(new(Guid.NewGuid(), "pack", "pack.zip", "{}", cursor, now, now, """{"xeroTenantId":"tenant-1"}"""));
+        var snapshot = Guid.NewGuid();
+        store.SaveDatapackSnapshot(new(snapshot, import, 1, now, now, now, "Incremental", "{}", null, null));
+        store.UpsertEntitySnapshot(new(Guid.NewGuid(), "xero-tenant:tenant-1", "Contact", remoteId, "GardeVo/Xero", remoteId,
+            now, now, now, null, "payload-hash", "{}", null, snapshot, null));
+        var runs = new GardeVoEvidenceSyncStateStore(store.DatabasePath);
+        var run = await runs.BeginRunAsync(Org, Guid.NewGuid(), "IncrementalSince", null, now, default);
+        await runs.CompleteRunAndAdvanceCursorAsync(run.RunId, Org, null, cursor, Guid.NewGuid(), import, now, default);
     }
 
     private static GardeVoPartnerTokenSet Tokens(string access, TimeSpan life, string? subject) =>
@@ -110,45 +125,5 @@ public sealed class GardeVoSessionAndPublishingTests
         public Task<GardeVoPartnerTokenSet?> GetAsync(Guid org, CancellationToken ct) => Task.FromResult(Tokens);
         public Task SaveAsync(Guid org, GardeVoPartnerTokenSet tokens, CancellationToken ct) => Task.FromResult(Tokens = tokens);
         public Task ClearAsync(Guid org, CancellationToken ct) => Task.FromResult(Tokens = null);
-    }
-
-    // Like the company file, the outbox refuses status moves its rules do not list.
-    private sealed class OutboxStore : IProviderPublishingStore, IAcceptedProviderEvidenceLookup
-    {
-        private readonly Dictionary<Guid, ProviderOutboundOperationRecord> _operations = [];
-        private readonly List<ProviderRemoteMappingRecord> _mappings = [];
-        private readonly Dictionary<Guid, ProviderConfirmationRecord> _confirmations = [];
-        private readonly Dictionary<Guid, ProviderSyncTaskRecord> _tasks = [];
-        public List<ProviderOutboundAttemptRecord> Attempts { get; } = [];
-        public AcceptedProviderEvidenceRecord? Evidence { get; set; }
-
-        public ProviderOutboundOperationRecord EnqueueProviderOperation(ProviderOutboundOperationRecord o) => _operations[o.OperationId] = o;
-        public ProviderOutboundOperationRecord? GetProviderOperation(Guid id) => _operations.GetValueOrDefault(id);
-        public IReadOnlyList<ProviderOutboundOperationRecord> ListProviderOperations(Guid org) => _operations.Values.ToArray();
-
-        public void UpdateProviderOperationStatus(Guid id, string status, string? error, DateTime at)
-        {
-            if (!ProviderOutboundOperationStatuses.CanTransition(_operations[id].Status, status))
-                throw new InvalidOperationException($"{_operations[id].Status} -> {status}");
-            _operations[id] = _operations[id] with { Status = status, LastError = error, UpdatedAtUtc = at };
-        }
-
-        public void SaveProviderOutboundAttempt(ProviderOutboundAttemptRecord a) => Attempts.Add(a);
-        public IReadOnlyList<ProviderOutboundAttemptRecord> LoadProviderOutboundAttempts(Guid id) => Attempts.Where(a => a.OperationId == id).ToArray();
-        public void SaveProviderRemoteMapping(ProviderRemoteMappingRecord m) => _mappings.Add(m);
-        public ProviderRemoteMappingRecord? GetProviderRemoteMapping(Guid org, Guid binding, string type, string id) => _mappings.LastOrDefault(m => m.LocalEntityId == id);
-        public void SaveProviderConfirmation(ProviderConfirmationRecord c) => _confirmations[c.OperationId] = c;
-        public ProviderConfirmationRecord? GetProviderConfirmation(Guid id) => _confirmations.GetValueOrDefault(id);
-
-        public void AcceptProviderConfirmation(ProviderConfirmationAcceptance a)
-        {
-            SaveProviderConfirmation(a.Confirmation);
-            UpdateProviderOperationStatus(a.OperationId, "Confirmed", null, a.AcceptedAtUtc);
-        }
-
-        public void SaveProviderSyncTask(ProviderSyncTaskRecord t) => _tasks[t.TaskId] = t;
-        public IReadOnlyList<ProviderSyncTaskRecord> LoadProviderSyncTasks(Guid org) => _tasks.Values.ToArray();
-        public AcceptedProviderEvidenceRecord? FindAcceptedProviderEvidence(string provider, string org, string type, string id) =>
-            Evidence?.RemoteEntityId == id ? Evidence : null;
     }
 }
