@@ -575,4 +575,108 @@ order by CreatedAtUtc;
 
         return records;
     }
+
+    /// <summary>
+    /// Saved source reports from imported backups and landed datapacks, newest acceptance first.
+    /// </summary>
+    public IReadOnlyList<Jalsavo.Application.Reporting.StoredSourceReport> LoadStoredSourceReports()
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            select sr.SourceRecordId, sr.RawXml, ib.ImportedAtUtc
+            from SourceRecord sr
+            join ImportBatch ib on ib.ImportBatchId = sr.ImportBatchId
+            where sr.RecordElementName = 'Report'
+            union all
+            select SnapshotId, json_extract(PayloadJson, '$.RawXml'), CapturedAtUtc
+            from EntitySnapshot
+            where EntityType = 'Report' and ValidToObservedUtc is null and json_extract(PayloadJson, '$.RawXml') is not null
+            order by 3 desc;
+            """;
+        using var reader = command.ExecuteReader();
+        var reports = new List<Jalsavo.Application.Reporting.StoredSourceReport>();
+        while (reader.Read())
+        {
+            reports.Add(Jalsavo.Application.Reporting.StoredSourceReportReader.Read(
+                reader.GetString(0),
+                reader.GetString(1),
+                DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)));
+        }
+
+        return reports;
+    }
+
+    /// <summary>
+    /// Maps each source account id to its account code, as saved reports name accounts by id.
+    /// </summary>
+    public IReadOnlyDictionary<string, string> LoadSourceReportAccountCodes()
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            select RawXml from SourceRecord where RecordElementName = 'Account'
+            union all
+            select json_extract(PayloadJson, '$.RawXml') from EntitySnapshot
+            where EntityType = 'Account' and json_extract(PayloadJson, '$.RawXml') is not null;
+            """;
+        using var reader = command.ExecuteReader();
+        var codes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        while (reader.Read())
+        {
+            var account = System.Xml.Linq.XElement.Parse(reader.GetString(0));
+            if (ReadElementText(account, "AccountID") is { } accountId && ReadElementText(account, "Code") is { } code)
+            {
+                codes[accountId] = code;
+            }
+        }
+
+        return codes;
+    }
+
+    /// <summary>
+    /// The latest accepted source evidence: a completed evidence sync run, a landed datapack or an
+    /// imported backup, whichever was accepted last.
+    /// </summary>
+    public Jalsavo.Application.Reporting.ReportEvidenceFrontier LoadReportEvidenceFrontier()
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            select coalesce(CandidateEndCursor, RunId), CompletedAtUtc from GardeVoEvidenceSyncRun
+            where Status = 'Completed' and CompletedAtUtc is not null
+            union all
+            select PackageName, ImportedAtUtc from DatapackImport
+            union all
+            select SourceFileName, ImportedAtUtc from ImportBatch
+            order by 2 desc
+            limit 1;
+            """;
+        using var reader = command.ExecuteReader();
+        return reader.Read()
+            ? new(reader.GetString(0), DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind))
+            : new("No accepted source evidence", null);
+    }
+
+    /// <summary>
+    /// The GardeVo attachment whose evidence sync run last advanced the accepted cursor, or null.
+    /// </summary>
+    public Guid? GetAcceptedEvidenceAttachmentId(Guid localOrganisationId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        return ScalarGuid(
+            connection,
+            """
+            select run.AttachmentId
+            from GardeVoEvidenceSyncState state
+            join GardeVoEvidenceSyncRun run on run.RunId = state.LastSuccessfulRunId
+            where state.LocalOrganisationId = $organisation
+            limit 1;
+            """,
+            ("$organisation", localOrganisationId));
+    }
 }
