@@ -5,28 +5,26 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 
 namespace Jalsavo.Stubs;
 
 /// <summary>
-/// Settings (command line "--key value" or environment "JALSAVO_STUBS_key"): port (0 picks a free
-/// one), xml, qbo-window, qbo-name, qbo-currency, qbo-country, export-seconds, cert-dir.
+/// Settings, given on the command line as "--key value": port (default 44380; 0 picks a free one),
+/// xml, qbo-window, qbo-name, qbo-currency, qbo-country, export-seconds (how long an export stays
+/// Running, default 0) and cert-dir (default: jalsavo-stubs in the temp folder).
 /// </summary>
 public static class StandInServer
 {
     public static async Task<WebApplication> StartAsync(string[] args, CancellationToken cancellationToken = default)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
-        builder.Configuration.AddEnvironmentVariables("JALSAVO_STUBS_");
         var configuration = builder.Configuration;
         var port = configuration.GetValue("port", 44380);
         var certificateDirectory = Path.GetFullPath(configuration["cert-dir"] ?? Path.Combine(Path.GetTempPath(), "jalsavo-stubs"));
-        using var certificate = CreateCertificate();
+        var certificate = CreateCertificate();
         var certificatePath = WriteCertificate(certificate, certificateDirectory);
-        var serverCertificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(serverCertificate)));
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
         var app = builder.Build();
@@ -59,7 +57,6 @@ public static class StandInServer
         foreach (var prefix in prefixes)
             Console.WriteLine($"{prefix}: {baseUri.Scheme}://127.0.0.1:{baseUri.Port}/{prefix}/");
         Console.WriteLine($"certificate: {certificatePath}");
-        Console.WriteLine($"trust bundle: {Path.Combine(certificateDirectory, "ca-bundle.pem")}");
         return app;
     }
 
@@ -82,44 +79,15 @@ public static class StandInServer
     }
 
     /// <summary>
-    /// Writes the certificate alone (jalsavo-stubs.pem, also under certs/ with its OpenSSL hash name
-    /// for SSL_CERT_DIR) and a bundle of the machine's trusted roots plus it (ca-bundle.pem, for
-    /// SSL_CERT_FILE).
+    /// Writes the certificate (PEM, no key) as the only file the stand-in puts in its folder, so the
+    /// folder can be given to .NET as SSL_CERT_DIR.
     /// </summary>
     private static string WriteCertificate(X509Certificate2 certificate, string directory)
     {
-        var certificatesDirectory = Path.Combine(directory, "certs");
-        Directory.CreateDirectory(certificatesDirectory);
-        var pem = certificate.ExportCertificatePem() + "\n";
+        Directory.CreateDirectory(directory);
         var certificatePath = Path.Combine(directory, "jalsavo-stubs.pem");
-        File.WriteAllText(certificatePath, pem);
-        foreach (var old in Directory.GetFiles(certificatesDirectory))
-            File.Delete(old);
-        File.WriteAllText(Path.Combine(certificatesDirectory, $"{SubjectHash(certificate):x8}.0"), pem);
-        var systemBundle = new[] { Environment.GetEnvironmentVariable("SSL_CERT_FILE"), "/etc/ssl/certs/ca-certificates.crt" }
-            .FirstOrDefault(path => !string.IsNullOrEmpty(path) && File.Exists(path) && !path.StartsWith(directory, StringComparison.Ordinal));
-        File.WriteAllText(Path.Combine(directory, "ca-bundle.pem"), (systemBundle is null ? string.Empty : File.ReadAllText(systemBundle) + "\n") + pem);
+        File.WriteAllText(certificatePath, certificate.ExportCertificatePem() + "\n");
         return certificatePath;
-    }
-
-    /// <summary>
-    /// OpenSSL's subject_hash: the first four bytes, little-endian, of the SHA-1 of the canonical
-    /// subject name (lower-cased, whitespace-collapsed UTF8String values). Good for the single
-    /// CN this stand-in uses.
-    /// </summary>
-    private static uint SubjectHash(X509Certificate2 certificate)
-    {
-        var value = Encoding.UTF8.GetBytes(certificate.SubjectName.Name["CN=".Length..].Trim().ToLowerInvariant());
-        var writer = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
-        using (writer.PushSetOf())
-        using (writer.PushSequence())
-        {
-            writer.WriteObjectIdentifier("2.5.4.3");
-            writer.WriteCharacterString(System.Formats.Asn1.UniversalTagNumber.UTF8String, Encoding.UTF8.GetString(value));
-        }
-
-        var hash = SHA1.HashData(writer.Encode());
-        return BitConverter.ToUInt32(hash, 0);
     }
 
     internal static string Sha256Hex(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
