@@ -11,7 +11,9 @@ namespace Jalsavo.Stubs;
 /// <summary>
 /// Settings, given on the command line as "--key value": port (default 44380; 0 picks a free one),
 /// xml, qbo-window, qbo-name, qbo-currency, qbo-country, export-seconds (how long an export stays
-/// Running, default 0) and cert-dir (default: jalsavo-stubs in the temp folder).
+/// Running, default 0), cert-dir (default: jalsavo-stubs in the temp folder) and trust-user-store
+/// (true: the certificate is also put in this user's .NET Root store while the stand-in runs, which
+/// a process trusts at once, so a test can start the stand-in inside itself).
 /// </summary>
 public static class StandInServer
 {
@@ -52,6 +54,12 @@ public static class StandInServer
         if (prefixes.Count == 0)
             throw new ArgumentException("Give --xml (a GardeVo backup XML file or folder) and/or --qbo-window (a QBO evidence window folder).");
 
+        if (configuration.GetValue("trust-user-store", false))
+        {
+            TrustInUserStore(certificate, add: true);
+            app.Lifetime.ApplicationStopped.Register(() => TrustInUserStore(certificate, add: false));
+        }
+
         await app.StartAsync(cancellationToken);
         var baseUri = new Uri(app.Urls.First());
         foreach (var prefix in prefixes)
@@ -88,6 +96,20 @@ public static class StandInServer
         var certificatePath = Path.Combine(directory, "jalsavo-stubs.pem");
         File.WriteAllText(certificatePath, certificate.ExportCertificatePem() + "\n");
         return certificatePath;
+    }
+
+    /// <summary>
+    /// Adds or removes the certificate in the current user's Root store; either way, certificates
+    /// an earlier run left there (same subject) go.
+    /// </summary>
+    private static void TrustInUserStore(X509Certificate2 certificate, bool add)
+    {
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        foreach (var stale in store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, certificate.Subject, false))
+            store.Remove(stale);
+        if (add)
+            store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
     }
 
     internal static string Sha256Hex(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
