@@ -14,16 +14,12 @@ public sealed record GardeVoSourceEndpointProfile(
     string Disclosure);
 
 /// <summary>
-/// Maps channel, environment, dialect and region to one endpoint profile. The Local dialect value
+/// Maps channel, environment, dialect and region to one endpoint profile. The None dialect value
 /// means none is chosen and is always rejected.
 /// </summary>
 public static class GardeVoSourceEndpointCatalog
 {
-    /// <summary>
-    /// Fixed at Production, so SelectableEnvironments offers only Production unless a caller passes
-    /// Uat explicitly.
-    /// </summary>
-    public static JalsavoDesktopChannel CurrentDesktopChannel => JalsavoDesktopChannel.Production;
+    public static JalsavoDesktopChannel CurrentDesktopChannel => JalsavoDesktopChannelSettings.Current;
 
     public static IReadOnlyList<JalsavoSourceEnvironment> SelectableEnvironments(JalsavoDesktopChannel channel)
         => channel == JalsavoDesktopChannel.Uat
@@ -36,7 +32,7 @@ public static class GardeVoSourceEndpointCatalog
         JalsavoSourceDialect dialect,
         string? region)
     {
-        if (dialect == JalsavoSourceDialect.Local)
+        if (dialect == JalsavoSourceDialect.None)
         {
             throw new ArgumentException("A source dialect is required.", nameof(dialect));
         }
@@ -53,22 +49,22 @@ public static class GardeVoSourceEndpointCatalog
                 throw new InvalidOperationException("Local GardeVo profiles currently support the UK route only.");
             }
 
-            return dialect != JalsavoSourceDialect.Quickbooks
-                ? Profile(JalsavoSourceEnvironment.Local, dialect, normalizedRegion, "xb-v3-jalsavo-local", "https://api.a101.xb.v3.gardevo.localhost/", "Local developer service")
-                : Profile(JalsavoSourceEnvironment.Local, dialect, normalizedRegion, "qbo-v3-local", "https://api.qbo.v3.gardevo.local/", "Local developer service");
+            return dialect != JalsavoSourceDialect.QuickBooksOnline
+                ? Profile(JalsavoSourceEnvironment.Local, dialect, normalizedRegion, "xb-v3-jalsavo-local", JalsavoDesktopChannelSettings.LocalApiBaseUrl(false, "https://api.a101.xb.v3.gardevo.localhost/"), "Local developer service")
+                : Profile(JalsavoSourceEnvironment.Local, dialect, normalizedRegion, "qbo-v3-local", JalsavoDesktopChannelSettings.LocalApiBaseUrl(true, "https://api.qbo.v3.gardevo.local/"), "Local developer service");
         }
 
         // On the Production channel, Quickbooks is routed to the shared UAT host, and its
         // disclosure says the service is not production-isolated.
         if (requestedEnvironment == JalsavoSourceEnvironment.Uat
-            || (channel == JalsavoDesktopChannel.Production && dialect == JalsavoSourceDialect.Quickbooks))
+            || (channel == JalsavoDesktopChannel.Production && dialect == JalsavoSourceDialect.QuickBooksOnline))
         {
             if (normalizedRegion != "UK")
             {
                 throw new InvalidOperationException("The GardeVo UAT profiles currently support the UK route only.");
             }
 
-            return dialect != JalsavoSourceDialect.Quickbooks
+            return dialect != JalsavoSourceDialect.QuickBooksOnline
                 ? Profile(JalsavoSourceEnvironment.Uat, dialect, normalizedRegion, "xb-v3-hetzner-uat", "https://api.xb.v3.sync-source.example/", "Hertzner UAT service")
                 : Profile(JalsavoSourceEnvironment.Uat, dialect, normalizedRegion, "qbo-v3-hetzner-uat", "https://api.qbo.v3.sync-source.example/",
                     channel == JalsavoDesktopChannel.Production ? "Temporary shared QBO UAT service; not production-isolated" : "Hertzner UAT service");
@@ -81,7 +77,7 @@ public static class GardeVoSourceEndpointCatalog
 
         // This branch is reached only on the Uat channel with a Production request. The recursive
         // call then lands in the UAT branch above, so it does not loop.
-        if (dialect == JalsavoSourceDialect.Quickbooks)
+        if (dialect == JalsavoSourceDialect.QuickBooksOnline)
         {
             return Resolve(channel, JalsavoSourceEnvironment.Uat, dialect, normalizedRegion);
         }
@@ -103,8 +99,8 @@ public static class GardeVoSourceEndpointCatalog
     /// </summary>
     public static GardeVoSourceEndpointProfile FromPinnedHeader(LocalCompanyFileHeader header)
     {
-        if (header.SourceDialect == JalsavoSourceDialect.Local
-            || header.SourceEnvironment == JalsavoSourceEnvironment.None
+        if (header.SourceDialect == JalsavoSourceDialect.None
+            || header.SourceEnvironment == JalsavoSourceEnvironment.Unspecified
             || string.IsNullOrWhiteSpace(header.SourceInstanceId)
             || !Uri.TryCreate(header.SourceApiBaseUrl, UriKind.Absolute, out var apiBaseUrl))
         {

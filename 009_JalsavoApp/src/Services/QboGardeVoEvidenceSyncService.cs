@@ -96,9 +96,9 @@ public sealed class QboGardeVoEvidenceSyncService
 
             var landing = new GardeVoEvidenceLandingResult(
                 imported.ImportId,
-                ReceivedSnapshotCount: imported.IncomingEvidenceObjectCount,
-                DuplicateSnapshotCount: imported.IncomingEvidenceObjectCount - imported.NewSnapshotCount,
-                AcceptedNewSnapshotCount: imported.NewSnapshotCount);
+                IncomingRecordCount: imported.IncomingEvidenceObjectCount,
+                ExistingRecordCount: imported.IncomingEvidenceObjectCount - imported.NewSnapshotCount,
+                NewRecordCount: imported.NewSnapshotCount);
 
             return new GardeVoEvidenceSyncResult(
                 run with

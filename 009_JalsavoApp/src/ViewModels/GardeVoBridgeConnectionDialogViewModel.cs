@@ -82,6 +82,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
 
     public ObservableCollection<GardeVoBridgeOrganisationOptionViewModel> Organisations { get; } = [];
     public ObservableCollection<GardeVoEvidenceSyncRunViewModel> SyncRuns { get; } = [];
+    public ObservableCollection<GardeVoEvidenceSyncRunViewModel> RecentSyncRuns => SyncRuns;
 
     [ObservablePropertyAttribute]
     private string _statusMessage = "Sign in to GardeVo, choose the Xero organisation for this Jalsavo file, then connect and download.";
@@ -145,6 +146,18 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
 
     [ObservablePropertyAttribute]
     private string _syncStage = "Idle";
+    [ObservablePropertyAttribute]
+    private string _lastSyncSummary = "No sync runs recorded";
+    [ObservablePropertyAttribute]
+    private string _lastExportResult = string.Empty;
+    [ObservablePropertyAttribute]
+    private string _lastStableArtefacts = string.Empty;
+    [ObservablePropertyAttribute]
+    private string _lastStableArtefactRoot = string.Empty;
+    [ObservablePropertyAttribute]
+    private string _lastSyncError = string.Empty;
+    [ObservablePropertyAttribute]
+    private string _gardeVoUploadError = string.Empty;
 
     private string? _accessToken;
     private CancellationTokenSource? _operationCancellation;
@@ -197,8 +210,8 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         {
             EnvironmentChoices.Add(environment.ToString());
         }
-        // A header whose environment is Unbound does not pin anything.
-        _sourceEndpointIsPinned = pinnedCompanyHeader is not null && pinnedCompanyHeader.SourceEnvironment != JalsavoSourceEnvironment.Unbound;
+        // A header whose environment is Unspecified does not pin anything.
+        _sourceEndpointIsPinned = pinnedCompanyHeader is not null && pinnedCompanyHeader.SourceEnvironment != JalsavoSourceEnvironment.Unspecified;
         // The first selectable environment is the default. Calling RefreshRegionChoices then
         // clears any endpoint, so the pinned profile applied afterwards wins.
         SelectedEnvironment = EnvironmentChoices[0];
@@ -233,7 +246,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         var productSourceDialect = sourceDialect switch
         {
             JalsavoSourceDialect.QuickBooksOnline => "qbo",
-            JalsavoSourceDialect.Unbound => "none",
+            JalsavoSourceDialect.None => "none",
             _ => "xero-blue"
         };
         return new GardeVoBridgeConnectionDialogViewModel(
@@ -245,7 +258,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
                 // An unbound file is treated as QBO only when the API host contains "qbo",
                 // compared case-insensitively.
                 var isQbo = sourceDialect == JalsavoSourceDialect.QuickBooksOnline ||
-                            (sourceDialect == JalsavoSourceDialect.Unbound &&
+                            (sourceDialect == JalsavoSourceDialect.None &&
                              apiUri.Host.Contains("qbo", StringComparison.OrdinalIgnoreCase));
                 var client = new HttpClient { BaseAddress = apiUri };
                 IGardeVoBridgeClient bridgeClient = isQbo ? new QboGardeVoBridgeClient(client) : new HttpGardeVoBridgeClient(client);
@@ -254,7 +267,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             apiUri =>
             {
                 var isQbo = sourceDialect == JalsavoSourceDialect.QuickBooksOnline ||
-                            (sourceDialect == JalsavoSourceDialect.Unbound &&
+                            (sourceDialect == JalsavoSourceDialect.None &&
                              apiUri.Host.Contains("qbo", StringComparison.OrdinalIgnoreCase));
                 // QBO and Xero request different scope sets. Only QBO asks for attachment
                 // management and operations read, and only Xero asks for sync read.
@@ -1166,10 +1179,28 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             ? "Not established"
             : "Accepted · " + syncState.AcceptedCursor[..Math.Min(18, syncState.AcceptedCursor.Length)] + "…";
         SyncRuns.Clear();
-        foreach (var run in await _syncStateStore.ListRunsAsync(_localOrganisationId, cancellationToken))
+        var runs = await _syncStateStore.ListRunsAsync(_localOrganisationId, cancellationToken);
+        foreach (var run in runs)
         {
             SyncRuns.Add(GardeVoEvidenceSyncRunViewModel.From(run));
         }
+        // The store lists the newest run first.
+        var latestRun = runs.FirstOrDefault();
+        var latestCompleted = runs.FirstOrDefault(run => run.Status == GardeVoEvidenceSyncRunStatus.Completed);
+        var latestFailed = runs.FirstOrDefault(run => run.Status == GardeVoEvidenceSyncRunStatus.Failed);
+        LastSyncSummary = latestRun is null
+            ? "No sync runs recorded"
+            : $"Last sync {latestRun.Status} · {latestRun.Mode} · {latestRun.StartedAtUtc.ToLocalTime():g}";
+        LastExportResult = latestCompleted is null
+            ? string.Empty
+            : $"Export {latestCompleted.ExportJobId:D} landed as import {latestCompleted.DatapackImportId:D}";
+        LastStableArtefacts = latestCompleted is null
+            ? string.Empty
+            : "Accepted cursor " + (latestCompleted.CandidateEndCursor ?? syncState?.AcceptedCursor ?? "-");
+        LastStableArtefactRoot = latestCompleted is null ? string.Empty : "Downloads in " + DefaultDownloadDirectory();
+        LastSyncError = latestFailed is null || latestFailed != latestRun
+            ? string.Empty
+            : $"{latestFailed.ErrorCode}: {latestFailed.ErrorMessage}";
         // The first completed run in the store's list order is shown as the last successful sync.
         var lastSuccessfulRun = SyncRuns.FirstOrDefault(run => run.Status == GardeVoEvidenceSyncRunStatus.Completed.ToString());
         LastSuccessfulSyncSummary = lastSuccessfulRun is null
@@ -1190,6 +1221,9 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         var projection = new ProviderPublishingStatusProjectionService(new LocalCompanyFileDatabase(LocalCompanyFileLocation))
             .Load(_localOrganisationId);
         // With zero publishing operations, the detailed summary is replaced by the idle text.
+        GardeVoUploadError = projection.FailedOrBlocked == 0
+            ? string.Empty
+            : $"{projection.FailedOrBlocked:N0} local change(s) could not be published to GardeVo.";
         if (projection.Total == 0)
         {
             PublishingDiagnosticsSummary = "No local publishing activity";

@@ -23,7 +23,7 @@ public sealed record GardeVoEvidenceSyncRunViewModel(
             run.Status.ToString(),
             run.StartedAtUtc.ToLocalTime().ToString("g"),
             run.CompletedAtUtc?.ToLocalTime().ToString("g") ?? "In progress",
-            run.Status == GardeVoEvidenceSyncRunStatus.Succeeded
+            run.Status == GardeVoEvidenceSyncRunStatus.Completed
                 ? $"Export {run.ExportJobId:D} · import {run.DatapackImportId:D}"
                 : string.IsNullOrWhiteSpace(run.ErrorMessage)
                     ? "No additional detail"

@@ -5,7 +5,7 @@ using Jalsavo.App.ViewModels;
 
 namespace Jalsavo.App.Views;
 
-public class GardeVoBridgeConnectionDialogView : Window
+public partial class GardeVoBridgeConnectionDialogView : Window
 {
     public GardeVoBridgeConnectionDialogView()
     {
