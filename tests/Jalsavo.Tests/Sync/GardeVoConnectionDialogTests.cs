@@ -1,0 +1,181 @@
+using System.Net;
+using System.Net.Sockets;
+using Jalsavo.App.Services;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
+using Jalsavo.Application.Contacts;
+using Jalsavo.Application.Sync;
+using Jalsavo.Domain.Identity;
+using Jalsavo.Domain.Organisations;
+using Jalsavo.Domain.Security;
+using Jalsavo.Integration.GardeVo;
+using Jalsavo.Persistence.Sqlite;
+using Jalsavo.Stubs;
+using Jalsavo.Tests.Import;
+using Microsoft.AspNetCore.Builder;
+
+namespace Jalsavo.Tests.Sync;
+
+/// <summary>
+/// The GardeVo connection dialog driven through its view model against the bridge and sign-in
+/// stand-ins on loopback, on a company file the test creates.
+/// </summary>
+public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-sync-").FullName;
+    private WebApplication? _standIn;
+    private string _backupPath = "";
+
+    public async Task InitializeAsync()
+    {
+        _backupPath = Path.Combine(_folder, "backup.xml");
+        await File.WriteAllTextAsync(_backupPath, GardeVoBackupTestData.Backup(GardeVoBackupTestData.Journal(1, ("610", "Accounts Receivable", 110m), ("200", "Sales", -110m)))
+            .Replace("<GardeVoMetadata>", $"<GardeVoMetadata><OrgID>7</OrgID><XeroTenantId>{Guid.NewGuid()}</XeroTenantId>"));
+        _standIn = await StandInServer.StartAsync(["--xml", _backupPath, "--port", "0", "--trust-user-store", "true", "--cert-dir", _folder]);
+        // The program finds the bridge through the desktop channel's setting, never a fixed address.
+        Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", "Uat");
+        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", $"https://127.0.0.1:{new Uri(_standIn.Urls.First()).Port}/xb/");
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_standIn is not null) await _standIn.StopAsync();
+        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", null);
+        Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", null);
+    }
+
+    [Fact]
+    public async Task SignInConnectConfirmImportSyncSignOutAndDisconnect()
+    {
+        var (vm, path, org) = await OpenDialogAsync(withLocalContact: true);
+
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        Assert.True(vm.IsAuthenticated, vm.StatusMessage);
+        Assert.Equal("Test Co Ltd (7)", Assert.Single(vm.Organisations).DisplayName);
+
+        // The file already holds a local contact, so the downloaded datapack waits for confirmation.
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+        Assert.True(vm.IsDownloadedDatapackImportWarningOpen, vm.StatusMessage);
+        Assert.Equal(0, new LocalCompanyFileDatabase(path).CountEntitySnapshots());
+        await vm.ConfirmDownloadedDatapackImportCommand.ExecuteAsync(null);
+        Assert.True(vm.WasDownloadedDatapackImported, vm.StatusMessage);
+        Assert.True(new LocalCompanyFileDatabase(path).CountEntitySnapshots() > 0);
+        Assert.Equal(JalsavoDesktopChannel.Uat, GardeVoSourceEndpointCatalog.CurrentDesktopChannel);
+        Assert.Equal(vm.ApiBaseUrl, new LocalCompanyFileDatabase(path).GetHeader().SourceApiBaseUrl);
+
+        // Sync now: an incremental pull, then the publishing cycle sends the queued local contact.
+        await vm.SyncNowCommand.ExecuteAsync(null);
+        Assert.Equal("Complete", vm.SyncStage);
+        Assert.Contains(vm.RecentSyncRuns, run => run.Mode == "IncrementalSince" && run.Status == "Completed");
+        Assert.StartsWith("Last sync Completed", vm.LastSyncSummary);
+        var contact = Assert.Single(new LocalCompanyFileDatabase(path).ListProviderOperations(org));
+        Assert.NotEqual("Pending", contact.Status);
+
+        await vm.SignOutCommand.ExecuteAsync(null);
+        Assert.False(vm.IsAuthenticated);
+        Assert.True(vm.IsSourceBound, vm.StatusMessage);
+
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        await vm.DisconnectCommand.ExecuteAsync(null);
+        Assert.False(vm.IsConnected || vm.IsAuthenticated);
+        Assert.StartsWith("GardeVo is disconnected.", vm.StatusMessage);
+    }
+
+    [Fact]
+    public async Task AnExportThatFailsAtTheBridgeShowsItsErrorAndLeavesTheFileAlone()
+    {
+        var (vm, path, _) = await OpenDialogAsync(withLocalContact: false);
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        // The backup stops reading after the organisation was listed, so the bridge fails the export.
+        await File.WriteAllTextAsync(_backupPath, "<GardeVoBackup><broken>");
+
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("GardeVo connection failed:", vm.StatusMessage);
+        Assert.False(vm.WasDownloadedDatapackImported);
+        var database = new LocalCompanyFileDatabase(path);
+        Assert.True(database.LoadEvidenceState().IsEmpty);
+        Assert.Equal("Unspecified", database.GetHeader().SourceEnvironment.ToString());
+    }
+
+    [Fact]
+    public async Task CancelStopsARunningSignIn()
+    {
+        var (vm, _, _) = await OpenDialogAsync(withLocalContact: false, browser: _ => { });
+
+        var signIn = vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        vm.CancelOperationCommand.Execute(null);
+        await signIn;
+
+        Assert.False(vm.IsBusy || vm.IsAuthenticated);
+        Assert.Equal("GardeVo sign-in was cancelled. No connection was changed.", vm.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task TheDialogWindowShowsTheConnectionPanelAndSyncHistory()
+    {
+        var (vm, _, _) = await OpenDialogAsync(withLocalContact: false);
+        var window = new GardeVoBridgeConnectionDialogView { DataContext = vm };
+        window.Show();
+
+        var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+        Assert.Contains(vm.StatusMessage, texts);
+        Assert.Contains("No sync runs recorded", texts);
+        window.Close();
+    }
+
+    private async Task<(GardeVoBridgeConnectionDialogViewModel, string, Guid)> OpenDialogAsync(bool withLocalContact, Action<string>? browser = null)
+    {
+        var path = Path.Combine(_folder, $"{Guid.NewGuid():N}.jalsavo");
+        var database = new LocalCompanyFileDatabase(path);
+        database.OpenOrCreate("Test Co", "test-co");
+        var header = database.GetHeader();
+        if (withLocalContact)
+        {
+            var company = new Organisation(new OrganisationId(header.CompanyGuid), "Test Co");
+            var actor = UserId.New();
+            var store = new SqliteJalsavoStore(path, company, new OrganisationMembership(company.Id, actor, JalsavoUserRole.Owner));
+            await new ContactApplicationService(store).CreateContactAsync(new(company.Id.Value, actor.Value, "Ann Lee", "ann@example.test"));
+        }
+
+        var callback = new Uri($"http://{IPAddress.Loopback}:{FreePort()}/callback/");
+        var attachments = new InMemoryGardeVoBridgeAttachmentStore();
+        var tokens = new SecureGardeVoPartnerTokenStore(Path.Combine(_folder, "tokens"), new byte[32]);
+        var vm = new GardeVoBridgeConnectionDialogViewModel(
+            "Test Co", path, header.CompanyGuid,
+            api => new GardeVoBridgeConnectionFlowService(new HttpGardeVoBridgeClient(new HttpClient { BaseAddress = api }), attachments,
+                new GardeVoBridgeExportPollingOptions(TimeSpan.FromMilliseconds(50), TimeSpan.FromSeconds(30))),
+            api => new GardeVoPartnerSessionService(new OidcGardeVoPartnerAuthorizationClient(
+                new GardeVoPartnerAuthorizationOptions(api, callback, "test-client", "openid offline_access jalsavo.sync.execute"),
+                new LoopbackSystemBrowser(browser ?? (url => _ = FollowSignInAsync(url)))), tokens),
+            new GardeVoBridgeDownloadedDatapackImportService(),
+            new GardeVoEvidenceSyncStateStore(path),
+            attachments,
+            desktopChannel: GardeVoSourceEndpointCatalog.CurrentDesktopChannel,
+            pinnedCompanyHeader: header);
+        vm.SelectedEnvironment = "Local";
+        vm.SelectedRegion = "UK";
+        await vm.InitializeAsync();
+        return (vm, path, header.CompanyGuid);
+    }
+
+    /// <summary>Stands in for the browser: follows the sign-in's redirect back to the loopback callback.</summary>
+    private static async Task FollowSignInAsync(string url)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var response = await http.GetAsync(url);
+        await http.GetAsync(response.Headers.Location);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
