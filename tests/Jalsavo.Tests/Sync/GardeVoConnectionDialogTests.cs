@@ -34,16 +34,21 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         _backupPath = Path.Combine(_folder, "backup.xml");
         await File.WriteAllTextAsync(_backupPath, GardeVoBackupTestData.Backup(GardeVoBackupTestData.Journal(1, ("610", "Accounts Receivable", 110m), ("200", "Sales", -110m)))
             .Replace("<GardeVoMetadata>", $"<GardeVoMetadata><OrgID>7</OrgID><XeroTenantId>{Guid.NewGuid()}</XeroTenantId>"));
-        _standIn = await StandInServer.StartAsync(["--xml", _backupPath, "--port", "0", "--trust-user-store", "true", "--cert-dir", _folder]);
+        var window = QboEvidenceWindowTests.WriteWindow(_folder, agedReceivablesTotal: "100.00");
+        _standIn = await StandInServer.StartAsync(["--xml", _backupPath, "--qbo-window", window, "--qbo-name", "Qbo Co",
+            "--port", "0", "--trust-user-store", "true", "--cert-dir", _folder]);
         // The program finds the bridge through the desktop channel's setting, never a fixed address.
         Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", "Uat");
-        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", $"https://127.0.0.1:{new Uri(_standIn.Urls.First()).Port}/xb/");
+        var port = new Uri(_standIn.Urls.First()).Port;
+        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", $"https://127.0.0.1:{port}/xb/");
+        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_QBO_URL", $"https://127.0.0.1:{port}/qbo/");
     }
 
     public async Task DisposeAsync()
     {
         if (_standIn is not null) await _standIn.StopAsync();
         Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", null);
+        Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_QBO_URL", null);
         Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", null);
     }
 
@@ -82,6 +87,20 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         await vm.DisconnectCommand.ExecuteAsync(null);
         Assert.False(vm.IsConnected || vm.IsAuthenticated);
         Assert.StartsWith("GardeVo is disconnected.", vm.StatusMessage);
+    }
+
+    [Fact]
+    public async Task AQboDownloadIsAnEvidenceWindowLandedThroughTheQboImporter()
+    {
+        var (vm, path, _) = await OpenDialogAsync(withLocalContact: false, qbo: true);
+
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+
+        Assert.True(vm.WasDownloadedDatapackImported, vm.StatusMessage);
+        Assert.Equal("realm-1", new LocalCompanyFileDatabase(path).GetAcceptedQboSourceIdentity()?.RealmId);
+        await vm.SyncNowCommand.ExecuteAsync(null);
+        Assert.Equal("Complete", vm.SyncStage);
     }
 
     [Fact]
@@ -127,7 +146,7 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         window.Close();
     }
 
-    private async Task<(GardeVoBridgeConnectionDialogViewModel, string, Guid)> OpenDialogAsync(bool withLocalContact, Action<string>? browser = null)
+    private async Task<(GardeVoBridgeConnectionDialogViewModel, string, Guid)> OpenDialogAsync(bool withLocalContact, Action<string>? browser = null, bool qbo = false)
     {
         var path = Path.Combine(_folder, $"{Guid.NewGuid():N}.jalsavo");
         var database = new LocalCompanyFileDatabase(path);
@@ -146,7 +165,8 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         var tokens = new SecureGardeVoPartnerTokenStore(Path.Combine(_folder, "tokens"), new byte[32]);
         var vm = new GardeVoBridgeConnectionDialogViewModel(
             "Test Co", path, header.CompanyGuid,
-            api => new GardeVoBridgeConnectionFlowService(new HttpGardeVoBridgeClient(new HttpClient { BaseAddress = api }), attachments,
+            api => new GardeVoBridgeConnectionFlowService(
+                qbo ? new QboGardeVoBridgeClient(new HttpClient { BaseAddress = api }) : new HttpGardeVoBridgeClient(new HttpClient { BaseAddress = api }), attachments,
                 new GardeVoBridgeExportPollingOptions(TimeSpan.FromMilliseconds(50), TimeSpan.FromSeconds(30))),
             api => new GardeVoPartnerSessionService(new OidcGardeVoPartnerAuthorizationClient(
                 new GardeVoPartnerAuthorizationOptions(api, callback, "test-client", "openid offline_access jalsavo.sync.execute"),
@@ -154,6 +174,8 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
             new GardeVoBridgeDownloadedDatapackImportService(),
             new GardeVoEvidenceSyncStateStore(path),
             attachments,
+            qbo ? "qbo" : "xero-blue",
+            new QboDownloadedEvidenceImportService(),
             desktopChannel: GardeVoSourceEndpointCatalog.CurrentDesktopChannel,
             pinnedCompanyHeader: header);
         vm.SelectedEnvironment = "Local";
