@@ -76,8 +76,10 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal("Complete", vm.SyncStage);
         Assert.Contains(vm.RecentSyncRuns, run => run.Mode == "IncrementalSince" && run.Status == "Completed");
         Assert.StartsWith("Last sync Completed", vm.LastSyncSummary);
+        // The bridge ran the contact; it stays awaiting evidence until an export shows it.
         var contact = Assert.Single(new LocalCompanyFileDatabase(path).ListProviderOperations(org));
-        Assert.NotEqual("Pending", contact.Status);
+        Assert.Equal(ProviderOutboundOperationStatuses.ExecutedAwaitingConfirmation, contact.Status);
+        Assert.Single(new LocalCompanyFileDatabase(path).LoadProviderOutboundAttempts(contact.OperationId));
 
         await vm.SignOutCommand.ExecuteAsync(null);
         Assert.False(vm.IsAuthenticated);
