@@ -50,6 +50,7 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_XB_URL", null);
         Environment.SetEnvironmentVariable("JALSAVO_GARDEVO_LOCAL_QBO_URL", null);
         Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", null);
+        Directory.Delete(_folder, recursive: true);
     }
 
     [Fact]
