@@ -125,7 +125,7 @@ public sealed class JalsavoDatapackPersistenceImporter
         foreach (SourceSnapshotRecord source in snapshot.BackupSetImport.SourceSnapshots)
         {
             DateTime? sourceUpdatedAt = ReadSourceUpdatedAt(source.RawXml);
-            // Only the captured time falls back. PulledAtUtc below always uses the snapshot time.
+            // Only the captured time falls back. ValidFromObservedUtc below always uses the snapshot time.
             DateTime capturedAt = sourceUpdatedAt ?? snapshot.CapturedAtUtc;
             string rawEntityJson = JsonSerializer.Serialize(new
             {
@@ -146,12 +146,14 @@ public sealed class JalsavoDatapackPersistenceImporter
                 SourceSystem,
                 source.SourceKey,
                 SourceUpdatedAtUtc: sourceUpdatedAt,
-                PulledAtUtc: snapshot.CapturedAtUtc,
                 CapturedAtUtc: capturedAt,
-                DeletedAtUtc: null,
-                VersionFingerprint: versionFingerprint,
-                RawEntityJson: rawEntityJson,
-                DatapackSnapshotId: datapackSnapshotId));
+                ValidFromObservedUtc: snapshot.CapturedAtUtc,
+                ValidToObservedUtc: null,
+                PayloadHash: versionFingerprint,
+                PayloadJson: rawEntityJson,
+                ImportBatchId: null,
+                DatapackSnapshotId: datapackSnapshotId,
+                WebhookEventId: null));
         }
     }
 

@@ -15,7 +15,7 @@ public sealed class JalsavoDatapackReaderTests : IDisposable
     [Fact]
     public async Task ReadsFolderAndZipDatapacks()
     {
-        var folder = WriteDatapack();
+        var folder = WriteDatapack(_root);
         var zip = Path.Combine(_root, "pack.zip");
         ZipFile.CreateFromDirectory(folder, zip);
 
@@ -38,20 +38,20 @@ public sealed class JalsavoDatapackReaderTests : IDisposable
     [Fact]
     public async Task RefusesATamperedFileOrAWrongManifestHash()
     {
-        var tampered = WriteDatapack();
+        var tampered = WriteDatapack(_root);
         File.AppendAllText(Path.Combine(tampered, "snapshots/7/backupset.xml"), " ");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new JalsavoDatapackReader().ReadAsync(tampered));
         Assert.Contains("snapshots/7/backupset.xml", error.Message);
 
-        var wrongHash = WriteDatapack();
+        var wrongHash = WriteDatapack(_root);
         File.WriteAllText(Path.Combine(wrongHash, "manifest.sha256"), new string('0', 64) + "  manifest.json");
         error = await Assert.ThrowsAsync<InvalidOperationException>(() => new JalsavoDatapackReader().ReadAsync(wrongHash));
         Assert.Contains("manifest.sha256", error.Message);
     }
 
-    private string WriteDatapack()
+    internal static string WriteDatapack(string root)
     {
-        var folder = Path.Combine(_root, Guid.NewGuid().ToString("N"));
+        var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
         var files = new Dictionary<string, string>
         {
             ["snapshots/7/metadata.json"] = """{"backupLibraryId":7,"backupCompletedUtc":"2026-07-09T10:00:00Z","backupType":"FullLatest"}""",

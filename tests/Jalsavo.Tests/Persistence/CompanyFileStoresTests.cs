@@ -69,6 +69,20 @@ public sealed class CompanyFileStoresTests : IDisposable
     }
 
     [Fact]
+    public async Task ADatapackIsVerifiedAndImportedOnce()
+    {
+        var pack = Import.JalsavoDatapackReaderTests.WriteDatapack(_folder);
+
+        var first = await new JalsavoDatapackPersistenceImporter().ImportAsync(_db, pack);
+        var again = await new JalsavoDatapackPersistenceImporter().ImportAsync(_db, pack);
+
+        Assert.Equal((1, 2, 1), (first.SnapshotCount, first.NewEntitySnapshotCount, first.NewStreamOutcomeCount));
+        Assert.Equal((first.DatapackImportId, 0, 0), (again.DatapackImportId, again.NewEntitySnapshotCount, again.NewStreamOutcomeCount));
+        Assert.Equal("Passed", _db.GetLatestEvidenceLandingAttestation()!.Status);
+        Assert.Contains("<Code>090</Code>", _db.LoadCurrentTemporalProjection()!.RawXml);
+    }
+
+    [Fact]
     public async Task TheEvidenceCursorAdvancesOnlyFromTheAcceptedOne()
     {
         var store = new GardeVoEvidenceSyncStateStore(_db.DatabasePath);
