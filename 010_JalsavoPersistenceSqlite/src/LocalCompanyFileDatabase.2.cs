@@ -438,4 +438,260 @@ on conflict(SupplementalAttachmentId) do nothing;
         command.CommandText = "select count(*) from DatapackSnapshot;";
         return Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);
     }
+
+    /// <summary>
+    /// Lands a read window as a candidate: its runs, stream outcomes, objects as entity snapshots
+    /// and attachment blobs. The accepted cursor moves only in FinalizeQboAccountingVerification.
+    /// </summary>
+    public QboEvidencePersistenceImportResult PersistVerifiedQboEvidenceWindow(
+        QboEvidenceWindowReadResult window,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        var now = DateTime.UtcNow;
+        var importId = SaveDatapackImport(new DatapackImportRecord(
+            Guid.NewGuid(),
+            $"QBO evidence window {window.SourceOrganisationRef}",
+            window.RootPath,
+            window.ManifestJson,
+            window.ManifestSha256,
+            null,
+            now,
+            JsonSerializer.Serialize(new { window.GardeVoCompanyId, RealmId = window.SourceOrganisationRef, window.SourceDialect })));
+        var snapshotsBefore = CountEntitySnapshots();
+        var ordinal = 0;
+        foreach (var run in window.Runs)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            SaveQboEvidenceRun(new QboEvidenceRunRecord(
+                run.RunId, window.GardeVoCompanyId, window.SourceOrganisationRef, run.CompletedAtUtc.UtcDateTime,
+                run.CaptureProfile, run.PackageSha256, run.ManifestSha256, run.ManifestJson));
+            SaveQboEvidenceWindowRun(importId, run.RunId, ordinal++);
+            foreach (var stream in run.Streams)
+            {
+                SaveQboStreamOutcome(new QboStreamOutcomeRecord(
+                    Guid.NewGuid(), run.RunId, stream.StreamName, stream.Status,
+                    stream.IsSelected, stream.IsSupported, stream.IsEntitled, stream.RecordsCaptured, stream.ReasonCode,
+                    JsonSerializer.Serialize(stream)));
+            }
+
+            foreach (var item in run.Objects)
+            {
+                var entityId = item.SourceId ?? item.CaptureId.ToString("D");
+                UpsertEntitySnapshot(new EntitySnapshotRecord(
+                    item.CaptureId, $"qbo-realm:{window.SourceOrganisationRef}", item.EntityType, entityId, QboSourceSystem,
+                    item.SourceId, null, item.CapturedAtUtc.UtcDateTime, item.CapturedAtUtc.UtcDateTime, null,
+                    item.ContentSha256, item.RawJson, null, null, null, run.RunId));
+            }
+
+            foreach (var blob in run.AttachmentBlobs)
+            {
+                SaveQboAttachmentBlob(run.RunId, blob);
+            }
+        }
+
+        using var connection = OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+insert into QboEvidenceWindowLanding (
+    DatapackImportId, AttachmentId, ExportMode, SelectionBasis, WindowStartCursor, CandidateEndCursor, Status, LandedAtUtc)
+values ($import, $attachment, $mode, $basis, $start, $end, $status, $landed)
+on conflict(DatapackImportId) do nothing;
+""";
+        command.Parameters.AddWithValue("$import", importId);
+        command.Parameters.AddWithValue("$attachment", window.AttachmentId);
+        command.Parameters.AddWithValue("$mode", window.ExportMode);
+        command.Parameters.AddWithValue("$basis", window.SelectionBasis);
+        command.Parameters.AddWithValue("$start", string.IsNullOrEmpty(window.WindowStartCursor) ? DBNull.Value : window.WindowStartCursor);
+        command.Parameters.AddWithValue("$end", window.WindowEndCursor);
+        command.Parameters.AddWithValue("$status", "Candidate");
+        command.Parameters.AddWithValue("$landed", now.ToString("O", CultureInfo.InvariantCulture));
+        command.ExecuteNonQuery();
+        return new QboEvidencePersistenceImportResult(
+            importId,
+            window.Runs.Count,
+            CountEntitySnapshots() - snapshotsBefore,
+            window.Runs.Sum(run => run.Streams.Count),
+            window.Runs.Sum(run => run.AttachmentBlobs.Count),
+            window.WindowEndCursor,
+            "Candidate");
+    }
+
+    /// <summary>
+    /// The QBO state a candidate is verified against: what accepted windows landed plus this one.
+    /// A snapshot counts for every window whose run manifests list its content, since a capture
+    /// already landed by another window is stored once.
+    /// </summary>
+    public IReadOnlyList<QboAccountingStateObject> LoadQboAccountingStateForVerification(Guid datapackImportId) =>
+        LoadQboAccountingState(datapackImportId);
+
+    public IReadOnlyList<QboAccountingStateObject> LoadAcceptedQboAccountingState() => LoadQboAccountingState(null);
+
+    /// <summary>
+    /// Records the verification as an attestation and promotes the candidate when it passed, moving
+    /// the accepted cursor of the evidence sync run that pulled it; a failed window holds the cursor.
+    /// </summary>
+    public QboEvidenceWindowFinalizationResult FinalizeQboAccountingVerification(
+        Guid datapackImportId,
+        QboAccountingVerificationResult verification,
+        DateTime verifiedAtUtc)
+    {
+        ArgumentNullException.ThrowIfNull(verification);
+        var status = verification.Passed ? "AccountingVerified" : "AccountingFailed";
+        SaveEvidenceLandingAttestation(new EvidenceLandingAttestationRecord(
+            Guid.NewGuid(), datapackImportId, QboAttestationKind, verification.Passed ? "Passed" : "Failed", verifiedAtUtc,
+            0, 0, verification.FailureCode, JsonSerializer.Serialize(verification.Checks)));
+        using var connection = OpenConnection();
+        using var transaction = connection.BeginTransaction();
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+update QboEvidenceWindowLanding set Status = $status where DatapackImportId = $import;
+select AttachmentId, coalesce(WindowStartCursor, ''), CandidateEndCursor from QboEvidenceWindowLanding where DatapackImportId = $import;
+""";
+        command.Parameters.AddWithValue("$status", status);
+        command.Parameters.AddWithValue("$import", datapackImportId);
+        string attachmentId, startCursor, endCursor;
+        using (var reader = command.ExecuteReader())
+        {
+            if (!reader.Read())
+                throw new InvalidOperationException($"QBO evidence window {datapackImportId:D} has not been landed.");
+            (attachmentId, startCursor, endCursor) = (reader.GetString(0), reader.GetString(1), reader.GetString(2));
+        }
+
+        if (verification.Passed)
+        {
+            using var advance = connection.CreateCommand();
+            advance.Transaction = transaction;
+            advance.CommandText = """
+insert into GardeVoEvidenceSyncState (LocalOrganisationId, AcceptedCursor, LastSuccessfulRunId, UpdatedAtUtc)
+select LocalOrganisationId, $cursor, RunId, $now from GardeVoEvidenceSyncRun
+where AttachmentId = $attachment and Status = 'Running'
+on conflict(LocalOrganisationId) do update set
+    AcceptedCursor = excluded.AcceptedCursor,
+    LastSuccessfulRunId = excluded.LastSuccessfulRunId,
+    UpdatedAtUtc = excluded.UpdatedAtUtc;
+""";
+            advance.Parameters.AddWithValue("$cursor", endCursor);
+            advance.Parameters.AddWithValue("$now", verifiedAtUtc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
+            advance.Parameters.AddWithValue("$attachment", attachmentId);
+            advance.ExecuteNonQuery();
+        }
+
+        transaction.Commit();
+        return new QboEvidenceWindowFinalizationResult(
+            datapackImportId, status, verification.Passed ? endCursor : startCursor, verification.FailureCode);
+    }
+
+    public IReadOnlyList<Jalsavo.Application.SourceEvidence.CanonicalSourceVerificationAttestation> LoadAcceptedQboVerificationAttestations()
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+select a.Status, a.VerifiedAtUtc, coalesce(a.FailureCode, ''), a.DetailJson
+from EvidenceLandingAttestation a
+join QboEvidenceWindowLanding l on l.DatapackImportId = a.DatapackImportId
+where a.SourceKind = $kind and l.Status = 'AccountingVerified'
+order by a.VerifiedAtUtc;
+""";
+        command.Parameters.AddWithValue("$kind", QboAttestationKind);
+        using var reader = command.ExecuteReader();
+        var attestations = new List<Jalsavo.Application.SourceEvidence.CanonicalSourceVerificationAttestation>();
+        while (reader.Read())
+        {
+            var checks = JsonSerializer.Deserialize<QboAccountingCheckResult[]>(reader.GetString(3)) ?? [];
+            attestations.Add(new(
+                QboSourceSystem,
+                reader.GetString(0),
+                DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                reader.GetString(2),
+                checks.Select(check => new Jalsavo.Application.SourceEvidence.CanonicalSourceVerificationCheck(check.Name, check.Status, check.Detail)).ToArray()));
+        }
+
+        return attestations;
+    }
+
+    /// <summary>
+    /// The GardeVo company and QBO realm of the latest accepted window, or null before any.
+    /// </summary>
+    public QboAcceptedSourceIdentity? GetAcceptedQboSourceIdentity()
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+select r.GardeVoCompanyId, r.RealmId
+from QboEvidenceWindowLanding l
+join QboEvidenceWindowRun w on w.DatapackImportId = l.DatapackImportId
+join QboEvidenceRun r on r.RunId = w.RunId
+where l.Status = 'AccountingVerified'
+order by l.LandedAtUtc desc, w.RunOrdinal desc
+limit 1;
+""";
+        using var reader = command.ExecuteReader();
+        return reader.Read() ? new QboAcceptedSourceIdentity(reader.GetInt32(0), reader.GetString(1)) : null;
+    }
+
+    private const string QboSourceSystem = "QBO";
+    private const string QboAttestationKind = "QboAccounting";
+
+    private IReadOnlyList<QboAccountingStateObject> LoadQboAccountingState(Guid? candidateImportId)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+select es.SnapshotId, es.EntityType, es.EntityId, es.PayloadJson, es.CapturedAtUtc, es.SourceUpdatedAtUtc,
+       es.PayloadHash, es.ValidToObservedUtc is null
+from EntitySnapshot es
+where es.SourceSystem = $system
+  and exists (
+    select 1
+    from QboEvidenceWindowLanding l
+    join QboEvidenceWindowRun w on w.DatapackImportId = l.DatapackImportId
+    join QboEvidenceRun r on r.RunId = w.RunId
+    join json_each(r.ManifestJson, '$.objects') o
+    where (l.Status = 'AccountingVerified' or l.DatapackImportId = $candidate)
+      and json_extract(o.value, '$.entityType') = es.EntityType
+      and lower(json_extract(o.value, '$.contentSha256')) = lower(es.PayloadHash))
+order by es.EntityType, es.EntityId, es.CapturedAtUtc;
+""";
+        command.Parameters.AddWithValue("$system", QboSourceSystem);
+        command.Parameters.AddWithValue("$candidate", candidateImportId.HasValue ? candidateImportId.Value : DBNull.Value);
+        using var reader = command.ExecuteReader();
+        var state = new List<QboAccountingStateObject>();
+        while (reader.Read())
+        {
+            state.Add(new QboAccountingStateObject(
+                reader.GetString(1),
+                reader.GetString(2),
+                reader.GetString(3),
+                DateTime.Parse(reader.GetString(4), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                ReadNullableDate(reader, 5),
+                reader.GetString(6),
+                reader.GetBoolean(7)));
+        }
+
+        return state;
+    }
+
+    private void SaveQboAttachmentBlob(Guid runId, QboEvidenceAttachmentBlob blob)
+    {
+        using var connection = OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+insert into QboAttachmentBlob (BlobCaptureId, RunId, SourceId, PackagePath, ContentSha256, SizeBytes, Content)
+values ($id, $run, $source, $path, $sha, $size, $content)
+on conflict do nothing;
+""";
+        command.Parameters.AddWithValue("$id", blob.BlobCaptureId);
+        command.Parameters.AddWithValue("$run", runId);
+        command.Parameters.AddWithValue("$source", blob.SourceId);
+        command.Parameters.AddWithValue("$path", blob.PackagePath);
+        command.Parameters.AddWithValue("$sha", blob.ContentSha256);
+        command.Parameters.AddWithValue("$size", blob.Size);
+        command.Parameters.AddWithValue("$content", blob.Content);
+        command.ExecuteNonQuery();
+    }
 }

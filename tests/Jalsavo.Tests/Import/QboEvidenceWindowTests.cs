@@ -16,7 +16,7 @@ public sealed class QboEvidenceWindowTests : IDisposable
     [Fact]
     public async Task ReadsVerifiesAndMapsAWindow()
     {
-        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(agedReceivablesTotal: "100.00"));
+        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(_root, agedReceivablesTotal: "100.00"));
 
         var verification = new QboAccountingVerificationService().Verify(window);
         Assert.True(verification.Passed, verification.FailureCode);
@@ -37,7 +37,7 @@ public sealed class QboEvidenceWindowTests : IDisposable
     [Fact]
     public async Task AgedReceivablesThatDisagreeWithOpenInvoicesFail()
     {
-        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(agedReceivablesTotal: "90.00"));
+        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(_root, agedReceivablesTotal: "90.00"));
 
         var verification = new QboAccountingVerificationService().Verify(window);
 
@@ -45,9 +45,9 @@ public sealed class QboEvidenceWindowTests : IDisposable
         Assert.Equal("accountsReceivable", verification.FailureCode);
     }
 
-    private string WriteWindow(string agedReceivablesTotal)
+    internal static string WriteWindow(string root, string agedReceivablesTotal)
     {
-        var folder = Directory.CreateDirectory(Path.Combine(_root, Guid.NewGuid().ToString("N"))).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(root, Guid.NewGuid().ToString("N"))).FullName;
         var objects = new (string Stream, string Type, string Id, string Json)[]
         {
             ("Report:TrialBalance", "Report", "TrialBalance", Report("Debit", "Credit", ["Bank", "100.00", ""], ["Sales", "", "100.00"])),

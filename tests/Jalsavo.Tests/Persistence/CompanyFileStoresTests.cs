@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Jalsavo.Application.Sync;
+using Jalsavo.Import.Qbo;
 using Jalsavo.Persistence.Sqlite;
 using Microsoft.Data.Sqlite;
 
@@ -80,6 +81,26 @@ public sealed class CompanyFileStoresTests : IDisposable
         Assert.Equal((first.DatapackImportId, 0, 0), (again.DatapackImportId, again.NewEntitySnapshotCount, again.NewStreamOutcomeCount));
         Assert.Equal("Passed", _db.GetLatestEvidenceLandingAttestation()!.Status);
         Assert.Contains("<Code>090</Code>", _db.LoadCurrentTemporalProjection()!.RawXml);
+    }
+
+    [Fact]
+    public async Task AVerifiedQboWindowIsAcceptedAndAFailingOneHoldsTheCursor()
+    {
+        var importer = new QboEvidencePersistenceImporter();
+        var failing = await new QboEvidenceWindowReader().ReadAsync(Import.QboEvidenceWindowTests.WriteWindow(_folder, "90.00"));
+        var refused = importer.ImportAndVerify(_db, failing);
+        Assert.Equal(("AccountingFailed", "accountsReceivable"), (refused.Finalization.Status, refused.Finalization.FailureCode));
+        Assert.Null(_db.GetAcceptedQboSourceIdentity());
+        Assert.Empty(_db.LoadAcceptedQboAccountingState());
+
+        var window = await new QboEvidenceWindowReader().ReadAsync(Import.QboEvidenceWindowTests.WriteWindow(_folder, "100.00"));
+        var accepted = importer.ImportAndVerify(_db, window);
+
+        Assert.Equal(("AccountingVerified", window.WindowEndCursor, 1), (accepted.Finalization.Status, accepted.Finalization.AcceptedCursor, accepted.Landing.RunCount));
+        Assert.Equal(new QboAcceptedSourceIdentity(3, "realm-1"), _db.GetAcceptedQboSourceIdentity());
+        var projection = importer.LoadAcceptedProjection(_db);
+        Assert.Equal(100m, projection.Documents.Single(document => document.DocumentNumber == "1001").OpenBalance);
+        Assert.Equal("Passed", Assert.Single(projection.VerificationAttestations).Status);
     }
 
     [Fact]
