@@ -28,16 +28,29 @@ internal static class EncryptedSqliteConnectionFactory
         }
     }
 
-    private static SqliteConnection OpenEncrypted(string databasePath, string password, bool pooling)
+    /// <summary>
+    /// Closes the pooled connections to one company file, which releases its file handles.
+    /// </summary>
+    public static void ClearPool(string databasePath)
     {
-        var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        var expandedPath = ExpandHome(databasePath);
+        using var connection = new SqliteConnection(EncryptedConnectionString(expandedPath, KeyProvider.GetPassword(expandedPath), pooling: true));
+        SqliteConnection.ClearPool(connection);
+    }
+
+    private static string EncryptedConnectionString(string databasePath, string password, bool pooling) =>
+        new SqliteConnectionStringBuilder
         {
             DataSource = databasePath,
             Mode = SqliteOpenMode.ReadWriteCreate,
             Cache = SqliteCacheMode.Private,
             Pooling = pooling,
             Password = password
-        }.ToString());
+        }.ToString();
+
+    private static SqliteConnection OpenEncrypted(string databasePath, string password, bool pooling)
+    {
+        var connection = new SqliteConnection(EncryptedConnectionString(databasePath, password, pooling));
         connection.Open();
         EnsureSqlCipher(connection);
         using var command = connection.CreateCommand();

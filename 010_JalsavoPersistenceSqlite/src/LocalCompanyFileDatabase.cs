@@ -34,10 +34,10 @@ public sealed partial class LocalCompanyFileDatabase :
     public string DatabasePath => _databasePath;
 
     /// <summary>
-    /// Every call opens its own connection, so disposing only returns the pooled connections, which
-    /// releases the file handles.
+    /// Every call opens its own connection, so disposing only closes the pooled connections to this
+    /// file, which releases its file handles.
     /// </summary>
-    public void Dispose() => SqliteConnection.ClearAllPools();
+    public void Dispose() => EncryptedSqliteConnectionFactory.ClearPool(_databasePath);
 
     public static string DefaultCompanyFilePath(string companySlug)
     {

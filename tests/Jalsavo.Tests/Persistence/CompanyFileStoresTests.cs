@@ -2,7 +2,6 @@ using System.Text.Json;
 using Jalsavo.Application.Sync;
 using Jalsavo.Import.Qbo;
 using Jalsavo.Persistence.Sqlite;
-using Microsoft.Data.Sqlite;
 
 namespace Jalsavo.Tests.Persistence;
 
@@ -20,11 +19,7 @@ public sealed class CompanyFileStoresTests : IDisposable
         _db.OpenOrCreate("Stores Co", "stores-co");
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
     public void OverlaysAuditAndActivityEventsAreSavedAndLoaded()
@@ -117,6 +112,20 @@ public sealed class CompanyFileStoresTests : IDisposable
         Assert.Equal("cursor-1", (await store.GetStateAsync(Org, default))!.AcceptedCursor);
         Assert.Equal(attachment, _db.GetAcceptedEvidenceAttachmentId(Org));
         Assert.Equal("cursor-1", _db.LoadReportEvidenceFrontier().Reference);
+    }
+
+    [Fact]
+    public void TheTimelineOfARecordJoinsItsLocalEventsAndItsOutbox()
+    {
+        var now = DateTime.UtcNow;
+        _db.SaveActivityEvent(new(Guid.NewGuid(), Org, "c-1", "Contact", "Edited", "Local", now.AddMinutes(-5)));
+        var operation = _db.EnqueueProviderOperation(new(Guid.NewGuid(), Org, Guid.NewGuid(), "Contact", "c-1", 1, ProviderRecordAuthority.JalsavoOwned,
+            ProviderPublishingOperationKind.CreateContact, "contacts", "key-1", "hash", "{}", "Pending", now, now, null));
+
+        var events = new Jalsavo.Application.Timeline.DocumentTimelineQuery(_db).Execute(new(new("stores-co", Org), "Contact", "c-1"));
+
+        Assert.Equal("Edited", events[0].Description);
+        Assert.Contains(events, item => item.EventId == $"provider-operation:{operation.OperationId:D}:created");
     }
 
     [Fact]

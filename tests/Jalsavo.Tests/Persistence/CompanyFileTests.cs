@@ -18,11 +18,7 @@ public sealed class CompanyFileTests : IDisposable
 
     public CompanyFileTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Key);
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => Directory.Delete(_folder, true);
 
     private string PathOf(string name) => Path.Combine(_folder, name);
 
