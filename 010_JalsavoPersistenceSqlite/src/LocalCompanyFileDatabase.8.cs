@@ -648,8 +648,9 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
     }
 
     /// <summary>
-    /// Accepted evidence is an entity snapshot landed by a completed GardeVo evidence sync run for
-    /// the remote organisation; the latest capture wins and the run's end cursor is the frontier.
+    /// Accepted evidence is an entity snapshot landed for the remote organisation by a completed
+    /// GardeVo evidence sync run or an accounting-verified QBO window; the latest capture wins and
+    /// the run's or window's end cursor is the frontier.
     /// </summary>
     public AcceptedProviderEvidenceRecord? FindAcceptedProviderEvidence(
         string provider,
@@ -660,16 +661,26 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
         using var connection = OpenConnection();
         RunMigrations(connection);
         using var command = connection.CreateCommand();
+        // Published records come back under the source's own entity names: a sales invoice as an
+        // Invoice, and in QBO a contact as a Customer.
         command.CommandText = """
-        select es.SourceUpdatedAtUtc, ds.DatapackImportId, run.CandidateEndCursor, run.CompletedAtUtc
+        select es.SourceUpdatedAtUtc, ds.DatapackImportId, run.CandidateEndCursor, run.CompletedAtUtc, es.CapturedAtUtc
         from EntitySnapshot es
         join DatapackSnapshot ds on ds.DatapackSnapshotId = es.DatapackSnapshotId
         join DatapackImport di on di.DatapackImportId = ds.DatapackImportId
         join GardeVoEvidenceSyncRun run on run.DatapackImportId = ds.DatapackImportId and run.Status = $completed
-        where lower(es.EntityType) = lower($entityType)
+        where lower(es.EntityType) in (lower($entityType), case lower($entityType) when 'salesinvoice' then 'invoice' end)
           and lower(es.EntityId) in (lower($remoteId), lower('xero:' || $remoteId))
           and $remoteOrg in (json_extract(di.OrganisationJson, '$.xeroTenantId'), json_extract(di.OrganisationJson, '$.orgId'))
-        order by es.CapturedAtUtc desc, run.CompletedAtUtc desc
+        union all
+        select es.SourceUpdatedAtUtc, l.DatapackImportId, l.CandidateEndCursor, l.LandedAtUtc, es.CapturedAtUtc
+        from EntitySnapshot es
+        join QboEvidenceRun r on r.RunId = es.QboEvidenceRunId and r.RealmId = $remoteOrg
+        join QboEvidenceWindowRun w on w.RunId = r.RunId
+        join QboEvidenceWindowLanding l on l.DatapackImportId = w.DatapackImportId and l.Status = 'AccountingVerified'
+        where lower(es.EntityType) = case lower($entityType) when 'contact' then 'customer' when 'salesinvoice' then 'invoice' else lower($entityType) end
+          and es.EntityId = $remoteId
+        order by 5 desc, 4 desc
         limit 1;
         """;
         command.Parameters.AddWithValue("$completed", GardeVoEvidenceSyncRunStatus.Completed.ToString());
@@ -761,8 +772,8 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
             invoiceReader.GetInt32(2),
             invoiceReader.GetString(3),
             invoiceReader.GetString(4),
-            invoiceReader.IsDBNull(5) ? null : DateOnly.FromDateTime(ParseUtc(invoiceReader.GetString(5))),
-            invoiceReader.IsDBNull(6) ? null : DateOnly.FromDateTime(ParseUtc(invoiceReader.GetString(6))),
+            invoiceReader.IsDBNull(5) ? null : DateOnly.Parse(invoiceReader.GetString(5), CultureInfo.InvariantCulture),
+            invoiceReader.IsDBNull(6) ? null : DateOnly.Parse(invoiceReader.GetString(6), CultureInfo.InvariantCulture),
             invoiceReader.GetString(7),
             decimal.Parse(invoiceReader.GetString(8), CultureInfo.InvariantCulture),
             lines.GetValueOrDefault(invoiceReader.GetString(1)) ?? []));
@@ -775,6 +786,8 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
     /// </summary>
     public ProviderPublishingLineReferences? ResolveProviderLineReferences(string provider, string remoteOrganisationId, string accountCode)
     {
+        if (string.Equals(provider, QboSourceSystem, StringComparison.OrdinalIgnoreCase))
+            return ResolveQboLineReferences(remoteOrganisationId, accountCode);
         using var connection = OpenConnection();
         RunMigrations(connection);
         using var command = connection.CreateCommand();
@@ -800,6 +813,28 @@ public sealed partial class LocalCompanyFileDatabase : Jalsavo.Application.Tempo
         }
 
         return matches.Count == 1 ? new ProviderPublishingLineReferences(matches.Single(), null) : null;
+    }
+
+    /// <summary>
+    /// In QBO the account code is the account number; the item is the one whose income account is
+    /// that account. Either being ambiguous leaves it unresolved.
+    /// </summary>
+    private ProviderPublishingLineReferences? ResolveQboLineReferences(string realmId, string accountCode)
+    {
+        var current = LoadAcceptedQboAccountingState().Where(item => item.IsCurrent).ToArray();
+        string? Field(Jalsavo.Import.Qbo.QboAccountingStateObject item, params string[] path)
+        {
+            using var document = JsonDocument.Parse(item.RawJson);
+            var element = document.RootElement;
+            foreach (var name in path)
+                if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(name, out element)) return null;
+            return element.ToString();
+        }
+
+        var accounts = current.Where(item => item.EntityType == "Account" && Field(item, "AcctNum") == accountCode).Select(item => item.EntityId).Distinct().ToArray();
+        if (accounts.Length != 1) return null;
+        var items = current.Where(item => item.EntityType == "Item" && Field(item, "IncomeAccountRef", "value") == accounts[0]).Select(item => item.EntityId).Distinct().ToArray();
+        return new ProviderPublishingLineReferences(accounts[0], items.Length == 1 ? items[0] : null);
     }
 
     private static void UpsertProviderConfirmation(SqliteCommand command, ProviderConfirmationRecord confirmation)

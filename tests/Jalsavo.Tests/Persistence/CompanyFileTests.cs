@@ -1,5 +1,7 @@
 using System.Text;
 using Jalsavo.Application.Accounting;
+using Jalsavo.Application.Contacts;
+using Jalsavo.Application.Sync;
 using Jalsavo.Domain.Identity;
 using Jalsavo.Domain.Integration;
 using Jalsavo.Domain.Organisations;
@@ -117,6 +119,30 @@ public sealed class CompanyFileTests : IDisposable
         Assert.Equal(0m, trialBalance.Variance);
         Assert.Contains(trialBalance.Rows, row => row.AccountCode == "200" && row.NetAmount == -200m);
         Assert.Equal("Posted", (await reopened.GetDraftAsync(draft.DraftId)).Status);
+    }
+
+    [Fact]
+    public async Task LocalContactsAreQueuedAndAnInvoiceWaitsUntilItsCustomerIsConfirmed()
+    {
+        var path = PathOf("publish.jalsavo");
+        var company = new Organisation(OrganisationId.New(), "Publish Co");
+        var actor = UserId.New();
+        var store = new SqliteJalsavoStore(path, company, new OrganisationMembership(company.Id, actor, JalsavoUserRole.Owner));
+        var contact = await new ContactApplicationService(store).CreateContactAsync(new(company.Id.Value, actor.Value, "Ann Lee", "ann@example.test"));
+        var client = new LocalAccountingClient(store, company, actor);
+        var draft = await client.CreateDraftAsync(new CreateDraftAccountingDocumentCommand(
+            company.Id.Value, actor.Value, "SalesInvoice", contact.ContactId, "INV-REF", "AUD", [new("Consulting", "200", 1m, 100m, 10m)],
+            new DateOnly(2026, 7, 1), new DateOnly(2026, 7, 31)));
+        await client.PostDraftAsync(new PostDraftAccountingDocumentCommand(company.Id.Value, draft.DraftId, actor.Value, draft.Revision));
+        using var db = new LocalCompanyFileDatabase(path);
+        var candidates = new ProviderPublishingCandidateService(db, db);
+        var binding = Guid.NewGuid();
+
+        var queued = Assert.Single(candidates.QueueEligibleContacts(company.Id.Value, binding));
+        Assert.Empty(candidates.QueueEligibleSalesInvoices(company.Id.Value, binding, "XB", "tenant-1"));
+
+        Assert.Equal(contact.ContactId.ToString("D"), queued.LocalEntityId, ignoreCase: true);
+        Assert.Equal("Publish and confirm the local customer before publishing this invoice.", Assert.Single(db.LoadProviderSyncTasks(company.Id.Value)).Summary);
     }
 
     internal static string CompanyKeyPassword() => Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
