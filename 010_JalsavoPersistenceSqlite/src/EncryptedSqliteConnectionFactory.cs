@@ -85,6 +85,8 @@ internal static class EncryptedSqliteConnectionFactory
             // The copy is encrypted in place by rekeying it, so the plaintext original stays
             // untouched until the encrypted copy has been verified.
             File.Copy(databasePath, temporaryPath);
+            // Pages still in the write-ahead log go with the copy, so none are lost.
+            if (File.Exists(databasePath + "-wal")) File.Copy(databasePath + "-wal", temporaryPath + "-wal");
             using var plaintext = OpenPlaintext(temporaryPath);
             // Rekey refuses a database in WAL mode, so the copy is switched to a rollback journal first.
             ExecuteNonQuery(plaintext, "pragma journal_mode = delete;");
