@@ -73,7 +73,6 @@ public sealed class GardeVoSessionAndPublishingTests
 
     private static (LocalCompanyFileDatabase, ProviderOutboundOperationRecord) Queue()
     {
-        Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Persistence.CompanyFileTests.Key);
         var store = new LocalCompanyFileDatabase(Path.Combine(Directory.CreateTempSubdirectory("jalsavo-outbox-").FullName, "outbox.jalsavo"));
         store.OpenOrCreate("Outbox Co", "outbox-co");
         var now = DateTime.UtcNow;

@@ -14,7 +14,6 @@ public sealed class CompanyFileStoresTests : IDisposable
 
     public CompanyFileStoresTests()
     {
-        Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
         _db = new LocalCompanyFileDatabase(Path.Combine(_folder, "stores.jalsavo"));
         _db.OpenOrCreate("Stores Co", "stores-co");
     }

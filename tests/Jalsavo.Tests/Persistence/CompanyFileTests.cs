@@ -14,11 +14,13 @@ namespace Jalsavo.Tests.Persistence;
 
 public sealed class CompanyFileTests : IDisposable
 {
-    // The key provider reads the key once per process, so every test uses this one.
     internal const string Key = "jalsavo-test-company-key";
     private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-company-").FullName;
 
-    public CompanyFileTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Key);
+    // The key provider reads the key once per process, so every test in this assembly uses this
+    // one, set before any test runs, and none touches the user's key file.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTestKey() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Key);
 
     public void Dispose() => Directory.Delete(_folder, true);
 
