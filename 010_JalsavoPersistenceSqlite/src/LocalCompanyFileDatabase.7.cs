@@ -238,7 +238,7 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
     private static readonly string[] StableProjectionIdentityFieldNames =
     [
         "XeroId", "AccountID", "ContactID", "InvoiceID", "CreditNoteID", "BankTransactionID", "PaymentID",
-        "ManualJournalID", "JournalID", "ItemID", "TrackingCategoryID", "CurrencyCode", "Code",
+        "ManualJournalID", "JournalID", "ItemID", "TrackingCategoryID", "Code",
     ];
 
     private static string? ReadStableProjectionIdentity(string rawXml)
