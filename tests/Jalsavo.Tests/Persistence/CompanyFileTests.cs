@@ -87,12 +87,15 @@ public sealed class CompanyFileTests : IDisposable
     }
 
     [Fact]
-    public async Task AnImportBatchKeepsItsSourceRecordsAndIsNotStoredTwice()
+    public async Task AnImportBatchKeepsItsSourceRecordsAndSavedReportsAndIsNotStoredTwice()
     {
         using var db = new LocalCompanyFileDatabase(PathOf("import.jalsavo"));
         db.OpenOrCreate("Import Co", "import-co");
         var xmlPath = PathOf("backup.xml");
-        File.WriteAllText(xmlPath, """<BackupSet><Contacts><Contact><ContactID>5b0f1c2e-1111-4a4a-9b9b-000000000001</ContactID><Name>Ann Lee</Name></Contact></Contacts></BackupSet>""");
+        File.WriteAllText(xmlPath, """
+            <BackupSet><Accounts><Account><AccountID>a-200</AccountID><Code>200</Code></Account></Accounts>
+            <StoredReports><Report><ReportJson>{"Reports":[{"ReportID":"TrialBalance","ReportName":"Trial Balance","Rows":[]}]}</ReportJson></Report></StoredReports></BackupSet>
+            """);
         var import = await new GardeVoBackupImporter().ImportAsync(xmlPath);
 
         var batch = db.SaveImportBatch(import.SourceFileName, import.SourceChecksumSha256, File.ReadAllText(xmlPath));
@@ -100,7 +103,10 @@ public sealed class CompanyFileTests : IDisposable
         db.UpsertSourceRecords(batch, import.SourceSnapshots);
 
         Assert.Equal(batch, db.SaveImportBatch(import.SourceFileName, import.SourceChecksumSha256, "<again/>"));
-        Assert.Equal((1, "backup.xml"), (db.CountSourceRecords(), db.GetLatestImportBatch()!.SourceFileName));
+        Assert.Equal((2, "backup.xml"), (db.CountSourceRecords(), db.GetLatestImportBatch()!.SourceFileName));
+        Assert.Equal("Trial Balance", db.LoadStoredSourceReports().Single().Name);
+        Assert.Equal("200", db.LoadSourceReportAccountCodes()["a-200"]);
+        Assert.Equal("backup.xml", db.LoadReportEvidenceFrontier().Reference);
     }
 
     [Fact]
