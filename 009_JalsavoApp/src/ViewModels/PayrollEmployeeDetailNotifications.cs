@@ -1,4 +1,5 @@
 using Jalsavo.Contracts;
+using OperationalDataWorkspaceViewModel = Jalsavo.App.ViewModels.PayrollWorkspaceViewModel;
 
 namespace Jalsavo.App.ViewModels;
 

@@ -56,23 +56,23 @@ internal static class PayrollWorkspaceHydrator {
 
     private static WorkItemRowViewModel ToWorkItemRow(PayrollProjectionRow row) {
         return new WorkItemRowViewModel(
-            reference: row.Reference,
-            name: row.Name,
-            type: row.Type,
-            amount: row.Amount,
-            status: row.Status,
-            tone: row.Tone,
-            sourceStatus: row.SourceStatus,
-            localOperationalStatus: row.LocalOperationalStatus,
-            sentState: row.SentState,
-            paymentState: row.PaymentState,
-            amountPaid: row.AmountPaid,
-            amountDue: row.AmountDue,
-            dueState: row.DueState,
-            remoteSyncStatus: row.RemoteSyncStatus,
-            capabilityState: row.CapabilityState,
-            pnlRank: 0,
-            displayReference: row.DisplayReference);
+            Reference: row.Reference,
+            Name: row.Name,
+            Type: row.Type,
+            Amount: row.Amount,
+            Status: row.Status,
+            Tone: row.Tone,
+            SourceStatus: row.SourceStatus,
+            LocalOperationalStatus: row.LocalOperationalStatus,
+            SentState: row.SentState,
+            PaymentState: row.PaymentState,
+            AmountPaid: row.AmountPaid,
+            AmountDue: row.AmountDue,
+            DueState: row.DueState,
+            RemoteSyncStatus: row.RemoteSyncStatus,
+            CapabilityState: row.CapabilityState,
+            LocalOverlayCount: 0,
+            DisplayReference: row.DisplayReference);
     }
 
     private static void ApplyReportRows(
