@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Jalsavo.Application.Sync;
+using Jalsavo.Import.Qbo;
 using Jalsavo.Persistence.Sqlite;
-using Microsoft.Data.Sqlite;
 
 namespace Jalsavo.Tests.Persistence;
 
@@ -14,16 +14,11 @@ public sealed class CompanyFileStoresTests : IDisposable
 
     public CompanyFileStoresTests()
     {
-        Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
         _db = new LocalCompanyFileDatabase(Path.Combine(_folder, "stores.jalsavo"));
         _db.OpenOrCreate("Stores Co", "stores-co");
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
     public void OverlaysAuditAndActivityEventsAreSavedAndLoaded()
@@ -69,6 +64,40 @@ public sealed class CompanyFileStoresTests : IDisposable
     }
 
     [Fact]
+    public async Task ADatapackIsVerifiedAndImportedOnce()
+    {
+        var pack = Import.JalsavoDatapackReaderTests.WriteDatapack(_folder);
+
+        var first = await new JalsavoDatapackPersistenceImporter().ImportAsync(_db, pack);
+        var again = await new JalsavoDatapackPersistenceImporter().ImportAsync(_db, pack);
+
+        Assert.Equal((1, 2, 1), (first.SnapshotCount, first.NewEntitySnapshotCount, first.NewStreamOutcomeCount));
+        Assert.Equal((first.DatapackImportId, 0, 0), (again.DatapackImportId, again.NewEntitySnapshotCount, again.NewStreamOutcomeCount));
+        Assert.Equal("Passed", _db.GetLatestEvidenceLandingAttestation()!.Status);
+        Assert.Contains("<Code>090</Code>", _db.LoadCurrentTemporalProjection()!.RawXml);
+    }
+
+    [Fact]
+    public async Task AVerifiedQboWindowIsAcceptedAndAFailingOneHoldsTheCursor()
+    {
+        var importer = new QboEvidencePersistenceImporter();
+        var failing = await new QboEvidenceWindowReader().ReadAsync(Import.QboEvidenceWindowTests.WriteWindow(_folder, "90.00"));
+        var refused = importer.ImportAndVerify(_db, failing);
+        Assert.Equal(("AccountingFailed", "accountsReceivable"), (refused.Finalization.Status, refused.Finalization.FailureCode));
+        Assert.Null(_db.GetAcceptedQboSourceIdentity());
+        Assert.Empty(_db.LoadAcceptedQboAccountingState());
+
+        var window = await new QboEvidenceWindowReader().ReadAsync(Import.QboEvidenceWindowTests.WriteWindow(_folder, "100.00"));
+        var accepted = importer.ImportAndVerify(_db, window);
+
+        Assert.Equal(("AccountingVerified", window.WindowEndCursor, 1), (accepted.Finalization.Status, accepted.Finalization.AcceptedCursor, accepted.Landing.RunCount));
+        Assert.Equal(new QboAcceptedSourceIdentity(3, "realm-1"), _db.GetAcceptedQboSourceIdentity());
+        var projection = importer.LoadAcceptedProjection(_db);
+        Assert.Equal(100m, projection.Documents.Single(document => document.DocumentNumber == "1001").OpenBalance);
+        Assert.Equal("Passed", Assert.Single(projection.VerificationAttestations).Status);
+    }
+
+    [Fact]
     public async Task TheEvidenceCursorAdvancesOnlyFromTheAcceptedOne()
     {
         var store = new GardeVoEvidenceSyncStateStore(_db.DatabasePath);
@@ -82,6 +111,20 @@ public sealed class CompanyFileStoresTests : IDisposable
         Assert.Equal("cursor-1", (await store.GetStateAsync(Org, default))!.AcceptedCursor);
         Assert.Equal(attachment, _db.GetAcceptedEvidenceAttachmentId(Org));
         Assert.Equal("cursor-1", _db.LoadReportEvidenceFrontier().Reference);
+    }
+
+    [Fact]
+    public void TheTimelineOfARecordJoinsItsLocalEventsAndItsOutbox()
+    {
+        var now = DateTime.UtcNow;
+        _db.SaveActivityEvent(new(Guid.NewGuid(), Org, "c-1", "Contact", "Edited", "Local", now.AddMinutes(-5)));
+        var operation = _db.EnqueueProviderOperation(new(Guid.NewGuid(), Org, Guid.NewGuid(), "Contact", "c-1", 1, ProviderRecordAuthority.JalsavoOwned,
+            ProviderPublishingOperationKind.CreateContact, "contacts", "key-1", "hash", "{}", "Pending", now, now, null));
+
+        var events = new Jalsavo.Application.Timeline.DocumentTimelineQuery(_db).Execute(new(new("stores-co", Org), "Contact", "c-1"));
+
+        Assert.Equal("Edited", events[0].Description);
+        Assert.Contains(events, item => item.EventId == $"provider-operation:{operation.OperationId:D}:created");
     }
 
     [Fact]
