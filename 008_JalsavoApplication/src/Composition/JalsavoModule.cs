@@ -23,5 +23,6 @@ public enum JalsavoModule
     Sync,
     Settings,
     Employees,
-    Timesheets
+    Timesheets,
+    Inventory = Items
 }

@@ -1,6 +1,6 @@
 namespace Jalsavo.Application.Interaction;
 
-public enum InteractionActionGroup { Primary, Secondary, Utility, Overflow, Recovery }
+public enum InteractionActionGroup { Primary, Secondary, Utility, Overflow, Recovery, Contextual, Destructive, Audit }
 public enum InteractionActionSignificance { Routine, Financial, Destructive }
 /// <summary>
 /// Available is the only member that lets an action run. Every other member names why it cannot

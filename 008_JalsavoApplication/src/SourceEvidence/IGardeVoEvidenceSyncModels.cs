@@ -17,6 +17,10 @@ public enum CanonicalSourceDocumentKind
     SupplierCredit = PurchaseCredit,
     CashSale = SalesReceipt,
     Refund = CustomerRefund,
+    AccountsReceivableInvoice = SalesInvoice,
+    AccountsPayableInvoice = PurchaseBill,
+    SalesCreditNote = SalesCredit,
+    PurchaseCreditNote = PurchaseCredit,
 }
 
 public enum CanonicalSettlementKind

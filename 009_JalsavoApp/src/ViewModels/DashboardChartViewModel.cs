@@ -1,4 +1,3 @@
-using Jalsavo.Application.DashboardInsights;
 using Avalonia.Media;
 
 namespace Jalsavo.App.ViewModels;

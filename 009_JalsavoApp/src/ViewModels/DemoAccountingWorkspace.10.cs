@@ -362,7 +362,7 @@ public static partial class DemoAccountingWorkspace
                 quote.XeroId == "No Xero ID" ? "NotMapped" : "Mapped source ID",
                 "Planned",
                 0,
-                quoteNumber: quote.QuoteNumber))
+                DisplayReference: quote.QuoteNumber))
             .ToArray();
         // As with contact rows, an empty quote list becomes one placeholder row instead of an
         // empty collection.

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using Jalsavo.Application.Operations;
-using Jalsavo.Contracts.Reporting;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Persistence.Sqlite;
 
@@ -334,7 +333,7 @@ public static partial class DemoAccountingWorkspace
         .GroupBy(contact => contact.XeroId!.Value)
         .ToDictionary(group => group.Key, group => SafeText(group.First().Name, "Unknown contact"));
 
-    private static ObservableCollection<WorkItemRowViewModel> BuildReportCardRows(IEnumerable<(string Reference, string Name, string Category, string Period, string CapabilityState, string ValidationNote)> reports) =>
+    private static ObservableCollection<WorkItemRowViewModel> BuildReportCardRows(params (string Reference, string Name, string Category, string Period, string CapabilityState, string ValidationNote)[] reports) =>
         new(reports.Select(report =>
         {
             // Capability states are compared ignoring case. Any value other than Available or

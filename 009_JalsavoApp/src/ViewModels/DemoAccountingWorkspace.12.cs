@@ -258,10 +258,10 @@ public static partial class DemoAccountingWorkspace
                 $"{validation.UnbalancedJournals:N0} journal issue(s)",
                 validation.UnbalancedJournals == 0 ? "Balanced" : "Review",
                 validation.UnbalancedJournals == 0 ? "success" : "warning",
-                relatedState: "Projection",
-                sendState: "Ledger:Audit Trail",
-                paymentState: $"{validation.BalancedJournals:N0} balanced",
-                lastSaved: validation.UnbalancedJournals == 0 ? "Ready" : "Needs review"),
+                SourceStatus: "Projection",
+                SentState: "Ledger:Audit Trail",
+                PaymentState: $"{validation.BalancedJournals:N0} balanced",
+                DueState: validation.UnbalancedJournals == 0 ? "Ready" : "Needs review"),
             new WorkItemRowViewModel("SYNC-XERO", "Xero connection", "Sync sidecar", "Not connected", "Waiting", "warning")
         ];
     }
@@ -299,15 +299,15 @@ public static partial class DemoAccountingWorkspace
                         Money(invoice.Total, invoice.CurrencyCode),
                         DisplayStatus(invoice.Status),
                         StatusTone(invoice.Status),
-                        relatedState: DisplayStatus(invoice.Status),
-                        approvalState: "None",
-                        sendState: SentState(invoice),
-                        paymentState: PaymentState(invoice, settlement),
-                        amountPaid: Money(settlement.AmountPaid, invoice.CurrencyCode),
-                        amountDue: Money(settlement.AmountDue, invoice.CurrencyCode),
-                        lastSaved: DueState(invoice, settlement),
-                        syncMappingState: "NotMapped",
-                        controlProjectionState: invoice.Status is "DRAFT" or "SUBMITTED" ? "Overlay Available" : "Read-only");
+                        SourceStatus: DisplayStatus(invoice.Status),
+                        LocalOperationalStatus: "None",
+                        SentState: SentState(invoice),
+                        PaymentState: PaymentState(invoice, settlement),
+                        AmountPaid: Money(settlement.AmountPaid, invoice.CurrencyCode),
+                        AmountDue: Money(settlement.AmountDue, invoice.CurrencyCode),
+                        DueState: DueState(invoice, settlement),
+                        RemoteSyncStatus: "NotMapped",
+                        CapabilityState: invoice.Status is "DRAFT" or "SUBMITTED" ? "Overlay Available" : "Read-only");
                 }));
     }
 
@@ -344,7 +344,7 @@ public static partial class DemoAccountingWorkspace
                     Money(transaction.TotalTax, transaction.CurrencyCode),
                     transaction.IsReconciled ? "Reviewed" : "Needs review",
                     transaction.XeroId is null ? "NotMapped" : "Mapped source ID",
-                    controlProjectionState: "Read-only");
+                    CapabilityState: "Read-only");
             })
             .ToArray();
 

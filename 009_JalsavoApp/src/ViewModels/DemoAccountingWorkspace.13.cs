@@ -1,5 +1,4 @@
 using Jalsavo.Contracts;
-using Jalsavo.Domain.Maintenance;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Reporting;
 using System;

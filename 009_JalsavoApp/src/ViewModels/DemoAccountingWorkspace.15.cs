@@ -30,8 +30,8 @@ public static partial class DemoAccountingWorkspace
             BuildPayrollEvidenceRows(result, sectionNames, prefix, rowType, emptyMessage, surfaceKey),
             PayrollMetrics(result, metricState),
             StandardInspector(rowType, inspectorEvidence, inspectorWorkflow),
-            area: "Payroll",
-            surfaceKey: surfaceKey);
+            Module: "Payroll",
+            SurfaceKey: surfaceKey);
     }
 
     private static System.Collections.ObjectModel.ObservableCollection<WorkItemRowViewModel> BuildPayrollEvidenceRows(
@@ -375,7 +375,7 @@ public static partial class DemoAccountingWorkspace
                 var paymentDate = PayrollPayslipPaymentDate(raw, payRuns);
                 return new WorkItemRowViewModel(
                     DocumentReference(prefix, FirstXmlText(raw, ["PayslipId", "PayslipID"], string.Empty), snapshot.GardeVoId),
-                    ShortId(payRunId),
+                    ShortId(payRunId, null),
                     FirstXmlText(raw, ["EmployeeName"], "Employee"),
                     FormatRawMoney(FirstXmlText(raw, ["NetPay"], "-")),
                     "Posted",

@@ -45,10 +45,10 @@ public static partial class DemoAccountingWorkspace
             "-",
             "-",
             $"Harness pending: {report.Item5}",
-            XeroSource: "NotMapped",
+            RemoteSyncStatus: "NotMapped",
             CapabilityState: "Planned",
-            ChildRowCount: 0,
-            QualityIssueProjection: report.Item6)));
+            LocalOverlayCount: 0,
+            ReportHarness: report.Item6)));
     }
 
     private static ObservableCollection<WorkItemRowViewModel> BuildPayrollRegionRows(GardeVoImportResult result)
@@ -83,9 +83,9 @@ public static partial class DemoAccountingWorkspace
             "-",
             "-",
             "Regional mapping planned",
-            XeroSource: "NotMapped",
+            RemoteSyncStatus: "NotMapped",
             CapabilityState: available ? "Projection" : "Planned",
-            ChildRowCount: 0);
+            LocalOverlayCount: 0);
     }
 
     /// <summary>
@@ -183,9 +183,9 @@ public static partial class DemoAccountingWorkspace
                 FormatRawMoney(FirstXmlText(snapshot.RawXml, ["BookValue", "WrittenDownValue"], "-")),
                 methodRate,
                 FormatRawMoney(accumulated),
-                XeroSource: snapshot.XeroId is not null ? "Mapped source ID" : "NotMapped",
+                RemoteSyncStatus: snapshot.XeroId is not null ? "Mapped source ID" : "NotMapped",
                 CapabilityState: "Projection / Read-only",
-                ChildRowCount: 0,
+                LocalOverlayCount: 0,
                 assetReference);
         }));
     }
@@ -250,7 +250,7 @@ public static partial class DemoAccountingWorkspace
                     Money(invoice.AmountPaid ?? 0m, invoice.CurrencyCode),
                     Money(invoice.AmountDue ?? 0m, invoice.CurrencyCode),
                     string.IsNullOrWhiteSpace(row.ProjectId) && !string.IsNullOrWhiteSpace(row.TaskId) ? "Task link" : "Project link",
-                    XeroSource: invoice.XeroId is not null ? "Mapped source ID" : "NotMapped",
+                    RemoteSyncStatus: invoice.XeroId is not null ? "Mapped source ID" : "NotMapped",
                     CapabilityState: "Projection");
             })
             .ToArray();
@@ -329,7 +329,7 @@ public static partial class DemoAccountingWorkspace
             "-",
             "-",
             "Review",
-            XeroSource: "NotMapped",
+            RemoteSyncStatus: "NotMapped",
             CapabilityState: "Projection / Planned")));
     }
 }

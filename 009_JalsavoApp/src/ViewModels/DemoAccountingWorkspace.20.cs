@@ -190,7 +190,8 @@ public static partial class DemoAccountingWorkspace
             sections,
             "Demo Company (AU)",
             "Demo company unavailable",
-            "Demo backup unavailable");
+            "Demo backup unavailable",
+            string.Empty);
 
         return sections;
     }
@@ -399,7 +400,7 @@ public static partial class DemoAccountingWorkspace
     private static string JoinXmlAddress(string rawXml, IReadOnlyList<string> elementNames)
     {
         var parts = elementNames
-            .Select(name => XmlText(rawXml, name))
+            .Select(name => XmlText(rawXml, name, string.Empty))
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -411,9 +412,9 @@ public static partial class DemoAccountingWorkspace
     {
         var locationParts = new[]
         {
-            FirstXmlText(rawXml, ["PhysicalCity", "PostalCity"]),
-            FirstXmlText(rawXml, ["PhysicalRegion", "PostalRegion"]),
-            FirstXmlText(rawXml, ["PhysicalCountry", "PostalCountry", "Country"])
+            FirstXmlText(rawXml, ["PhysicalCity", "PostalCity"], string.Empty),
+            FirstXmlText(rawXml, ["PhysicalRegion", "PostalRegion"], string.Empty),
+            FirstXmlText(rawXml, ["PhysicalCountry", "PostalCountry", "Country"], string.Empty)
         }
             .Where(part => !string.IsNullOrWhiteSpace(part))
             .Distinct(StringComparer.OrdinalIgnoreCase)

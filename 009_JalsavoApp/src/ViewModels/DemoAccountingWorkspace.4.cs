@@ -2,8 +2,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
 using Jalsavo.Application;
-using Jalsavo.Application.Vat;
-using Jalsavo.Application.Workspaces;
 using Jalsavo.Contracts;
 using Jalsavo.Domain;
 using Jalsavo.Persistence.Sqlite;

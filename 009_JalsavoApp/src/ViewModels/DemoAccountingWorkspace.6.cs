@@ -125,7 +125,7 @@ public static partial class DemoAccountingWorkspace
             "Imported received payments and invoice allocations. Recording new payments waits for posting/allocation support.",
             "Payment evidence",
             cards,
-            BuildPaymentRows(result, contactsById, invoicesByXeroId, accountLabelsById, sales: true),
+            BuildPaymentRows(result, contactsById, invoicesByXeroId, accountLabelsById, received: true),
             new ObservableCollection<DetailMetricViewModel>
             {
                 new("Received payments", $"{result.Payments.Count(payment => IsReceivedPayment(payment.PaymentType)):N0} imported"),
@@ -289,7 +289,7 @@ public static partial class DemoAccountingWorkspace
             "Imported outgoing payments and bill allocations. Recording new payments waits for posting/allocation support.",
             "Outgoing payment evidence",
             cards,
-            BuildPaymentRows(result, contactsById, invoicesByXeroId, accountLabelsById, sales: false),
+            BuildPaymentRows(result, contactsById, invoicesByXeroId, accountLabelsById, received: false),
             new ObservableCollection<DetailMetricViewModel>
             {
                 new("Payments made", $"{result.Payments.Count(payment => IsOutgoingPayment(payment.PaymentType)):N0} imported"),

@@ -1,4 +1,3 @@
-using Jalsavo.Domain.Model;
 using Avalonia.Media;
 
 namespace Jalsavo.App.ViewModels;

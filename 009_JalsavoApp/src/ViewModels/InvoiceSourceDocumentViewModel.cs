@@ -1,16 +1,11 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using Jalsavo.Application.Imports;
-using Jalsavo.Application.Reports;
 using Jalsavo.Application.Security;
-using Jalsavo.Domain.Common;
-using Jalsavo.Domain.Reports;
 using Jalsavo.Reporting;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Domain;
-using Jalsavo.Domain.Books;
 
 namespace Jalsavo.App.ViewModels;
 

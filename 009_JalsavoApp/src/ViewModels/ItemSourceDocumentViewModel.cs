@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using Jalsavo.Application;
-using Jalsavo.Application.Reconciliation;
 using Jalsavo.Contracts;
 using Jalsavo.Domain;
 using Jalsavo.Persistence.Sqlite;

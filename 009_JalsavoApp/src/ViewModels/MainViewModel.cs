@@ -1,7 +1,6 @@
 using Jalsavo.App.Services;
 using Jalsavo.Application;
 using Jalsavo.Contracts;
-using Jalsavo.Domain.Entities;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Import.Qbo;
 using Jalsavo.Integration.GardeVo;

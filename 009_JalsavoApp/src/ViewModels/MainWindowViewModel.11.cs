@@ -1,17 +1,11 @@
 using System;
 using System.IO.Compression;
 using System.Text.Json;
-using Jalsavo.Application.Abstractions;
-using Jalsavo.Application.ApplicationServices;
-using Jalsavo.Application.DocumentExchange;
-using Jalsavo.App.Models;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Domain;
 using Jalsavo.Contracts;
-using Jalsavo.Reporting.Models;
-using Jalsavo.Reporting.Services;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Import.Qbo;
 using Jalsavo.Integration.GardeVo;

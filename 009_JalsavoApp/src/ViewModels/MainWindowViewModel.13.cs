@@ -1,8 +1,3 @@
-using Jalsavo.App.Models;
-using Jalsavo.Contracts.Documents;
-using Jalsavo.Contracts.TaxProfiles;
-using Jalsavo.Domain.Documents;
-using Jalsavo.Domain.Parties;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 

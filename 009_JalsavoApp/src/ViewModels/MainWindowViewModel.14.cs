@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Jalsavo.App.ViewModels.WorkItems;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Jalsavo.App.ViewModels;

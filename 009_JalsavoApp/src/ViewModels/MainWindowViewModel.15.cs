@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
-using Jalsavo.App.Diagnostics;
-using Jalsavo.App.Pdf;
-using Jalsavo.App.Reporting;
 using Jalsavo.Application;
 using Jalsavo.Application.Reporting;
 using Jalsavo.Contracts;

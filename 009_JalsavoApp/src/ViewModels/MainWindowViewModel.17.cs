@@ -9,21 +9,13 @@ using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Application;
 using Jalsavo.Application.Accounting;
 using Jalsavo.Application.Common;
-using Jalsavo.Application.CompanyFiles;
-using Jalsavo.Application.Import;
-using Jalsavo.Application.Integration.GardeVo;
-using Jalsavo.Application.Integration.Xero;
-using Jalsavo.App.Gardevo;
 using Jalsavo.Reporting;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Jalsavo.App.Xero;
 using Jalsavo.Import.GardeVo;
 using Jalsavo.Import.Qbo;
 using Jalsavo.Persistence.Sqlite;
-using Jalsavo.Persistence.Sqlite.Gardevo;
-using Jalsavo.Persistence.Sqlite.Xero;
 
 
 namespace Jalsavo.App.ViewModels;

@@ -1,7 +1,5 @@
 using Jalsavo.Application.Reporting;
 using Jalsavo.App.Services;
-using Jalsavo.Domain.Core.Entities;
-using Jalsavo.Domain.Core.Interfaces;
 using Jalsavo.Persistence.Sqlite;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -11,16 +9,6 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Controls;
-using Jalsavo.Application.Fiscal;
-using Jalsavo.Application.Decisions;
-using Jalsavo.Application.Reporting.Import;
-using Jalsavo.Domain.Core.Errors;
-using Jalsavo.Persistence.Sqlite.Authentication;
-using Jalsavo.Contracts.Models.Activities;
-using Jalsavo.Contracts.Models.Terminology;
-using TenantContractData = Jalsavo.Contracts.Models.Tenant.Data;
-using TenantContractMutate = Jalsavo.Contracts.Models.Tenant.Mutate;
-using TenantTransactionWorkspaceStateService = Jalsavo.Application.Services.TransactionWorkspaceStateService;
 
 namespace Jalsavo.App.ViewModels;
 

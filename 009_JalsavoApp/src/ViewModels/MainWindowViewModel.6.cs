@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Jalsavo.Application.Abstractions;
-using Jalsavo.Application.Models;
 using Jalsavo.Contracts;
 using Jalsavo.Domain;
 using Jalsavo.Import.Qbo;

@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using Jalsavo.Application.Dashboard;
-using Jalsavo.Contracts.Dashboard;
-using Jalsavo.Domain.Reports;
 
 namespace Jalsavo.App.ViewModels;
 

@@ -1,0 +1,51 @@
+using CommunityToolkit.Mvvm.Input;
+using Jalsavo.Persistence.Sqlite;
+
+namespace Jalsavo.App.ViewModels;
+
+/// <summary>
+/// Creating a company from a Jalsavo datapack folder.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    [RelayCommand]
+    private async Task ImportDatapack()
+    {
+        var datapackPath = OpenGardeVoImportSourcePickerHandlerAsync is null
+            ? null
+            : await OpenGardeVoImportSourcePickerHandlerAsync(GardeVoImportSourceKind.SyntheticBackup);
+        if (string.IsNullOrWhiteSpace(datapackPath))
+        {
+            return;
+        }
+
+        var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(datapackPath));
+        var path = await ChooseNewCompanyFileAsync(name);
+        if (path is null)
+        {
+            return;
+        }
+
+        await CreateCompanyFromDatapackAsync(path, datapackPath, name);
+    }
+
+    private async Task CreateCompanyFromDatapackAsync(string path, string datapackPath, string companyName)
+    {
+        var database = new LocalCompanyFileDatabase(path);
+        database.OpenOrCreate(companyName, Slug(companyName));
+        try
+        {
+            var result = await new JalsavoDatapackPersistenceImporter().ImportAsync(database, datapackPath);
+            StartScreenStatus = $"Imported datapack {result.PackageName}.";
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or InvalidOperationException or System.Text.Json.JsonException)
+        {
+            database.Dispose();
+            DeleteCompanyFileFromDisk(path);
+            StartScreenStatus = $"{Path.GetFileName(datapackPath)} is not a datapack Jalsavo can import: {exception.Message}";
+            return;
+        }
+
+        OpenCompanyFileAtPath(path, false);
+    }
+}
