@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.App.Services;
 using Jalsavo.Application;
@@ -61,6 +62,15 @@ public partial class MainWindowViewModel
     public string CompanyFileName { get; private set; } = string.Empty;
 
     public bool IsDemoCompanyOpen { get; private set; }
+
+    public string AppTitle => "Jalsavo";
+
+    public string AppSubtitle => "Local accounting company files";
+
+    public string AppVersionText => "Version " + (typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
+
+    [ObservableProperty] private string _companyNameDraft = string.Empty;
+    [ObservableProperty] private bool _isCompanyNameEditorOpen;
 
     public Func<Task<string?>>? OpenCompanyFilePickerHandlerAsync { get; set; }
 
@@ -214,6 +224,27 @@ public partial class MainWindowViewModel
         }
     }
 
+    [RelayCommand]
+    private async Task ImportDatapack()
+    {
+        var datapackPath = OpenGardeVoImportSourcePickerHandlerAsync is null
+            ? null
+            : await OpenGardeVoImportSourcePickerHandlerAsync(GardeVoImportSourceKind.SyntheticBackup);
+        if (string.IsNullOrWhiteSpace(datapackPath))
+        {
+            return;
+        }
+
+        var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(datapackPath));
+        var path = await ChooseNewCompanyFileAsync(name);
+        if (path is null)
+        {
+            return;
+        }
+
+        await CreateCompanyFromDatapackAsync(path, datapackPath, name);
+    }
+
     /// <summary>
     /// Opens the local demo company, creating it from the shipped demo backup the first time.
     /// </summary>
@@ -265,23 +296,57 @@ public partial class MainWindowViewModel
         StartScreenStatus = string.IsNullOrEmpty(name) ? "Open a company file or create one." : $"Closed {name}.";
     }
 
+    [RelayCommand]
+    private void OpenEditCompanyName()
+    {
+        if (IsCompanyOpen)
+        {
+            CompanyNameDraft = CompanyFileName;
+            IsCompanyNameEditorOpen = true;
+        }
+    }
+
     /// <summary>
-    /// Renames the open company to the organisation name field; the file keeps its path.
+    /// Renames the open company to the name being edited; the file keeps its path.
     /// </summary>
     [RelayCommand]
-    private void RenameCompany(string? newName)
+    private void RenameCompany()
     {
-        newName = string.IsNullOrWhiteSpace(newName) ? NewCompanyOrganisationName : newName;
-        if (_companyFileDatabase is null || string.IsNullOrWhiteSpace(newName))
+        if (_companyFileDatabase is null || string.IsNullOrWhiteSpace(CompanyNameDraft))
         {
             return;
         }
 
-        var header = _companyFileDatabase.UpdateCompanyName(newName);
+        var header = _companyFileDatabase.UpdateCompanyName(CompanyNameDraft);
         CompanyFileName = header.CompanyName;
         OnPropertyChanged(nameof(CompanyFileName));
+        IsCompanyNameEditorOpen = false;
         RememberCompanyFile(CompanyFileLocation, header.CompanyName);
         StartScreenStatus = $"Renamed the company to {header.CompanyName}.";
+    }
+
+    [RelayCommand]
+    private void OpenNewCompanySetup()
+    {
+        if (IsCompanyOpen)
+        {
+            CloseCompany();
+        }
+
+        IsNewCompanySetupOpen = true;
+        StartScreenStatus = "Choose Create Company, then Start empty, to set up the new company.";
+    }
+
+    [RelayCommand]
+    private void OpenImportSourceWizard()
+    {
+        if (IsCompanyOpen)
+        {
+            CloseCompany();
+        }
+
+        IsImportSourceWizardOpen = true;
+        StartScreenStatus = "Choose Create Company, then Import, to pick a backup snapshot or a datapack.";
     }
 
     private void CreateDemoCompany(string path)

@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.App.ViewModels;
@@ -8,27 +7,6 @@ namespace Jalsavo.App.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel
 {
-    [RelayCommand]
-    private async Task ImportDatapack()
-    {
-        var datapackPath = OpenGardeVoImportSourcePickerHandlerAsync is null
-            ? null
-            : await OpenGardeVoImportSourcePickerHandlerAsync(GardeVoImportSourceKind.SyntheticBackup);
-        if (string.IsNullOrWhiteSpace(datapackPath))
-        {
-            return;
-        }
-
-        var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(datapackPath));
-        var path = await ChooseNewCompanyFileAsync(name);
-        if (path is null)
-        {
-            return;
-        }
-
-        await CreateCompanyFromDatapackAsync(path, datapackPath, name);
-    }
-
     private async Task CreateCompanyFromDatapackAsync(string path, string datapackPath, string companyName)
     {
         var database = new LocalCompanyFileDatabase(path);

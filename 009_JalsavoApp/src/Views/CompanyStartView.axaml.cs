@@ -26,7 +26,7 @@ public partial class CompanyStartView : UserControl
     /// </summary>
     private async void OnGardeVoClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is MainWindowViewModel { } viewModel && GetTopLevel(this) is MainWindow window)
+        if (DataContext is MainWindowViewModel { } viewModel && TopLevel.GetTopLevel(this) is MainWindow window)
         {
             await window.CreateCompanyFromGardeVoAsync(viewModel);
         }

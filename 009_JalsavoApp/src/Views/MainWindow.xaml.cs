@@ -424,11 +424,10 @@ namespace Jalsavo.App.Views
             // company that is already open and must not create a file.
             database.OpenExisting();
             var header = database.GetHeader();
-            var dialogViewModel = GardeVoBridgeConnectionDialogViewModel.CreateLive(viewModel.CompanyFileName, viewModel.CompanyFileLocation, header.CompanyGuid, header.SourceDialect);
-            await new Jalsavo.App.Views.GardeVoBridgeConnectionDialogView { DataContext = dialogViewModel }.ShowDialog(this);
+            var imported = await ShowGardeVoBridgeConnectionDialogAsync(viewModel.CompanyFileName, viewModel.CompanyFileLocation, header.CompanyGuid, header.SourceDialect);
             // Reopening the same path reloads the view model from data the dialog has just
             // imported.
-            if (dialogViewModel.WasDownloadedDatapackImported)
+            if (imported)
             {
                 viewModel.OpenCompanyFileAtPath(viewModel.CompanyFileLocation, false);
             }
@@ -463,11 +462,10 @@ namespace Jalsavo.App.Views
                 7,
                 "AU-GST");
             var header = database.GetHeader();
-            var dialogViewModel = GardeVoBridgeConnectionDialogViewModel.CreateLive(fileName, path, header.CompanyGuid, header.SourceDialect);
-            await new Jalsavo.App.Views.GardeVoBridgeConnectionDialogView { DataContext = dialogViewModel }.ShowDialog(this);
+            var imported = await ShowGardeVoBridgeConnectionDialogAsync(fileName, path, header.CompanyGuid, header.SourceDialect);
             // The company is opened only after a successful import; otherwise the new file is
             // still empty.
-            if (dialogViewModel.WasDownloadedDatapackImported)
+            if (imported)
             {
                 viewModel.OpenCompanyFileAtPath(path, false);
             }
