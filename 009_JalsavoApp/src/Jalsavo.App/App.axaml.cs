@@ -1,5 +1,7 @@
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Jalsavo.App.Services;
+using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
 
 namespace Jalsavo.App;
@@ -15,8 +17,9 @@ public partial class App : Avalonia.Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var window = new MainWindow();
+            var window = new MainWindow { DataContext = new MainWindowViewModel() };
             desktop.MainWindow = window;
+            MacDesktopIntegration.Attach(this, desktop, window);
         }
 
         base.OnFrameworkInitializationCompleted();
