@@ -23,17 +23,21 @@ public partial class MainWindowViewModel
     private const string DemoCompanyName = "Demo Company (AU)";
 
     private readonly string _recentCompaniesPath;
+    private readonly string _demoCompanyPath;
     private LocalCompanyFileDatabase? _companyFileDatabase;
     private LocalAccountingClient _accountingClient;
 
     public MainWindowViewModel()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalsavo", "recent-companies.txt"))
+        : this(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalsavo", "recent-companies.txt"),
+            LocalCompanyFileDatabase.DefaultCompanyFilePath(DemoCompanySlug))
     {
     }
 
-    public MainWindowViewModel(string recentCompaniesPath)
+    public MainWindowViewModel(string recentCompaniesPath, string demoCompanyPath)
     {
         _recentCompaniesPath = recentCompaniesPath;
+        _demoCompanyPath = demoCompanyPath;
         _accountingClient = new LocalAccountingClient(
             JalsavoDemoSeed.CreateStore(),
             JalsavoDemoSeed.OrganisationId.Value,
@@ -147,7 +151,7 @@ public partial class MainWindowViewModel
             return;
         }
 
-        OpenCompanyFileAtPath(SelectedCompanyFile.Location, string.Equals(Path.GetFileNameWithoutExtension(SelectedCompanyFile.Location), DemoCompanySlug, StringComparison.Ordinal));
+        OpenCompanyFileAtPath(SelectedCompanyFile.Location, string.Equals(SelectedCompanyFile.Location, _demoCompanyPath, StringComparison.Ordinal));
     }
 
     /// <summary>
@@ -251,7 +255,7 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void OpenDemoCompany()
     {
-        var path = LocalCompanyFileDatabase.DefaultCompanyFilePath(DemoCompanySlug);
+        var path = _demoCompanyPath;
         if (File.Exists(path))
         {
             OpenCompanyFileAtPath(path, true);
@@ -264,7 +268,7 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void ResetLocalDemoCompany()
     {
-        var path = LocalCompanyFileDatabase.DefaultCompanyFilePath(DemoCompanySlug);
+        var path = _demoCompanyPath;
         if (IsCompanyOpen && string.Equals(CompanyFileLocation, path, StringComparison.Ordinal))
         {
             CloseCompany();
@@ -464,7 +468,13 @@ public partial class MainWindowViewModel
             CompanyFiles.Remove(existing);
         }
 
-        CompanyFiles.Insert(0, new CompanyFileOptionViewModel(name, path, DateTimeOffset.Now));
+        var entry = new CompanyFileOptionViewModel(name, path, DateTimeOffset.Now);
+        CompanyFiles.Insert(0, entry);
+        if (existing is not null && (SelectedCompanyFile is null || ReferenceEquals(SelectedCompanyFile, existing)))
+        {
+            SelectedCompanyFile = entry;
+        }
+
         SaveRecentCompanyFiles();
     }
 

@@ -18,7 +18,7 @@ public partial class MainWindowViewModel
     private const double WorkspaceNavigationRailExpandedWidth = 240d;
     private const double WorkspaceNavigationRailCollapsedWidth = 64d;
     private const double WorkspaceMinimumWidth = 420d;
-    private const int WorkItemPageSize = 25;
+    private const int WorkItemPageSize = 12;
 
     private Dictionary<string, WorkspaceSectionViewModel> _sections = new(StringComparer.Ordinal);
 
@@ -90,7 +90,7 @@ public partial class MainWindowViewModel
         {
             item.IsSelected = string.Equals(item.SectionKey.Split(':')[0], moduleKey, StringComparison.Ordinal)
                               || item.SubItems.Any(sub => IsSubItemFor(sub, key));
-            foreach (var sub in item.SubItems)
+            foreach (var sub in item.SubItems.Concat(item.SubItems.SelectMany(sub => sub.Children)))
             {
                 sub.IsActive = IsSubItemFor(sub, key);
             }

@@ -1,0 +1,220 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
+using Jalsavo.Persistence.Sqlite;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Shell;
+
+public sealed class ShellTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-shell-").FullName;
+
+    public ShellTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    private string PathOf(string name) => Path.Combine(_folder, name);
+
+    /// <summary>
+    /// The shell as App builds it, with the pickers answering with the given paths.
+    /// </summary>
+    private (MainWindow Window, MainWindowViewModel ViewModel) OpenShell(string? savePath = null, string? openPath = null, string? sourcePath = null)
+    {
+        var viewModel = new MainWindowViewModel(PathOf("recent.txt"), PathOf("demo.jalsavo"));
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        viewModel.SaveCompanyFilePickerHandlerAsync = _ => Task.FromResult(savePath);
+        viewModel.OpenCompanyFilePickerHandlerAsync = () => Task.FromResult(openPath);
+        viewModel.OpenGardeVoImportSourcePickerHandlerAsync = _ => Task.FromResult(sourcePath);
+        return (window, viewModel);
+    }
+
+    private string WriteDemoBackup()
+    {
+        var path = PathOf("backup.xml");
+        File.WriteAllText(path, DemoAccountingWorkspace.ReadDemoBackupRawXml());
+        return path;
+    }
+
+    [AvaloniaFact]
+    public void J1_TheWindowOpensOnTheStartScreen()
+    {
+        var (window, viewModel) = OpenShell();
+
+        Assert.True(window.GetVisualDescendants().OfType<CompanyStartView>().Single().IsVisible);
+        Assert.True(viewModel.IsStartScreenVisible);
+        Assert.False(viewModel.IsCompanyOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task J2_AnEmptyCompanyFileIsCreatedAndTheShellOpensOnIt()
+    {
+        var (_, viewModel) = OpenShell(savePath: PathOf("empty.jalsavo"));
+        viewModel.NewCompanyOrganisationName = "Empty Co";
+
+        await viewModel.CreateEmptyCompanyCommand.ExecuteAsync(null);
+
+        Assert.True(viewModel.IsCompanyOpen);
+        Assert.False(viewModel.IsStartScreenVisible);
+        Assert.Equal("Empty Co", LocalCompanyFileDatabase.ValidateCompanyFile(PathOf("empty.jalsavo")).Header!.CompanyName);
+        Assert.Equal("Dashboard", viewModel.CurrentSectionKey);
+        Assert.Contains(viewModel.NavigationItems, item => item.Label == "Sales");
+    }
+
+    [AvaloniaFact]
+    public async Task J3_ACompanyCreatedFromABackupShowsItsInvoices()
+    {
+        var (_, viewModel) = OpenShell(savePath: PathOf("from-backup.jalsavo"), sourcePath: WriteDemoBackup());
+
+        await viewModel.ImportSnapshotCommand.ExecuteAsync(null);
+        viewModel.SetCurrentSection("Sales:Invoices");
+
+        Assert.True(viewModel.IsCompanyOpen);
+        Assert.Equal("Sales", viewModel.CurrentSection!.ModuleName);
+        Assert.NotEmpty(viewModel.CurrentSectionPageRows);
+        Assert.All(viewModel.CurrentSectionPageRows, row => Assert.StartsWith("INV", row.Reference));
+    }
+
+    [AvaloniaFact]
+    public async Task J4_ADatapackThatCannotBeImportedLeavesNoCompanyFile()
+    {
+        Directory.CreateDirectory(PathOf("pack"));
+        var (_, viewModel) = OpenShell(savePath: PathOf("pack.jalsavo"), sourcePath: PathOf("pack"));
+
+        await viewModel.ImportDatapackCommand.ExecuteAsync(null);
+
+        Assert.False(viewModel.IsCompanyOpen);
+        Assert.False(File.Exists(PathOf("pack.jalsavo")));
+        Assert.Contains("pack", viewModel.StartScreenStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task J5_OpenRenameCloseReopenFromRecentAndDelete()
+    {
+        var path = PathOf("acme.jalsavo");
+        using (var db = new LocalCompanyFileDatabase(path))
+            db.OpenOrCreate("Acme", "acme");
+        var (_, viewModel) = OpenShell(openPath: path);
+
+        await viewModel.OpenCompanyFileCommand.ExecuteAsync(null);
+        viewModel.OpenEditCompanyNameCommand.Execute(null);
+        viewModel.CompanyNameDraft = "Acme Renamed";
+        viewModel.RenameCompanyCommand.Execute(null);
+        viewModel.CloseCompanyCommand.Execute(null);
+
+        Assert.True(viewModel.IsStartScreenVisible);
+        Assert.Equal("Acme Renamed", LocalCompanyFileDatabase.ValidateCompanyFile(path).Header!.CompanyName);
+        var recent = Assert.Single(new MainWindowViewModel(PathOf("recent.txt"), PathOf("demo.jalsavo")).CompanyFiles);
+        Assert.Equal(("Acme Renamed", path), (recent.Name, recent.Location));
+
+        viewModel.SelectedCompanyFile = viewModel.CompanyFiles.Single();
+        viewModel.OpenSelectedCompanyFileCommand.Execute(null);
+        Assert.Equal("Acme Renamed", viewModel.CompanyFileName);
+
+        viewModel.RequestDeleteCompanyCommand.Execute(null);
+        Assert.True(File.Exists(path));
+        viewModel.CloseCompanyCommand.Execute(null);
+        viewModel.RequestDeleteCompanyCommand.Execute(null);
+        Assert.False(File.Exists(path));
+        Assert.Empty(viewModel.CompanyFiles);
+    }
+
+    [AvaloniaFact]
+    public void J6_TheDemoCompanyOpensAndResetsToItsBackup()
+    {
+        var (_, viewModel) = OpenShell();
+
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        Assert.True(viewModel.IsDemoCompanyOpen);
+        viewModel.OpenEditCompanyNameCommand.Execute(null);
+        viewModel.CompanyNameDraft = "Changed";
+        viewModel.RenameCompanyCommand.Execute(null);
+
+        viewModel.ResetLocalDemoCompanyCommand.Execute(null);
+
+        Assert.True(viewModel.IsCompanyOpen);
+        Assert.Equal("Demo Company (AU)", viewModel.CompanyFileName);
+        Assert.Equal("Demo Company (AU)", LocalCompanyFileDatabase.ValidateCompanyFile(PathOf("demo.jalsavo")).Header!.CompanyName);
+    }
+
+    [AvaloniaFact]
+    public void J7_EveryRailPageOpensAndTheListSearchesPagesAndResizes()
+    {
+        var (window, viewModel) = OpenShell();
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+
+        foreach (var item in viewModel.NavigationItems.ToList())
+        {
+            viewModel.ActivateNavigationItemCommand.Execute(item);
+            Assert.True(item.IsSelected, item.Label);
+            foreach (var sub in item.SubItems.SelectMany(sub => sub.HasChildren ? sub.Children : [sub]))
+            {
+                viewModel.SelectNavigationSubItemCommand.Execute(sub);
+                Assert.NotNull(viewModel.CurrentSection);
+                Assert.True(sub.IsActive, sub.SectionKey);
+            }
+        }
+
+        viewModel.SetCurrentSection("Ledger");
+        var rows = viewModel.GetSectionRows("Ledger");
+        viewModel.SearchText = rows[0].Name;
+        Assert.All(viewModel.CurrentSectionPageRows, row => Assert.True(MainWindowViewModel.RowMatchesSearchText(row, rows[0].Name)));
+        viewModel.SearchText = string.Empty;
+
+        viewModel.SetCurrentSection("Ledger:Journal Entries");
+        Assert.True(viewModel.CanNextWorkItemPage);
+        var firstPage = viewModel.CurrentSectionPageRows.ToList();
+        viewModel.NextWorkItemPageCommand.Execute(null);
+        Assert.Equal(2, viewModel.CurrentWorkItemPage);
+        Assert.DoesNotContain(viewModel.CurrentSectionPageRows, firstPage.Contains);
+
+        var railWidth = viewModel.WorkspaceNavigationRailWidth;
+        var splitterX = railWidth + 2;
+        window.MouseDown(new Point(splitterX, 400), MouseButton.Left);
+        window.MouseMove(new Point(splitterX + 60, 400));
+        window.MouseUp(new Point(splitterX + 60, 400), MouseButton.Left);
+        Assert.Equal(railWidth + 60, viewModel.WorkspaceNavigationRailWidth);
+    }
+
+    [AvaloniaFact]
+    public async Task AnExistingCompanyFileIsNeverOverwritten()
+    {
+        var path = PathOf("existing.jalsavo");
+        using (var db = new LocalCompanyFileDatabase(path))
+            db.OpenOrCreate("Existing", "existing");
+        var before = File.ReadAllBytes(path);
+        var (_, viewModel) = OpenShell(savePath: path, sourcePath: WriteDemoBackup());
+
+        await viewModel.CreateEmptyCompanyCommand.ExecuteAsync(null);
+        await viewModel.ImportSnapshotCommand.ExecuteAsync(null);
+
+        Assert.False(viewModel.IsCompanyOpen);
+        Assert.Contains("never overwritten", viewModel.StartScreenStatus);
+        Assert.Equal(before, File.ReadAllBytes(path));
+    }
+
+    [AvaloniaFact]
+    public async Task AFileThatIsNotACompanyFileIsRefusedWithAMessage()
+    {
+        var path = PathOf("notes.jalsavo");
+        File.WriteAllText(path, "not a company file");
+        var (_, viewModel) = OpenShell(openPath: path);
+
+        await viewModel.OpenCompanyFileCommand.ExecuteAsync(null);
+
+        Assert.False(viewModel.IsCompanyOpen);
+        Assert.True(viewModel.IsStartScreenVisible);
+        Assert.Contains("not a valid Jalsavo company file", viewModel.StartScreenStatus);
+        Assert.Empty(viewModel.CompanyFiles);
+    }
+}
