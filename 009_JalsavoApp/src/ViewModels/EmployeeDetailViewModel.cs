@@ -1,4 +1,3 @@
-using Jalsavo.Application.Contracts;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

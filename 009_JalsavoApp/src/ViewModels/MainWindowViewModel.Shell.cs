@@ -21,12 +21,18 @@ public partial class MainWindowViewModel
     private const int WorkItemPageSize = 12;
 
     private Dictionary<string, WorkspaceSectionViewModel> _sections = new(StringComparer.Ordinal);
+    private FixedAssetWorkspaceViewModel? _fixedAssetWorkspace;
+    private ProjectWorkspaceViewModel? _projectWorkspace;
 
     [ObservableProperty] private WorkspaceSectionViewModel? _currentSection;
     [ObservableProperty] private string _currentSectionKey = string.Empty;
     [ObservableProperty] private double _workspaceContentWidth;
 
     public ObservableCollection<NavigationItemViewModel> NavigationItems { get; } = [];
+
+    public FixedAssetWorkspaceViewModel FixedAssetWorkspace => _fixedAssetWorkspace ??= new FixedAssetWorkspaceViewModel(this);
+
+    public ProjectWorkspaceViewModel ProjectWorkspace => _projectWorkspace ??= new ProjectWorkspaceViewModel(this);
 
     public ObservableCollection<WorkItemRowViewModel> CurrentSectionPageRows { get; } = [];
 
@@ -102,6 +108,8 @@ public partial class MainWindowViewModel
         }
 
         RefreshCurrentSectionPage();
+        FixedAssetWorkspace.NotifyVisibilityChanged();
+        ProjectWorkspace.NotifyVisibilityChanged();
     }
 
     public IReadOnlyList<WorkItemRowViewModel> GetSectionRows(string sectionKey) =>
@@ -228,6 +236,8 @@ public partial class MainWindowViewModel
         OnPropertyChanged(nameof(HasActiveSearchText));
         OnPropertyChanged(nameof(CurrentSectionPrimaryActionLabel));
         OnPropertyChanged(nameof(IsCurrentSectionPrimaryActionEnabled));
+        _fixedAssetWorkspace?.NotifyChanged();
+        _projectWorkspace?.NotifyChanged();
     }
 
     /// <summary>

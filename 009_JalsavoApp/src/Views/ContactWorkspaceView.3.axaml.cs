@@ -1,10 +1,6 @@
 using System;
 using Jalsavo.App.Services;
-using Jalsavo.App.Services.Integrations;
 using Jalsavo.App.ViewModels;
-using Jalsavo.Application.Services.Integrations;
-using Jalsavo.Domain.Enums;
-using Jalsavo.Domain.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -13,8 +13,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
-using Jalsavo.Contracts.Queries;
-using Jalsavo.Contracts.Services;
 
 namespace Jalsavo.App.Views;
 

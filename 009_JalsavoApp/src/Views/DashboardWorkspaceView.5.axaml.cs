@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Jalsavo.App.ViewModels;
-using Jalsavo.Application.Reports;
 using System.Text.Json;
 
 namespace Jalsavo.App.Views;

@@ -1,4 +1,3 @@
-using Jalsavo.App.Avalonia;
 using Jalsavo.App.ViewModels;
 using Avalonia;
 using Avalonia.Controls;

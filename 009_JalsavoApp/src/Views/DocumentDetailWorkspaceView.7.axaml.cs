@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Jalsavo.App.Models;
 
 namespace Jalsavo.App.Views;
 

@@ -1,5 +1,4 @@
 using Jalsavo.App.ViewModels;
-using Jalsavo.App.ViewModels.Workspaces;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

@@ -1,4 +1,3 @@
-using Jalsavo.App.Dialogs;
 using Jalsavo.App.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Interactivity;

@@ -1,4 +1,3 @@
-using Jalsavo.App.Dialogs;
 using Avalonia.Controls;
 using Avalonia.Input;
 

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Jalsavo.App.Infrastructure;
 
 namespace Jalsavo.App.Views;
 
