@@ -9,6 +9,10 @@ using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
 
+// Company files clear SQLite's process-wide connection pools when they close, so tests that
+// open company files must not run beside each other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Jalsavo.Tests.Shell;
 
 public sealed class ShellTests : IDisposable
