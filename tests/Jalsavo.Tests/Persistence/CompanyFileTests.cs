@@ -1,5 +1,7 @@
 using System.Text;
 using Jalsavo.Application.Accounting;
+using Jalsavo.Application.Contacts;
+using Jalsavo.Application.Sync;
 using Jalsavo.Domain.Identity;
 using Jalsavo.Domain.Integration;
 using Jalsavo.Domain.Organisations;
@@ -12,17 +14,15 @@ namespace Jalsavo.Tests.Persistence;
 
 public sealed class CompanyFileTests : IDisposable
 {
-    // The key provider reads the key once per process, so every test uses this one.
     internal const string Key = "jalsavo-test-company-key";
     private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-company-").FullName;
 
-    public CompanyFileTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Key);
+    // The key provider reads the key once per process, so every test in this assembly uses this
+    // one, set before any test runs, and none touches the user's key file.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTestKey() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", Key);
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => Directory.Delete(_folder, true);
 
     private string PathOf(string name) => Path.Combine(_folder, name);
 
@@ -87,12 +87,15 @@ public sealed class CompanyFileTests : IDisposable
     }
 
     [Fact]
-    public async Task AnImportBatchKeepsItsSourceRecordsAndIsNotStoredTwice()
+    public async Task AnImportBatchKeepsItsSourceRecordsAndSavedReportsAndIsNotStoredTwice()
     {
         using var db = new LocalCompanyFileDatabase(PathOf("import.jalsavo"));
         db.OpenOrCreate("Import Co", "import-co");
         var xmlPath = PathOf("backup.xml");
-        File.WriteAllText(xmlPath, """<BackupSet><Contacts><Contact><ContactID>5b0f1c2e-1111-4a4a-9b9b-000000000001</ContactID><Name>Ann Lee</Name></Contact></Contacts></BackupSet>""");
+        File.WriteAllText(xmlPath, """
+            <BackupSet><Accounts><Account><AccountID>a-200</AccountID><Code>200</Code></Account></Accounts>
+            <StoredReports><Report><ReportJson>{"Reports":[{"ReportID":"TrialBalance","ReportName":"Trial Balance","Rows":[]}]}</ReportJson></Report></StoredReports></BackupSet>
+            """);
         var import = await new GardeVoBackupImporter().ImportAsync(xmlPath);
 
         var batch = db.SaveImportBatch(import.SourceFileName, import.SourceChecksumSha256, File.ReadAllText(xmlPath));
@@ -100,7 +103,10 @@ public sealed class CompanyFileTests : IDisposable
         db.UpsertSourceRecords(batch, import.SourceSnapshots);
 
         Assert.Equal(batch, db.SaveImportBatch(import.SourceFileName, import.SourceChecksumSha256, "<again/>"));
-        Assert.Equal((1, "backup.xml"), (db.CountSourceRecords(), db.GetLatestImportBatch()!.SourceFileName));
+        Assert.Equal((2, "backup.xml"), (db.CountSourceRecords(), db.GetLatestImportBatch()!.SourceFileName));
+        Assert.Equal("Trial Balance", db.LoadStoredSourceReports().Single().Name);
+        Assert.Equal("200", db.LoadSourceReportAccountCodes()["a-200"]);
+        Assert.Equal("backup.xml", db.LoadReportEvidenceFrontier().Reference);
     }
 
     [Fact]
@@ -121,6 +127,30 @@ public sealed class CompanyFileTests : IDisposable
         Assert.Equal(0m, trialBalance.Variance);
         Assert.Contains(trialBalance.Rows, row => row.AccountCode == "200" && row.NetAmount == -200m);
         Assert.Equal("Posted", (await reopened.GetDraftAsync(draft.DraftId)).Status);
+    }
+
+    [Fact]
+    public async Task LocalContactsAreQueuedAndAnInvoiceWaitsUntilItsCustomerIsConfirmed()
+    {
+        var path = PathOf("publish.jalsavo");
+        var company = new Organisation(OrganisationId.New(), "Publish Co");
+        var actor = UserId.New();
+        var store = new SqliteJalsavoStore(path, company, new OrganisationMembership(company.Id, actor, JalsavoUserRole.Owner));
+        var contact = await new ContactApplicationService(store).CreateContactAsync(new(company.Id.Value, actor.Value, "Ann Lee", "ann@example.test"));
+        var client = new LocalAccountingClient(store, company, actor);
+        var draft = await client.CreateDraftAsync(new CreateDraftAccountingDocumentCommand(
+            company.Id.Value, actor.Value, "SalesInvoice", contact.ContactId, "INV-REF", "AUD", [new("Consulting", "200", 1m, 100m, 10m)],
+            new DateOnly(2026, 7, 1), new DateOnly(2026, 7, 31)));
+        await client.PostDraftAsync(new PostDraftAccountingDocumentCommand(company.Id.Value, draft.DraftId, actor.Value, draft.Revision));
+        using var db = new LocalCompanyFileDatabase(path);
+        var candidates = new ProviderPublishingCandidateService(db, db);
+        var binding = Guid.NewGuid();
+
+        var queued = Assert.Single(candidates.QueueEligibleContacts(company.Id.Value, binding));
+        Assert.Empty(candidates.QueueEligibleSalesInvoices(company.Id.Value, binding, "XB", "tenant-1"));
+
+        Assert.Equal(contact.ContactId.ToString("D"), queued.LocalEntityId, ignoreCase: true);
+        Assert.Equal("Publish and confirm the local customer before publishing this invoice.", Assert.Single(db.LoadProviderSyncTasks(company.Id.Value)).Summary);
     }
 
     internal static string CompanyKeyPassword() => Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
