@@ -90,16 +90,24 @@ public sealed class ShellTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J4_ADatapackThatCannotBeImportedLeavesNoCompanyFile()
+    public async Task J4_ACompanyIsCreatedFromADatapackAndABrokenOneLeavesNoFile()
     {
-        Directory.CreateDirectory(PathOf("pack"));
-        var (_, viewModel) = OpenShell(savePath: PathOf("pack.jalsavo"), sourcePath: PathOf("pack"));
+        var (_, viewModel) = OpenShell(savePath: PathOf("pack.jalsavo"), sourcePath: Jalsavo.Tests.Import.JalsavoDatapackReaderTests.WriteDatapack(_folder));
 
         await viewModel.ImportDatapackCommand.ExecuteAsync(null);
 
+        Assert.True(viewModel.IsCompanyOpen);
+        Assert.StartsWith("Imported 1 snapshot(s)", viewModel.StartScreenStatus);
+        using (var db = new LocalCompanyFileDatabase(PathOf("pack.jalsavo")))
+            Assert.Equal(1, db.CountDatapackSnapshots());
+
+        Directory.CreateDirectory(PathOf("empty-pack"));
+        (_, viewModel) = OpenShell(savePath: PathOf("broken.jalsavo"), sourcePath: PathOf("empty-pack"));
+        await viewModel.ImportDatapackCommand.ExecuteAsync(null);
+
         Assert.False(viewModel.IsCompanyOpen);
-        Assert.False(File.Exists(PathOf("pack.jalsavo")));
-        Assert.Contains("pack", viewModel.StartScreenStatus);
+        Assert.False(File.Exists(PathOf("broken.jalsavo")));
+        Assert.Contains("empty-pack", viewModel.StartScreenStatus);
     }
 
     [AvaloniaFact]
