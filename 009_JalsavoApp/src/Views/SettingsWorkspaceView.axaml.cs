@@ -12,12 +12,12 @@ public partial class SettingsWorkspaceView : UserControl
     }
 
     /// <summary>
-    /// Does nothing unless the DataContext is MainWindowViewModel.
+    /// Does nothing unless the DataContext is SettingsWorkspaceViewModel.
     /// </summary>
     private void OnOpenConnections(object? sender, RoutedEventArgs e)
     {
         // Navigate into one of the consolidated workspaces from its landing page.
-        if (DataContext is not ViewModels.MainWindowViewModel vm) return;
+        if (DataContext is not ViewModels.SettingsWorkspaceViewModel vm) return;
         // The "Sync:Connections" key must match a section key MainWindowViewModel recognises, or
         // the switch has no target.
         vm.SetCurrentSection("Sync:Connections");

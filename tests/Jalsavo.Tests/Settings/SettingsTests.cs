@@ -1,0 +1,117 @@
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
+using Jalsavo.Persistence.Sqlite;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Settings;
+
+public sealed class SettingsTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-settings-").FullName;
+
+    public SettingsTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    /// <summary>
+    /// The shell on an open company, with the Settings view shown over its Settings workspace.
+    /// </summary>
+    private async Task<(MainWindowViewModel ViewModel, SettingsWorkspaceView View)> OpenSettings(string page = "Settings:Company")
+    {
+        var path = Path.Combine(_folder, "acme.jalsavo");
+        var viewModel = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        viewModel.SaveCompanyFilePickerHandlerAsync = _ => Task.FromResult<string?>(path);
+        viewModel.NewCompanyOrganisationName = "Acme";
+        await viewModel.CreateEmptyCompanyCommand.ExecuteAsync(null);
+        var view = new SettingsWorkspaceView { DataContext = viewModel.SettingsWorkspace };
+        new Window { Content = view }.Show();
+        viewModel.SetCurrentSection(page);
+        return (viewModel, view);
+    }
+
+    [AvaloniaFact]
+    public async Task J19_SettingsOpensOnTheCompanyPage()
+    {
+        var (viewModel, _) = await OpenSettings();
+
+        Assert.True(viewModel.SettingsWorkspace.IsVisible && viewModel.SettingsWorkspace.IsCompanyPage);
+        Assert.Equal("Company settings", viewModel.SettingsWorkspace.HeaderTitle);
+        Assert.Equal("Company identity", viewModel.SettingsWorkspace.Sections[0].Title);
+        Assert.Equal("Acme", viewModel.CompanyNameDraft);
+    }
+
+    [AvaloniaFact]
+    public async Task J19_ACompanyNameSavedInSettingsShowsOnTheRecentListAndAfterReopening()
+    {
+        var (viewModel, _) = await OpenSettings();
+
+        viewModel.CompanyNameDraft = "Acme Trading";
+        viewModel.RenameCompanyCommand.Execute(null);
+        viewModel.CloseCompanyCommand.Execute(null);
+
+        Assert.Equal("Acme Trading", viewModel.CompanyFiles.Single().Name);
+        viewModel.SelectedCompanyFile = viewModel.CompanyFiles.Single();
+        viewModel.OpenSelectedCompanyFileCommand.Execute(null);
+        Assert.Equal("Acme Trading", viewModel.CompanyFileName);
+    }
+
+    [AvaloniaFact]
+    public async Task J19_APickedLogoReachesTheDocumentProfileAndAClosedPickerChangesNothing()
+    {
+        var (viewModel, _) = await OpenSettings();
+        var logo = Path.Combine(_folder, "logo.png");
+
+        viewModel.OpenCompanyLogoPickerHandlerAsync = () => Task.FromResult<string?>(logo);
+        await viewModel.PickCompanyLogoCommand.ExecuteAsync(null);
+        viewModel.OpenCompanyLogoPickerHandlerAsync = () => Task.FromResult<string?>(null);
+        await viewModel.PickCompanyLogoCommand.ExecuteAsync(null);
+
+        Assert.Equal(logo, viewModel.CurrentCompanyDocumentProfile().LogoPath);
+        Assert.Equal(logo, viewModel.InvoiceTemplateDesignerPreview!.LogoSource);
+    }
+
+    [AvaloniaFact]
+    public async Task J19_StyleAndAccentChangeThePreviewOfEveryScenario()
+    {
+        var (viewModel, _) = await OpenSettings("Settings:Templates");
+        Assert.True(viewModel.SettingsWorkspace.IsTemplatesPage);
+
+        foreach (var scenario in viewModel.InvoiceTemplatePreviewScenarioOptions)
+        {
+            viewModel.SelectedInvoiceTemplatePreviewScenario = scenario;
+            viewModel.SelectedInvoiceTemplate = viewModel.InvoiceTemplateOptions[0];
+            var classic = viewModel.InvoiceTemplatePreviewDocument!.ChecksumSha256;
+            viewModel.SelectedInvoiceTemplate = viewModel.InvoiceTemplateOptions.Single(option => option.TemplateName == "Modern");
+            var modern = viewModel.InvoiceTemplatePreviewDocument!.ChecksumSha256;
+            viewModel.InvoiceTemplateAccentColor = "#AA3355";
+
+            Assert.Distinct(new[] { classic, modern, viewModel.InvoiceTemplatePreviewDocument!.ChecksumSha256 });
+            Assert.Contains("#AA3355", Encoding.UTF8.GetString(viewModel.InvoiceTemplatePreviewDocument.Bytes), StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(("Modern", "#AA3355", "Acme"), (viewModel.InvoiceTemplateDesignerPreview!.TemplateName, viewModel.InvoiceTemplateDesignerPreview.AccentColor, viewModel.InvoiceTemplateDesignerPreview.CompanyName));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task J19_OpenConnectionsGoesToTheSyncConnectionsPage()
+    {
+        var (viewModel, view) = await OpenSettings();
+
+        view.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Open connections"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("Sync:Connections", viewModel.CurrentSectionKey);
+        Assert.False(viewModel.SettingsWorkspace.IsVisible);
+    }
+}
