@@ -91,7 +91,7 @@ public partial class MainWindowViewModel
             LogoPath = CompanyLogoPath
         };
 
-    private void RefreshInvoiceTemplatePreview()
+    internal void RefreshInvoiceTemplatePreview()
     {
         var scenario = InvoiceTemplatePreviewScenarios.BuiltIn.FirstOrDefault(item => item.ScenarioId == SelectedInvoiceTemplatePreviewScenario?.ScenarioId);
         if (scenario is null || SelectedInvoiceTemplate is null)

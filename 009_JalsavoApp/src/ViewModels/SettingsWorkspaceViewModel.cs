@@ -29,6 +29,11 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
 
                 OnPropertyChanged(string.Empty);
             }
+            else if (e.PropertyName is nameof(MainWindowViewModel.CompanyFileName))
+            {
+                // The invoice preview shows the company under its current name.
+                _shell.RefreshInvoiceTemplatePreview();
+            }
         };
     }
 

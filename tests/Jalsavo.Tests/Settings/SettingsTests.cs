@@ -59,6 +59,7 @@ public sealed class SettingsTests : IDisposable
 
         viewModel.CompanyNameDraft = "Acme Trading";
         viewModel.RenameCompanyCommand.Execute(null);
+        Assert.Equal("Acme Trading", viewModel.InvoiceTemplateDesignerPreview!.CompanyName);
         viewModel.CloseCompanyCommand.Execute(null);
 
         Assert.Equal("Acme Trading", viewModel.CompanyFiles.Single().Name);
