@@ -7,13 +7,17 @@ using Jalsavo.Application.DocumentRendering;
 namespace Jalsavo.App.ViewModels;
 
 /// <summary>
-/// Settings: the company logo and the invoice template designer, whose preview renders each
-/// scenario through the invoice document renderer. The company name is saved by RenameCompany.
+/// Settings: the company profile saved to the company file header, the company logo and the
+/// invoice template designer, whose preview renders each scenario through the invoice document
+/// renderer.
 /// </summary>
 public partial class MainWindowViewModel
 {
     private SettingsWorkspaceViewModel? _settingsWorkspace;
 
+    [ObservableProperty] private string _companyCountryRegionDraft = string.Empty;
+    [ObservableProperty] private string _companyBaseCurrencyDraft = string.Empty;
+    [ObservableProperty] private string _companyFinancialYearStartDraft = string.Empty;
     [ObservableProperty] private string _companyLogoPath = string.Empty;
     [ObservableProperty] private InvoiceTemplateOptionViewModel? _selectedInvoiceTemplate;
     [ObservableProperty] private string _invoiceTemplateAccentColor = string.Empty;
@@ -38,6 +42,47 @@ public partial class MainWindowViewModel
         SelectedInvoiceTemplatePreviewScenario ??= InvoiceTemplatePreviewScenarioOptions[0];
         SelectedInvoiceTemplate ??= InvoiceTemplateOptions[0];
         return new SettingsWorkspaceViewModel(this);
+    }
+
+    /// <summary>
+    /// Fills the profile editor from the open company's header.
+    /// </summary>
+    internal void LoadCompanyProfileDraft()
+    {
+        if (_companyFileDatabase is null)
+        {
+            return;
+        }
+
+        var header = _companyFileDatabase.GetHeader();
+        CompanyNameDraft = header.CompanyName;
+        CompanyCountryRegionDraft = header.CountryRegion;
+        CompanyBaseCurrencyDraft = header.BaseCurrency;
+        CompanyFinancialYearStartDraft = header.FinancialYearStartMonth.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Writes country, currency and financial year start to the header under the file's own slug,
+    /// then the name through RenameCompany. Blank or out-of-range values keep the stored ones.
+    /// </summary>
+    [RelayCommand]
+    private void SaveCompanyProfile()
+    {
+        if (_companyFileDatabase is null)
+        {
+            return;
+        }
+
+        var header = _companyFileDatabase.GetHeader();
+        _companyFileDatabase.OpenOrCreate(
+            header.CompanyName,
+            header.CompanySlug,
+            SafeText(CompanyCountryRegionDraft, header.CountryRegion).Trim(),
+            SafeText(CompanyBaseCurrencyDraft, header.BaseCurrency).Trim().ToUpperInvariant(),
+            int.TryParse(CompanyFinancialYearStartDraft, out var month) && month is >= 1 and <= 12 ? month : header.FinancialYearStartMonth,
+            header.TaxModeRegion);
+        RenameCompany();
+        LoadCompanyProfileDraft();
     }
 
     [RelayCommand]

@@ -21,10 +21,10 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
         {
             if (e.PropertyName is nameof(MainWindowViewModel.CurrentSection))
             {
-                // The company page edits the open company's name, starting from the stored one.
+                // The company page edits the open company's profile, starting from the stored one.
                 if (IsCompanyPage)
                 {
-                    _shell.CompanyNameDraft = _shell.CompanyFileName;
+                    _shell.LoadCompanyProfileDraft();
                 }
 
                 OnPropertyChanged(string.Empty);

@@ -53,15 +53,20 @@ public sealed class SettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J19_ACompanyNameSavedInSettingsShowsOnTheRecentListAndAfterReopening()
+    public async Task J19_AProfileSavedInSettingsReachesTheHeaderTheRecentListAndTheReopenedCompany()
     {
         var (viewModel, _) = await OpenSettings();
 
         viewModel.CompanyNameDraft = "Acme Trading";
-        viewModel.RenameCompanyCommand.Execute(null);
+        viewModel.CompanyCountryRegionDraft = "NZ";
+        viewModel.CompanyBaseCurrencyDraft = "nzd";
+        viewModel.CompanyFinancialYearStartDraft = "13";
+        viewModel.SaveCompanyProfileCommand.Execute(null);
         Assert.Equal("Acme Trading", viewModel.InvoiceTemplateDesignerPreview!.CompanyName);
         viewModel.CloseCompanyCommand.Execute(null);
 
+        var header = LocalCompanyFileDatabase.ValidateCompanyFile(Path.Combine(_folder, "acme.jalsavo")).Header!;
+        Assert.Equal(("Acme Trading", "NZ", "NZD", 7), (header.CompanyName, header.CountryRegion, header.BaseCurrency, header.FinancialYearStartMonth));
         Assert.Equal("Acme Trading", viewModel.CompanyFiles.Single().Name);
         viewModel.SelectedCompanyFile = viewModel.CompanyFiles.Single();
         viewModel.OpenSelectedCompanyFileCommand.Execute(null);
