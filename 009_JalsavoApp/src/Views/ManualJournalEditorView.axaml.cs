@@ -6,7 +6,7 @@ public partial class ManualJournalEditorView : UserControl
 {
     public ManualJournalEditorView()
     {
-        // Loads the paired XAML; compiled bindings expect a ManualJournalEditorViewModel
+        // Loads the paired XAML; compiled bindings expect the LedgerWorkspaceViewModel
         // DataContext.
         InitializeComponent();
     }
