@@ -185,8 +185,8 @@ public partial class MainWindowViewModel
         var debits = lines.Sum(line => line.Debit);
         var credits = lines.Sum(line => line.Credit);
         string? problem =
-            lines.Count(line => line.SignedAmount != 0m) < 2 ? "Manual journal must have at least two balanced lines."
-            : lines.Any(line => line.SignedAmount != 0m && line.SelectedAccount is null) ? "Every journal line needs an account."
+            lines.Count(line => line.Debit != 0m || line.Credit != 0m) < 2 ? "Manual journal must have at least two balanced lines."
+            : lines.Any(line => (line.Debit != 0m || line.Credit != 0m) && line.SelectedAccount is null) ? "Every journal line needs an account."
             : lines.Any(line => line.Debit != 0m && line.Credit != 0m) ? "A journal line takes a debit or a credit, not both."
             : debits != credits ? $"Journal does not balance: debits {MoneyDisplay(debits)}, credits {MoneyDisplay(credits)}."
             : null;
