@@ -91,7 +91,7 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
                 "All accounts",
                 "All Accounts",
                 $"{CountUnreconciled(allRows):N0} unreconciled",
-                MainWindowViewModel.MoneyDisplay(allRows.Sum(row => MainWindowViewModel.ParseMoneyText(row.Amount))),
+                MainWindowViewModel.BankingBalanceDisplay(allRows),
                 $"{allRows.Count:N0}",
                 "transactions",
                 string.Empty,
@@ -594,10 +594,11 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
     /// <summary>
     /// These are substring tests, not equality tests. "Matched" in the local status is treated the
     /// same as "Reconciled", so a locally matched row leaves the unreconciled view before the
-    /// source reconciles it.
+    /// source reconciles it; "Unmatched" is not a match.
     /// </summary>
     internal static bool IsBankingReconciledRow(WorkItemRowViewModel row)
         => row.Status.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
            || row.LocalOperationalStatus.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
-           || row.LocalOperationalStatus.Contains("Matched", StringComparison.OrdinalIgnoreCase);
+           || (row.LocalOperationalStatus.Contains("Matched", StringComparison.OrdinalIgnoreCase)
+               && !row.LocalOperationalStatus.Contains("Unmatched", StringComparison.OrdinalIgnoreCase));
 }

@@ -206,3 +206,42 @@ public partial class MainWindowViewModel
         ledger.JournalVariance = MoneyDisplay(debits - credits);
     }
 }
+
+/// <summary>
+/// The banking workbench: the transaction queue of the Banking module.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    private BankingWorkspaceViewModel? _bankingWorkspace;
+
+    public BankingWorkspaceViewModel BankingWorkspace
+    {
+        get
+        {
+            if (_bankingWorkspace is null)
+            {
+                _bankingWorkspace = new BankingWorkspaceViewModel(this);
+                PropertyChanged += (_, args) =>
+                {
+                    if (args.PropertyName is nameof(CurrentSection) or nameof(CurrentWorkItemPage) or nameof(SearchText) or nameof(SelectedReferenceDetailRow))
+                    {
+                        _bankingWorkspace.NotifyWorkbenchChanged();
+                    }
+                };
+            }
+
+            return _bankingWorkspace;
+        }
+    }
+
+    public bool IsBankingWorkbenchVisible =>
+        CurrentSection is { ModuleName: "Banking", ListHarness: ListHarnessKind.WorkQueueList };
+
+    internal static string BankingBalanceDisplay(IEnumerable<WorkItemRowViewModel> rows) =>
+        MoneyDisplay(rows.Sum(row => ParseMoneyText(row.Amount)));
+
+    /// <summary>
+    /// Opens a queue row in the workbench's own detail pane rather than the reference modal.
+    /// </summary>
+    internal void SelectOperationalQueueRowInline(WorkItemRowViewModel row) => SelectedReferenceDetailRow = row;
+}
