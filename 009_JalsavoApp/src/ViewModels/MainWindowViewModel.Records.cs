@@ -386,6 +386,30 @@ public partial class MainWindowViewModel
         ProjectEditorStatus = $"Saved project {name}.";
     }
 
+    [RelayCommand]
+    private void OpenReferenceDetail(WorkItemRowViewModel? row)
+    {
+        if (row is null)
+        {
+            return;
+        }
+
+        IsContactDetailModalOpen = false;
+        IsItemDetailModalOpen = false;
+        SelectedReferenceDetailRow = row;
+        IsReferenceDetailModalOpen = true;
+        NotifyReferenceDetailModalChanged();
+    }
+
+    [RelayCommand]
+    private void CloseReferenceDetail() => IsReferenceDetailModalOpen = false;
+
+    internal void NotifyReferenceDetailModalChanged()
+    {
+        OnPropertyChanged(nameof(SelectedReferenceDetailRow));
+        OnPropertyChanged(nameof(CurrentSection));
+    }
+
     private GardeVoImportResult? RecordsImport()
     {
         if (_companyFileDatabase is not { } database)
