@@ -379,7 +379,7 @@ public partial class MainWindowViewModel
         database.SaveOperationalOverlay(new LocalOperationalOverlayRecord(
             Guid.NewGuid(), _accountingClient.OrganisationId, ProjectOverlayEntityType, reference, reference, "LocalProject",
             now, _accountingClient.ActorUserId, now, _accountingClient.ActorUserId, 1, "Saved", "Valid", "None", "NotMapped",
-            null, null, null, null, JsonSerializer.Serialize(payload)));
+            string.Empty, "Jalsavo", ProjectOverlayEntityType, "1", JsonSerializer.Serialize(payload)));
         var name = payload["name"];
         IsProjectEditMode = false;
         AddLocalProjectRows();

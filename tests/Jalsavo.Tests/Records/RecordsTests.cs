@@ -1,0 +1,159 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Records;
+
+public sealed class RecordsTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-records-").FullName;
+
+    public RecordsTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    private string Demo => Path.Combine(_folder, "demo.jalsavo");
+
+    private MainWindowViewModel OpenDemo()
+    {
+        var viewModel = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Demo);
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        return viewModel;
+    }
+
+    [AvaloniaFact]
+    public void J12_ContactsBrowseByPresetAndTabAndOpenADetail()
+    {
+        var viewModel = OpenDemo();
+        var contacts = viewModel.ContactWorkspace;
+        new Window { Content = new ContactWorkspaceView { DataContext = contacts } }.Show();
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+        Assert.True(contacts.IsVisible);
+        var all = viewModel.GetSectionRows("Contacts:All Contacts").Count;
+
+        contacts.SelectFilterCommand.Execute("Suppliers");
+        Assert.Equal("Contacts:Suppliers", viewModel.CurrentSectionKey);
+        Assert.InRange(viewModel.GetSectionRows(viewModel.CurrentSectionKey).Count, 1, all - 1);
+        contacts.SelectFilterCommand.Execute("Archived");
+        Assert.Equal("Contacts:Archived Contacts", viewModel.CurrentSectionKey);
+
+        contacts.SelectTabCommand.Execute(contacts.Tabs.Single(tab => tab.Name == "Addresses"));
+        Assert.True(contacts.IsAddressesVisible);
+        Assert.False(contacts.IsSummaryVisible);
+
+        contacts.SelectFilterCommand.Execute("All contacts");
+        var row = viewModel.CurrentSectionPageRows[0];
+        viewModel.OpenContactCommand.Execute(row);
+        Assert.True(viewModel.IsContactDetailModalOpen);
+        Assert.Equal(row.Name, viewModel.ContactOverlayDisplayName);
+        Assert.NotNull(viewModel.SelectedContactSourceDocument);
+    }
+
+    [AvaloniaFact]
+    public void J12_ALocalContactIsCreatedUpdatedAndKeptWithItsAuditEvents()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+
+        viewModel.NewContactCommand.Execute(null);
+        viewModel.SaveContactCommand.Execute(null);
+        Assert.Equal("Contact display name is required.", viewModel.ContactValidationStatus);
+
+        viewModel.ContactOverlayDisplayName = "Ann Lee";
+        viewModel.ContactOverlayEmail = "ann@example.test";
+        viewModel.SaveContactCommand.Execute(null);
+        var row = viewModel.GetSectionRows("Contacts:All Contacts").Single(item => item.Name == "Ann Lee");
+        viewModel.OpenContactCommand.Execute(row);
+        viewModel.EditContactCommand.Execute(null);
+        viewModel.ContactOverlayDisplayName = "Ann Smith";
+        viewModel.SaveContactCommand.Execute(null);
+
+        viewModel.CloseCompanyCommand.Execute(null);
+        Assert.True(viewModel.OpenCompanyFileAtPath(Demo, true));
+        viewModel.SetCurrentSection("Contacts:Customers");
+        row = Assert.Single(viewModel.GetSectionRows("Contacts:Customers"), item => item.Name == "Ann Smith");
+        viewModel.OpenContactCommand.Execute(row);
+        Assert.Equal("ann@example.test", viewModel.ContactOverlayEmail);
+        Assert.Equal(["ContactUpdated", "ContactCreated"], viewModel.ContactActivityRows.Select(item => item.Category));
+    }
+
+    [AvaloniaFact]
+    public void J13_ItemsFilterOpenATransactionAndKeepAnEdit()
+    {
+        var viewModel = OpenDemo();
+        var items = viewModel.ItemWorkspace;
+        new Window { Content = new ItemWorkspaceView { DataContext = items } }.Show();
+        viewModel.SetCurrentSection("Items:Products & Services");
+        Assert.True(items.IsVisible);
+        var all = viewModel.GetSectionRows(viewModel.CurrentSectionKey).ToList();
+
+        items.ScopeFilter = "Bought items";
+        Assert.All(items.PageRows, row => Assert.Equal("Yes", row.LocalOperationalStatus));
+        Assert.True(viewModel.GetSectionRows(viewModel.CurrentSectionKey).Count < all.Count);
+        items.ScopeFilter = "All items";
+        Assert.Equal(all.Count, viewModel.GetSectionRows(viewModel.CurrentSectionKey).Count);
+
+        var used = all.First(row => { viewModel.OpenItemCommand.Execute(row); return viewModel.ItemActivityRows.Count > 0; });
+        new Window { Content = new ItemDetailWorkspaceView { DataContext = viewModel } }.Show();
+        Assert.True(viewModel.IsItemDetailModalOpen);
+        viewModel.ItemOverlayName = "Renamed item";
+        viewModel.SaveItemCommand.Execute(null);
+        var usage = viewModel.ItemActivityRows[0];
+        viewModel.OpenTransactionCommand.Execute(usage);
+        Assert.False(viewModel.IsItemDetailModalOpen);
+        Assert.Equal(usage.SourceReference, viewModel.SelectedWorkItemRow?.Reference);
+
+        viewModel.OpenItemCommand.Execute(used);
+        Assert.Equal("Renamed item", viewModel.ItemOverlayName);
+    }
+
+    [AvaloniaFact]
+    public void J14_ProjectsAreCreatedAndFixedAssetsSearchAndPage()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Projects:Projects");
+        Assert.True(viewModel.ProjectWorkspace.IsVisible);
+        viewModel.IsProjectEditMode = true;
+        viewModel.SaveProjectCommand.Execute(null);
+        Assert.Equal("Enter a project name.", viewModel.ProjectEditorStatus);
+        viewModel.ProjectEditName = "Office fit-out";
+        viewModel.ProjectEditCustomer = "Ann Lee";
+        viewModel.SaveProjectCommand.Execute(null);
+        Assert.Contains(viewModel.ProjectWorkspace.PageRows, row => row.Name == "Office fit-out");
+
+        viewModel.SetCurrentSection("Fixed Assets:Asset Register");
+        var assets = viewModel.FixedAssetWorkspace;
+        Assert.True(assets.IsVisible);
+        var first = assets.PageRows[0];
+        assets.SearchText = first.Name;
+        Assert.Contains(first, assets.PageRows);
+        assets.SearchText = string.Empty;
+        if (assets.CanNextPage)
+        {
+            assets.NextPageCommand.Execute(null);
+            Assert.DoesNotContain(first, assets.PageRows);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AReferenceDetailOpensAndCloses()
+    {
+        var viewModel = OpenDemo();
+        new Window { Content = new ReferenceDetailWorkspaceView { DataContext = viewModel } }.Show();
+        viewModel.SetCurrentSection("Ledger");
+        var row = viewModel.CurrentSectionPageRows[0];
+
+        viewModel.OpenReferenceDetailCommand.Execute(row);
+        Assert.True(viewModel.IsReferenceDetailModalOpen);
+        Assert.Same(row, viewModel.SelectedReferenceDetailRow);
+        viewModel.CloseReferenceDetailCommand.Execute(null);
+        Assert.False(viewModel.IsReferenceDetailModalOpen);
+    }
+}
