@@ -134,12 +134,9 @@ public sealed class RecordsTests : IDisposable
         var first = assets.PageRows[0];
         assets.SearchText = first.Name;
         Assert.Contains(first, assets.PageRows);
-        assets.SearchText = string.Empty;
-        if (assets.CanNextPage)
-        {
-            assets.NextPageCommand.Execute(null);
-            Assert.DoesNotContain(first, assets.PageRows);
-        }
+        assets.SearchText = "no such asset";
+        Assert.Empty(assets.PageRows);
+        Assert.Equal("Page 1 of 1", assets.PageContext);
     }
 
     [AvaloniaFact]
