@@ -509,7 +509,7 @@ internal static class PayrollEmployeeDetailHydrator
         return true;
     }
 
-    private static string ExtractRawXml(string payloadJson)
+    internal static string ExtractRawXml(string payloadJson)
     {
         if (string.IsNullOrWhiteSpace(payloadJson)) return string.Empty;
         try
