@@ -46,7 +46,7 @@ public partial class MainWindowViewModel
         () => _sections,
         () => SelectedReferenceDetailRow,
         row => SelectedReferenceDetailRow = row,
-        row => SelectedWorkItemRow = row,
+        SelectPayrollWorkItemRow,
         status => DraftWorkflowStatus = status,
         RefreshLocalAccountingActivityFeedRecords,
         RefreshCurrentSectionPage,
@@ -63,6 +63,17 @@ public partial class MainWindowViewModel
         status => DraftWorkflowStatus = status,
         ShowInvoiceActionNotice,
         RefreshPayrollSensitiveMetrics);
+
+    /// <summary>
+    /// Choosing a work item clears the reference-detail row, so the payroll row just replaced stays
+    /// the one under review.
+    /// </summary>
+    private void SelectPayrollWorkItemRow(WorkItemRowViewModel? row)
+    {
+        var selected = SelectedReferenceDetailRow;
+        SelectedWorkItemRow = row;
+        SelectedReferenceDetailRow = selected;
+    }
 
     public DetailMetricViewModel CreatePayrollSensitiveMetric(string label, string maskedValue, string fieldClass, string sensitiveValue, string fieldName = null) =>
         PayrollReveals.CreateMetric(label, maskedValue, fieldClass, sensitiveValue, fieldName);

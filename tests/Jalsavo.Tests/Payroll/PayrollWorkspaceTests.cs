@@ -1,0 +1,158 @@
+using Avalonia.Headless.XUnit;
+using Jalsavo.App.ViewModels;
+using Jalsavo.Application;
+using Jalsavo.Persistence.Sqlite;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Payroll;
+
+public sealed class PayrollWorkspaceTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-payroll-").FullName;
+
+    public PayrollWorkspaceTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    private MainWindowViewModel OpenDemo(string section)
+    {
+        var viewModel = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        viewModel.SetCurrentSection(section);
+        return viewModel;
+    }
+
+    private static WorkItemRowViewModel OpenFirstRow(MainWindowViewModel viewModel)
+    {
+        var row = viewModel.Payroll.RegisterPageRows[0];
+        viewModel.OpenPayrollReferenceCommand.Execute(row);
+        return row;
+    }
+
+    private IReadOnlyList<LocalPayrollEmployeeOverlayRecord> SavedOverlays()
+    {
+        using var database = new LocalCompanyFileDatabase(Path.Combine(_folder, "demo.jalsavo"));
+        return database.LoadPayrollEmployeeOverlays(JalsavoDemoSeed.OrganisationId.Value);
+    }
+
+    [AvaloniaFact]
+    public void J17_TheRegisterListsSearchesAndPagesEmployees()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+
+        Assert.True(payroll.IsRegisterVisible);
+        Assert.NotEmpty(payroll.RegisterPageRows);
+        var name = payroll.RegisterPageRows[0].Name;
+        payroll.RegisterSearchText = name;
+        Assert.All(payroll.RegisterPageRows, row => Assert.True(MainWindowViewModel.RowMatchesSearchText(row, name)));
+        payroll.RegisterSearchText = "no employee has this name";
+        Assert.Empty(payroll.RegisterPageRows);
+        payroll.RegisterSearchText = string.Empty;
+        if (payroll.CanNextRegisterPage)
+        {
+            var first = payroll.RegisterPageRows[0];
+            payroll.NextRegisterPageCommand.Execute(null);
+            Assert.NotEqual(first, payroll.RegisterPageRows[0]);
+        }
+    }
+
+    [AvaloniaFact]
+    public void J17_AnEmployeeOpensIsEditedValidatedSavedAndStillThereAfterReopening()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+        var row = OpenFirstRow(viewModel);
+        Assert.True(payroll.IsPayrollEmployeeDetailModalOpen);
+        Assert.Equal(row.Name, payroll.PayrollEmployeeDisplayName);
+
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        Assert.True(payroll.IsPayrollEmployeeEditMode);
+        payroll.PayrollEmployeeNumber = "E-100";
+        payroll.PayrollEmployeeEmail = "not-an-address";
+        payroll.SavePayrollEmployeeChangesCommand.Execute(null);
+        Assert.Equal("Enter a valid employee email address.", payroll.PayrollEmployeeValidationStatus);
+        Assert.True(payroll.IsPayrollEmployeeEditMode);
+        payroll.PayrollEmployeeEmail = "staff@example.com";
+        payroll.PayrollEmployeeDepartment = "Warehouse";
+        payroll.ValidatePayrollEmployeeCommand.Execute(null);
+        Assert.Equal("Payroll employee fields validated.", payroll.PayrollEmployeeValidationStatus);
+        payroll.SavePayrollEmployeeChangesCommand.Execute(null);
+        Assert.False(payroll.IsPayrollEmployeeEditMode);
+        Assert.Equal("Locally modified", viewModel.SelectedReferenceDetailRow.LocalOperationalStatus);
+        payroll.ClosePayrollEmployeeDetailModalCommand.Execute(null);
+
+        SqliteConnection.ClearAllPools();
+        var reopened = OpenDemo("Payroll:Employees");
+        reopened.OpenPayrollReferenceCommand.Execute(reopened.GetSectionRows("Payroll:Employees").Single(item => item.Reference == row.Reference));
+        Assert.Equal("Warehouse", reopened.Payroll.PayrollEmployeeDepartment);
+        Assert.Equal("staff@example.com", reopened.Payroll.PayrollEmployeeEmail);
+        Assert.True(reopened.HasPayrollEmployeeOverlay(row.Reference));
+    }
+
+    [AvaloniaFact]
+    public void J17_ANoteAndReviewAreSavedAndADiscardRestoresTheImportedFields()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+        var row = OpenFirstRow(viewModel);
+
+        payroll.PayrollEmployeeNoteText = "Check leave balance";
+        payroll.AddPayrollEmployeeNoteCommand.Execute(null);
+        payroll.MarkPayrollEmployeeReviewedCommand.Execute(null);
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        payroll.PayrollEmployeeDepartment = "Sales floor";
+        payroll.SavePayrollEmployeeChangesCommand.Execute(null);
+        payroll.DiscardPayrollEmployeeChangesCommand.Execute(null);
+
+        var saved = SavedOverlays();
+        Assert.Contains(saved, overlay => overlay.OverlayType == "note" && overlay.PayloadJson.Contains("Check leave balance"));
+        Assert.Contains(saved, overlay => overlay.OverlayType == "reviewState");
+        Assert.Contains(saved, overlay => overlay.OverlayType == "editableFields" && overlay.Status == "Discarded");
+        Assert.NotEqual("Sales floor", payroll.PayrollEmployeeDepartment);
+        Assert.Equal(row.Reference, viewModel.SelectedReferenceDetailRow.Reference);
+    }
+
+    [AvaloniaFact]
+    public void J17_RevealingAMaskedValueIsAuditedAndTheEmployeeJumpsToPayslipsAndPayRuns()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+        var row = OpenFirstRow(viewModel);
+        var metric = viewModel.CreatePayrollSensitiveMetric("Account number", "Masked", "BankPayment", "062-000 12345678");
+
+        viewModel.RevealPayrollSensitiveMetricCommand.Execute(metric);
+
+        var reveal = Assert.Single(viewModel.PayrollSensitiveRevealEvents);
+        Assert.Equal(row.Reference, reveal.Reference);
+        Assert.Equal("062-000 12345678", viewModel.CreatePayrollSensitiveMetric("Account number", "Masked", "BankPayment", "062-000 12345678").DisplayValue);
+        using (var database = new LocalCompanyFileDatabase(Path.Combine(_folder, "demo.jalsavo")))
+        {
+            Assert.Single(database.LoadPayrollAuditEvents(JalsavoDemoSeed.OrganisationId.Value));
+        }
+
+        payroll.ViewPayrollEmployeePayslipsCommand.Execute(null);
+        Assert.Equal("Payroll:Payslips", viewModel.CurrentSectionKey);
+        Assert.False(payroll.IsPayrollEmployeeDetailModalOpen);
+        payroll.ViewPayrollEmployeePayRunsCommand.Execute(null);
+        Assert.Equal("Payroll:Pay Runs", viewModel.CurrentSectionKey);
+    }
+
+    [AvaloniaFact]
+    public void J17_AReferenceOpensItsDetail()
+    {
+        var viewModel = OpenDemo("Payroll:Pay Runs");
+
+        var row = OpenFirstRow(viewModel);
+
+        Assert.True(viewModel.IsReferenceDetailModalOpen);
+        Assert.Equal(row, viewModel.SelectedReferenceDetailRow);
+        Assert.NotEmpty(viewModel.CurrentSection!.DetailMetrics);
+        Assert.False(viewModel.Payroll.IsPayrollEmployeeDetailModalOpen);
+    }
+}
