@@ -22,7 +22,7 @@ public partial class MainWindowViewModel
     private PayrollSensitiveRevealCoordinator? _payrollRevealCoordinator;
     private PayrollReferenceSelectionCoordinator? _payrollSelectionCoordinator;
 
-    public PayrollWorkspaceViewModel Payroll => _payroll ??= new PayrollWorkspaceViewModel(this);
+    public PayrollWorkspaceViewModel Payroll => _payroll ??= CreatePayrollWorkspace();
 
     public ObservableCollection<WorkItemRowViewModel> ContactActivityRows { get; } = [];
 
@@ -63,6 +63,22 @@ public partial class MainWindowViewModel
         status => DraftWorkflowStatus = status,
         ShowInvoiceActionNotice,
         RefreshPayrollSensitiveMetrics);
+
+    /// <summary>
+    /// The register's page summary and paging state follow the shell's work-item page.
+    /// </summary>
+    private PayrollWorkspaceViewModel CreatePayrollWorkspace()
+    {
+        var payroll = new PayrollWorkspaceViewModel(this);
+        PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(WorkItemPageSummary) && CurrentSection is not null)
+            {
+                payroll.NotifyRegisterChanged();
+            }
+        };
+        return payroll;
+    }
 
     /// <summary>
     /// Choosing a work item clears the reference-detail row, so the payroll row just replaced stays

@@ -29,6 +29,18 @@ public partial class PayrollRegisterWorkspaceView : UserControl
 			_viewModel.PropertyChanged += OnViewModelPropertyChanged;
 	}
 
+	private void OnPayrollRecordDoubleTapped(object? sender, TappedEventArgs e) => OpenSelectedRecord();
+
+	private void OnPayrollRecordKeyDown(object? sender, KeyEventArgs e)
+	{
+		if (e.Key == Key.Enter)
+		{
+			OpenSelectedRecord();
+		}
+	}
+
+	private void OpenSelectedRecord() => _viewModel?.Shell.OpenPayrollReferenceCommand.Execute(_viewModel.RegisterSelectedRow);
+
 	private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
 	{
 		// Acts only when the detail dialog flag turns false; opening it changes nothing here.

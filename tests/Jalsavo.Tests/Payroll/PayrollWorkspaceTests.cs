@@ -1,5 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
 using Jalsavo.Application;
 using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
@@ -154,5 +157,20 @@ public sealed class PayrollWorkspaceTests : IDisposable
         Assert.Equal(row, viewModel.SelectedReferenceDetailRow);
         Assert.NotEmpty(viewModel.CurrentSection!.DetailMetrics);
         Assert.False(viewModel.Payroll.IsPayrollEmployeeDetailModalOpen);
+    }
+
+    [AvaloniaFact]
+    public void J17_ThePayrollViewsShowTheRegisterAndTheEmployee()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var window = new Window { Content = new PayrollWorkspaceView { DataContext = viewModel.Payroll } };
+        window.Show();
+        var list = window.GetVisualDescendants().OfType<ListBox>().Single(box => box.Name == "PayrollRecordListBox");
+        Assert.Equal(viewModel.Payroll.RegisterPageRows.Count, list.ItemCount);
+
+        OpenFirstRow(viewModel);
+        window.UpdateLayout();
+
+        Assert.True(window.GetVisualDescendants().OfType<PayrollEmployeeDetailView>().Single().IsEffectivelyVisible);
     }
 }
