@@ -173,4 +173,26 @@ public sealed class PayrollWorkspaceTests : IDisposable
 
         Assert.True(window.GetVisualDescendants().OfType<PayrollEmployeeDetailView>().Single().IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public void J17_EmployeesComeFromTheCompanyFilesPayrollSnapshots()
+    {
+        var path = Path.Combine(_folder, "payroll.jalsavo");
+        using (var database = new LocalCompanyFileDatabase(path))
+        {
+            database.OpenOrCreate("Pay Co", "pay-co");
+            var rawXml = "<XeroPayrollEmployee><EmployeeId>e7</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status></XeroPayrollEmployee>";
+            var payload = System.Text.Json.JsonSerializer.Serialize(new { SectionName = "PayrollEmployees", SourceKey = "e7", RawXml = rawXml });
+            database.UpsertEntitySnapshot(new(Guid.NewGuid(), "pay-co", "XeroPayrollEmployee", "e7", "GardeVo/Xero", "e7",
+                null, DateTime.UtcNow, DateTime.UtcNow, null, "hash-e7", payload, null, null, null));
+        }
+
+        var viewModel = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        Assert.True(viewModel.OpenCompanyFileAtPath(path, false));
+        viewModel.SetCurrentSection("Payroll:Employees");
+        var row = Assert.Single(viewModel.Payroll.RegisterPageRows);
+        Assert.Equal("Zoe Young", row.Name);
+        viewModel.OpenPayrollReferenceCommand.Execute(row);
+        Assert.Equal("zoe@example.test", viewModel.Payroll.PayrollEmployeeEmail);
+    }
 }
