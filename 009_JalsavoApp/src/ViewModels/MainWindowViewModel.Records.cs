@@ -134,6 +134,11 @@ public partial class MainWindowViewModel
 
         _contactWorkspace?.NotifyChanged();
         _itemWorkspace?.NotifyVisibilityChanged();
+        if (value is not null)
+        {
+            Payroll.NotifyListLayoutChanged();
+            Payroll.NotifyRegisterChanged();
+        }
     }
 
     [RelayCommand]
@@ -403,12 +408,6 @@ public partial class MainWindowViewModel
 
     [RelayCommand]
     private void CloseReferenceDetail() => IsReferenceDetailModalOpen = false;
-
-    internal void NotifyReferenceDetailModalChanged()
-    {
-        OnPropertyChanged(nameof(SelectedReferenceDetailRow));
-        OnPropertyChanged(nameof(CurrentSection));
-    }
 
     private GardeVoImportResult? RecordsImport()
     {
