@@ -429,7 +429,14 @@ public partial class MainWindowViewModel
         var result = batch is null
             ? EmptyImportResult(header.CompanyName)
             : DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
-        return DemoAccountingWorkspace.BuildSections(result);
+        var sections = DemoAccountingWorkspace.BuildSections(result);
+        if (header.SourceDialect == JalsavoSourceDialect.QuickBooksOnline)
+        {
+            WorkspaceRouteFactory.EnsureSections(sections);
+            QboWorkspaceProjectionApplicator.Apply(sections, new QboEvidencePersistenceImporter().LoadAcceptedProjection(database));
+        }
+
+        return sections;
     }
 
     private static Jalsavo.Import.GardeVo.GardeVoImportResult EmptyImportResult(string companyName) =>
