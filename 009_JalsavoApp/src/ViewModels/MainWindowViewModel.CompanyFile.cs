@@ -119,6 +119,7 @@ public partial class MainWindowViewModel
         DraftRows.Clear();
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
+        LoadPayrollCompanyState(database);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
         IsDemoCompanyOpen = isDemoCompany;

@@ -195,12 +195,4 @@ public partial class MainWindowViewModel
         OnPropertyChanged(nameof(LastPayrollSensitiveRevealSummary));
         NotifyPayrollEmployeeDetailChanged();
     }
-
-    partial void OnIsCompanyOpenChanged(bool value)
-    {
-        if (value && _companyFileDatabase is { } database)
-        {
-            LoadPayrollCompanyState(database);
-        }
-    }
 }

@@ -195,6 +195,12 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void RunPrimaryAction()
     {
+        if (CurrentSection?.ModuleName == "Ledger")
+        {
+            NewJournalDraft();
+            return;
+        }
+
         if (CurrentSection is { } section && section.IsPrimaryActionEnabled)
         {
             WorkItemWorkflowGuidance = section.PrimaryActionLabel + ": " + section.SurfaceStatus;
