@@ -1,0 +1,47 @@
+using System.IO.Compression;
+using Jalsavo.App.Services;
+using Jalsavo.Import.Qbo;
+using Jalsavo.Persistence.Sqlite;
+
+namespace Jalsavo.Tests.Import;
+
+public sealed class QboDownloadedWindowTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("jalsavo-qbo-download-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public async Task ADownloadedWindowZipLandsAndAnUnsafeEntryIsRefused()
+    {
+        var window = QboEvidenceWindowTests.WriteWindow(_root, agedReceivablesTotal: "100.00");
+        var zip = Path.Combine(_root, "window.zip");
+        ZipFile.CreateFromDirectory(window, zip);
+        var companyPath = Path.Combine(_root, "qbo.jalsavo");
+        new LocalCompanyFileDatabase(companyPath).OpenOrCreate("Qbo Co", "qbo-co");
+
+        await new QboDownloadedEvidenceImportService().ImportAsync(companyPath, zip);
+
+        Assert.Equal("realm-1", new LocalCompanyFileDatabase(companyPath).GetAcceptedQboSourceIdentity()?.RealmId);
+        var unsafeZip = Path.Combine(_root, "unsafe.zip");
+        using (var archive = ZipFile.Open(unsafeZip, ZipArchiveMode.Create))
+        {
+            using var writer = new StreamWriter(archive.CreateEntry("../escaped.json").Open());
+            writer.Write("{}");
+        }
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => new QboDownloadedEvidenceImportService().ImportAsync(companyPath, unsafeZip));
+    }
+
+    [Fact]
+    public async Task ARunPackageThatNoLongerMatchesItsHashIsRefused()
+    {
+        var window = QboEvidenceWindowTests.WriteWindow(_root, agedReceivablesTotal: "100.00");
+        var package = Directory.GetFiles(window, "*.zip").Single();
+        await File.AppendAllTextAsync(package, "tampered");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new QboEvidenceWindowReader().ReadAsync(window));
+
+        Assert.Contains("QBO run package", error.Message);
+    }
+}
