@@ -64,7 +64,7 @@ public partial class SyncWorkspaceView : UserControl
 			WorkspaceContent.DataContext = null;
 			_companyPath = null;
 		}
-		IsVisible = shell.IsCompanyOpen && shell.CurrentSection.ModuleName == "Sync";
+		IsVisible = shell.IsCompanyOpen && shell.CurrentSection?.ModuleName == "Sync";
 		if (!IsVisible) return;
 		if (_workspace is null)
 		{
