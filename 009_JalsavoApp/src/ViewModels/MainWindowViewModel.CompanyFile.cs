@@ -7,6 +7,7 @@ using Jalsavo.App.Services;
 using Jalsavo.Application;
 using Jalsavo.Application.Accounting;
 using Jalsavo.Domain.Integration;
+using Jalsavo.Domain.Identity;
 using Jalsavo.Domain.Organisations;
 using Jalsavo.Domain.Security;
 using Jalsavo.Persistence.Sqlite;
@@ -107,11 +108,12 @@ public partial class MainWindowViewModel
         var database = new LocalCompanyFileDatabase(path);
         _companyFileDatabase?.Dispose();
         _companyFileDatabase = database;
-        var organisation = new Organisation(JalsavoDemoSeed.OrganisationId, header.CompanyName);
-        var membership = new OrganisationMembership(JalsavoDemoSeed.OrganisationId, JalsavoDemoSeed.UserId, header.LocalOwnerRole, OrganisationMembershipStatus.Active);
+        var organisationId = new OrganisationId(header.CompanyGuid);
+        var organisation = new Organisation(organisationId, header.CompanyName);
+        var membership = new OrganisationMembership(organisationId, JalsavoDemoSeed.UserId, header.LocalOwnerRole, OrganisationMembershipStatus.Active);
         _accountingClient = new LocalAccountingClient(
             new SqliteJalsavoStore(database.DatabasePath, organisation, membership),
-            JalsavoDemoSeed.OrganisationId.Value,
+            header.CompanyGuid,
             JalsavoDemoSeed.UserId.Value,
             header.CompanyName);
         _draftsById.Clear();

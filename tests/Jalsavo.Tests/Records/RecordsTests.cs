@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
+using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -82,6 +83,9 @@ public sealed class RecordsTests : IDisposable
         viewModel.OpenContactCommand.Execute(row);
         Assert.Equal("ann@example.test", viewModel.ContactOverlayEmail);
         Assert.Equal(["ContactUpdated", "ContactCreated"], viewModel.ContactActivityRows.Select(item => item.Category));
+        // Sync publishes the company's local contacts, found under the company file's own id.
+        var database = new LocalCompanyFileDatabase(Demo);
+        Assert.Contains(database.LoadLocalContactPublishingCandidates(database.GetHeader().CompanyGuid), item => item.DisplayName == "Ann Smith");
     }
 
     [AvaloniaFact]
