@@ -123,7 +123,7 @@ public partial class MainWindowViewModel
 
     private void InsertOrUpdateLocalOverlayWorkItem(DraftAccountingDocumentRecord draft, bool isDraft) =>
         InsertOrReplaceWorkItem(
-            CurrentSectionKey,
+            CurrentSection?.WorkspaceKey ?? CurrentSectionKey,
             new WorkItemRowViewModel(
                 SourceReferenceForDraft(draft),
                 draft.DocumentNumber,
@@ -196,7 +196,7 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void SyncInvoiceDraftPreviewFromState() => OnPropertyChanged(nameof(InvoiceDraftLines));
+    private void SyncInvoiceDraftPreviewFromState() => UpdateInvoiceDraftTotals();
 
     private void SyncInvoiceDatePickerDateFromText(string value) =>
         InvoiceDatePickerDate = TryParseReportDate(value, out var date) ? new DateTimeOffset(date) : InvoiceDatePickerDate;

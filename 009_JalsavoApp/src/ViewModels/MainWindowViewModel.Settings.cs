@@ -136,6 +136,19 @@ public partial class MainWindowViewModel
             LogoPath = CompanyLogoPath
         };
 
+    /// <summary>
+    /// The company as its documents name it: the profile's legal name, address, email and tax number.
+    /// </summary>
+    private RenderParty CompanyRenderParty()
+    {
+        var profile = CurrentCompanyDocumentProfile();
+        return new RenderParty(
+            profile.LegalName,
+            new[] { profile.AddressLine1, profile.AddressLine2, profile.CityRegionPostcode, profile.Country }.Where(line => !string.IsNullOrWhiteSpace(line)).ToArray(),
+            profile.Email,
+            profile.TaxNumber);
+    }
+
     internal void RefreshInvoiceTemplatePreview()
     {
         var scenario = InvoiceTemplatePreviewScenarios.BuiltIn.FirstOrDefault(item => item.ScenarioId == SelectedInvoiceTemplatePreviewScenario?.ScenarioId);
@@ -148,14 +161,7 @@ public partial class MainWindowViewModel
         {
             var settings = CurrentInvoiceTemplateSettings();
             var profile = CurrentCompanyDocumentProfile();
-            var model = scenario.Model with
-            {
-                Company = new RenderParty(
-                    profile.LegalName,
-                    new[] { profile.AddressLine1, profile.AddressLine2, profile.CityRegionPostcode, profile.Country }.Where(line => !string.IsNullOrWhiteSpace(line)).ToArray(),
-                    profile.Email,
-                    profile.TaxNumber)
-            };
+            var model = scenario.Model with { Company = CompanyRenderParty() };
             var template = InvoiceTemplateCatalog.ToLayoutTemplate(settings);
             var renderer = new InvoiceDocumentRenderer();
             InvoiceTemplatePreviewDocument = renderer.RenderHtml(model, template);

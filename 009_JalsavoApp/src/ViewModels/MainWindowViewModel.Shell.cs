@@ -201,6 +201,12 @@ public partial class MainWindowViewModel
             return;
         }
 
+        if (CurrentSection is { IsSalesInvoiceSurface: true } or { IsPurchaseBillSurface: true })
+        {
+            NewInvoiceDraft(CurrentSection.IsPurchaseBillSurface ? FinancialDocumentKinds.PurchaseBill : FinancialDocumentKinds.SalesInvoice);
+            return;
+        }
+
         if (CurrentSection is { } section && section.IsPrimaryActionEnabled)
         {
             WorkItemWorkflowGuidance = section.PrimaryActionLabel + ": " + section.SurfaceStatus;

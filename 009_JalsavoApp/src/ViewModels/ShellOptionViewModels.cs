@@ -68,6 +68,7 @@ public sealed partial class InvoiceDraftLineViewModel : ObservableObject
     [ObservableProperty] private decimal _unitPrice;
     [ObservableProperty] private string _accountCode = string.Empty;
     [ObservableProperty] private string _taxType = string.Empty;
+    [ObservableProperty] private decimal _taxRate;
 
     [ObservableProperty] private bool _isVatDerived;
 
