@@ -33,6 +33,7 @@ public partial class MainWindowViewModel
     private void NewInvoiceDraft(string documentType)
     {
         InvoiceDraftCatalog = RecordsImport() is { } result ? DemoAccountingWorkspace.BuildInvoiceDraftCatalog(result) : InvoiceDraftCatalogViewModel.Fallback();
+        OnPropertyChanged(nameof(InvoiceDraftCatalog));
         var isBill = documentType == FinancialDocumentKinds.PurchaseBill;
         var defaults = isBill ? InvoiceItemOptionViewModel.OptionalExpensePlaceholder : InvoiceItemOptionViewModel.OptionalSalesPlaceholder;
         _invoiceDraft = null;
@@ -57,7 +58,6 @@ public partial class MainWindowViewModel
         InvoiceDraftPostingStripStatus = "Posting State: Not Posted";
         IsInvoiceEditorEditable = true;
         CanPostInvoiceDraft = false;
-        OnPropertyChanged(nameof(InvoiceDraftCatalog));
         OnPropertyChanged(nameof(IsPurchaseBillDraft));
         OnPropertyChanged(nameof(InvoiceContactLabel));
         IsInvoiceDraftModalOpen = true;
