@@ -17,8 +17,8 @@ namespace Jalsavo.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    [ObservableProperty] private string _dashboardActivityActor = "All";
-    [ObservableProperty] private string _dashboardActivityEntityType = "All";
+    [ObservableProperty] private string _dashboardActivityActor = "All users";
+    [ObservableProperty] private string _dashboardActivityEntityType = "All entities";
     [ObservableProperty] private DraftDocumentTypeOptionViewModel _selectedDraftDocumentType;
     [ObservableProperty] private string _draftReference;
     [ObservableProperty] private string _draftDescription;

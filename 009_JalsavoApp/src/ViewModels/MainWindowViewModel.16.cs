@@ -56,13 +56,13 @@ public partial class MainWindowViewModel : ViewModelBase
 
     /// <summary>
     /// The reference shown is the first non-empty of the reference, the Xero id, then the source
-    /// key. A missing total becomes zero.
+    /// key. A missing total becomes zero; money spent counts as outflow.
     /// </summary>
     private static Jalsavo.Application.Accounting.DashboardSourceBankTransaction ToDashboardBankTransaction(Jalsavo.Import.GardeVo.GardeVoBankTransactionRecord transaction) =>
         new(
             FirstNonEmpty(transaction.Reference, transaction.XeroId?.ToString(), transaction.SourceKey),
             transaction.Date,
-            transaction.Total ?? 0m,
+            (transaction.Type?.StartsWith("SPEND", StringComparison.OrdinalIgnoreCase) == true ? -1m : 1m) * (transaction.Total ?? 0m),
             transaction.IsReconciled);
 
     /// <summary>

@@ -191,13 +191,13 @@ namespace Jalsavo.App.Views {
             var overall = new StackPanel { Spacing = 8 };
             overall.Children.Add(new TextBlock { Text = "Overall Business Health", FontWeight = FontWeight.SemiBold });
             var score = new TextBlock { FontSize = 30, FontWeight = FontWeight.SemiBold };
-            score.Bind(TextBlock.TextProperty, new Binding("BusinessHealth.OverallScoreText"));
+            score.Bind(TextBlock.TextProperty, new Binding("BusinessHealth.ScoreDisplay"));
             // The score colour comes from the view model as a brush. A null or missing value
             // leaves the inherited foreground.
-            score.Bind(TextBlock.ForegroundProperty, new Binding("BusinessHealth.OverallScoreBrush"));
+            score.Bind(TextBlock.ForegroundProperty, new Binding("BusinessHealth.ToneBrush"));
             overall.Children.Add(score);
             var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            summary.Bind(TextBlock.TextProperty, new Binding("BusinessHealth.Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("BusinessHealth.Explanation"));
             summary.Classes.Add("muted");
             overall.Children.Add(summary);
             var recommended = CreateSecondaryButton("View recommended actions", "ViewRecommendedActionsCommand");
@@ -390,7 +390,7 @@ namespace Jalsavo.App.Views {
             if (view.TryFindResource(key, out var value)) {
                 return value;
             }
-            if (Application.Current is not null && Application.Current.TryFindResource(key, out value)) {
+            if (Avalonia.Application.Current is not null && Avalonia.Application.Current.TryFindResource(key, out value)) {
                 return value;
             }
             return null;

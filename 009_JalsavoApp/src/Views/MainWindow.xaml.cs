@@ -55,6 +55,8 @@ namespace Jalsavo.App.Views
             viewModel.OpenGardeVoBridgeConnectionHandlerAsync = () => OpenGardeVoBridgeConnectionAsync(viewModel);
             viewModel.OpenCompanyLogoPickerHandlerAsync = OpenCompanyLogoAsync;
             viewModel.SaveCompanyFilePickerHandlerAsync = SaveCompanyFileAsync;
+            viewModel.SaveDashboardExportPickerHandlerAsync = SaveDashboardExportAsync;
+            viewModel.OpenDashboardLogsFolderHandler = TryOpenPath;
             UpdateInvoiceListLayoutMode();
         }
 
@@ -515,6 +517,23 @@ namespace Jalsavo.App.Views
             // A blank path, from a cancel or a non-local storage item, is returned as null so
             // callers can test a single case.
             return string.IsNullOrWhiteSpace(selectedPath) ? null : CompanyFilePickerNaming.NormalizeSelectedPath(selectedPath);
+        }
+
+        private async Task<string?> SaveDashboardExportAsync(string suggestedFileName)
+        {
+            if (!StorageProvider.CanSave)
+            {
+                return null;
+            }
+
+            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+            {
+                Title = "Save dashboard export",
+                SuggestedFileName = suggestedFileName,
+                DefaultExtension = Path.GetExtension(suggestedFileName).TrimStart('.'),
+                ShowOverwritePrompt = true
+            });
+            return file?.TryGetLocalPath();
         }
 
         private async Task<RenderedInvoiceFileResult> SaveRenderedInvoiceFileAsync(RenderedInvoiceFileRequest request)
