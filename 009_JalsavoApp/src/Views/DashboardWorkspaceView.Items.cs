@@ -162,7 +162,9 @@ public partial class DashboardWorkspaceView : UserControl
             Background = Brushes.Transparent,
             Padding = new Thickness(0, 4),
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            HorizontalContentAlignment = HorizontalAlignment.Stretch
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            VerticalContentAlignment = VerticalAlignment.Stretch
         };
         button.Bind(Button.CommandProperty, ViewCommand("NavigateCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding(targetPath));
