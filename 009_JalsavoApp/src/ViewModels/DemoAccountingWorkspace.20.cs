@@ -371,7 +371,7 @@ public static partial class DemoAccountingWorkspace
         };
     }
 
-    private static string ContactReference(GardeVoContactRecord contact)
+    internal static string ContactReference(GardeVoContactRecord contact)
     {
         if (contact.GardeVoId is not null)
         {

@@ -134,6 +134,7 @@ public partial class MainWindowViewModel
 
         _contactWorkspace?.NotifyChanged();
         _itemWorkspace?.NotifyVisibilityChanged();
+        NotifySalesPurchaseReportChanged();
         if (value is not null)
         {
             Payroll.NotifyListLayoutChanged();
