@@ -236,7 +236,7 @@ public partial class MainWindowViewModel
     /// The bucket a document falls in, by days past its due date: 0 while not yet due, then one
     /// bucket up to each of the first two ageing periods, and the last for anything older.
     /// </summary>
-    internal static int AgeingBucket(DateTime asAt, DateTime dueDate, string periods)
+    private static int AgeingBucket(DateTime asAt, DateTime dueDate, string periods)
     {
         var bounds = AgeingBounds(periods);
         var days = (asAt.Date - dueDate.Date).Days;
