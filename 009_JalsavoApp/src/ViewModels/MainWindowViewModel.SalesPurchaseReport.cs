@@ -87,7 +87,9 @@ public partial class MainWindowViewModel
 
     public string ReportNotRunMessage => $"Pick an as at date and run the report to age the company's outstanding {AgeingDocumentNoun}.";
 
-    public string ReportRowCountText => $"{CurrentAgeingReport?.ContactCount ?? 0:N0} {(IsPurchaseReport ? "suppliers" : "customers")}";
+    public string ReportRowCountText => (CurrentAgeingReport?.ContactCount ?? 0) is var count && count == 1
+        ? $"1 {ContactColumnLabel.ToLowerInvariant()}"
+        : $"{count:N0} {ContactColumnLabel.ToLowerInvariant()}s";
 
     public string ReportTotalText => $"Total outstanding {ReportMoney(CurrentAgeingReport?.Total ?? 0m)}";
 
