@@ -421,15 +421,12 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Sections come from the company's latest imported backup; a company without one gets the
-    /// empty workspace.
+    /// Sections come from the company's latest imported backup or datapack; a company without one
+    /// gets the empty workspace.
     /// </summary>
     private static Dictionary<string, WorkspaceSectionViewModel> BuildCompanySections(LocalCompanyFileDatabase database, LocalCompanyFileHeader header)
     {
-        var batch = database.GetLatestImportBatch();
-        var result = batch is null
-            ? EmptyImportResult(header.CompanyName)
-            : DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
+        var result = LoadCompanyImport(database) ?? EmptyImportResult(header.CompanyName);
         var sections = DemoAccountingWorkspace.BuildSections(result);
         if (header.SourceDialect == JalsavoSourceDialect.QuickBooksOnline)
         {

@@ -421,13 +421,12 @@ public partial class MainWindowViewModel
             return cached.Result;
         }
 
-        var batch = database.GetLatestImportBatch();
-        if (batch is null)
+        var result = LoadCompanyImport(database);
+        if (result is null)
         {
             return null;
         }
 
-        var result = DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
         _recordsImport = (database.DatabasePath, result);
         return result;
     }

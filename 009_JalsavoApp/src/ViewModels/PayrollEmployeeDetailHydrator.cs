@@ -159,7 +159,7 @@ internal static class PayrollEmployeeDetailHydrator
         if (string.IsNullOrWhiteSpace(latestCompanyId)) return null;
         // The first snapshot whose name or email matches is used. With duplicates, the result
         // depends on the order LoadLatestEntitySnapshots returns.
-        return database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "XeroPayrollEmployee")
+        return database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "PayrollEmployee")
             .FirstOrDefault(snapshot => PayrollSourceRawXmlMatchesEmployee(ExtractRawXml(snapshot.PayloadJson), row));
     }
 
@@ -182,7 +182,7 @@ internal static class PayrollEmployeeDetailHydrator
     {
         // Effective dates are compared as ordinal strings, newest first. This orders correctly
         // only while they share one sortable format, and records with neither element sort last.
-        var latest = LatestPayrollSnapshotsForEmployee("XeroPayrollSalaryAndWage", database, temporalSourceSystem, context)
+        var latest = LatestPayrollSnapshotsForEmployee("PayrollSalaryAndWages", database, temporalSourceSystem, context)
             .OrderByDescending(snapshot => ReadXmlText(ExtractRawXml(snapshot.PayloadJson), "EffectiveFrom", "StartDate") ?? string.Empty, StringComparer.Ordinal)
             .FirstOrDefault();
         if (latest is null)
@@ -203,7 +203,7 @@ internal static class PayrollEmployeeDetailHydrator
 
     private static void ApplyPayrollEmployeeBankProjection(PayrollWorkspaceViewModel payroll, LocalCompanyFileDatabase database, string temporalSourceSystem, PayrollEmployeeSourceContext context)
     {
-        var snapshots = LatestPayrollSnapshotsForEmployee("XeroPayrollEmployeeBankAccount", database, temporalSourceSystem, context).ToArray();
+        var snapshots = LatestPayrollSnapshotsForEmployee("PayrollEmployeeBankAccount", database, temporalSourceSystem, context).ToArray();
         if (snapshots.Length == 0)
         {
             return;
@@ -313,7 +313,7 @@ internal static class PayrollEmployeeDetailHydrator
         if (string.IsNullOrWhiteSpace(calendarId)) return payroll.PayrollEmployeePayrollCalendar;
         var latestCompanyId = database.GetLatestTemporalCompanyId();
         if (string.IsNullOrWhiteSpace(latestCompanyId)) return calendarId;
-        var match = database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "XeroPayrollCalendar")
+        var match = database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "PayrollCalendar")
             .Select(snapshot => ExtractRawXml(snapshot.PayloadJson))
             .FirstOrDefault(rawXml => string.Equals(ReadXmlText(rawXml, "PayrollCalendarId", "PayrollCalendarID", "CalendarId", "CalendarID"), calendarId, StringComparison.OrdinalIgnoreCase));
         return match is null ? calendarId : DisplayIfSet(ReadXmlText(match, "Name", "CalendarName") ?? string.Empty, calendarId);

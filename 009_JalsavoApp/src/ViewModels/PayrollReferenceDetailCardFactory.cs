@@ -112,7 +112,7 @@ internal static class PayrollReferenceDetailCardFactory
         // separately as the reveal value, so it only appears through the sensitive-metric path. A
         // missing element or unreadable XML leaves both as empty input, and the card shows the
         // placeholder.
-        var accountRaw = ReadXmlText(shell.PayrollSnapshotRawXmlFor("XeroPayrollEmployeeBankAccount", row.Reference), "AccountNumber") ?? string.Empty;
+        var accountRaw = ReadXmlText(shell.PayrollSnapshotRawXmlFor("PayrollEmployeeBankAccount", row.Reference), "AccountNumber") ?? string.Empty;
         return
         [
             DetailCard("Payment Info",
@@ -133,7 +133,7 @@ internal static class PayrollReferenceDetailCardFactory
 
     private static IReadOnlyList<DetailCardViewModel> PayrollSalaryWageReferenceCards(MainWindowViewModel shell, WorkItemRowViewModel row)
     {
-        var raw = shell.PayrollSnapshotRawXmlFor("XeroPayrollSalaryAndWage", row.Reference);
+        var raw = shell.PayrollSnapshotRawXmlFor("PayrollSalaryAndWages", row.Reference);
         var annual = ReadXmlText(raw, "AnnualSalary") ?? string.Empty;
         // Names are tried in order, so a non-blank "RatePerUnit" anywhere in the document wins
         // over "Rate".
@@ -156,7 +156,7 @@ internal static class PayrollReferenceDetailCardFactory
 
     private static IReadOnlyList<DetailCardViewModel> PayrollPayslipReferenceCards(MainWindowViewModel shell, WorkItemRowViewModel row)
     {
-        var raw = shell.PayrollSnapshotRawXmlFor("XeroPayrollPayslip", row.Reference);
+        var raw = shell.PayrollSnapshotRawXmlFor("PayrollPayslip", row.Reference);
         return
         [
             DetailCard("Payslip Summary",

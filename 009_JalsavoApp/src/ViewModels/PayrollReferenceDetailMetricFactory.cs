@@ -82,7 +82,7 @@ internal static class PayrollReferenceDetailMetricFactory
             case "Payroll:Bank Accounts":
                 // The account number is read from the raw snapshot XML rather than the row, and it
                 // is passed unmasked only as the sensitive value behind the reveal.
-                var bankXml = shell.PayrollSnapshotRawXmlFor("XeroPayrollEmployeeBankAccount", row.Reference);
+                var bankXml = shell.PayrollSnapshotRawXmlFor("PayrollEmployeeBankAccount", row.Reference);
                 var bankAccountNumber = ReadXmlText(bankXml, "AccountNumber") ?? string.Empty;
                 yield return new DetailMetricViewModel("Account name", row.Name);
                 yield return new DetailMetricViewModel("BSB", row.SentState);
@@ -94,7 +94,7 @@ internal static class PayrollReferenceDetailMetricFactory
                 yield break;
 
             case "Payroll:Salary & Wages":
-                var wageXml = shell.PayrollSnapshotRawXmlFor("XeroPayrollSalaryAndWage", row.Reference);
+                var wageXml = shell.PayrollSnapshotRawXmlFor("PayrollSalaryAndWages", row.Reference);
                 var annualSalary = ReadXmlText(wageXml, "AnnualSalary") ?? string.Empty;
                 // "RatePerUnit" and "Rate" are both accepted, and the first matching element in
                 // document order wins.
@@ -124,7 +124,7 @@ internal static class PayrollReferenceDetailMetricFactory
                 yield break;
 
             case "Payroll:Payslips":
-                var payslipXml = shell.PayrollSnapshotRawXmlFor("XeroPayrollPayslip", row.Reference);
+                var payslipXml = shell.PayrollSnapshotRawXmlFor("PayrollPayslip", row.Reference);
                 yield return new DetailMetricViewModel("Pay run", row.PaymentState);
                 yield return new DetailMetricViewModel("Payment date", row.SentState);
                 // A missing payslip element formats to empty, which yields a plain masked metric

@@ -16,18 +16,18 @@ internal static class PayrollWorkspaceHydrator {
             database,
             temporalSourceSystem,
             companyId,
-            "XeroPayrollEmployee",
-            "XeroPayrollCalendar",
-            "XeroPayrollEmployeeBankAccount",
-            "XeroPayrollSalaryAndWage",
-            "XeroPayrollLeaveApplication",
-            "XeroPayrollPayRun",
-            "XeroPayrollPayslip",
-            "XeroPayrollPayTemplate",
-            "XeroPayrollPayItem",
-            "XeroPayrollTimesheet",
-            "XeroPayrollSuperFund",
-            "XeroPayrollSetting");
+            "PayrollEmployee",
+            "PayrollCalendar",
+            "PayrollEmployeeBankAccount",
+            "PayrollSalaryAndWages",
+            "PayrollLeaveApplication",
+            "PayrollPayRun",
+            "PayrollPayslip",
+            "PayrollPayTemplate",
+            "PayrollPayItem",
+            "PayrollTimesheet",
+            "PayrollSuperFund",
+            "PayrollSetting");
         foreach (var (iaDesk, rows) in new PayrollProjectionService().ProjectRows(snapshots)) {
             // A section is only replaced when the projection yields at least one row, so an empty
             // projection leaves the section's existing rows in place; sections with no matching
@@ -84,18 +84,18 @@ internal static class PayrollWorkspaceHydrator {
             return;
         }
 
-        var employeeCount = CountSnapshots(snapshots, "XeroPayrollEmployee");
-        var bankAccountCount = CountSnapshots(snapshots, "XeroPayrollEmployeeBankAccount");
-        var salaryAndWageCount = CountSnapshots(snapshots, "XeroPayrollSalaryAndWage");
-        var leaveCount = CountSnapshots(snapshots, "XeroPayrollLeaveApplication");
-        var payRunCount = CountSnapshots(snapshots, "XeroPayrollPayRun");
-        var payslipCount = CountSnapshots(snapshots, "XeroPayrollPayslip");
-        var payTemplateCount = CountSnapshots(snapshots, "XeroPayrollPayTemplate");
-        var payItemCount = CountSnapshots(snapshots, "XeroPayrollPayItem");
-        var calendarCount = CountSnapshots(snapshots, "XeroPayrollCalendar");
-        var timesheetCount = CountSnapshots(snapshots, "XeroPayrollTimesheet");
-        var superFundCount = CountSnapshots(snapshots, "XeroPayrollSuperFund");
-        var settingCount = CountSnapshots(snapshots, "XeroPayrollSetting");
+        var employeeCount = CountSnapshots(snapshots, "PayrollEmployee");
+        var bankAccountCount = CountSnapshots(snapshots, "PayrollEmployeeBankAccount");
+        var salaryAndWageCount = CountSnapshots(snapshots, "PayrollSalaryAndWages");
+        var leaveCount = CountSnapshots(snapshots, "PayrollLeaveApplication");
+        var payRunCount = CountSnapshots(snapshots, "PayrollPayRun");
+        var payslipCount = CountSnapshots(snapshots, "PayrollPayslip");
+        var payTemplateCount = CountSnapshots(snapshots, "PayrollPayTemplate");
+        var payItemCount = CountSnapshots(snapshots, "PayrollPayItem");
+        var calendarCount = CountSnapshots(snapshots, "PayrollCalendar");
+        var timesheetCount = CountSnapshots(snapshots, "PayrollTimesheet");
+        var superFundCount = CountSnapshots(snapshots, "PayrollSuperFund");
+        var settingCount = CountSnapshots(snapshots, "PayrollSetting");
         // Sum of all twelve entity counts; for example 3 employees, 2 pay runs and 6 payslips with
         // nothing else gives 11.
         var totalSourceRows = employeeCount + bankAccountCount + salaryAndWageCount + leaveCount + payRunCount + payslipCount + payTemplateCount + payItemCount + calendarCount + timesheetCount + superFundCount + settingCount;

@@ -49,14 +49,14 @@ public sealed class JalsavoDatapackReaderTests : IDisposable
         Assert.Contains("manifest.sha256", error.Message);
     }
 
-    internal static string WriteDatapack(string root)
+    internal static string WriteDatapack(string root, string? backupSetXml = null)
     {
         var folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
         var files = new Dictionary<string, string>
         {
             ["snapshots/7/metadata.json"] = """{"backupLibraryId":7,"backupCompletedUtc":"2026-07-09T10:00:00Z","backupType":"FullLatest"}""",
             ["snapshots/7/stream-outcomes.json"] = """[{"id":1,"streamKey":"Accounts","status":"Captured","recordCount":1}]""",
-            ["snapshots/7/backupset.xml"] = """
+            ["snapshots/7/backupset.xml"] = backupSetXml ?? """
                 <BackupSet>
                   <GardeVoMetadata><OrgID>12</OrgID><BackupLibraryId>7</BackupLibraryId></GardeVoMetadata>
                   <Accounts><Account><Id>1</Id><Code>090</Code><Name>Bank</Name><Type>BANK</Type></Account></Accounts>

@@ -12,13 +12,13 @@ public sealed class PayrollProjectionTests
 
     private static readonly PayrollEntitySnapshot[] Snapshots =
     [
-        Snapshot("XeroPayrollEmployee", "PayrollEmployees", "e2", 2, "<XeroPayrollEmployee><EmployeeId>e2</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status><StartDate>2024-02-01</StartDate></XeroPayrollEmployee>"),
-        Snapshot("XeroPayrollEmployee", "PayrollEmployees", "e1", 1, "<XeroPayrollEmployee><EmployeeId>e1</EmployeeId><FirstName>Adam</FirstName><LastName>Ash</LastName><Status>TERMINATED</Status></XeroPayrollEmployee>"),
-        Snapshot("XeroPayrollCalendar", "PayrollCalendars", "c1", 3, "<XeroPayrollCalendar><PayrollCalendarId>c1</PayrollCalendarId><Name>Fortnightly</Name><CalendarType>FORTNIGHTLY</CalendarType><PaymentDate>2025-07-16</PaymentDate></XeroPayrollCalendar>"),
-        Snapshot("XeroPayrollPayRun", "PayrollPayRuns", "run-0001-abcdef", 4, "<XeroPayrollPayRun><PayRunId>run-0001-abcdef</PayRunId><PayrollCalendarId>c1</PayrollCalendarId><PeriodStartDate>2025-06-30</PeriodStartDate><PeriodEndDate>2025-07-13</PeriodEndDate><PaymentDate>2025-07-14</PaymentDate><Status>POSTED</Status><Wages>5000.00</Wages><Tax>1100.00</Tax><NetPay>3900.00</NetPay></XeroPayrollPayRun>"),
-        Snapshot("XeroPayrollPayslip", "PayrollPayslips", "s1", 5, "<XeroPayrollPayslip><PayslipId>s1</PayslipId><PayRunId>run-0001-abcdef</PayRunId><EmployeeId>e2</EmployeeId><EmployeeName>Zoe Young</EmployeeName><PaymentDate>2025-07-15</PaymentDate><NetPay>2100.50</NetPay><Tax>600</Tax></XeroPayrollPayslip>"),
-        Snapshot("XeroPayrollPayslip", "PayrollPayslips", "s2", 6, "<XeroPayrollPayslip><PayslipId>s2</PayslipId><PayRunId>run-0001-abcdef</PayRunId><EmployeeId>e1</EmployeeId><EmployeeName>Adam Ash</EmployeeName><NetPay>1799.50</NetPay></XeroPayrollPayslip>"),
-        new("XeroPayrollPayslip", "broken", "not json")
+        Snapshot("PayrollEmployee", "PayrollEmployees", "e2", 2, "<XeroPayrollEmployee><EmployeeId>e2</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status><StartDate>2024-02-01</StartDate></XeroPayrollEmployee>"),
+        Snapshot("PayrollEmployee", "PayrollEmployees", "e1", 1, "<XeroPayrollEmployee><EmployeeId>e1</EmployeeId><FirstName>Adam</FirstName><LastName>Ash</LastName><Status>TERMINATED</Status></XeroPayrollEmployee>"),
+        Snapshot("PayrollCalendar", "PayrollCalendars", "c1", 3, "<XeroPayrollCalendar><PayrollCalendarId>c1</PayrollCalendarId><Name>Fortnightly</Name><CalendarType>FORTNIGHTLY</CalendarType><PaymentDate>2025-07-16</PaymentDate></XeroPayrollCalendar>"),
+        Snapshot("PayrollPayRun", "PayrollPayRuns", "run-0001-abcdef", 4, "<XeroPayrollPayRun><PayRunId>run-0001-abcdef</PayRunId><PayrollCalendarId>c1</PayrollCalendarId><PeriodStartDate>2025-06-30</PeriodStartDate><PeriodEndDate>2025-07-13</PeriodEndDate><PaymentDate>2025-07-14</PaymentDate><Status>POSTED</Status><Wages>5000.00</Wages><Tax>1100.00</Tax><NetPay>3900.00</NetPay></XeroPayrollPayRun>"),
+        Snapshot("PayrollPayslip", "PayrollPayslips", "s1", 5, "<XeroPayrollPayslip><PayslipId>s1</PayslipId><PayRunId>run-0001-abcdef</PayRunId><EmployeeId>e2</EmployeeId><EmployeeName>Zoe Young</EmployeeName><PaymentDate>2025-07-15</PaymentDate><NetPay>2100.50</NetPay><Tax>600</Tax></XeroPayrollPayslip>"),
+        Snapshot("PayrollPayslip", "PayrollPayslips", "s2", 6, "<XeroPayrollPayslip><PayslipId>s2</PayslipId><PayRunId>run-0001-abcdef</PayRunId><EmployeeId>e1</EmployeeId><EmployeeName>Adam Ash</EmployeeName><NetPay>1799.50</NetPay></XeroPayrollPayslip>"),
+        new("PayrollPayslip", "broken", "not json")
     ];
 
     private static Dictionary<string, IReadOnlyList<PayrollProjectionRow>> Project() =>

@@ -183,7 +183,7 @@ public sealed class PayrollWorkspaceTests : IDisposable
             database.OpenOrCreate("Pay Co", "pay-co");
             var rawXml = "<XeroPayrollEmployee><EmployeeId>e7</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status></XeroPayrollEmployee>";
             var payload = System.Text.Json.JsonSerializer.Serialize(new { SectionName = "PayrollEmployees", SourceKey = "e7", RawXml = rawXml });
-            database.UpsertEntitySnapshot(new(Guid.NewGuid(), "pay-co", "XeroPayrollEmployee", "e7", "GardeVo/Xero", "e7",
+            database.UpsertEntitySnapshot(new(Guid.NewGuid(), "pay-co", "PayrollEmployee", "e7", "GardeVo/Xero", "e7",
                 null, DateTime.UtcNow, DateTime.UtcNow, null, "hash-e7", payload, null, null, null));
         }
 

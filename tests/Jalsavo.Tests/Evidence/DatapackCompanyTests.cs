@@ -1,0 +1,61 @@
+using Avalonia.Headless.XUnit;
+using Jalsavo.App.ViewModels;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Evidence;
+
+public sealed class DatapackCompanyTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-evidence-").FullName;
+
+    public DatapackCompanyTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    private async Task<MainWindowViewModel> CompanyFromAsync(bool datapack)
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        var rawXml = DemoAccountingWorkspace.ReadDemoBackupRawXml();
+        var source = datapack ? Import.JalsavoDatapackReaderTests.WriteDatapack(_folder, rawXml) : Path.Combine(_folder, "backup.xml");
+        File.WriteAllText(Path.Combine(_folder, "backup.xml"), rawXml);
+        shell.SaveCompanyFilePickerHandlerAsync = _ => Task.FromResult<string?>(Path.Combine(_folder, Guid.NewGuid() + ".jalsavo"));
+        shell.OpenGardeVoImportSourcePickerHandlerAsync = _ => Task.FromResult<string?>(source);
+        await (datapack ? shell.ImportDatapackCommand : shell.ImportSnapshotCommand).ExecuteAsync(null);
+        Assert.True(shell.IsCompanyOpen, shell.StartScreenStatus);
+        return shell;
+    }
+
+    [AvaloniaFact]
+    public async Task ADatapackCompanyShowsTheDatapacksRecordsInEachWorkspace()
+    {
+        var pack = await CompanyFromAsync(datapack: true);
+        var xml = await CompanyFromAsync(datapack: false);
+
+        foreach (var key in new[] { "Contacts", "Items", "Sales", "Purchases", "Ledger", "Banking", "Banking:Bank Accounts" })
+        {
+            var rows = pack.GetSectionRows(key).Select(row => (row.Reference, row.Name, row.Amount)).ToList();
+            Assert.NotEmpty(rows);
+            Assert.Equal(xml.GetSectionRows(key).Select(row => (row.Reference, row.Name, row.Amount)), rows);
+        }
+
+        pack.SetCurrentSection("Banking");
+        Assert.Equal(8, pack.BankingWorkspace.BankingQueueRows.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePayrollRegisterListsTheDatapacksPayrollSnapshots()
+    {
+        var pack = await CompanyFromAsync(datapack: true);
+
+        pack.SetCurrentSection("Payroll:Employees");
+        Assert.Equal(["Morgan Hale", "Priya Nandakumar"], pack.Payroll.RegisterPageRows.Select(row => row.Name));
+        pack.OpenPayrollReferenceCommand.Execute(pack.Payroll.RegisterPageRows[0]);
+        Assert.Equal("morgan.hale@demo.example", pack.Payroll.PayrollEmployeeEmail);
+        Assert.Equal("19 source row(s)", pack.GetSectionRows("Payroll:Payroll Reports").Single(row => row.Reference == "PAYR-SUMMARY").Amount);
+    }
+}
