@@ -115,26 +115,8 @@ public partial class MainWindowViewModel
             var draft = await SaveJournalDraftAsync();
             var entry = await _accountingClient.PostDraftAsync(new PostDraftAccountingDocumentCommand(
                 _accountingClient.OrganisationId, draft.DraftId, _accountingClient.ActorUserId, draft.Revision));
-            var row = new WorkItemRowViewModel(
-                "JNL-" + entry.JournalNumber.ToString(CultureInfo.InvariantCulture),
-                entry.Reference ?? draft.Reference,
-                "Manual Journal",
-                MoneyDisplay(entry.Lines.Sum(line => line.Debit)),
-                "Posted",
-                "success",
-                "Local",
-                "Posted",
-                AmountPaid: MoneyDisplay(entry.Lines.Sum(line => line.Debit)),
-                AmountDue: MoneyDisplay(entry.Lines.Sum(line => line.Credit)),
-                LocalOverlayCount: 1);
-            InsertOrReplaceWorkItem("Ledger:Manual Journals", row);
-            InsertOrReplaceWorkItem("Ledger:Journal Entries", row);
-            foreach (var balance in (await _accountingClient.BuildTrialBalanceAsync()).Rows)
-            {
-                InsertOrReplaceWorkItem("Ledger:Trial Balance", new WorkItemRowViewModel(
-                    balance.AccountCode + " (posted)", balance.AccountName, "Posted ledger", MoneyDisplay(balance.NetAmount), "Posted", "success", "Local", "Posted",
-                    AmountPaid: MoneyDisplay(balance.Debit), AmountDue: MoneyDisplay(balance.Credit)));
-            }
+            var row = PostedJournalRow(entry, draft.Reference);
+            await ShowPostedLedgerAsync([row]);
 
             ledger.IsJournalEditorReadOnly = true;
             ledger.CanPostJournalDraft = false;

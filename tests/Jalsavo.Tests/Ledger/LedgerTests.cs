@@ -88,4 +88,23 @@ public sealed class LedgerTests : IDisposable
         ledger.RemoveSelectedJournalDraftLineCommand.Execute(null);
         Assert.Equal(1, ledger.JournalDraftLines.Single().LineNumber);
     }
+
+    [AvaloniaFact]
+    public async Task APostedJournalIsListedAfterTheCompanyIsReopened()
+    {
+        var shell = OpenDemo();
+        var ledger = shell.LedgerWorkspace;
+        shell.NewJournalDraftCommand.Execute(null);
+        var codes = ledger.JournalDraftLines[0].AccountOptions.Select(option => option.Code).Take(2).ToArray();
+        Fill(ledger.JournalDraftLines[0], codes[0], "25", "");
+        Fill(ledger.JournalDraftLines[1], codes[1], "", "25");
+        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)ledger.PostJournalDraftFromModalCommand).ExecuteAsync(null);
+        var path = shell.CompanyFileLocation;
+        shell.CloseCompanyCommand.Execute(null);
+
+        Assert.True(shell.OpenCompanyFileAtPath(path, true));
+        var posted = Assert.Single(shell.GetSectionRows("Ledger:Manual Journals"), row => row.Reference.StartsWith("JNL-"));
+        Assert.Equal(("Posted", "25.00"), (posted.Status, posted.AmountDue));
+        Assert.Contains(shell.GetSectionRows("Ledger:Trial Balance"), row => row.Reference == codes[1] + " (posted)" && row.AmountDue == "25.00");
+    }
 }
