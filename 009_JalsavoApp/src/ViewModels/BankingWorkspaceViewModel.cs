@@ -353,6 +353,16 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
         _shell.CurrentWorkItemPage++;
     }
 
+    /// <summary>
+    /// Suggest, Match, Split or Unmatch the selected transaction, or Complete the queue's review.
+    /// </summary>
+    [RelayCommand]
+    private void ReconcileBankingTransaction(string? action)
+    {
+        BankingReviewStatus = _shell.ReconcileBankTransaction(action ?? string.Empty, _shell.SelectedWorkItemRow, BankingQueueRows, BankingSelectedTitle);
+        NotifyWorkbenchChanged();
+    }
+
     internal void SelectFirstBankingQueueRow()
     {
         // This does nothing while the workbench is hidden, so the shell's selection in other

@@ -120,7 +120,7 @@ public partial class MainWindowViewModel
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
         LoadPayrollCompanyState(database);
-        LoadPostedLedger();
+        LoadLocalLedgerState(database);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
         IsDemoCompanyOpen = isDemoCompany;

@@ -57,4 +57,48 @@ public sealed class BankingTests : IDisposable
         banking.SelectBankingTransactionCommand.Execute(row);
         Assert.Equal((row.Name, row.Amount), (banking.BankingSelectedTransactionTitle, banking.BankingSelectedTransactionAmount));
     }
+
+    [AvaloniaFact]
+    public void J16_ABankRowIsSuggestedMatchedUnmatchedSplitAndTheReviewIsCompletedOnlyWhenNothingIsLeft()
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        shell.OpenDemoCompanyCommand.Execute(null);
+        var banking = shell.BankingWorkspace;
+        var source = (System.Collections.ObjectModel.ObservableCollection<WorkItemRowViewModel>)shell.GetSectionRows("Banking");
+        // A bank line for the imported "Rent May" payment: same amount, day and account.
+        var wages = source.Single(row => row.Reference == "Net wages");
+        source.Add(wages with { Reference = "Rent May", Amount = "2,200.00", SentState = "05/05/2026" });
+        shell.SetCurrentSection("Banking");
+        shell.SelectedWorkItemRow = banking.BankingQueueRows.Single(row => row.Reference == "Rent May");
+
+        banking.ReconcileBankingTransactionCommand.Execute("Match");
+        Assert.Equal("Suggest a match for Rent May before matching it.", banking.BankingReviewStatus);
+        banking.ReconcileBankingTransactionCommand.Execute("Suggest");
+        Assert.Equal("Suggested", Row(shell, "Rent May").LocalOperationalStatus);
+        banking.ReconcileBankingTransactionCommand.Execute("Match");
+        Assert.Equal("Rent May reconciled locally to Rent May. Imported bank evidence remains unchanged.", banking.BankingReviewStatus);
+        banking.SelectBankingQueueFilterCommand.Execute("Reconciled");
+        Assert.Contains(banking.BankingQueueRows, row => row.Reference == "Rent May");
+        banking.SelectBankingQueueFilterCommand.Execute("All");
+
+        banking.ReconcileBankingTransactionCommand.Execute("Unmatch");
+        Assert.Equal("Unmatched", Row(shell, "Rent May").LocalOperationalStatus);
+        shell.SelectedWorkItemRow = banking.BankingQueueRows.Single(row => row.Reference == "Net wages");
+        banking.ReconcileBankingTransactionCommand.Execute("Suggest");
+        Assert.StartsWith("No payment matches Net wages", banking.BankingReviewStatus);
+        banking.ReconcileBankingTransactionCommand.Execute("Split");
+        Assert.Equal("Net wages split locally into $2,450.00 and $2,450.00 review allocations.", banking.BankingReviewStatus);
+
+        banking.ReconcileBankingTransactionCommand.Execute("Complete");
+        Assert.StartsWith("Complete reconciliation blocked: 3 row(s)", banking.BankingReviewStatus);
+        Assert.EndsWith("Next blocker: " + banking.BankingQueueRows.First(row => row.LocalOperationalStatus == "Unmatched").Reference + ".", banking.BankingReviewStatus);
+
+        var path = shell.CompanyFileLocation;
+        shell.CloseCompanyCommand.Execute(null);
+        shell.OpenCompanyFileAtPath(path, true);
+        Assert.Equal("Split", Row(shell, "Net wages").LocalOperationalStatus);
+    }
+
+    private static WorkItemRowViewModel Row(MainWindowViewModel shell, string reference) =>
+        shell.GetSectionRows("Banking").Single(row => row.Reference == reference);
 }
