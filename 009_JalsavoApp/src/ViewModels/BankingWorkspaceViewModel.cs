@@ -359,7 +359,10 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
     [RelayCommand]
     private void ReconcileBankingTransaction(string? action)
     {
+        var reference = _shell.SelectedWorkItemRow?.Reference;
         BankingReviewStatus = _shell.ReconcileBankTransaction(action ?? string.Empty, _shell.SelectedWorkItemRow, BankingQueueRows, BankingSelectedTitle);
+        // The decided row replaces the selected one, so the selection follows it by reference.
+        _shell.SelectedWorkItemRow = BankingQueueRows.FirstOrDefault(row => row.Reference == reference);
         NotifyWorkbenchChanged();
     }
 
