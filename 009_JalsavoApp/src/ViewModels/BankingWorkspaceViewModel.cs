@@ -353,6 +353,19 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
         _shell.CurrentWorkItemPage++;
     }
 
+    /// <summary>
+    /// Suggest, Match, Split or Unmatch the selected transaction, or Complete the queue's review.
+    /// </summary>
+    [RelayCommand]
+    private void ReconcileBankingTransaction(string? action)
+    {
+        var reference = _shell.SelectedWorkItemRow?.Reference;
+        BankingReviewStatus = _shell.ReconcileBankTransaction(action ?? string.Empty, _shell.SelectedWorkItemRow, BankingQueueRows, BankingSelectedTitle);
+        // The decided row replaces the selected one, so the selection follows it by reference.
+        _shell.SelectedWorkItemRow = BankingQueueRows.FirstOrDefault(row => row.Reference == reference);
+        NotifyWorkbenchChanged();
+    }
+
     internal void SelectFirstBankingQueueRow()
     {
         // This does nothing while the workbench is hidden, so the shell's selection in other

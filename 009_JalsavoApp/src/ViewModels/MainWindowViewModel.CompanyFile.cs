@@ -122,6 +122,7 @@ public partial class MainWindowViewModel
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
         LoadPayrollCompanyState(database);
+        LoadLocalLedgerState(database);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
         IsDemoCompanyOpen = isDemoCompany;
@@ -423,15 +424,12 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Sections come from the company's latest imported backup; a company without one gets the
-    /// empty workspace.
+    /// Sections come from the company's latest imported backup or datapack; a company without one
+    /// gets the empty workspace.
     /// </summary>
     private static Dictionary<string, WorkspaceSectionViewModel> BuildCompanySections(LocalCompanyFileDatabase database, LocalCompanyFileHeader header)
     {
-        var batch = database.GetLatestImportBatch();
-        var result = batch is null
-            ? EmptyImportResult(header.CompanyName)
-            : DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
+        var result = LoadCompanyImport(database) ?? EmptyImportResult(header.CompanyName);
         var sections = DemoAccountingWorkspace.BuildSections(result);
         if (header.SourceDialect == JalsavoSourceDialect.QuickBooksOnline)
         {

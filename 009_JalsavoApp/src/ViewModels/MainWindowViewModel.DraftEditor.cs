@@ -154,7 +154,8 @@ public partial class MainWindowViewModel
             _invoiceDraft = await _accountingClient.GetDraftAsync(draft.DraftId);
             UpsertDraftRow(_invoiceDraft, true);
             InsertOrUpdateLocalOverlayWorkItem(_invoiceDraft, false);
-            var row = await ShowPostedEntryInLedgerAsync(entry, _invoiceDraft.DocumentNumber, IsPurchaseBillDraft ? "Bill" : "Sales Invoice");
+            var row = PostedJournalRow(entry, _invoiceDraft.DocumentNumber, IsPurchaseBillDraft ? "Bill" : "Sales Invoice");
+            await ShowPostedLedgerAsync([row]);
             IsInvoiceEditorEditable = false;
             CanPostInvoiceDraft = false;
             InvoiceDraftPostingStripStatus = "Posting State: Posted " + row.Reference;
