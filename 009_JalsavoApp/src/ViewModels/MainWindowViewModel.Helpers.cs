@@ -53,7 +53,7 @@ public partial class MainWindowViewModel
     }
 
     private static bool TryParseReportDate(string? text, out DateTime date) =>
-        DateTime.TryParseExact(text, DocumentDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
+        DateTime.TryParseExact(text, [DocumentDateFormat, "dd/MM/yyyy"], CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
         || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
 
     private static string SalesByCustomerContactKey(InvoiceSourceDocumentViewModel invoice) => SafeText(invoice.ContactName, "(No contact)");
@@ -278,6 +278,10 @@ public static class PerthFieldValidator
 public static class SimpleReportTaxModes
 {
     public const string Review = "Review";
+    public const string SalesOutputTax = "Sales (output tax)";
+    public const string PurchasesInputTax = "Purchases (input tax)";
+    public const string Adjustments = "Adjustments";
+    public const string Exceptions = "Exceptions";
 }
 
 public static class SimpleReportTaxJurisdictions

@@ -139,6 +139,8 @@ public partial class MainWindowViewModel
             Payroll.NotifyListLayoutChanged();
             Payroll.NotifyRegisterChanged();
         }
+
+        RefreshSimpleReport();
     }
 
     [RelayCommand]

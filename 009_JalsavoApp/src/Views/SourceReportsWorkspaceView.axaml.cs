@@ -49,7 +49,7 @@ public partial class SourceReportsWorkspaceView : UserControl
     {
         // Shown only with a company file open and the section key matching exactly; otherwise the
         // view model is dropped so no stale reports stay bound.
-        IsVisible = _shell?.IsCompanyOpen == true && _shell.CurrentSection.WorkspaceKey == "Evidence:Source reports";
+        IsVisible = _shell?.IsCompanyOpen == true && _shell.CurrentSection?.WorkspaceKey == "Evidence:Source reports";
         if (!IsVisible) { ContentRoot.DataContext = null; return; }
         try
         {

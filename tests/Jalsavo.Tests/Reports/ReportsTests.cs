@@ -1,0 +1,172 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
+using Jalsavo.Persistence.Sqlite;
+using Jalsavo.Tests.Persistence;
+using Microsoft.Data.Sqlite;
+
+namespace Jalsavo.Tests.Reports;
+
+public sealed class ReportsTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-reports-").FullName;
+    private readonly Jalsavo.Import.GardeVo.GardeVoImportResult _demo = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x");
+
+    public ReportsTests() => Environment.SetEnvironmentVariable("JALSAVO_COMPANY_FILE_KEY", CompanyFileTests.Key);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    /// <summary>
+    /// The demo company in the shell's window, on a report run for a custom period.
+    /// </summary>
+    private (MainWindow Window, MainWindowViewModel Shell) OpenReport(string route, string from, string to)
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        shell.OpenDemoCompanyCommand.Execute(null);
+        shell.SetCurrentSection(route);
+        shell.SimpleReportFromDatePickerDate = DateTimeOffset.Parse(from);
+        shell.SimpleReportToDatePickerDate = DateTimeOffset.Parse(to);
+        Dispatcher.UIThread.RunJobs();
+        return (window, shell);
+    }
+
+    /// <summary>
+    /// Signed sum of the demo journal lines picked, straight from the backup.
+    /// </summary>
+    private decimal Ledger(string from, string to, Func<Jalsavo.Import.GardeVo.GardeVoJournalLineRecord, bool> pick, bool tax = false) =>
+        _demo.Journals.Where(journal => journal.JournalDate >= DateTime.Parse(from) && journal.JournalDate <= DateTime.Parse(to))
+            .SelectMany(journal => journal.Lines).Where(pick).Sum(line => (tax ? line.TaxAmount : line.NetAmount) ?? 0m);
+
+    private static decimal Amount(MainWindowViewModel shell, string title) => shell.SimpleReportRows.Single(row => row.Title == title).NetAmount;
+
+    [AvaloniaFact]
+    public void ProfitAndLossForAPickedPeriodAgreesWithTheLedgerAndItsCashBasisCountsWhatWasPaid()
+    {
+        var (window, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-04-30");
+
+        Assert.Equal("Custom", shell.SimpleReportPeriod);
+        Assert.True(window.GetVisualDescendants().OfType<FinancialReportsWorkspaceView>().Single().IsEffectivelyVisible);
+        var income = -Ledger("2026-04-01", "2026-04-30", line => line.AccountType == "REVENUE");
+        var costs = Ledger("2026-04-01", "2026-04-30", line => line.AccountType is "DIRECTCOSTS" or "EXPENSE");
+        Assert.Equal(income, Amount(shell, "Total Income"));
+        Assert.Equal(income - costs, Amount(shell, "Net Profit"));
+
+        // INV-0002 (2,400 net) is paid 1,000 of 2,640; INV-0001 and the cash sale are paid in full.
+        shell.SimpleReportAccountingBasis = "Cash";
+        Assert.Equal(1200m + 200m + Math.Round(2400m * 1000m / 2640m, 2), Amount(shell, "Total Income"));
+    }
+
+    [AvaloniaFact]
+    public void TheTrialBalanceBalancesAndEachAccountMatchesItsGeneralLedgerBalance()
+    {
+        var (_, shell) = OpenReport("Reports:Trial Balance", "2026-05-01", "2026-05-31");
+        var total = shell.SimpleReportRows.Single(row => row.Title == "Total");
+        Assert.Equal(total.GrossAmount, total.CreditAmount);
+        Assert.Equal(0m, total.NetAmount);
+        var balances = shell.SimpleReportRows.Where(row => row.Reference != "").ToDictionary(row => row.Reference, row => row.NetAmount);
+        Assert.Equal(Ledger("2026-01-01", "2026-05-31", line => line.AccountCode == "090"), balances["090"]);
+
+        shell.SetCurrentSection("Reports:General Ledger");
+        Assert.Equal(shell.SimpleReportKpis[0].Value, shell.SimpleReportKpis[1].Value);
+        var closing = shell.SimpleReportRows.GroupBy(row => row.Reference).ToDictionary(group => group.Key, group => group.Last().NetAmount);
+        Assert.All(closing, account => Assert.Equal(balances.GetValueOrDefault(account.Key), account.Value));
+    }
+
+    [AvaloniaFact]
+    public void AnAccountDrillsDownToItsLedgerLinesAndALineToItsSourceDocument()
+    {
+        var (_, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-05-31");
+        shell.OpenSimpleReportPrimaryDrilldownCommand.Execute(shell.SimpleReportRows.Single(row => row.Reference == "200"));
+
+        Assert.Equal("Reports:General Ledger", shell.CurrentSectionKey);
+        Assert.All(shell.SimpleReportRows, row => Assert.Equal("200", row.Reference));
+        Assert.Equal(Ledger("2026-04-01", "2026-05-31", line => line.AccountCode == "200"), shell.SimpleReportRows.Last().NetAmount);
+
+        shell.OpenSimpleReportPrimaryDrilldownCommand.Execute(shell.SimpleReportRows.First(row => row.Cell3 == "ACCREC"));
+        Assert.Equal("Sales", shell.CurrentSectionKey);
+        Assert.Equal("INV-0001", shell.SearchText);
+    }
+
+    [AvaloniaFact]
+    public void TheGstReportsTaxOwedIsWhatTheTaxAccountHolds()
+    {
+        var (_, shell) = OpenReport("Reports:Tax Reports", "2026-04-01", "2026-05-31");
+
+        Assert.Equal(-Ledger("2026-04-01", "2026-05-31", line => line.AccountCode == "820"), Amount(shell, "Net tax payable"));
+        Assert.Equal(-Ledger("2026-04-01", "2026-05-31", line => line.AccountType == "REVENUE", tax: true), Amount(shell, "Tax on sales"));
+
+        shell.SimpleReportTaxMode = SimpleReportTaxModes.PurchasesInputTax;
+        Assert.Equal(Ledger("2026-04-01", "2026-05-31", line => line.AccountType != "REVENUE", tax: true), shell.SimpleReportRows.Sum(row => row.TaxAmount));
+    }
+
+    [AvaloniaFact]
+    public void SalesByCustomerRanksTheInvoicedSalesOfThePeriod()
+    {
+        var (_, shell) = OpenReport("Reports:Sales by Customer", "2026-04-01", "2026-05-31");
+
+        var invoiced = _demo.Journals.Where(journal => journal.SourceType == "ACCREC").SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "610").Sum(line => line.NetAmount);
+        Assert.Equal(invoiced, shell.SimpleReportRows.Sum(row => row.GrossAmount));
+        Assert.Equal(100m, Math.Round(shell.SimpleReportRows.Sum(row => row.PercentOfTotal)));
+        Assert.True(shell.SimpleReportRows.Zip(shell.SimpleReportRows.Skip(1)).All(pair => pair.First.NetAmount >= pair.Second.NetAmount));
+
+        var top = shell.SimpleReportRows[0].Title;
+        shell.OpenSimpleReportSecondaryDrilldownCommand.Execute(shell.SimpleReportRows[0]);
+        Assert.Equal(("Sales", top), (shell.CurrentSectionKey, shell.SearchText));
+    }
+
+    [AvaloniaFact]
+    public void APresetSetsThePickersAndEditingADateMakesThePeriodCustom()
+    {
+        var (_, shell) = OpenReport("Reports:Balance Sheet", "2026-05-01", "2026-05-31");
+        var today = DateTime.Today;
+
+        shell.SimpleReportPeriod = "Last month";
+        var first = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
+        Assert.Equal((first, first.AddMonths(1).AddDays(-1)), (shell.SimpleReportFromDatePickerDate!.Value.Date, shell.SimpleReportToDatePickerDate!.Value.Date));
+        Assert.Equal("Last month", shell.SimpleReportPeriod);
+
+        shell.SimpleReportPeriod = "This financial year";
+        Assert.Equal(new DateTime(today.Month >= 7 ? today.Year : today.Year - 1, 7, 1), shell.SimpleReportRangeStart);
+
+        shell.SimpleReportToDatePickerDate = new DateTimeOffset(new DateTime(2026, 5, 31));
+        Assert.Equal("Custom", shell.SimpleReportPeriod);
+        Assert.Equal(Amount(shell, "Net Assets"), Amount(shell, "Total Equity"));
+    }
+
+    [AvaloniaFact]
+    public void ASavedSourceReportIsComparedOpenedInTheArchiveAndReviewed()
+    {
+        var (window, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-04-30");
+        var database = new LocalCompanyFileDatabase(shell.CompanyFileLocation);
+        var batch = database.GetLatestImportBatch()!.ImportBatchId;
+        var rows = string.Concat(shell.SimpleReportRows.Where(row => row.Reference != "").Select(row =>
+            $"<Row><RowType>Row</RowType><Cells><Cell><Value>{row.Title}</Value><Attributes><Attribute><Id>account</Id><Value>A{row.Reference}</Value></Attribute></Attributes></Cell><Cell><Value>{row.NetAmount:0.00}</Value></Cell></Cells></Row>"));
+        foreach (var code in shell.SimpleReportRows.Where(row => row.Reference != "").Select(row => row.Reference))
+            database.UpsertSourceRecord(batch, "Accounts", "Account", "acc-" + code, null, null, $"<Account><AccountID>A{code}</AccountID><Code>{code}</Code></Account>");
+        database.UpsertSourceRecord(batch, "Reports", "Report", "pl-apr", null, null,
+            $"<Report><AccountingBasis>Accrual</AccountingBasis><ReportScope>AllAccounts</ReportScope><CurrencyCode>AUD</CurrencyCode><ReportName>Profit and Loss</ReportName><ReportTitles><ReportTitle>For the month ended 30 April 2026</ReportTitle></ReportTitles><Rows>{rows}</Rows></Report>");
+
+        var comparison = new FinancialReportsWorkspaceViewModel(shell, database);
+        Assert.Equal("Account balances match", comparison.ComparisonStatus);
+        comparison.ToggleOriginalCommand.Execute(null);
+        Assert.True(comparison.ShowOriginal);
+
+        comparison.ReviewTransactionsCommand.Execute(comparison.ComparisonRows.Single(row => row.Code == "200"));
+        Assert.Equal(("Reports:General Ledger", "200"), (shell.CurrentSectionKey, shell.SimpleReportAccountFilter));
+
+        comparison.OpenArchiveCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var archive = window.GetVisualDescendants().OfType<SourceReportsWorkspaceView>().Single();
+        Assert.True(archive.IsVisible);
+        Assert.Equal("Profit and Loss", Assert.IsType<SourceReportsWorkspaceViewModel>(archive.FindControl<Grid>("ContentRoot")!.DataContext).SelectedReport!.Name);
+    }
+}
