@@ -82,6 +82,21 @@ public sealed class ReportsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AJournalPostedInTheCompanyFileCountsInTheTrialBalance()
+    {
+        var (_, shell) = OpenReport("Ledger:Manual Journals", "2026-04-01", DateTime.Today.ToString("yyyy-MM-dd"));
+        shell.NewJournalDraftCommand.Execute(null);
+        var lines = shell.LedgerWorkspace.JournalDraftLines;
+        (lines[0].SelectedAccount, lines[0].Description, lines[0].DebitText) = (lines[0].AccountOptions.First(option => option.Code == "404"), "Fees", "25");
+        (lines[1].SelectedAccount, lines[1].Description, lines[1].CreditText) = (lines[1].AccountOptions.First(option => option.Code == "090"), "Fees", "25");
+        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.LedgerWorkspace.PostJournalDraftFromModalCommand).ExecuteAsync(null);
+
+        shell.SetCurrentSection("Reports:Trial Balance");
+        Assert.Equal(Ledger("2026-01-01", "2026-12-31", line => line.AccountCode == "404") + 25m, shell.SimpleReportRows.Single(row => row.Reference == "404").NetAmount);
+        Assert.Equal(0m, Amount(shell, "Total"));
+    }
+
+    [AvaloniaFact]
     public void AnAccountDrillsDownToItsLedgerLinesAndALineToItsSourceDocument()
     {
         var (_, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-05-31");
