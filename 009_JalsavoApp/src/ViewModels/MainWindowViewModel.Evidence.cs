@@ -48,10 +48,10 @@ public partial class MainWindowViewModel
         }
     }
 
-    private static WorkItemRowViewModel PostedJournalRow(PostedLedgerEntryRecord entry, string? draftReference, string type = "Manual Journal") =>
+    private static WorkItemRowViewModel PostedJournalRow(PostedLedgerEntryRecord entry, string? reference, string type = "Manual Journal") =>
         new(
             "JNL-" + entry.JournalNumber.ToString(CultureInfo.InvariantCulture),
-            entry.Reference ?? draftReference ?? entry.SourceType,
+            reference ?? entry.Reference ?? entry.SourceType,
             type,
             MoneyDisplay(entry.Lines.Sum(line => line.Debit)),
             "Posted",

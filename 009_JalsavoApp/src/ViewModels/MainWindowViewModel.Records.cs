@@ -140,6 +140,8 @@ public partial class MainWindowViewModel
             Payroll.NotifyListLayoutChanged();
             Payroll.NotifyRegisterChanged();
         }
+
+        RefreshSimpleReport();
     }
 
     [RelayCommand]
