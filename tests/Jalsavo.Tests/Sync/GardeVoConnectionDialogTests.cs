@@ -74,7 +74,7 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
 
         // Sync now: an incremental pull, then the publishing cycle sends the queued local contact.
         await vm.SyncNowCommand.ExecuteAsync(null);
-        Assert.Equal("Complete", vm.SyncStage);
+        Assert.True(vm.SyncStage == "Complete", vm.StatusMessage);
         Assert.Contains(vm.RecentSyncRuns, run => run.Mode == "IncrementalSince" && run.Status == "Completed");
         Assert.StartsWith("Last sync Completed", vm.LastSyncSummary);
         // The bridge ran the contact; it stays awaiting evidence until an export shows it.
@@ -103,7 +103,7 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.True(vm.WasDownloadedDatapackImported, vm.StatusMessage);
         Assert.Equal("realm-1", new LocalCompanyFileDatabase(path).GetAcceptedQboSourceIdentity()?.RealmId);
         await vm.SyncNowCommand.ExecuteAsync(null);
-        Assert.Equal("Complete", vm.SyncStage);
+        Assert.True(vm.SyncStage == "Complete", vm.StatusMessage);
     }
 
     [Fact]
