@@ -69,7 +69,8 @@ public static class StandInServer
     }
 
     /// <summary>
-    /// A self-signed certificate for 127.0.0.1 and localhost, valid for a week from now.
+    /// A self-signed certificate for 127.0.0.1, localhost and qbo.localhost (the program takes a bridge
+    /// whose host names qbo for the QBO bridge), valid for a week from now.
     /// </summary>
     private static X509Certificate2 CreateCertificate()
     {
@@ -78,6 +79,7 @@ public static class StandInServer
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         names.AddDnsName("localhost");
+        names.AddDnsName("qbo.localhost");
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(
