@@ -10,14 +10,14 @@ public static class DocumentWorkspacePresentation
         if (row is null) return null;
         // A local overlay row counts as posted when its status mentions Posted, Paid or Sent in
         // any case. Any other local status is treated as a draft.
-        var authority = row.IsLocalOverlay ? (row.Status.Contains("Posted", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Paid", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Sent", StringComparison.OrdinalIgnoreCase) ? RecordAuthorityKind.JalsavoLocal : RecordAuthorityKind.JalsavoDraft) : RecordAuthorityKind.UpstreamErp;
+        var authority = row.IsLocalOverlay ? (row.Status.Contains("Posted", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Paid", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Sent", StringComparison.OrdinalIgnoreCase) ? RecordAuthorityKind.JalsavoPosted : RecordAuthorityKind.LocalDraft) : RecordAuthorityKind.ImportedEvidence;
         // Checks run in priority order, so a status containing both "Conflict" and "Failed" shows
-        // as Conflicted. Any status matching none of the words, including an empty one, counts as
-        // InSync.
-        var sync = row.RemoteSyncStatus.Contains("Conflict", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.Conflicted : row.RemoteSyncStatus.Contains("Failed", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.Failed : row.RemoteSyncStatus.Contains("Pending", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.Pending : RecordSyncState.InSync;
-        var sourceSystem = authority == RecordAuthorityKind.UpstreamErp ? "Xero via GardeVo" : "Jalsavo";
+        // as Conflict. Any status matching none of the words, including an empty one, counts as
+        // Synced.
+        var sync = row.RemoteSyncStatus.Contains("Conflict", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.Conflict : row.RemoteSyncStatus.Contains("Failed", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.Failed : row.RemoteSyncStatus.Contains("Pending", StringComparison.OrdinalIgnoreCase) ? RecordSyncState.AwaitingSync : RecordSyncState.Synced;
+        var sourceSystem = authority == RecordAuthorityKind.ImportedEvidence ? "Xero via GardeVo" : "Jalsavo";
         // Only upstream records get the third flag set to true; both local kinds pass false. The
         // row's reference display text is passed through unchanged.
-        return new(new RecordProvenancePresentationMapper().Map(new RecordProvenance(authority, sync, authority == RecordAuthorityKind.UpstreamErp, sourceSystem, row.RowReferenceDisplay)));
+        return new(new RecordProvenancePresentationMapper().Map(new RecordProvenance(authority, sync, authority == RecordAuthorityKind.ImportedEvidence, sourceSystem, row.RowReferenceDisplay)));
     }
 }

@@ -33,7 +33,7 @@ public sealed record InvoiceSyncStatusPresentation(string Label)
             ProviderRecordSyncStage.Publishing => "Publishing",
             ProviderRecordSyncStage.AwaitingConfirmation => "Awaiting confirmation",
             ProviderRecordSyncStage.Synced => "Synced",
-            ProviderRecordSyncStage.Failed => "Failed / conflict",
+            ProviderRecordSyncStage.FailedOrConflict => "Failed / conflict",
             _ => "Local"
         });
 }

@@ -59,6 +59,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
     private async Task VoidSelectedDocumentAsync()
     {
         var row = SelectedDocumentRow;

@@ -127,7 +127,7 @@ public partial class MainWindowViewModel
             new WorkItemRowViewModel(
                 SourceReferenceForDraft(draft),
                 draft.DocumentNumber,
-                draft.DocumentType,
+                "Local overlay " + draft.DocumentType,
                 MoneyDisplay(draft.GrossTotal),
                 draft.Status,
                 isDraft ? "warning" : "neutral",

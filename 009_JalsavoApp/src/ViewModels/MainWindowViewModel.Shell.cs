@@ -228,10 +228,18 @@ public partial class MainWindowViewModel
     {
         var rows = FilteredCurrentSectionRows();
         var page = Math.Clamp(CurrentWorkItemPage, 1, WorkItemPageCount);
+        var selected = SelectedWorkItemRow?.Reference;
         CurrentSectionPageRows.Clear();
         foreach (var row in rows.Skip((page - 1) * WorkItemPageSize).Take(WorkItemPageSize))
         {
             CurrentSectionPageRows.Add(row);
+        }
+
+        // A list bound to the page drops its selection when the page is refilled; the row with
+        // the same reference is selected again.
+        if (selected is not null && SelectedWorkItemRow is null)
+        {
+            SelectedWorkItemRow = CurrentSectionPageRows.FirstOrDefault(row => row.Reference == selected);
         }
 
         OnPropertyChanged(nameof(WorkItemPageSummary));

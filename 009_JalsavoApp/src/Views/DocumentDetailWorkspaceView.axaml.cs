@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 
 namespace Jalsavo.App.Views;
@@ -8,6 +9,8 @@ public partial class DocumentDetailWorkspaceView : UserControl
     public DocumentDetailWorkspaceView()
     {
         InitializeComponent();
+        this.FindControl<ItemsControl>("DetailRowsList")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDetailRow());
+        this.FindControl<ItemsControl>("WriteOffRowsList")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ViewBuilder.BuildViewTree(null!));
     }
 
     /// <summary>

@@ -55,6 +55,7 @@ namespace Jalsavo.App.Views
             viewModel.OpenGardeVoBridgeConnectionHandlerAsync = () => OpenGardeVoBridgeConnectionAsync(viewModel);
             viewModel.OpenCompanyLogoPickerHandlerAsync = OpenCompanyLogoAsync;
             viewModel.SaveCompanyFilePickerHandlerAsync = SaveCompanyFileAsync;
+            viewModel.SaveWriteOffCsvPickerHandlerAsync = SaveWriteOffCsvAsync;
             UpdateInvoiceListLayoutMode();
         }
 
@@ -515,6 +516,14 @@ namespace Jalsavo.App.Views
             // A blank path, from a cancel or a non-local storage item, is returned as null so
             // callers can test a single case.
             return string.IsNullOrWhiteSpace(selectedPath) ? null : CompanyFilePickerNaming.NormalizeSelectedPath(selectedPath);
+        }
+
+        private async Task<string?> SaveWriteOffCsvAsync(string suggestedFileName)
+        {
+            var file = StorageProvider.CanSave
+                ? await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Export Write-offs", SuggestedFileName = suggestedFileName, DefaultExtension = "csv", ShowOverwritePrompt = true })
+                : null;
+            return file?.TryGetLocalPath();
         }
 
         private async Task<RenderedInvoiceFileResult> SaveRenderedInvoiceFileAsync(RenderedInvoiceFileRequest request)
