@@ -19,6 +19,13 @@ public sealed partial class DocumentWorkspaceViewModel : ObservableObject
     {
         _shell = shell;
         _selectedMode = "Details";
+        _shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainWindowViewModel.CurrentSection))
+            {
+                NotifyChanged();
+            }
+        };
     }
 
     public MainWindowViewModel Shell => _shell;
@@ -76,6 +83,7 @@ public sealed partial class DocumentWorkspaceViewModel : ObservableObject
     public bool IsLinesVisible => SelectedMode == "Lines";
     public bool IsTimelineVisible => SelectedMode == "Timeline";
     public bool IsCorrectionsVisible => SelectedMode == "Corrections";
+    public bool IsTimelineEmptyVisible => IsTimelineVisible && TimelineRows.Count == 0;
 
     /// <summary>
     /// Void, credit note and write-off; void is the one destructive action. The bar shows contextual and
@@ -96,6 +104,7 @@ public sealed partial class DocumentWorkspaceViewModel : ObservableObject
         OnPropertyChanged(nameof(IsLinesVisible));
         OnPropertyChanged(nameof(IsTimelineVisible));
         OnPropertyChanged(nameof(IsCorrectionsVisible));
+        OnPropertyChanged(nameof(IsTimelineEmptyVisible));
     }
 
     [RelayCommand]

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Application.Accounting;
@@ -210,14 +211,14 @@ public partial class MainWindowViewModel
             var source = SourceDocumentFor(row);
             AddDetail(workspace, (source ?? row).GetType().GetProperties()
                 .Where(property => property.PropertyType == typeof(string) && property.Name is not ("RawXml" or "SearchText"))
-                .Select(property => (property.Name, (string?)property.GetValue(source ?? row)))
+                .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source ?? row)))
                 .ToArray());
             foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>) ?? [])
             {
                 workspace.Lines.Add(line);
             }
 
-            AddTimeline(workspace, row.Type, null, row.Reference);
+            AddTimeline(workspace, row.Type, null, source?.GetType().GetProperty("SourceKey")?.GetValue(source) as string ?? row.Reference);
         }
 
         workspace.NotifyChanged();
