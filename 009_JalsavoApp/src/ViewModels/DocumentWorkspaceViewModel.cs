@@ -92,7 +92,7 @@ public sealed partial class DocumentWorkspaceViewModel : ObservableObject
     public WorkspaceActionBarViewModel Actions => new(
     [
         Action("void", "Void", InteractionActionGroup.Contextual, _shell.CanVoidSelectedDocument, _shell.DocumentVoidActionDetail, _shell.VoidSelectedDocumentCommand),
-        Action("credit-note", "Raise credit note", InteractionActionGroup.Secondary, _shell.CanVoidSelectedDocument, "Credits the amount entered against the posted document.", _shell.CreateCreditNoteForSelectedDocumentCommand),
+        Action("credit-note", "Raise credit note", InteractionActionGroup.Secondary, WriteOffRows.Any(row => row.Number == Row?.Reference), "Credits the amount entered against the posted document's balance.", _shell.CreateCreditNoteForSelectedDocumentCommand),
         Action("write-off", "Write off ticked balances", InteractionActionGroup.Secondary, WriteOffRows.Count > 0, "Writes off each ticked balance.", _shell.WriteOffSelectedBalancesCommand),
         Action("write-off-csv", "Export write-offs CSV", InteractionActionGroup.Secondary, WriteOffRows.Count > 0, "Saves the ticked write-offs as CSV.", _shell.WriteOffExportCsvCommand)
     ]);

@@ -145,6 +145,6 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(["Number,Contact,Original amount,Write-off amount", "INV-L2,-,220.00,200.00"], File.ReadAllLines(csv));
         shell.CreditNoteAmountText = "5";
         await shell.CreateCreditNoteForSelectedDocumentCommand.ExecuteAsync(null);
-        Assert.DoesNotContain("recorded", shell.DraftWorkflowStatus);
+        Assert.Equal("Correction amount must be greater than zero and cannot exceed the document amount due.", shell.DraftWorkflowStatus);
     }
 }
