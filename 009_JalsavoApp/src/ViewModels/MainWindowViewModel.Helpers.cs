@@ -84,7 +84,7 @@ public partial class MainWindowViewModel
     }
 
     private static bool IsReversalEntryForCorrection(PostedLedgerEntryRecord entry, CorrectionRecord correction) =>
-        entry.ReversesLedgerEntryId == correction.LedgerEntryId
+        entry.LedgerEntryId == correction.LedgerEntryId
         || (entry.SourceDraftId == correction.SourceDraftId && entry.ReversesLedgerEntryId is not null);
 
     private static string SourceReferenceForDraft(DraftAccountingDocumentRecord draft) =>
