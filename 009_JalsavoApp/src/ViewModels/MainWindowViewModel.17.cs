@@ -59,6 +59,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
     private async Task VoidSelectedDocumentAsync()
     {
         var row = SelectedDocumentRow;
@@ -80,9 +81,9 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             var correction = await _accountingClient.VoidPostedDocumentAsync(
                 new VoidPostedDocumentCommand(
-                    JalsavoDemoSeed.OrganisationId.Value,
+                    _accountingClient.OrganisationId,
                     draft.DraftId,
-                    JalsavoDemoSeed.UserId.Value,
+                    _accountingClient.ActorUserId,
                     draft.Revision,
                     "Void " + (draft.Reference ?? draft.DraftId.ToString("N")),
                     $"desktop-void-{draft.DraftId:N}-{draft.Revision}"));

@@ -84,7 +84,7 @@ public partial class MainWindowViewModel
     }
 
     private static bool IsReversalEntryForCorrection(PostedLedgerEntryRecord entry, CorrectionRecord correction) =>
-        entry.ReversesLedgerEntryId == correction.LedgerEntryId
+        entry.LedgerEntryId == correction.LedgerEntryId
         || (entry.SourceDraftId == correction.SourceDraftId && entry.ReversesLedgerEntryId is not null);
 
     private static string SourceReferenceForDraft(DraftAccountingDocumentRecord draft) =>
@@ -123,11 +123,11 @@ public partial class MainWindowViewModel
 
     private void InsertOrUpdateLocalOverlayWorkItem(DraftAccountingDocumentRecord draft, bool isDraft) =>
         InsertOrReplaceWorkItem(
-            CurrentSection?.WorkspaceKey ?? CurrentSectionKey,
+            _sections.ContainsKey(CurrentSectionKey) ? CurrentSectionKey : CurrentSectionKey.Split(':')[0],
             new WorkItemRowViewModel(
                 SourceReferenceForDraft(draft),
                 draft.DocumentNumber,
-                draft.DocumentType,
+                "Local overlay " + draft.DocumentType,
                 MoneyDisplay(draft.GrossTotal),
                 draft.Status,
                 isDraft ? "warning" : "neutral",

@@ -57,6 +57,7 @@ namespace Jalsavo.App.Views
             viewModel.SaveCompanyFilePickerHandlerAsync = SaveCompanyFileAsync;
             viewModel.SaveDashboardExportPickerHandlerAsync = SaveDashboardExportAsync;
             viewModel.OpenDashboardLogsFolderHandler = TryOpenPath;
+            viewModel.SaveWriteOffCsvPickerHandlerAsync = SaveWriteOffCsvAsync;
             UpdateInvoiceListLayoutMode();
         }
 
@@ -533,6 +534,14 @@ namespace Jalsavo.App.Views
                 DefaultExtension = Path.GetExtension(suggestedFileName).TrimStart('.'),
                 ShowOverwritePrompt = true
             });
+            return file?.TryGetLocalPath();
+        }
+
+        private async Task<string?> SaveWriteOffCsvAsync(string suggestedFileName)
+        {
+            var file = StorageProvider.CanSave
+                ? await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Export Write-offs", SuggestedFileName = suggestedFileName, DefaultExtension = "csv", ShowOverwritePrompt = true })
+                : null;
             return file?.TryGetLocalPath();
         }
 
