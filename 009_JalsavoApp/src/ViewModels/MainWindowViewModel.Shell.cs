@@ -18,7 +18,7 @@ public partial class MainWindowViewModel
     private const double WorkspaceNavigationRailExpandedWidth = 240d;
     private const double WorkspaceNavigationRailCollapsedWidth = 64d;
     private const double WorkspaceMinimumWidth = 420d;
-    private const int WorkItemPageSize = 12;
+    private const int WorkItemPageSize = 14;
 
     private Dictionary<string, WorkspaceSectionViewModel> _sections = new(StringComparer.Ordinal);
     private FixedAssetWorkspaceViewModel? _fixedAssetWorkspace;
