@@ -6,8 +6,8 @@ using Jalsavo.Reporting;
 namespace Jalsavo.App.ViewModels;
 
 /// <summary>
-/// The dashboard's figures, projected from the open company's imported source through
-/// DashboardProjectionQuery and ActivityFeedQuery.
+/// The dashboard's figures, projected from the open company's imported source and the documents
+/// posted in the company file through DashboardProjectionQuery and ActivityFeedQuery.
 /// </summary>
 public partial class MainWindowViewModel
 {
@@ -101,6 +101,10 @@ public partial class MainWindowViewModel
                 invoice.Total ?? 0m,
                 invoice.AmountDue ?? 0m,
                 invoice.AmountPaid ?? 0m))
+            .Concat(new[] { true, false }.SelectMany(sales => PostedDocuments(sales, DateTime.MaxValue).Select(posted => new DashboardSourceDocument(
+                sales ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill, FirstNonEmpty(posted.Draft.DocumentNumber, posted.Draft.Reference),
+                contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
+                posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))
             .ToArray();
         var accounts = result.Journals.SelectMany(journal => journal.Lines)
             .GroupBy(line => (line.AccountCode ?? string.Empty, line.AccountName ?? string.Empty, line.AccountType ?? string.Empty))
@@ -117,7 +121,7 @@ public partial class MainWindowViewModel
             validation.TotalJournals,
             validation.UnbalancedJournals,
             null,
-            false,
+            IsCompanyOpen && IsCompanySourceBound(),
             "Unavailable",
             missingEvidence,
             !string.IsNullOrWhiteSpace(result.SourceFileName),

@@ -420,6 +420,9 @@ public partial class MainWindowViewModel
             : [];
         var rows = DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values
             .Select(ToSalesByCustomerInvoice)
+            .Select(invoice => (invoice.ContactReference, invoice.InvoiceDate, invoice.Total, invoice.Paid, invoice.Due))
+            .Concat(PostedDocuments(true, DateTime.MaxValue).Where(posted => posted.Draft.Status != "Voided").Select(posted => (ContactReference: contacts.GetValueOrDefault(posted.Draft.ContactId!.Value, "(No contact)"),
+                InvoiceDate: posted.Date, Total: posted.Draft.GrossTotal, posted.Paid, Due: posted.Draft.GrossTotal - posted.Paid - posted.Credited)))
             .Where(invoice => invoice.InvoiceDate >= start && invoice.InvoiceDate <= end)
             .GroupBy(invoice => invoice.ContactReference)
             .Select(group => new SalesByCustomerRankingRowViewModel(

@@ -250,9 +250,10 @@ public partial class MainWindowViewModel
     /// are neither draft nor void, less the payments dated on or before it and the credits applied.
     /// The backup keeps no allocation dates, so a credit note's allocated amount is applied at its
     /// own date to the contact's credited documents, oldest first; what they don't take, and the
-    /// credit still unallocated, stays open as a credit of the contact.
+    /// credit still unallocated, stays open as a credit of the contact. The documents posted in the
+    /// company file follow, less their own payments and corrections of on or before the date.
     /// </summary>
-    private static List<AgeingDocument> AgeingDocuments(GardeVoImportResult result, bool sales, DateTime asAt)
+    private List<AgeingDocument> AgeingDocuments(GardeVoImportResult result, bool sales, DateTime asAt)
     {
         var invoiceType = sales ? "ACCREC" : "ACCPAY";
         var credits = result.CreditNotes
@@ -281,6 +282,8 @@ public partial class MainWindowViewModel
             documents.Add(new(group.Key, null, "Credit", "Unapplied credit", asAt, asAt, -open, 0m, 0m, true));
         }
 
+        documents.AddRange(PostedDocuments(sales, asAt).Select(posted => new AgeingDocument(posted.Draft.ContactId!.Value, posted.Draft.DraftId, posted.Draft.DocumentNumber,
+            posted.Draft.Reference, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue), posted.Draft.GrossTotal, posted.Paid, posted.Credited, false)));
         return documents;
     }
 
@@ -332,7 +335,8 @@ public partial class MainWindowViewModel
         }
 
         var invoiceType = sales ? "ACCREC" : "ACCPAY";
-        var named = result.Invoices.Where(invoice => IsType(invoice.Type, invoiceType)).Select(invoice => invoice.ContactId).ToHashSet();
+        var named = result.Invoices.Where(invoice => IsType(invoice.Type, invoiceType)).Select(invoice => invoice.ContactId)
+            .Concat(PostedDocuments(sales, DateTime.MaxValue).Select(posted => posted.Draft.ContactId)).ToHashSet();
         return result.Contacts
             .Where(contact => contact.XeroId.HasValue && ((sales ? contact.IsCustomer : contact.IsSupplier) || named.Contains(contact.XeroId)))
             .OrderBy(contact => contact.Name, StringComparer.OrdinalIgnoreCase)
@@ -385,6 +389,7 @@ public partial class MainWindowViewModel
         var contact = result?.Contacts.FirstOrDefault(candidate => candidate.XeroId?.ToString() == entityId);
         var asAt = options.AsAtDate.Date;
         var documents = result is null || contact is null ? [] : AgeingDocuments(result, customers, asAt).Where(document => document.ContactId == contact.XeroId).ToList();
+        var settled = PostedSettlements(asAt);
         var rows = new List<CustomerStatementTransactionRowViewModel>();
         foreach (var document in documents.Where(document => !document.IsCredit))
         {
@@ -395,6 +400,7 @@ public partial class MainWindowViewModel
                 .Where(payment => payment.InvoiceId == document.InvoiceId && payment.InvoiceId.HasValue && CountsAsPosted(payment.Status) && payment.Date?.Date <= asAt)
                 .Select(payment => new CustomerStatementTransactionRowViewModel(payment.Date!.Value.Date, "Payment", payment.Reference ?? string.Empty, document.Number, null,
                     string.Empty, 0m, payment.Amount ?? 0m, 0m, 0m, 0m, false, false)));
+            rows.AddRange(settled[document.InvoiceId ?? Guid.Empty].Select(row => row with { Description = document.Number }));
         }
 
         if (options.IncludeCredits && contact is not null)

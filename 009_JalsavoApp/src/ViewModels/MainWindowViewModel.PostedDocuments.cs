@@ -1,0 +1,60 @@
+using Jalsavo.App.Services;
+using Jalsavo.Application.Accounting;
+using Jalsavo.Domain.Integration;
+using Jalsavo.Integration.GardeVo;
+using Jalsavo.Persistence.Sqlite;
+
+namespace Jalsavo.App.ViewModels;
+
+/// <summary>
+/// The invoices and bills posted in the open company file through its accounting client, with
+/// their payments and corrections, for the reports and the dashboard that otherwise read the
+/// imported backup.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    /// <summary>
+    /// Posted invoices (or bills) dated on or before the date, each with what was paid and what was
+    /// credited, written off or voided on or before it. An undated document counts from its creation.
+    /// </summary>
+    private List<(DraftAccountingDocumentRecord Draft, DateTime Date, decimal Paid, decimal Credited)> PostedDocuments(bool sales, DateTime asAt)
+    {
+        var settled = PostedSettlements(asAt);
+        return _accountingClient.ListDraftsAsync().GetAwaiter().GetResult()
+            .Select(draft => (Draft: draft, Date: draft.TransactionDate?.ToDateTime(TimeOnly.MinValue) ?? draft.CreatedAtUtc.Date))
+            .Where(item => item.Draft.DocumentType == (sales ? FinancialDocumentKinds.SalesInvoice : FinancialDocumentKinds.PurchaseBill)
+                && item.Draft.Status is not ("Draft" or "Submitted" or "Authorised" or "Archived") && item.Draft.ContactId.HasValue && item.Date <= asAt)
+            .Select(item => (item.Draft, item.Date, settled[item.Draft.DraftId].Sum(row => row.PaymentsValue), settled[item.Draft.DraftId].Sum(row => row.CreditsValue)))
+            .ToList();
+    }
+
+    /// <summary>
+    /// The payments and corrections recorded against posted documents on or before the date, as
+    /// statement rows by document.
+    /// </summary>
+    private ILookup<Guid, CustomerStatementTransactionRowViewModel> PostedSettlements(DateTime asAt) =>
+        _accountingClient.ListPaymentsAsync().GetAwaiter().GetResult()
+            .Where(payment => payment.PaymentDateUtc.Date <= asAt)
+            .SelectMany(payment => payment.Allocations.Select(allocation => (allocation.SourceDraftId, Row: new CustomerStatementTransactionRowViewModel(
+                payment.PaymentDateUtc.Date, "Payment", payment.Reference ?? string.Empty, string.Empty, null, string.Empty, 0m, allocation.Amount, 0m, 0m, 0m, false, false))))
+            .Concat(_accountingClient.ListCorrectionsAsync().GetAwaiter().GetResult()
+                .Where(correction => correction.CreatedAtUtc.Date <= asAt)
+                .Select(correction => (correction.SourceDraftId, Row: new CustomerStatementTransactionRowViewModel(
+                    correction.CreatedAtUtc.Date, correction.CorrectionType switch { "CreditNote" => "Credit note", "WriteOff" => "Write-off", _ => "Void" },
+                    correction.Reference ?? string.Empty, string.Empty, null, string.Empty, 0m, 0m, correction.Amount, 0m, 0m, false, false))))
+            .ToLookup(item => item.SourceDraftId, item => item.Row);
+
+    /// <summary>
+    /// Whether the open company file is bound to its source through the bridge, as the Sync
+    /// workspace shows it: the stored attachment and the file's accepted sync state. Read off the
+    /// window's thread, as the attachment store reads its file asynchronously.
+    /// </summary>
+    private bool IsCompanySourceBound()
+    {
+        var (path, organisationId) = (CompanyFileLocation, _accountingClient.OrganisationId);
+        var dialect = _companyFileDatabase?.GetHeader().SourceDialect == JalsavoSourceDialect.QuickBooksOnline ? SourceDialectCore.Qbo : "xero-blue";
+        return File.Exists(path) && Task.Run(async () => new CanonicalSourceBindingProjectionService().Build(path, dialect,
+            await new FileGardeVoBridgeAttachmentStore().GetAttachmentAsync(organisationId, CancellationToken.None),
+            await new GardeVoEvidenceSyncStateStore(path).GetStateAsync(organisationId, CancellationToken.None), false)).GetAwaiter().GetResult().IsBound;
+    }
+}
