@@ -8,7 +8,7 @@ namespace Jalsavo.App.ViewModels;
 
 /// <summary>
 /// Aged receivables and payables and the customer and supplier statements, computed from the open
-/// company's imported documents as at the date the user picks.
+/// company's imported documents and those posted in its file as at the date the user picks.
 /// </summary>
 public partial class MainWindowViewModel
 {
