@@ -179,7 +179,10 @@ public partial class MainWindowViewModel
             _settlementsByDraftId[draft.DraftId] = settlement;
             if (settlement.DueAmount > 0m)
             {
-                var contact = draft.ContactId is { } contactId ? _accountingClient.GetContactAsync(contactId).GetAwaiter().GetResult().DisplayName ?? "-" : "-";
+                // The editor's customers are the imported contacts; a local contact is read from the client.
+                var contact = draft.ContactId is not { } contactId ? "-"
+                    : RecordsImport()?.Contacts.FirstOrDefault(item => item.XeroId == contactId)?.Name
+                      ?? _accountingClient.GetContactAsync(contactId).GetAwaiter().GetResult().DisplayName ?? "-";
                 workspace.WriteOffRows.Add(new WriteOffDocumentRowViewModel(
                     draft.DraftId, SourceReferenceForDraft(draft), contact, MoneyDisplay(draft.GrossTotal), MoneyDisplay(settlement.DueAmount)));
             }

@@ -40,6 +40,9 @@ public sealed class DocumentTests : IDisposable
     /// Writes a sales invoice into the open company file, posted unless asked otherwise, and
     /// opens it in the shell's Sales list.
     /// </summary>
+    /// <summary>An imported customer, as the draft editor offers it.</summary>
+    private static InvoiceCustomerOptionViewModel Customer => DemoAccountingWorkspace.BuildInvoiceDraftCatalog().Customers.First(item => !item.IsPlaceholder);
+
     private async Task<LocalAccountingClient> LocalInvoiceAsync(MainWindowViewModel shell, string reference, bool post = true)
     {
         var header = LocalCompanyFileDatabase.ValidateCompanyFile(Demo).Header!;
@@ -49,7 +52,7 @@ public sealed class DocumentTests : IDisposable
             new SqliteJalsavoStore(Demo, new Organisation(organisationId, header.CompanyName), membership),
             header.CompanyGuid, JalsavoDemoSeed.UserId.Value, header.CompanyName);
         var draft = await client.CreateDraftAsync(new CreateDraftAccountingDocumentCommand(client.OrganisationId, client.ActorUserId,
-            "SalesInvoice", null, reference, "AUD", [new("Consulting", "200", 1m, 100m, 10m), new("Support", "200", 2m, 50m, 10m)]));
+            "SalesInvoice", Customer.ContactId, reference, "AUD", [new("Consulting", "200", 1m, 100m, 10m), new("Support", "200", 2m, 50m, 10m)]));
         if (post)
         {
             await client.PostDraftAsync(new PostDraftAccountingDocumentCommand(client.OrganisationId, draft.DraftId, client.ActorUserId, draft.Revision));
@@ -144,7 +147,7 @@ public sealed class DocumentTests : IDisposable
         Assert.Empty(shell.DocumentWorkspace.WriteOffRows);
         Assert.Equal(["CreditNote", "WriteOff"], (await client.ListCorrectionsAsync()).Select(item => item.CorrectionType).Order());
         Assert.Equal(0m, (await client.BuildTrialBalanceAsync()).Variance);
-        Assert.Equal(["Number,Contact,Original amount,Write-off amount", "INV-L2,-,220.00,200.00"], File.ReadAllLines(csv));
+        Assert.Equal(["Number,Contact,Original amount,Write-off amount", $"INV-L2,{Customer.Name},220.00,200.00"], File.ReadAllLines(csv));
         shell.CreditNoteAmountText = "5";
         await shell.CreateCreditNoteForSelectedDocumentCommand.ExecuteAsync(null);
         Assert.Equal("Correction amount must be greater than zero and cannot exceed the document amount due.", shell.DraftWorkflowStatus);
