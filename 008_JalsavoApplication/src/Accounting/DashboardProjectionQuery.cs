@@ -279,9 +279,11 @@ public sealed class DashboardProjectionQuery
 
     private static bool IsCashAccount(DashboardSourceLedgerAccount account)
     {
-        // Cash accounts are picked by a case-insensitive name or type match only. Any account
-        // whose name contains one of these words is summed into the cash position.
-        return Contains(account.AccountType, "Bank") || Contains(account.AccountName, "Bank") || Contains(account.AccountName, "Cash") || Contains(account.AccountName, "Cheque");
+        // Cash accounts are picked by type; only an account without a type is picked by a
+        // case-insensitive name match, so an expense such as "Bank Fees" stays out.
+        return string.IsNullOrWhiteSpace(account.AccountType)
+            ? Contains(account.AccountName, "Bank") || Contains(account.AccountName, "Cash") || Contains(account.AccountName, "Cheque")
+            : Contains(account.AccountType, "Bank");
     }
 
     private static bool Contains(string value, string text) => !string.IsNullOrWhiteSpace(value) && value.Contains(text, StringComparison.OrdinalIgnoreCase);

@@ -65,6 +65,7 @@ public sealed class DashboardTests : IDisposable
         Assert.Equal(bills.Where(bill => bill.AmountDue > 0).Sum(bill => bill.AmountDue!.Value), p.Payables.OpenAmount);
         Assert.Equal(sales.Sum(invoice => invoice.Total!.Value) - bills.Sum(bill => bill.Total!.Value), p.PeriodTrading.Profit);
         Assert.Equal(bank, p.Cash.PeriodBankMovement);
+        Assert.Equal(data.Journals.SelectMany(journal => journal.Lines).Where(line => line.AccountType == "BANK").Sum(line => line.NetAmount!.Value), p.Cash.Balance);
         Assert.Equal(N2(p.Receivables.OpenAmount), dashboard.KpiCard2!.Value);
         Assert.Equal(data.BankTransactions.Count(row => !row.IsReconciled).ToString(CultureInfo.InvariantCulture),
             dashboard.AttentionItems.Single(item => item.Title == "Unreconciled bank transactions").Value);
