@@ -15,7 +15,7 @@ public partial class MainWindowViewModel
     private string _salesByCustomerInvoiceStatus;
 
     [ObservableProperty]
-    private bool _salesByCustomerIncludeCreditNotes;
+    private bool _salesByCustomerIncludeCreditNotes = true;
 
     [ObservableProperty]
     private bool _salesByCustomerIncludeOverpayments;

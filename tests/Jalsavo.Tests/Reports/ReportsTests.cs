@@ -130,6 +130,8 @@ public sealed class ReportsTests : IDisposable
 
         var invoiced = _demo.Journals.Where(journal => journal.SourceType == "ACCREC").SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "610").Sum(line => line.NetAmount);
         Assert.Equal(invoiced, shell.SimpleReportRows.Sum(row => row.GrossAmount));
+        var credited = _demo.Journals.Where(journal => journal.SourceType == "ACCRECCREDIT").SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "610").Sum(line => line.NetAmount);
+        Assert.Equal(invoiced + credited, shell.SimpleReportRows.Sum(row => row.NetAmount));
         Assert.Equal(100m, Math.Round(shell.SimpleReportRows.Sum(row => row.PercentOfTotal)));
         Assert.True(shell.SimpleReportRows.Zip(shell.SimpleReportRows.Skip(1)).All(pair => pair.First.NetAmount >= pair.Second.NetAmount));
 
