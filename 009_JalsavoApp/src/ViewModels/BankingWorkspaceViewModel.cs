@@ -84,6 +84,11 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
         get
         {
             var allRows = BankingAllTransactionRows();
+            // Placeholder accounts typed "Empty import surface" are left out of the navigator,
+            // compared ignoring case.
+            var accounts = (_shell.GetSectionRows("Banking:Bank Accounts") ?? Array.Empty<WorkItemRowViewModel>())
+                .Where(row => !string.Equals(row.Type, "Empty import surface", StringComparison.OrdinalIgnoreCase))
+                .ToArray();
             var groups = new List<BankingNavigatorItemViewModel>();
 
             groups.Add(new BankingNavigatorItemViewModel(
@@ -91,17 +96,14 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
                 "All accounts",
                 "All Accounts",
                 $"{CountUnreconciled(allRows):N0} unreconciled",
-                MainWindowViewModel.BankingBalanceDisplay(allRows),
+                MainWindowViewModel.BankingBalanceDisplay(accounts),
                 $"{allRows.Count:N0}",
                 "transactions",
                 string.Empty,
                 "View",
                 string.Equals(SelectedBankingNavigatorKey, "view:all", StringComparison.Ordinal)));
 
-            // Placeholder accounts typed "Empty import surface" are left out of the navigator,
-            // compared ignoring case.
-            foreach (var account in (_shell.GetSectionRows("Banking:Bank Accounts") ?? Array.Empty<WorkItemRowViewModel>())
-                .Where(row => !string.Equals(row.Type, "Empty import surface", StringComparison.OrdinalIgnoreCase)))
+            foreach (var account in accounts)
             {
                 var accountRows = allRows.Where(row => BankTransactionBelongsToAccount(row, account.Name)).ToArray();
                 groups.Add(new BankingNavigatorItemViewModel(
@@ -592,7 +594,7 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
     }
 
     internal static bool IsBankingNeedsReviewRow(WorkItemRowViewModel row)
-        => row.DueState.Contains("review", StringComparison.OrdinalIgnoreCase)
+        => row.DueState.Contains("needs review", StringComparison.OrdinalIgnoreCase)
            || row.SourceStatus.Contains("Unclassified", StringComparison.OrdinalIgnoreCase)
            || row.LocalOperationalStatus.Contains("Unmatched", StringComparison.OrdinalIgnoreCase);
 

@@ -59,6 +59,19 @@ public sealed class BankingTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void TheNavigatorTotalsTheAccountBalancesAndReviewedRowsNoLongerNeedReview()
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        shell.OpenDemoCompanyCommand.Execute(null);
+        shell.SetCurrentSection("Banking");
+        var items = shell.BankingWorkspace.BankingNavigatorItems;
+        static decimal Money(string text) => decimal.Parse(text.Replace("$", string.Empty), System.Globalization.CultureInfo.InvariantCulture);
+
+        Assert.Equal(items.Where(item => item.Mode == "Account").Sum(item => Money(item.Balance)), Money(items[0].Balance));
+        Assert.Equal(items.Single(item => item.Key == "view:unreconciled").Count, items.Single(item => item.Key == "view:needs-review").Count);
+    }
+
+    [AvaloniaFact]
     public void J16_ABankRowIsSuggestedMatchedUnmatchedSplitAndTheReviewIsCompletedOnlyWhenNothingIsLeft()
     {
         var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
