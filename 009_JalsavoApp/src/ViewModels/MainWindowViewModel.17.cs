@@ -104,7 +104,7 @@ public partial class MainWindowViewModel : ViewModelBase
             if (reversalEntry is not null)
             {
                 _selectedPostedEntry = reversalEntry;
-                UpsertPostedRow(reversalEntry);
+                await ShowPostedLedgerAsync([PostedJournalRow(reversalEntry, null, reversalEntry.SourceType)]);
             }
 
             RefreshLocalAccountingActivityFeedRecords();

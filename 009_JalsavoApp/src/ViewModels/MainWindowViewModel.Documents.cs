@@ -146,7 +146,7 @@ public partial class MainWindowViewModel
             ApplySettlementToLocalOverlayWorkItem(corrected, correction.SettlementState, true);
             if ((await _accountingClient.ListLedgerEntriesAsync()).FirstOrDefault(entry => entry.LedgerEntryId == correction.LedgerEntryId) is { } entry)
             {
-                UpsertPostedRow(entry);
+                await ShowPostedLedgerAsync([PostedJournalRow(entry, null, entry.SourceType)]);
             }
 
             DraftWorkflowStatus = $"{correction.CorrectionType} of {MoneyDisplay(correction.Amount)} recorded on {SourceReferenceForDraft(corrected)}; settlement is {correction.SettlementState.SettlementStatus}.";

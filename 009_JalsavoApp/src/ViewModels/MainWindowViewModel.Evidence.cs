@@ -32,14 +32,13 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The manual journals posted in the company file go back into the ledger when it opens, and
+    /// The journals posted in the company file go back into the ledger when it opens, and
     /// its saved reconciliation decisions onto their bank rows.
     /// </summary>
     private void LoadLocalLedgerState(LocalCompanyFileDatabase database)
     {
         var journals = _accountingClient.ListLedgerEntriesAsync().GetAwaiter().GetResult()
-            .Where(entry => entry.SourceType == FinancialDocumentKinds.ManualJournal)
-            .Select(entry => PostedJournalRow(entry, null));
+            .Select(entry => entry.SourceType == FinancialDocumentKinds.ManualJournal ? PostedJournalRow(entry, null) : PostedJournalRow(entry, null, entry.SourceType));
         ShowPostedLedgerAsync(journals).GetAwaiter().GetResult();
         _bankDecisions.Clear();
         foreach (var overlay in database.LoadOperationalOverlays(_accountingClient.OrganisationId).Where(item => item.EntityType == BankReconciliationEntityType))

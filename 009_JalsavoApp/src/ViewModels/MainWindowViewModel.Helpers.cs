@@ -108,19 +108,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void UpsertPostedRow(PostedLedgerEntryRecord entry) =>
-        InsertOrReplaceWorkItem(
-            "Accounting",
-            new WorkItemRowViewModel(
-                "JNL-" + entry.JournalNumber.ToString(CultureInfo.InvariantCulture),
-                entry.Reference ?? entry.SourceType,
-                entry.SourceType,
-                MoneyDisplay(entry.Lines.Sum(line => line.Debit)),
-                entry.IsBalanced ? "Posted" : "Review",
-                entry.IsBalanced ? "success" : "warning",
-                "Local",
-                "Posted"));
-
     private void InsertOrUpdateLocalOverlayWorkItem(DraftAccountingDocumentRecord draft, bool isDraft) =>
         InsertOrReplaceWorkItem(
             _sections.ContainsKey(CurrentSectionKey) ? CurrentSectionKey : CurrentSectionKey.Split(':')[0],
