@@ -9,8 +9,8 @@ public static class DocumentWorkspacePresentation
     {
         if (row is null) return null;
         // A local overlay row counts as posted when its status mentions Posted, Paid or Sent in
-        // any case. Any other local status is treated as a draft.
-        var authority = row.IsLocalOverlay ? (row.Status.Contains("Posted", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Paid", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Sent", StringComparison.OrdinalIgnoreCase) ? RecordAuthorityKind.JalsavoPosted : RecordAuthorityKind.LocalDraft) : RecordAuthorityKind.ImportedEvidence;
+        // any case, or names a correction of a posted document. Any other local status is a draft.
+        var authority = row.IsLocalOverlay ? (row.Status.Contains("Posted", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Paid", StringComparison.OrdinalIgnoreCase) || row.Status.Contains("Sent", StringComparison.OrdinalIgnoreCase) || row.Status is "PartSettled" or "Credited" or "WrittenOff" or "Voided" ? RecordAuthorityKind.JalsavoPosted : RecordAuthorityKind.LocalDraft) : RecordAuthorityKind.ImportedEvidence;
         // Checks run in priority order, so a status containing both "Conflict" and "Failed" shows
         // as Conflict. Any status matching none of the words, including an empty one, counts as
         // Synced.

@@ -111,6 +111,7 @@ public sealed class DocumentTests : IDisposable
 
         Assert.Matches(@"^Voided INV-L1 with reversal journal \d+; settlement is Voided\.$", shell.DraftWorkflowStatus);
         Assert.Equal("Voided", shell.GetSectionRows("Sales").Single(row => row.Reference == "INV-L1").Status);
+        Assert.Equal("Posted in Jalsavo", shell.DocumentWorkspace.Provenance!.Label);
         Assert.Single(await client.ListLedgerEntriesAsync(), entry => entry.ReversesLedgerEntryId is not null);
         Assert.All((await client.BuildTrialBalanceAsync()).Rows, balance => Assert.Equal(0m, balance.NetAmount));
         await shell.VoidSelectedDocumentCommand.ExecuteAsync(null);
