@@ -179,6 +179,15 @@ public static partial class DemoAccountingWorkspace
         }
     }
 
+    /// <summary>
+    /// The lines of the imported credit note that a credit note row names.
+    /// </summary>
+    public static IReadOnlyList<InvoiceSourceLineViewModel> BuildCreditNoteSourceLines(GardeVoImportResult result, string reference) =>
+        result.CreditNotes
+            .Where(note => DocumentReference(IsSalesCredit(note.Type) ? "CR" : "SC", note.Number, note.GardeVoId) == reference)
+            .Select(note => BuildXmlSourceLineViewModels(note.RawXml ?? string.Empty, "CreditNoteLineItem", note.CurrencyCode ?? "AUD", BuildAccountNameByCodeMap(result), "Source credit note line"))
+            .FirstOrDefault() ?? [];
+
     private static ObservableCollection<WorkItemRowViewModel> BuildCreditNoteRows(GardeVoImportResult result, IReadOnlyDictionary<Guid, string> contactsById, bool sales)
     {
         var rows = result.CreditNotes

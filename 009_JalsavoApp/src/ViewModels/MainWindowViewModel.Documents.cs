@@ -216,7 +216,8 @@ public partial class MainWindowViewModel
                 .Where(property => property.PropertyType == typeof(string) && property.Name is not ("RawXml" or "SearchText"))
                 .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source ?? row)))
                 .ToArray());
-            foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>) ?? [])
+            foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>)
+                     ?? (row.Type.EndsWith("credit note", StringComparison.Ordinal) && RecordsImport() is { } import ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(import, row.Reference) : []))
             {
                 workspace.Lines.Add(line);
             }
