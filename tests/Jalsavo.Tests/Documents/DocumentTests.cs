@@ -91,9 +91,9 @@ public sealed class DocumentTests : IDisposable
         Assert.False(documents.IsDetailsVisible);
         Assert.Contains(documents.Tabs, tab => tab.Name == "Lines" && tab.IsSelected);
 
-        shell.SetCurrentSection("Purchases:Supplier Credits");
+        shell.SetCurrentSection("Sales:Credit Notes");
         shell.SelectedWorkItemRow = shell.CurrentSectionPageRows[0];
-        Assert.Equal("Credit - two boxes short on delivery", Assert.Single(documents.Lines).Description);
+        Assert.Equal("Returned - A4 copy paper (damaged)", Assert.Single(documents.Lines).Description);
         shell.SetCurrentSection("Sales");
         shell.SelectedDocumentStatusFilter = row.SelectorStatus;
         Assert.All(shell.CurrentSectionPageRows, item => Assert.Contains(row.SelectorStatus, item.Status, StringComparison.OrdinalIgnoreCase));
