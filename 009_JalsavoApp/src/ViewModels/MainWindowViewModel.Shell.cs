@@ -210,6 +210,11 @@ public partial class MainWindowViewModel
         if (CurrentSection is { } section && section.IsPrimaryActionEnabled)
         {
             WorkItemWorkflowGuidance = section.PrimaryActionLabel + ": " + section.SurfaceStatus;
+            // The document workspace shows its status line in place of the guidance.
+            if (IsDocumentWorkspaceVisible)
+            {
+                DraftWorkflowStatus = WorkItemWorkflowGuidance;
+            }
         }
     }
 

@@ -94,6 +94,8 @@ public sealed class DocumentTests : IDisposable
         shell.SetCurrentSection("Sales:Credit Notes");
         shell.SelectedWorkItemRow = shell.CurrentSectionPageRows[0];
         Assert.Equal("Returned - A4 copy paper (damaged)", Assert.Single(documents.Lines).Description);
+        shell.RunPrimaryActionCommand.Execute(null);
+        Assert.StartsWith("New Credit Note: ", shell.DraftWorkflowStatus);
         shell.SetCurrentSection("Sales");
         shell.SelectedDocumentStatusFilter = row.SelectorStatus;
         Assert.All(shell.CurrentSectionPageRows, item => Assert.Contains(row.SelectorStatus, item.Status, StringComparison.OrdinalIgnoreCase));
