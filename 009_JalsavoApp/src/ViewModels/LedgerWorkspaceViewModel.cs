@@ -118,7 +118,7 @@ public sealed partial class LedgerWorkspaceViewModel : ObservableObject
     /// <summary>
     /// Order matters: a local overlay whose status contains "Posted" (case-insensitive, e.g.
     /// "Posted" or "posted draft") must match before the general local-overlay case. Every
-    /// non-overlay row counts as imported evidence.
+    /// non-overlay row counts as imported evidence, save a journal posted in the company file.
     /// </summary>
     public string SelectedAuthority =>
         SelectedRow switch
@@ -128,6 +128,7 @@ public sealed partial class LedgerWorkspaceViewModel : ObservableObject
                 when status.Contains("Posted", StringComparison.OrdinalIgnoreCase)
                 => "Posted in Jalsavo · Read only",
             { IsLocalOverlay: true } => "Local journal draft",
+            { SourceStatus: "Local", Status: "Posted" } => "Posted in Jalsavo · Read only",
             _ => "Imported evidence · Read only"
         };
 

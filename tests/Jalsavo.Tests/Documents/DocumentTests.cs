@@ -155,12 +155,14 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(["CreditNote", "WriteOff"], (await client.ListCorrectionsAsync()).Select(item => item.CorrectionType).Order());
         Assert.Equal(0m, (await client.BuildTrialBalanceAsync()).Variance);
         Assert.Equal("0.00", shell.GetSectionRows("Ledger:Trial Balance").Single(item => item.Reference == "610 (posted)").Amount);
-        Assert.Contains(shell.GetSectionRows("Ledger:Journal Entries"), item => item.Type == "WriteOff");
         Assert.Equal(["Number,Contact,Original amount,Write-off amount", $"INV-L2,{Customer.Name},220.00,200.00"], File.ReadAllLines(csv));
         shell.CreditNoteAmountText = "5";
         await shell.CreateCreditNoteForSelectedDocumentCommand.ExecuteAsync(null);
         Assert.Equal("Correction amount must be greater than zero and cannot exceed the document amount due.", shell.DraftWorkflowStatus);
         shell.OpenCompanyFileAtPath(Demo, true);
         Assert.Equal(3, shell.GetSectionRows("Ledger:Journal Entries").Count(item => item.SourceStatus == "Local"));
+        shell.SetCurrentSection("Ledger:Journal Entries");
+        shell.SelectedWorkItemRow = shell.GetSectionRows("Ledger:Journal Entries").Single(item => item.Type == "WriteOff");
+        Assert.Equal("Posted in Jalsavo · Read only", shell.LedgerWorkspace.SelectedAuthority);
     }
 }
