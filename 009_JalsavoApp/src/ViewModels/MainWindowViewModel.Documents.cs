@@ -146,7 +146,7 @@ public partial class MainWindowViewModel
             ApplySettlementToLocalOverlayWorkItem(corrected, correction.SettlementState, true);
             if ((await _accountingClient.ListLedgerEntriesAsync()).FirstOrDefault(entry => entry.LedgerEntryId == correction.LedgerEntryId) is { } entry)
             {
-                UpsertPostedRow(entry);
+                await ShowPostedLedgerAsync([PostedJournalRow(entry, null, entry.SourceType)]);
             }
 
             DraftWorkflowStatus = $"{correction.CorrectionType} of {MoneyDisplay(correction.Amount)} recorded on {SourceReferenceForDraft(corrected)}; settlement is {correction.SettlementState.SettlementStatus}.";
@@ -216,7 +216,8 @@ public partial class MainWindowViewModel
                 .Where(property => property.PropertyType == typeof(string) && property.Name is not ("RawXml" or "SearchText"))
                 .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source ?? row)))
                 .ToArray());
-            foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>) ?? [])
+            foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>)
+                     ?? (row.Type.EndsWith("credit note", StringComparison.Ordinal) && RecordsImport() is { } import ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(import, row.Reference) : []))
             {
                 workspace.Lines.Add(line);
             }

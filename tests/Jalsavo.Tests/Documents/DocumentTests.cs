@@ -91,6 +91,12 @@ public sealed class DocumentTests : IDisposable
         Assert.False(documents.IsDetailsVisible);
         Assert.Contains(documents.Tabs, tab => tab.Name == "Lines" && tab.IsSelected);
 
+        shell.SetCurrentSection("Sales:Credit Notes");
+        shell.SelectedWorkItemRow = shell.CurrentSectionPageRows[0];
+        Assert.Equal("Returned - A4 copy paper (damaged)", Assert.Single(documents.Lines).Description);
+        shell.RunPrimaryActionCommand.Execute(null);
+        Assert.StartsWith("New Credit Note: ", shell.DraftWorkflowStatus);
+        shell.SetCurrentSection("Sales");
         shell.SelectedDocumentStatusFilter = row.SelectorStatus;
         Assert.All(shell.CurrentSectionPageRows, item => Assert.Contains(row.SelectorStatus, item.Status, StringComparison.OrdinalIgnoreCase));
         shell.SetCurrentSection("Dashboard");
@@ -111,6 +117,7 @@ public sealed class DocumentTests : IDisposable
 
         Assert.Matches(@"^Voided INV-L1 with reversal journal \d+; settlement is Voided\.$", shell.DraftWorkflowStatus);
         Assert.Equal("Voided", shell.GetSectionRows("Sales").Single(row => row.Reference == "INV-L1").Status);
+        Assert.Equal("Posted in Jalsavo", shell.DocumentWorkspace.Provenance!.Label);
         Assert.Single(await client.ListLedgerEntriesAsync(), entry => entry.ReversesLedgerEntryId is not null);
         Assert.All((await client.BuildTrialBalanceAsync()).Rows, balance => Assert.Equal(0m, balance.NetAmount));
         await shell.VoidSelectedDocumentCommand.ExecuteAsync(null);
@@ -147,9 +154,15 @@ public sealed class DocumentTests : IDisposable
         Assert.Empty(shell.DocumentWorkspace.WriteOffRows);
         Assert.Equal(["CreditNote", "WriteOff"], (await client.ListCorrectionsAsync()).Select(item => item.CorrectionType).Order());
         Assert.Equal(0m, (await client.BuildTrialBalanceAsync()).Variance);
+        Assert.Equal("0.00", shell.GetSectionRows("Ledger:Trial Balance").Single(item => item.Reference == "610 (posted)").Amount);
         Assert.Equal(["Number,Contact,Original amount,Write-off amount", $"INV-L2,{Customer.Name},220.00,200.00"], File.ReadAllLines(csv));
         shell.CreditNoteAmountText = "5";
         await shell.CreateCreditNoteForSelectedDocumentCommand.ExecuteAsync(null);
         Assert.Equal("Correction amount must be greater than zero and cannot exceed the document amount due.", shell.DraftWorkflowStatus);
+        shell.OpenCompanyFileAtPath(Demo, true);
+        Assert.Equal(3, shell.GetSectionRows("Ledger:Journal Entries").Count(item => item.SourceStatus == "Local"));
+        shell.SetCurrentSection("Ledger:Journal Entries");
+        shell.SelectedWorkItemRow = shell.GetSectionRows("Ledger:Journal Entries").Single(item => item.Type == "WriteOff");
+        Assert.Equal("Posted in Jalsavo · Read only", shell.LedgerWorkspace.SelectedAuthority);
     }
 }
