@@ -34,6 +34,13 @@ public static partial class DemoAccountingWorkspace
             SurfaceKey: surfaceKey);
     }
 
+    /// <summary>
+    /// The rows of one payroll surface built from the result's snapshots, without the placeholder
+    /// row an empty surface gets.
+    /// </summary>
+    internal static IReadOnlyList<WorkItemRowViewModel> BuildPayrollRows(GardeVoImportResult result, IReadOnlyCollection<string> sectionNames, string prefix, string surfaceKey) =>
+        BuildPayrollEvidenceRows(result, sectionNames, prefix, string.Empty, string.Empty, surfaceKey).Where(row => row.Type != "Empty import surface").ToArray();
+
     private static System.Collections.ObjectModel.ObservableCollection<WorkItemRowViewModel> BuildPayrollEvidenceRows(
         GardeVoImportResult result,
         IReadOnlyCollection<string> sectionNames,

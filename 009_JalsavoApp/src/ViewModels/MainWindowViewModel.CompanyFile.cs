@@ -440,7 +440,7 @@ public partial class MainWindowViewModel
         return sections;
     }
 
-    private static Jalsavo.Import.GardeVo.GardeVoImportResult EmptyImportResult(string companyName) =>
+    internal static Jalsavo.Import.GardeVo.GardeVoImportResult EmptyImportResult(string companyName) =>
         new(
             string.Empty,
             string.Empty,
