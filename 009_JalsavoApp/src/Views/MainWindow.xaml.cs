@@ -55,9 +55,9 @@ namespace Jalsavo.App.Views
             viewModel.OpenGardeVoBridgeConnectionHandlerAsync = () => OpenGardeVoBridgeConnectionAsync(viewModel);
             viewModel.OpenCompanyLogoPickerHandlerAsync = OpenCompanyLogoAsync;
             viewModel.SaveCompanyFilePickerHandlerAsync = SaveCompanyFileAsync;
-            viewModel.SaveDashboardExportPickerHandlerAsync = SaveDashboardExportAsync;
+            viewModel.SaveDashboardExportPickerHandlerAsync = name => SaveExportAsync("Save dashboard export", name);
             viewModel.OpenDashboardLogsFolderHandler = TryOpenPath;
-            viewModel.SaveWriteOffCsvPickerHandlerAsync = SaveWriteOffCsvAsync;
+            viewModel.SaveWriteOffCsvPickerHandlerAsync = name => SaveExportAsync("Export Write-offs", name);
             UpdateInvoiceListLayoutMode();
         }
 
@@ -520,27 +520,16 @@ namespace Jalsavo.App.Views
             return string.IsNullOrWhiteSpace(selectedPath) ? null : CompanyFilePickerNaming.NormalizeSelectedPath(selectedPath);
         }
 
-        private async Task<string?> SaveDashboardExportAsync(string suggestedFileName)
-        {
-            if (!StorageProvider.CanSave)
-            {
-                return null;
-            }
-
-            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-            {
-                Title = "Save dashboard export",
-                SuggestedFileName = suggestedFileName,
-                DefaultExtension = Path.GetExtension(suggestedFileName).TrimStart('.'),
-                ShowOverwritePrompt = true
-            });
-            return file?.TryGetLocalPath();
-        }
-
-        private async Task<string?> SaveWriteOffCsvAsync(string suggestedFileName)
+        private async Task<string?> SaveExportAsync(string title, string suggestedFileName)
         {
             var file = StorageProvider.CanSave
-                ? await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Export Write-offs", SuggestedFileName = suggestedFileName, DefaultExtension = "csv", ShowOverwritePrompt = true })
+                ? await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+                {
+                    Title = title,
+                    SuggestedFileName = suggestedFileName,
+                    DefaultExtension = Path.GetExtension(suggestedFileName).TrimStart('.'),
+                    ShowOverwritePrompt = true
+                })
                 : null;
             return file?.TryGetLocalPath();
         }
