@@ -34,11 +34,11 @@ internal static class LocalItemInvoiceProjectionService
             item.SalesTaxType,
             item.SalesUnitPrice,
             item.Category,
-            includeInSalesLines: true,
-            includeInPurchaseLines: false,
-            purchaseAccountCode: item.PurchaseAccountCode,
-            purchaseTaxType: item.PurchaseTaxType,
-            purchaseUnitPrice: item.PurchaseUnitPrice);
+            IncludeInSalesLines: true,
+            IncludeInPurchaseLines: false,
+            PurchaseAccountCode: item.PurchaseAccountCode,
+            PurchaseTaxType: item.PurchaseTaxType,
+            PurchaseUnitPrice: item.PurchaseUnitPrice);
 
         if (existing is null)
         {

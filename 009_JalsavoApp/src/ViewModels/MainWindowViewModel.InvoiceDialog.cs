@@ -61,7 +61,9 @@ public sealed record InvoiceItemOptionViewModel(
     bool IsPlaceholder = false,
     string? PurchaseAccountCode = null,
     string? PurchaseTaxType = null,
-    decimal? PurchaseUnitPrice = null)
+    decimal? PurchaseUnitPrice = null,
+    bool IncludeInSalesLines = true,
+    bool IncludeInPurchaseLines = true)
 {
     public string DisplayName => IsPlaceholder ? Description : $"{Code} - {Description}";
 

@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Jalsavo.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Jalsavo.App.Views;
 

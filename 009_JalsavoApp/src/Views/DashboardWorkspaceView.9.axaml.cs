@@ -82,7 +82,7 @@ public partial class DashboardWorkspaceView : UserControl
             };
             icon.Bind(Image.SourceProperty, new Binding("IconAsset")
             {
-                Converter = Application.Current?.FindResource("AssetImageConverter") as IValueConverter
+                Converter = Avalonia.Application.Current?.FindResource("AssetImageConverter") as IValueConverter
             });
             iconBorder.Child = icon;
 

@@ -112,7 +112,7 @@ public partial class MainWindow : Window
             // so a later theme change does not reach rows already built. If there is no current
             // application, no resource under the key, or the resource is not a brush, the row
             // keeps its inherited foreground.
-            if (Application.Current is { } app && app.TryFindResource(key, out var value) && value is IBrush brush)
+            if (Avalonia.Application.Current is { } app && app.TryFindResource(key, out var value) && value is IBrush brush)
             {
                 target.Foreground = brush;
             }
