@@ -285,6 +285,14 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void CloseCompany()
     {
+        CloseContactDetail();
+        CloseItemDetail();
+        CloseReferenceDetail();
+        _draftsById.Clear();
+        _settlementsByDraftId.Clear();
+        DraftRows.Clear();
+        DraftWorkflowStatus = WorkItemWorkflowGuidance = string.Empty;
+        LoadDocumentDetail(null);
         _companyFileDatabase?.Dispose();
         _companyFileDatabase = null;
         _sections = new Dictionary<string, WorkspaceSectionViewModel>(StringComparer.Ordinal);
@@ -371,8 +379,9 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Creates a new company file holding one backup snapshot, then opens it. The target must not
-    /// exist: an existing company file is never overwritten.
+    /// Creates a new company file holding one backup snapshot, named after the backup's company
+    /// (the given name when it has none), then opens it. The target must not exist: an existing
+    /// company file is never overwritten.
     /// </summary>
     internal bool CreateCompanyFromSnapshot(string path, string sourcePath, string companyName, bool isDemoCompany)
     {
@@ -380,7 +389,7 @@ public partial class MainWindowViewModel
         try
         {
             rawXml = File.ReadAllText(sourcePath);
-            DemoAccountingWorkspace.LoadImportResultFromRawXml(rawXml, Path.GetFileName(sourcePath), Checksum(rawXml));
+            companyName = SafeText(DemoAccountingWorkspace.LoadImportResultFromRawXml(rawXml, Path.GetFileName(sourcePath), Checksum(rawXml)).Metadata?.CompanyName, companyName);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Xml.XmlException or InvalidOperationException or ArgumentException)
         {

@@ -14,6 +14,7 @@ public partial class MainWindowViewModel
         try
         {
             var result = await new JalsavoDatapackPersistenceImporter().ImportAsync(database, datapackPath);
+            database.UpdateCompanyName(SafeText(LoadCompanyImport(database)?.Metadata?.CompanyName, companyName));
             StartScreenStatus = $"Imported {result.SnapshotCount:N0} snapshot(s) from {Path.GetFileName(datapackPath)}: {result.NewEntitySnapshotCount:N0} records, {result.NewStreamOutcomeCount:N0} stream outcomes, {result.NewFieldCoverageCount:N0} field coverage rows.";
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or InvalidOperationException or System.Text.Json.JsonException)
@@ -26,6 +27,6 @@ public partial class MainWindowViewModel
 
         var status = StartScreenStatus;
         OpenCompanyFileAtPath(path, false);
-        StartScreenStatus = status;
+        WorkItemWorkflowGuidance = status;
     }
 }

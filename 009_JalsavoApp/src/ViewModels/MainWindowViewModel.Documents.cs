@@ -179,9 +179,11 @@ public partial class MainWindowViewModel
             _settlementsByDraftId[draft.DraftId] = settlement;
             if (settlement.DueAmount > 0m)
             {
-                // The editor's customers are the imported contacts; a local contact is read from the client.
+                // The editor's customers are the imported contacts, or in a company without an import
+                // the catalog's fallback customer; a local contact is read from the client.
                 var contact = draft.ContactId is not { } contactId ? "-"
                     : RecordsImport()?.Contacts.FirstOrDefault(item => item.XeroId == contactId)?.Name
+                      ?? InvoiceDraftCatalogViewModel.Fallback().Customers.FirstOrDefault(item => item.ContactId == contactId)?.Name
                       ?? _accountingClient.GetContactAsync(contactId).GetAwaiter().GetResult().DisplayName ?? "-";
                 workspace.WriteOffRows.Add(new WriteOffDocumentRowViewModel(
                     draft.DraftId, SourceReferenceForDraft(draft), contact, MoneyDisplay(draft.GrossTotal), MoneyDisplay(settlement.DueAmount)));

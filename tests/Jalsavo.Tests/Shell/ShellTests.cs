@@ -97,7 +97,7 @@ public sealed class ShellTests : IDisposable
         await viewModel.ImportDatapackCommand.ExecuteAsync(null);
 
         Assert.True(viewModel.IsCompanyOpen);
-        Assert.StartsWith("Imported 1 snapshot(s)", viewModel.StartScreenStatus);
+        Assert.StartsWith("Imported 1 snapshot(s)", viewModel.WorkItemWorkflowGuidance);
         using (var db = new LocalCompanyFileDatabase(PathOf("pack.jalsavo")))
             Assert.Equal(1, db.CountDatapackSnapshots());
 
@@ -108,6 +108,69 @@ public sealed class ShellTests : IDisposable
         Assert.False(viewModel.IsCompanyOpen);
         Assert.False(File.Exists(PathOf("broken.jalsavo")));
         Assert.Contains("empty-pack", viewModel.StartScreenStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task J3_J4_AnImportedCompanyTakesTheBackupsOwnName()
+    {
+        var rawXml = DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("<CompanyName>Demo Company (AU)</CompanyName>", "<CompanyName>Wattle Creek Studio</CompanyName>");
+        File.WriteAllText(PathOf("wattle-creek-backup.xml"), rawXml);
+        var (_, viewModel) = OpenShell(savePath: PathOf("wattle.jalsavo"), sourcePath: PathOf("wattle-creek-backup.xml"));
+
+        await viewModel.ImportSnapshotCommand.ExecuteAsync(null);
+        Assert.Equal("Wattle Creek Studio", viewModel.CompanyFileName);
+
+        (_, viewModel) = OpenShell(savePath: PathOf("wattle-pack.jalsavo"), sourcePath: Jalsavo.Tests.Import.JalsavoDatapackReaderTests.WriteDatapack(_folder, rawXml));
+        await viewModel.ImportDatapackCommand.ExecuteAsync(null);
+        Assert.Equal("Wattle Creek Studio", viewModel.CompanyFileName);
+    }
+
+    /// <summary>
+    /// Posts a one-line invoice to the editor's first customer from the Sales list.
+    /// </summary>
+    private static async Task PostInvoiceAsync(MainWindowViewModel viewModel, string reference)
+    {
+        viewModel.SetCurrentSection("Sales");
+        viewModel.RunPrimaryActionCommand.Execute(null);
+        viewModel.SelectedInvoiceCustomer = viewModel.InvoiceDraftCatalog.Customers[0];
+        (viewModel.DraftReference, viewModel.DraftDescription, viewModel.DraftQuantity, viewModel.DraftUnitAmount) = (reference, "Consulting", "1", "260");
+        viewModel.AddInvoiceDraftLineCommand.Execute(null);
+        await viewModel.PostInvoiceDraftCommand.ExecuteAsync(null);
+        viewModel.CloseInvoiceDraftModalCommand.Execute(null);
+        viewModel.SelectedWorkItemRow = viewModel.GetSectionRows("Sales").Single(row => row.Reference == reference);
+    }
+
+    [AvaloniaFact]
+    public async Task J5_ClosingACompanyAfterAPostedInvoiceClosesItsEditorsAndClearsTheDocument()
+    {
+        var (_, viewModel) = OpenShell(savePath: PathOf("other.jalsavo"));
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        await PostInvoiceAsync(viewModel, "INV-CLOSE");
+        Assert.NotEmpty(viewModel.DocumentWorkspace.WriteOffRows);
+        viewModel.OpenItemCommand.Execute(viewModel.GetSectionRows("Items")[0]);
+        viewModel.NewContactCommand.Execute(null);
+
+        viewModel.CloseCompanyCommand.Execute(null);
+        await viewModel.CreateEmptyCompanyCommand.ExecuteAsync(null);
+        viewModel.SetCurrentSection("Sales");
+
+        Assert.False(viewModel.IsContactDetailModalOpen || viewModel.IsItemDetailModalOpen);
+        Assert.Empty(viewModel.DocumentWorkspace.WriteOffRows);
+        Assert.Equal(string.Empty, viewModel.DraftWorkflowStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task J10_AnInvoiceToTheEditorsFallbackCustomerOpensInAnEmptyCompany()
+    {
+        var (_, viewModel) = OpenShell(savePath: PathOf("empty.jalsavo"));
+        await viewModel.CreateEmptyCompanyCommand.ExecuteAsync(null);
+
+        await PostInvoiceAsync(viewModel, "INV-FALLBACK");
+        viewModel.SetCurrentSection("Dashboard");
+
+        viewModel.SetCurrentSection("Sales");
+        viewModel.SelectedWorkItemRow = viewModel.GetSectionRows("Sales").Single(row => row.Reference == "INV-FALLBACK");
+        Assert.Equal(("Demo Customer", "286.00"), (Assert.Single(viewModel.DocumentWorkspace.WriteOffRows).ContactName, viewModel.DocumentWorkspace.WriteOffRows[0].OriginalAmountDisplay));
     }
 
     [AvaloniaFact]
