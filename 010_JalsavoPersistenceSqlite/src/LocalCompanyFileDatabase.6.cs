@@ -50,7 +50,8 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore, I
                 SourceDialect text null,
                 SourceEnvironment text null,
                 SourceInstanceId text null,
-                SourceApiBaseUrl text null
+                SourceApiBaseUrl text null,
+                CompanyLogoPath text null
             );
 
             create table if not exists ImportBatch (
@@ -788,6 +789,7 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore, I
         EnsureColumn(connection, "CompanyFile", "SourceEnvironment", "text null");
         EnsureColumn(connection, "CompanyFile", "SourceInstanceId", "text null");
         EnsureColumn(connection, "CompanyFile", "SourceApiBaseUrl", "text null");
+        EnsureColumn(connection, "CompanyFile", "CompanyLogoPath", "text null");
         // The added column is declared as a foreign key to QboEvidenceRun, so that table must
         // already exist. The create block above guarantees this.
         EnsureColumn(connection, "EntitySnapshot", "QboEvidenceRunId", "text null references QboEvidenceRun(RunId)");

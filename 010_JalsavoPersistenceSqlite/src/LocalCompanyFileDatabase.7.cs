@@ -52,7 +52,7 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
             select CompanyGuid, CompanySlug, CompanyName, DatabasePath, CountryRegion, BaseCurrency,
                    FinancialYearStartMonth, TaxModeRegion, OperatingMode, LocalOwnerUserId,
                    LocalOwnerDisplayName, LocalOwnerEmail, LocalOwnerRole, CreatedAtUtc, UpdatedAtUtc, LastOpenedAtUtc,
-                   SourceDialect, SourceEnvironment, SourceInstanceId, SourceApiBaseUrl
+                   SourceDialect, SourceEnvironment, SourceInstanceId, SourceApiBaseUrl, CompanyLogoPath
             from CompanyFile
             where CompanyFileId = 1
             limit 1;
@@ -86,7 +86,8 @@ public sealed partial class LocalCompanyFileDatabase : ITemporalSnapshotStore
             SourceDialect: Enum.TryParse<JalsavoSourceDialect>(reader.IsDBNull(16) ? null : reader.GetString(16), out var sourceDialect) ? sourceDialect : JalsavoSourceDialect.None,
             SourceEnvironment: Enum.TryParse<JalsavoSourceEnvironment>(reader.IsDBNull(17) ? null : reader.GetString(17), out var sourceEnvironment) ? sourceEnvironment : JalsavoSourceEnvironment.Unknown,
             SourceInstanceId: reader.IsDBNull(18) ? null : reader.GetString(18),
-            SourceApiBaseUrl: reader.IsDBNull(19) ? null : reader.GetString(19));
+            SourceApiBaseUrl: reader.IsDBNull(19) ? null : reader.GetString(19),
+            CompanyLogoPath: reader.IsDBNull(20) ? null : reader.GetString(20));
     }
 
     private static void TouchLastOpened(SqliteConnection connection)

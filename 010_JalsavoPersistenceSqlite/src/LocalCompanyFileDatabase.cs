@@ -276,6 +276,21 @@ public sealed partial class LocalCompanyFileDatabase :
     }
 
     /// <summary>
+    /// Keeps the path of the company's logo beside its profile; the image itself stays where it
+    /// was picked.
+    /// </summary>
+    public void UpdateCompanyLogoPath(string logoPath)
+    {
+        using var connection = OpenConnection();
+        RunMigrations(connection);
+        Scalar(
+            connection,
+            "update CompanyFile set CompanyLogoPath = $logo, UpdatedAtUtc = $now where CompanyFileId = 1;",
+            ("$logo", logoPath),
+            ("$now", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)));
+    }
+
+    /// <summary>
     /// Failures become a result instead of exceptions. Only the listed exception types are caught;
     /// any other exception still propagates.
     /// </summary>

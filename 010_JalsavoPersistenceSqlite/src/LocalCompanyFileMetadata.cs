@@ -5,8 +5,8 @@ using Jalsavo.Domain.Integration;
 namespace Jalsavo.Persistence.Sqlite;
 
 /// <summary>
-/// The source fields come last with Unknown or null defaults, so a header can be built without any
-/// import details.
+/// The source fields and the logo path come last with Unknown or null defaults, so a header can be
+/// built without any import details.
 /// </summary>
 public sealed record LocalCompanyFileHeader(
     Guid CompanyGuid,
@@ -28,7 +28,8 @@ public sealed record LocalCompanyFileHeader(
     JalsavoSourceDialect SourceDialect = JalsavoSourceDialect.Unknown,
     JalsavoSourceEnvironment SourceEnvironment = JalsavoSourceEnvironment.Unknown,
     string? SourceInstanceId = null,
-    string? SourceApiBaseUrl = null);
+    string? SourceApiBaseUrl = null,
+    string? CompanyLogoPath = null);
 
 /// <summary>
 /// Header and Message are nullable regardless of IsValid, so callers must null-check both.

@@ -6,7 +6,8 @@ using Avalonia.Platform;
 namespace Jalsavo.App.Converters;
 
 /// <summary>
-/// Turns an asset path (avares://Jalsavo.App/Assets/... or /Assets/...) into a bitmap; null when the asset is missing.
+/// Turns a picked image file or an asset path (avares://Jalsavo.App/Assets/... or /Assets/...) into a bitmap; null when
+/// the asset is missing or the file is no bitmap.
 /// </summary>
 public sealed class AssetImageConverter : IValueConverter
 {
@@ -15,6 +16,18 @@ public sealed class AssetImageConverter : IValueConverter
         if (value is not string path || string.IsNullOrWhiteSpace(path))
         {
             return null;
+        }
+
+        if (File.Exists(path))
+        {
+            try
+            {
+                return new Bitmap(path);
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException)
+            {
+                return null;
+            }
         }
 
         var uri = path.StartsWith("avares://", StringComparison.OrdinalIgnoreCase)

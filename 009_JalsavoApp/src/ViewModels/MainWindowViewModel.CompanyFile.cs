@@ -121,10 +121,12 @@ public partial class MainWindowViewModel
         DraftRows.Clear();
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
+        ApplyItemOverlayCounts();
         LoadPayrollCompanyState(database);
         LoadLocalLedgerState(database);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
+        CompanyLogoPath = header.CompanyLogoPath ?? string.Empty;
         IsDemoCompanyOpen = isDemoCompany;
         OnPropertyChanged(nameof(CompanyFileLocation));
         OnPropertyChanged(nameof(CompanyFileName));

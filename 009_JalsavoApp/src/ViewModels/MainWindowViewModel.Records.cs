@@ -171,6 +171,7 @@ public partial class MainWindowViewModel
         ContactTaxNumberDisplay = ContactOverlayTaxNumber;
         ContactReceivablesAmountDisplay = MoneyDisplay(source?.OverdueReceivableAmount);
         ContactPayablesAmountDisplay = MoneyDisplay(source?.OverduePayableAmount);
+        ShowContactDocuments(source);
         ContactEditorTitle = ContactOverlayDisplayName;
         ContactEditorSubtitle = row.Reference;
         ContactEditorSaveLabel = "Save contact";
@@ -188,6 +189,8 @@ public partial class MainWindowViewModel
         ContactOverlayDisplayName = ContactOverlayEmail = ContactOverlayPhone = ContactOverlayTaxNumber = ContactOverlayPostalAddress = string.Empty;
         ContactOverlayIsCustomer = ContactWorkspace.RoleFilter != "Suppliers";
         ContactOverlayIsSupplier = ContactWorkspace.RoleFilter == "Suppliers";
+        ContactReceivablesAmountDisplay = ContactPayablesAmountDisplay = MoneyDisplay(null);
+        ShowContactDocuments(null);
         ContactEditorTitle = "Add contact";
         ContactEditorSubtitle = "Review the body, then save.";
         ContactEditorSaveLabel = "Save contact";
@@ -351,6 +354,35 @@ public partial class MainWindowViewModel
         ItemEditorTitle = ItemOverlayName;
         ItemValidationStatus = string.Empty;
         ItemOverlayStatus = $"Saved {ItemOverlayName} (revision {revision}).";
+        ApplyItemOverlayCounts();
+    }
+
+    /// <summary>
+    /// Gives each item row the number of overlays the company file holds for its item, both in
+    /// the item pages and in the unfiltered rows the item filters keep.
+    /// </summary>
+    private void ApplyItemOverlayCounts()
+    {
+        if (_companyFileDatabase is not { } database)
+        {
+            return;
+        }
+
+        var counts = database.LoadItemOverlays(_accountingClient.OrganisationId)
+            .GroupBy(overlay => overlay.SourceItemId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
+        foreach (var rows in _sections.Values.Where(section => section.IsItemMasterSurface).Select(section => (IList<WorkItemRowViewModel>)section.Rows).Concat(_itemFilterBaseRows.Values))
+        {
+            for (var index = 0; index < rows.Count; index++)
+            {
+                if (counts.TryGetValue(rows[index].Reference, out var count) && rows[index].LocalOverlayCount != count)
+                {
+                    rows[index] = rows[index] with { LocalOverlayCount = count };
+                }
+            }
+        }
+
+        RefreshCurrentSectionPage();
     }
 
     /// <summary>
@@ -452,6 +484,28 @@ public partial class MainWindowViewModel
                     document.CapabilityState,
                     document.DocumentType,
                     document.Reference)));
+
+    /// <summary>
+    /// Fills the contact's Documents tab: its source invoices and bills, one a line, and the
+    /// payments received and made.
+    /// </summary>
+    private void ShowContactDocuments(ContactSourceDocumentViewModel? contact)
+    {
+        var result = contact?.XeroId is null ? null : RecordsImport();
+        var contactId = contact?.XeroId?.ToString("D");
+        string Lines(IEnumerable<InvoiceSourceDocumentViewModel> documents, string none)
+        {
+            var lines = documents
+                .Where(document => document.XeroContactId == contactId)
+                .Select(document => $"{document.Reference}   {document.InvoiceDate}   {document.Total}   {document.PaymentState}")
+                .ToArray();
+            return lines.Length == 0 ? none : string.Join(Environment.NewLine, lines);
+        }
+
+        ContactDocumentsSalesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values, "No sales invoices.");
+        ContactDocumentsPurchasesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildPurchaseBillSourceDocuments(result).Values, "No purchase bills.");
+        ContactDocumentsPaymentsDisplay = contact is null ? "No payments." : $"Received {MoneyDisplay(contact.PaymentsReceived)}, paid {MoneyDisplay(contact.PaymentsMade)}";
+    }
 
     private LocalContactOverlayRecord? LatestContactOverlay(string reference) =>
         _companyFileDatabase?.LoadContactOverlays(_accountingClient.OrganisationId)

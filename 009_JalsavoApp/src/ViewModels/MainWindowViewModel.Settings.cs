@@ -3,6 +3,7 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Application.DocumentRendering;
+using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.App.ViewModels;
 
@@ -43,6 +44,11 @@ public partial class MainWindowViewModel
         SelectedInvoiceTemplate ??= InvoiceTemplateOptions[0];
         return new SettingsWorkspaceViewModel(this);
     }
+
+    /// <summary>
+    /// The open company file's header, which holds its saved profile; null with no file open.
+    /// </summary>
+    internal LocalCompanyFileHeader? CompanyHeader() => _companyFileDatabase?.GetHeader();
 
     /// <summary>
     /// Fills the profile editor from the open company's header.
@@ -92,6 +98,7 @@ public partial class MainWindowViewModel
         if (!string.IsNullOrWhiteSpace(path))
         {
             CompanyLogoPath = path;
+            _companyFileDatabase?.UpdateCompanyLogoPath(path);
         }
     }
 

@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.App.ViewModels;
 
@@ -58,7 +60,8 @@ public static class SettingsWorkspaceFactory
 
     public static IReadOnlyList<SettingsWorkspaceGroupViewModel> BuildGroups(
         WorkspaceSectionViewModel section,
-        string selectedSubsection)
+        string selectedSubsection,
+        LocalCompanyFileHeader? header = null)
     {
         // A null, empty or whitespace selection falls back to the page's first subsection. For
         // example, "Security" falls back to "Identity". A non-blank selection is passed through
@@ -77,7 +80,7 @@ public static class SettingsWorkspaceFactory
             "Security" => SecurityGroups(selected),
             "Templates" => TemplateGroups(selected),
             "Diagnostics" => DiagnosticsGroups(selected),
-            "Company" => CompanyGroups(section, selected),
+            "Company" => CompanyGroups(section, selected, header),
             "Users & Access" => UsersAccessGroups(selected),
             "Currencies" => CurrenciesGroups(selected),
             "GardeVo Connection" => GardeVoConnectionGroups(selected),
@@ -600,27 +603,29 @@ public static class SettingsWorkspaceFactory
 
     /// <summary>
     /// Only the four Company subsections have fixed content here. Anything else falls through to
-    /// GenericGroups, built from the section's rows. The values are literal display text, not read
-    /// from the open company file.
+    /// GenericGroups, built from the section's rows. The Overview's name, country, tax mode, base
+    /// currency and financial year end come from the open company file's header (the saved
+    /// profile); every other value is literal display text, as is the whole page with no company
+    /// file open.
     /// </summary>
-    private static IReadOnlyList<SettingsWorkspaceGroupViewModel> CompanyGroups(WorkspaceSectionViewModel section, string selected) =>
+    private static IReadOnlyList<SettingsWorkspaceGroupViewModel> CompanyGroups(WorkspaceSectionViewModel section, string selected, LocalCompanyFileHeader? header) =>
         selected switch
         {
             "Overview" =>
             [
                 Group("Company identity", "Imported source identity sits beside planned Jalsavo local overrides.",
                 [
-                    Item("Legal name", "Harbourview Demo AU Company Pty Ltd", "Local override planned; source remains preserved.", "success"),
-                    Item("Trading name", "Harbourview Demo AU Company", "Imported source value with local override path.", "success"),
-                    Item("Country / Jurisdiction", "Australia", "GST jurisdiction shown from current company context.", "success"),
+                    Item("Legal name", header?.CompanyName ?? "Harbourview Demo AU Company Pty Ltd", "Local override planned; source remains preserved.", "success"),
+                    Item("Trading name", header?.CompanyName ?? "Harbourview Demo AU Company", "Imported source value with local override path.", "success"),
+                    Item("Country / Jurisdiction", header?.CountryRegion ?? "Australia", "GST jurisdiction shown from current company context.", "success"),
                     Item("ABN / GST", "12 345 678 901", "Demo company tax identifier for setup reference.", "info"),
                     Item("Company reg. no.", "ACN 123 456 789", "Local override persistence is planned.", "info"),
                     Item("Address", "1 Demo Street, Brisbane QLD 4000 Australia", "Displayed as configuration, not source evidence row.", "info")
                 ]),
                 Group("Local override", "Jalsavo-owned company profile values will be edited and audited here.",
                 [
-                    Item("Legal name", "Harbourview Demo AU Company Pty Ltd", "Local authority badge remains visible before editing lands.", "success"),
-                    Item("Trading name", "Harbourview Demo AU Company", "Save/discard/reset controls are planned until persistence exists.", "info"),
+                    Item("Legal name", header?.CompanyName ?? "Harbourview Demo AU Company Pty Ltd", "Local authority badge remains visible before editing lands.", "success"),
+                    Item("Trading name", header?.CompanyName ?? "Harbourview Demo AU Company", "Save/discard/reset controls are planned until persistence exists.", "info"),
                     Item("Phone", "+61 400 000 000", "Company contact field from the reference pattern.", "info"),
                     Item("Email", "admin@harbourviewdemo.example", "Company contact field from the reference pattern.", "info"),
                     Item("Website", "www.harbourviewdemo.example", "Company contact field from the reference pattern.", "info")
@@ -635,9 +640,9 @@ public static class SettingsWorkspaceFactory
                 ]),
                 Group("Company snapshot", "High-signal setup facts that also appear in the Settings rail summary.",
                 [
-                    Item("Jurisdiction", "Australia (GST)", "Company summary value.", "success"),
-                    Item("Financial year end", "30 June", "Accounting setup value.", "info"),
-                    Item("Base currency", "AUD Australian Dollar", "Current base currency.", "success"),
+                    Item("Jurisdiction", header is null ? "Australia (GST)" : $"{header.CountryRegion} ({header.TaxModeRegion})", "Company summary value.", "success"),
+                    Item("Financial year end", header is null ? "30 June" : FinancialYearEnd(header.FinancialYearStartMonth), "Accounting setup value.", "info"),
+                    Item("Base currency", header?.BaseCurrency ?? "AUD Australian Dollar", "Current base currency.", "success"),
                     Item("Tax basis", "Accrual", "Tax setup value.", "info"),
                     Item("Payment terms", "30 days", "Default terms are configuration, not ledger data.", "info"),
                     Item("Lock dates", "30 June 2026", "Posting lock workflow is planned.", "warning")
@@ -977,6 +982,12 @@ public static class SettingsWorkspaceFactory
 
     private static SettingsWorkspaceItemViewModel Item(string label, string value, string detail, string tone) =>
         new(label, value, detail, tone);
+
+    /// <summary>
+    /// The day before the financial year starts, for example "30 June" for a July start.
+    /// </summary>
+    private static string FinancialYearEnd(int startMonth) =>
+        new DateTime(2001, startMonth, 1).AddDays(-1).ToString("d MMMM", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Static description of one settings page, turned into a WorkspaceSectionViewModel by

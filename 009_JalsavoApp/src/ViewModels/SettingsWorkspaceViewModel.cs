@@ -31,8 +31,10 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
             }
             else if (e.PropertyName is nameof(MainWindowViewModel.CompanyFileName))
             {
-                // The invoice preview shows the company under its current name.
+                // The invoice preview shows the company under its current name; the Overview its
+                // saved profile.
                 _shell.RefreshInvoiceTemplatePreview();
+                OnPropertyChanged(nameof(Sections));
             }
         };
     }
@@ -56,7 +58,7 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
         : [];
 
     public IReadOnlyList<SettingsWorkspaceGroupViewModel> Sections => IsVisible
-        ? SettingsWorkspaceFactory.BuildGroups(_shell.CurrentSection, string.Empty)
+        ? SettingsWorkspaceFactory.BuildGroups(_shell.CurrentSection, string.Empty, _shell.CompanyHeader())
         : [];
 
     public void SetCurrentSection(string sectionKey) => _shell.SetCurrentSection(sectionKey);

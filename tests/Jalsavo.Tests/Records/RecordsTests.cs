@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
 using Jalsavo.Persistence.Sqlite;
@@ -88,6 +89,40 @@ public sealed class RecordsTests : IDisposable
         Assert.Contains(database.LoadLocalContactPublishingCandidates(database.GetHeader().CompanyGuid), item => item.DisplayName == "Ann Smith");
     }
 
+    private WorkItemRowViewModel Bellbird(MainWindowViewModel viewModel)
+    {
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+        return viewModel.GetSectionRows("Contacts:All Contacts").Single(row => row.Name == "Bellbird Dental Studio");
+    }
+
+    [AvaloniaFact]
+    public void J12_ANewContactShowsNoneOfThePreviousContactsFigures()
+    {
+        var viewModel = OpenDemo();
+        viewModel.OpenContactCommand.Execute(Bellbird(viewModel));
+        Assert.Equal("1,640.00", viewModel.ContactReceivablesAmountDisplay);
+
+        viewModel.NewContactCommand.Execute(null);
+        Assert.Equal(("-", "-"), (viewModel.ContactReceivablesAmountDisplay, viewModel.ContactPayablesAmountDisplay));
+    }
+
+    [AvaloniaFact]
+    public void J12_AContactsDocumentsTabListsItsDocuments()
+    {
+        var viewModel = OpenDemo();
+        var contacts = viewModel.ContactWorkspace;
+        var view = new ContactWorkspaceView { DataContext = contacts };
+        var window = new Window { Content = view };
+        window.Show();
+        viewModel.OpenContactCommand.Execute(Bellbird(viewModel));
+
+        contacts.SelectTabCommand.Execute(contacts.Tabs.Single(tab => tab.Name == "Documents"));
+        window.UpdateLayout();
+        var shown = view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty).ToArray();
+        Assert.Contains(shown, text => text.StartsWith("INV-0002", StringComparison.Ordinal));
+        Assert.Contains("No purchase bills.", shown);
+    }
+
     [AvaloniaFact]
     public void J13_ItemsFilterOpenATransactionAndKeepAnEdit()
     {
@@ -116,6 +151,32 @@ public sealed class RecordsTests : IDisposable
 
         viewModel.OpenItemCommand.Execute(used);
         Assert.Equal("Renamed item", viewModel.ItemOverlayName);
+    }
+
+    [AvaloniaFact]
+    public void J13_ItemsWithSavedOverlaysAreListedWithLocalOverlayAlsoAfterReopening()
+    {
+        var viewModel = OpenDemo();
+        var items = viewModel.ItemWorkspace;
+        viewModel.SetCurrentSection("Items:Products & Services");
+        var edited = viewModel.GetSectionRows(viewModel.CurrentSectionKey).Take(2).Select(row => row.Reference).ToArray();
+        foreach (var reference in edited)
+        {
+            viewModel.OpenItemCommand.Execute(viewModel.GetSectionRows(viewModel.CurrentSectionKey).Single(row => row.Reference == reference));
+            viewModel.ItemOverlaySalesUnitPrice = "99.00";
+            viewModel.SaveItemCommand.Execute(null);
+        }
+
+        items.LocalStateFilter = "With local overlay";
+        Assert.Equal(edited, items.PageRows.Select(row => row.Reference));
+        viewModel.CloseCompanyCommand.Execute(null);
+        Assert.True(viewModel.OpenCompanyFileAtPath(Demo, true));
+        viewModel.SetCurrentSection("Items:Products & Services");
+        items.LocalStateFilter = "Source only";
+        Assert.DoesNotContain(items.PageRows, row => edited.Contains(row.Reference));
+        items.LocalStateFilter = "With local overlay";
+        Assert.Equal(edited, items.PageRows.Select(row => row.Reference));
+        Assert.All(items.PageRows, row => Assert.Equal(1, row.LocalOverlayCount));
     }
 
     [AvaloniaFact]

@@ -74,6 +74,39 @@ public sealed class SettingsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task J19_TheCompanyOverviewShowsTheOpenCompanysSavedProfile()
+    {
+        var (viewModel, _) = await OpenSettings();
+
+        viewModel.CompanyCountryRegionDraft = "NZ";
+        viewModel.CompanyFinancialYearStartDraft = "4";
+        viewModel.SaveCompanyProfileCommand.Execute(null);
+
+        var items = viewModel.SettingsWorkspace.Sections.SelectMany(group => group.Items).ToArray();
+        string Value(string label) => items.First(item => item.Label == label).Value;
+        Assert.Equal(("Acme", "Acme", "NZ", "NZ (AU-GST)", "31 March", "AUD"),
+            (Value("Legal name"), Value("Trading name"), Value("Country / Jurisdiction"), Value("Jurisdiction"), Value("Financial year end"), Value("Base currency")));
+        Assert.Equal(("12 345 678 901", "Accrual"), (Value("ABN / GST"), Value("Tax basis")));
+    }
+
+    [AvaloniaFact]
+    public async Task J19_APickedLogoShowsInThePreviewAndIsKeptWithTheCompanyAfterARestart()
+    {
+        var (viewModel, view) = await OpenSettings("Settings:Templates");
+        var logo = Path.Combine(_folder, "logo.png");
+        File.WriteAllBytes(logo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+
+        viewModel.OpenCompanyLogoPickerHandlerAsync = () => Task.FromResult<string?>(logo);
+        await viewModel.PickCompanyLogoCommand.ExecuteAsync(null);
+        Assert.Contains(view.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
+
+        var restarted = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        restarted.SelectedCompanyFile = restarted.CompanyFiles.Single();
+        restarted.OpenSelectedCompanyFileCommand.Execute(null);
+        Assert.Equal(logo, restarted.SettingsWorkspace.Shell.InvoiceTemplateDesignerPreview!.LogoSource);
+    }
+
+    [AvaloniaFact]
     public async Task J19_APickedLogoReachesTheDocumentProfileAndAClosedPickerChangesNothing()
     {
         var (viewModel, _) = await OpenSettings();
