@@ -67,6 +67,10 @@ public sealed partial class LedgerWorkspaceViewModel : ObservableObject
                 case nameof(MainWindowViewModel.SearchText):
                     NotifyWorkspaceChanged();
                     break;
+                case nameof(MainWindowViewModel.DraftReference):
+                case nameof(MainWindowViewModel.DraftWorkflowStatus):
+                    NotifySharedStateChanged(args.PropertyName);
+                    break;
             }
         };
     }

@@ -32,14 +32,20 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The journals posted in the company file go back into the ledger when it opens, and
-    /// its saved reconciliation decisions onto their bank rows.
+    /// The journals posted in the company file go back into the ledger when it opens, its saved
+    /// journal drafts into its manual journals, and its saved reconciliation decisions onto their
+    /// bank rows.
     /// </summary>
     private void LoadLocalLedgerState(LocalCompanyFileDatabase database)
     {
         var journals = _accountingClient.ListLedgerEntriesAsync().GetAwaiter().GetResult()
             .Select(entry => entry.SourceType == FinancialDocumentKinds.ManualJournal ? PostedJournalRow(entry, null) : PostedJournalRow(entry, null, entry.SourceType));
         ShowPostedLedgerAsync(journals).GetAwaiter().GetResult();
+        foreach (var draft in _accountingClient.ListDraftsAsync().GetAwaiter().GetResult().Where(draft => draft.DocumentType == FinancialDocumentKinds.ManualJournal && draft.Status == "Draft"))
+        {
+            InsertOrReplaceWorkItem("Ledger:Manual Journals", JournalDraftRow(draft));
+        }
+
         _bankDecisions.Clear();
         foreach (var overlay in database.LoadOperationalOverlays(_accountingClient.OrganisationId).Where(item => item.EntityType == BankReconciliationEntityType))
         {

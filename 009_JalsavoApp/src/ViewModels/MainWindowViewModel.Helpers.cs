@@ -131,14 +131,18 @@ public partial class MainWindowViewModel
         }
     }
 
-    private void InsertOrReplaceWorkItem(string sectionKey, WorkItemRowViewModel row)
+    /// <summary>
+    /// Replaces the row listed under <paramref name="listedAs"/> (by default the row's own
+    /// reference), or lists the row first.
+    /// </summary>
+    private void InsertOrReplaceWorkItem(string sectionKey, WorkItemRowViewModel row, string? listedAs = null)
     {
         if (!_sections.TryGetValue(sectionKey, out var section))
         {
             return;
         }
 
-        var existing = section.Rows.FirstOrDefault(item => string.Equals(item.Reference, row.Reference, StringComparison.Ordinal));
+        var existing = section.Rows.FirstOrDefault(item => string.Equals(item.Reference, listedAs ?? row.Reference, StringComparison.Ordinal));
         if (existing is not null)
         {
             section.Rows[section.Rows.IndexOf(existing)] = row;

@@ -28,6 +28,7 @@ public partial class MainWindowViewModel
         var ledger = LedgerWorkspace;
         _journalDraft = null;
         DraftReference = string.Empty;
+        DraftWorkflowStatus = ledger.JournalValidationStatus = string.Empty;
         ledger.JournalDraftLines.Clear();
         ledger.IsJournalEditorReadOnly = false;
         ledger.JournalDraftOverlayStripStatus = "Overlay Revision: Unsaved";
@@ -116,6 +117,7 @@ public partial class MainWindowViewModel
             var entry = await _accountingClient.PostDraftAsync(new PostDraftAccountingDocumentCommand(
                 _accountingClient.OrganisationId, draft.DraftId, _accountingClient.ActorUserId, draft.Revision));
             var row = PostedJournalRow(entry, draft.Reference);
+            InsertOrReplaceWorkItem("Ledger:Manual Journals", row, SourceReferenceForDraft(draft));
             await ShowPostedLedgerAsync([row]);
 
             ledger.IsJournalEditorReadOnly = true;
@@ -145,6 +147,7 @@ public partial class MainWindowViewModel
             .ToList();
         var reference = string.IsNullOrWhiteSpace(DraftReference) ? "Manual journal " + ledger.JournalDate : DraftReference;
         DateOnly? date = DateTime.TryParse(ledger.JournalDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? DateOnly.FromDateTime(parsed) : null;
+        var listedAs = _journalDraft is null ? null : SourceReferenceForDraft(_journalDraft);
         _journalDraft = _journalDraft is null
             ? await _accountingClient.CreateDraftAsync(new CreateDraftAccountingDocumentCommand(
                 _accountingClient.OrganisationId, _accountingClient.ActorUserId, FinancialDocumentKinds.ManualJournal, null, reference, "AUD", lines, date))
@@ -153,11 +156,13 @@ public partial class MainWindowViewModel
         DraftReference = _journalDraft.Reference;
         ledger.JournalDraftOverlayStripStatus = "Overlay Revision: " + _journalDraft.Revision.ToString(CultureInfo.InvariantCulture);
         DraftWorkflowStatus = $"Saved {_journalDraft.Reference} revision {_journalDraft.Revision}.";
-        InsertOrReplaceWorkItem("Ledger:Manual Journals", new WorkItemRowViewModel(
-            SourceReferenceForDraft(_journalDraft), _journalDraft.Reference, "Manual Journal", MoneyDisplay(lines.Where(line => line.UnitAmount > 0).Sum(line => line.UnitAmount)),
-            _journalDraft.Status, "warning", "Local", _journalDraft.Status, LocalOverlayCount: 1));
+        InsertOrReplaceWorkItem("Ledger:Manual Journals", JournalDraftRow(_journalDraft), listedAs);
         return _journalDraft;
     }
+
+    private static WorkItemRowViewModel JournalDraftRow(DraftAccountingDocumentRecord draft) => new(
+        SourceReferenceForDraft(draft), draft.Reference, "Manual Journal", MoneyDisplay(draft.Lines.Where(line => line.UnitAmount > 0).Sum(line => line.UnitAmount)),
+        draft.Status, "warning", "Local", draft.Status, LocalOverlayCount: 1);
 
     /// <summary>
     /// A journal needs at least two lines, each with an account and one side only, whose debits

@@ -1,5 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
+using Jalsavo.App.Views;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -29,6 +32,20 @@ public sealed class LedgerTests : IDisposable
         line.SelectedAccount = line.AccountOptions.First(option => option.Code == account);
         (line.Description, line.DebitText, line.CreditText) = ("Accrual", debit, credit);
     }
+
+    private static void NewBalancedJournal(MainWindowViewModel shell, string reference, string amount)
+    {
+        shell.NewJournalDraftCommand.Execute(null);
+        shell.LedgerWorkspace.DraftReference = reference;
+        var codes = shell.LedgerWorkspace.JournalDraftLines[0].AccountOptions.Select(option => option.Code).Take(2).ToArray();
+        Fill(shell.LedgerWorkspace.JournalDraftLines[0], codes[0], amount, "");
+        Fill(shell.LedgerWorkspace.JournalDraftLines[1], codes[1], "", amount);
+    }
+
+    private static Task Run(System.Windows.Input.ICommand command) => ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)command).ExecuteAsync(null);
+
+    private static IEnumerable<WorkItemRowViewModel> LocalJournalRows(MainWindowViewModel shell) =>
+        shell.GetSectionRows("Ledger:Manual Journals").Where(row => row.SourceStatus == "Local");
 
     [AvaloniaFact]
     public async Task J15_AThreeLineJournalIsValidatedSavedRevisedAndPostedIntoTheLedger()
@@ -106,5 +123,54 @@ public sealed class LedgerTests : IDisposable
         var posted = Assert.Single(shell.GetSectionRows("Ledger:Manual Journals"), row => row.Reference.StartsWith("JNL-"));
         Assert.Equal(("Posted", "25.00"), (posted.Status, posted.AmountDue));
         Assert.Contains(shell.GetSectionRows("Ledger:Trial Balance"), row => row.Reference == codes[1] + " (posted)" && row.AmountDue == "25.00");
+    }
+
+    [AvaloniaFact]
+    public async Task NewJournalShowsAFreshReferenceAndStatusAfterAPostedJournal()
+    {
+        var shell = OpenDemo();
+        shell.SetCurrentSection("Ledger");
+        var window = new Window { Content = new ManualJournalEditorView { DataContext = shell.LedgerWorkspace } };
+        window.Show();
+        NewBalancedJournal(shell, string.Empty, "40");
+        window.UpdateLayout();
+        var reference = window.GetVisualDescendants().OfType<TextBox>().First(box => Equals(box.Tag, "JournalInput"));
+        reference.Text = "MJ-V5-001";
+        await Run(shell.LedgerWorkspace.PostJournalDraftFromModalCommand);
+
+        shell.NewJournalDraftCommand.Execute(null);
+
+        Assert.Equal(string.Empty, reference.Text);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<TextBlock>(), block => block.Text?.Contains("MJ-V5-001") == true);
+    }
+
+    [AvaloniaFact]
+    public async Task ASavedJournalDraftIsListedAfterTheCompanyIsReopened()
+    {
+        var shell = OpenDemo();
+        NewBalancedJournal(shell, "MJ-V5-002", "25");
+        await Run(shell.LedgerWorkspace.SaveJournalDraftFromModalCommand);
+        var path = shell.CompanyFileLocation;
+        shell.CloseCompanyCommand.Execute(null);
+
+        Assert.True(shell.OpenCompanyFileAtPath(path, true));
+        var draft = Assert.Single(LocalJournalRows(shell));
+        Assert.Equal(("MJ-V5-002", "Draft", "25.00"), (draft.Reference, draft.Status, draft.Amount));
+    }
+
+    [AvaloniaFact]
+    public async Task AJournalKeepsOneRowThroughAReferenceChangeAndItsPosting()
+    {
+        var shell = OpenDemo();
+        NewBalancedJournal(shell, "MJ-V5-003", "10");
+        await Run(shell.LedgerWorkspace.SaveJournalDraftFromModalCommand);
+        shell.LedgerWorkspace.DraftReference = "MJ-V5-003B";
+        await Run(shell.LedgerWorkspace.SaveJournalDraftRevisionFromModalCommand);
+        Assert.Equal(["MJ-V5-003B"], LocalJournalRows(shell).Select(row => row.Reference));
+
+        await Run(shell.LedgerWorkspace.PostJournalDraftFromModalCommand);
+
+        var posted = Assert.Single(LocalJournalRows(shell));
+        Assert.Equal(("MJ-V5-003B", "Posted"), (posted.Name, posted.Status));
     }
 }
