@@ -181,15 +181,16 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Choosing a work item closes any open reference-detail modal and clears its row. That
+    /// Choosing another work item closes any open reference-detail modal and clears its row. That
     /// clearing runs OnSelectedReferenceDetailRowChanged with null before the new item's detail and
-    /// guidance are applied. A null selection leaves the modal as it is.
+    /// guidance are applied. A null selection, or the detail's own row replaced by its update,
+    /// leaves the modal as it is.
     /// </summary>
     partial void OnSelectedWorkItemRowChanged(WorkItemRowViewModel value)
     {
         ApplySelectedClaimToState(value);
 
-        if (value is not null)
+        if (value is not null && value.Reference != SelectedReferenceDetailRow?.Reference)
         {
             IsReferenceDetailModalOpen = false;
             SelectedReferenceDetailRow = null;

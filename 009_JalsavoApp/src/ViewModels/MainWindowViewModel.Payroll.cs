@@ -42,7 +42,7 @@ public partial class MainWindowViewModel
         () => _sections,
         () => SelectedReferenceDetailRow,
         row => SelectedReferenceDetailRow = row,
-        SelectPayrollWorkItemRow,
+        row => SelectedWorkItemRow = row,
         status => DraftWorkflowStatus = status,
         RefreshLocalAccountingActivityFeedRecords,
         RefreshCurrentSectionPage,
@@ -74,17 +74,6 @@ public partial class MainWindowViewModel
             }
         };
         return payroll;
-    }
-
-    /// <summary>
-    /// Choosing a work item clears the reference-detail row, so the payroll row just replaced stays
-    /// the one under review.
-    /// </summary>
-    private void SelectPayrollWorkItemRow(WorkItemRowViewModel? row)
-    {
-        var selected = SelectedReferenceDetailRow;
-        SelectedWorkItemRow = row;
-        SelectedReferenceDetailRow = selected;
     }
 
     public DetailMetricViewModel CreatePayrollSensitiveMetric(string label, string maskedValue, string fieldClass, string sensitiveValue, string fieldName = null) =>

@@ -21,7 +21,10 @@ internal static class PayrollReferenceDetailMetricFactory
         yield return new DetailMetricViewModel("Source evidence", row.SourceStatus);
         yield return new DetailMetricViewModel("Snapshot/import batch", "GardeVo Demo Company (AU) 2026-05-27");
         
-        yield return new DetailMetricViewModel("Local review/overlay", row.LocalOperationalStatus);
+        // The pay-run and payslip row builders keep tax and super in this slot.
+        yield return new DetailMetricViewModel(
+            shell.CurrentSection?.WorkspaceKey switch { "Payroll:Pay Runs" => "Tax", "Payroll:Payslips" => "Super", _ => "Local review/overlay" },
+            row.LocalOperationalStatus);
         yield return new DetailMetricViewModel("Sync/mapping", row.RemoteSyncStatus);
         yield return new DetailMetricViewModel("Privacy", "Sensitive payroll fields are masked by default; Reveal records PayrollSensitiveFieldReveal.");
 
@@ -119,13 +122,13 @@ internal static class PayrollReferenceDetailMetricFactory
 
             case "Payroll:Pay Runs":
                 yield return new DetailMetricViewModel("Pay period", row.SentState);
-                yield return new DetailMetricViewModel("Employees", row.PaymentState);
+                yield return new DetailMetricViewModel("Payment date", row.PaymentState);
                 yield return new DetailMetricViewModel("Totals", "Gross/tax/super/net remain source evidence or absent");
                 yield break;
 
             case "Payroll:Payslips":
                 var payslipXml = shell.PayrollSnapshotRawXmlFor("PayrollPayslip", row.Reference);
-                yield return new DetailMetricViewModel("Pay run", row.PaymentState);
+                yield return new DetailMetricViewModel("Pay run", row.Name);
                 yield return new DetailMetricViewModel("Payment date", row.SentState);
                 // A missing payslip element formats to empty, which yields a plain masked metric
                 // with no reveal option.

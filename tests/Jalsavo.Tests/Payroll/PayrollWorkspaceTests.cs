@@ -37,6 +37,23 @@ public sealed class PayrollWorkspaceTests : IDisposable
         return row;
     }
 
+    /// <summary>
+    /// Opens the first register row as the window does: the register list selects it, then it opens.
+    /// </summary>
+    private static (Window Window, WorkItemRowViewModel Row) OpenFirstRowInTheView(MainWindowViewModel viewModel)
+    {
+        var window = new Window { Content = new PayrollWorkspaceView { DataContext = viewModel.Payroll } };
+        window.Show();
+        var row = viewModel.Payroll.RegisterPageRows[0];
+        viewModel.Payroll.RegisterSelectedRow = row;
+        viewModel.OpenPayrollReferenceCommand.Execute(row);
+        window.UpdateLayout();
+        return (window, row);
+    }
+
+    private static string Metric(MainWindowViewModel viewModel, string label) =>
+        viewModel.CurrentSection!.DetailMetrics.Single(metric => metric.Label == label).DisplayValue;
+
     private IReadOnlyList<LocalPayrollEmployeeOverlayRecord> SavedOverlays()
     {
         using var database = new LocalCompanyFileDatabase(Path.Combine(_folder, "demo.jalsavo"));
@@ -174,25 +191,99 @@ public sealed class PayrollWorkspaceTests : IDisposable
         Assert.True(window.GetVisualDescendants().OfType<PayrollEmployeeDetailView>().Single().IsEffectivelyVisible);
     }
 
-    [AvaloniaFact]
-    public void J17_EmployeesComeFromTheCompanyFilesPayrollSnapshots()
+    /// <summary>
+    /// A company file holding these payroll snapshots (entity type, id, source XML), open on its
+    /// employees.
+    /// </summary>
+    private MainWindowViewModel OpenPayrollSnapshotCompany(params (string Type, string Id, string RawXml)[] snapshots)
     {
         var path = Path.Combine(_folder, "payroll.jalsavo");
         using (var database = new LocalCompanyFileDatabase(path))
         {
             database.OpenOrCreate("Pay Co", "pay-co");
-            var rawXml = "<XeroPayrollEmployee><EmployeeId>e7</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status></XeroPayrollEmployee>";
-            var payload = System.Text.Json.JsonSerializer.Serialize(new { SectionName = "PayrollEmployees", SourceKey = "e7", RawXml = rawXml });
-            database.UpsertEntitySnapshot(new(Guid.NewGuid(), "pay-co", "PayrollEmployee", "e7", "GardeVo/Xero", "e7",
-                null, DateTime.UtcNow, DateTime.UtcNow, null, "hash-e7", payload, null, null, null));
+            foreach (var (type, id, rawXml) in snapshots)
+            {
+                var payload = System.Text.Json.JsonSerializer.Serialize(new { SectionName = type + "s", SourceKey = id, RawXml = rawXml });
+                database.UpsertEntitySnapshot(new(Guid.NewGuid(), "pay-co", type, id, "GardeVo/Xero", id,
+                    null, DateTime.UtcNow, DateTime.UtcNow, null, "hash-" + id, payload, null, null, null));
+            }
         }
 
         var viewModel = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
         Assert.True(viewModel.OpenCompanyFileAtPath(path, false));
         viewModel.SetCurrentSection("Payroll:Employees");
+        return viewModel;
+    }
+
+    [AvaloniaFact]
+    public void J17_EmployeesComeFromTheCompanyFilesPayrollSnapshots()
+    {
+        var viewModel = OpenPayrollSnapshotCompany(("PayrollEmployee", "e7",
+            "<XeroPayrollEmployee><EmployeeId>e7</EmployeeId><FirstName>Zoe</FirstName><LastName>Young</LastName><EmailAddress>zoe@example.test</EmailAddress><Status>ACTIVE</Status></XeroPayrollEmployee>"));
         var row = Assert.Single(viewModel.Payroll.RegisterPageRows);
         Assert.Equal("Zoe Young", row.Name);
         viewModel.OpenPayrollReferenceCommand.Execute(row);
         Assert.Equal("zoe@example.test", viewModel.Payroll.PayrollEmployeeEmail);
+    }
+
+    [AvaloniaFact]
+    public void J17_DiscardingAnEditKeepsTheEmployeeOpen()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+        var (_, row) = OpenFirstRowInTheView(viewModel);
+
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        payroll.PayrollEmployeeRole = "Temp role";
+        payroll.DiscardPayrollEmployeeChangesCommand.Execute(null);
+
+        Assert.Equal(row.Reference, viewModel.SelectedReferenceDetailRow?.Reference);
+        Assert.Equal(string.Empty, payroll.PayrollEmployeeRole);
+    }
+
+    [AvaloniaFact]
+    public void J17_AfterSavingAnEmployeeTheNextActionIsTaken()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var payroll = viewModel.Payroll;
+        OpenFirstRowInTheView(viewModel);
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        payroll.PayrollEmployeeDepartment = "Warehouse";
+        payroll.SavePayrollEmployeeChangesCommand.Execute(null);
+
+        payroll.PayrollEmployeeNoteText = "Check leave balance";
+        payroll.AddPayrollEmployeeNoteCommand.Execute(null);
+
+        Assert.Contains(SavedOverlays(), overlay => overlay.OverlayType == "note");
+    }
+
+    [AvaloniaFact]
+    public void J17_ARevealedAccountNumberAndItsAuditEventShowInTheEmployeeDetail()
+    {
+        var viewModel = OpenPayrollSnapshotCompany(
+            ("PayrollEmployee", "e7", "<PayrollEmployee><EmployeeID>e7</EmployeeID><FirstName>Zoe</FirstName><LastName>Young</LastName></PayrollEmployee>"),
+            ("PayrollEmployeeBankAccount", "b7", "<PayrollEmployeeBankAccount><EmployeeID>e7</EmployeeID><AccountName>Zoe Young</AccountName><BSB>062000</BSB><AccountNumber>10458821</AccountNumber></PayrollEmployeeBankAccount>"));
+        var (window, _) = OpenFirstRowInTheView(viewModel);
+        var reveal = window.GetVisualDescendants().OfType<Button>()
+            .Single(button => button.IsEffectivelyVisible && button.CommandParameter is DetailMetricViewModel { Label: "Account number" });
+
+        reveal.Command!.Execute(reveal.CommandParameter);
+        window.UpdateLayout();
+
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? string.Empty).ToList();
+        Assert.Contains("10458821", shown);
+        Assert.Contains(shown, text => text.StartsWith("PayrollSensitiveFieldReveal: Account number for "));
+    }
+
+    [AvaloniaFact]
+    public void J17_PayslipAndPayRunDetailsShowEachValueUnderItsName()
+    {
+        var viewModel = OpenDemo("Payroll:Payslips");
+        viewModel.OpenPayrollReferenceCommand.Execute(viewModel.Payroll.RegisterPageRows.Single(row => row.Type == "Morgan Hale"));
+        Assert.Equal(("9b577afb", "$402.50"), (Metric(viewModel, "Pay run"), Metric(viewModel, "Super")));
+
+        viewModel.SetCurrentSection("Payroll:Pay Runs");
+        viewModel.OpenPayrollReferenceCommand.Execute(viewModel.Payroll.RegisterPageRows[0]);
+        Assert.Equal(("$1,100.00", "15/05/2026"), (Metric(viewModel, "Tax"), Metric(viewModel, "Payment date")));
     }
 }
