@@ -1,6 +1,6 @@
 namespace Jalsavo.App.ViewModels;
 
-/// <summary>One account activity line taken from a ledger source.</summary>
+/// <summary>One account activity line taken from a ledger source; a locally posted document's line carries its own tax.</summary>
 internal sealed record LedgerActivityLine(
     string? AccountCode,
     string? AccountName,
@@ -13,4 +13,5 @@ internal sealed record LedgerActivityLine(
     string? SourceId,
     string Description,
     int LineIndex,
-    string SourceLayer);
+    string SourceLayer,
+    decimal Tax = 0m);

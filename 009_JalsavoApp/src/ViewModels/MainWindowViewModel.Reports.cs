@@ -377,9 +377,9 @@ public partial class MainWindowViewModel
             .SelectMany(journal => journal.Lines.Select((line, index) => (Key: $"{journal.SourceId}|{journal.JournalNumber}|{index}", Tax: line.TaxAmount ?? 0m, Name: line.TaxName ?? line.TaxType)))
             .ToDictionary(item => item.Key, item => (item.Tax, item.Name));
         var details = new List<TaxDetailLine>();
-        foreach (var line in lines.Where(line => line.SourceLayer == ImportedLedgerLayer && line.AccountCode != TaxAccountCode))
+        foreach (var line in lines.Where(line => line.AccountCode != TaxAccountCode))
         {
-            var (tax, name) = taxByLine.GetValueOrDefault($"{line.SourceId}|{line.JournalNumber}|{line.LineIndex}");
+            var (tax, name) = line.SourceLayer == ImportedLedgerLayer ? taxByLine.GetValueOrDefault($"{line.SourceId}|{line.JournalNumber}|{line.LineIndex}") : (line.Tax, null);
             if (tax == 0m)
             {
                 continue;
@@ -523,20 +523,36 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// The imported backup's journals and the entries posted in this company file, as activity
-    /// lines. A posted line takes the account type the imported chart gives its code.
+    /// lines. A posted line takes the account type the imported chart gives its code, and the
+    /// date of the document or journal it posts (its posting day where that has none).
     /// </summary>
     private IReadOnlyList<LedgerActivityLine> ReportLedgerLines(GardeVoImportResult result)
     {
+        var drafts = _accountingClient.ListDraftsAsync().GetAwaiter().GetResult().ToDictionary(draft => draft.DraftId);
         var types = result.Accounts.Where(account => account.Code is not null).GroupBy(account => account.Code!).ToDictionary(group => group.Key, group => group.First().Type);
         var imported = result.Journals.SelectMany(journal => journal.Lines.Select((line, index) => new LedgerActivityLine(
             line.AccountCode, line.AccountName, line.AccountType ?? types.GetValueOrDefault(line.AccountCode ?? string.Empty), line.NetAmount ?? 0m,
             (journal.JournalDate ?? DateTime.MinValue).Date, journal.JournalNumber, journal.SourceType, journal.Reference, journal.SourceId?.ToString(),
             SafeText(line.Description, SafeText(journal.Reference, "Journal line")), index, ImportedLedgerLayer)));
-        var posted = _accountingClient.BuildGeneralLedgerAsync().GetAwaiter().GetResult().Rows.Select((row, index) => new LedgerActivityLine(
-            row.AccountCode, row.AccountName, types.GetValueOrDefault(row.AccountCode), row.Amount, row.PostedAtUtc.Date, row.JournalNumber,
-            row.SourceType, row.Reference, row.LedgerEntryId.ToString(), row.Description, index, LocalLedgerLayer));
+        var posted = _accountingClient.BuildGeneralLedgerAsync().GetAwaiter().GetResult().Rows.Select((row, index) =>
+        {
+            var draft = row.SourceDraftId is { } id && drafts.GetValueOrDefault(id) is { } source && source.DocumentType == row.SourceType ? source : null;
+            return new LedgerActivityLine(
+                row.AccountCode, row.AccountName, types.GetValueOrDefault(row.AccountCode), row.Amount, draft?.TransactionDate?.ToDateTime(TimeOnly.MinValue) ?? row.PostedAtUtc.Date, row.JournalNumber,
+                row.SourceType, row.Reference, row.LedgerEntryId.ToString(), row.Description, index, LocalLedgerLayer, PostedLineTax(draft, row));
+        });
         return imported.Concat(posted).ToArray();
     }
+
+    /// <summary>
+    /// The tax of the invoice or bill line a posted line comes from (same account, description
+    /// and net amount), signed as the line is; none for other lines.
+    /// </summary>
+    private static decimal PostedLineTax(Jalsavo.Application.Accounting.DraftAccountingDocumentRecord? draft, Jalsavo.Application.Accounting.GeneralLedgerReportRow row) =>
+        draft?.DocumentType is FinancialDocumentKinds.SalesInvoice or FinancialDocumentKinds.PurchaseBill
+        && draft.Lines.FirstOrDefault(line => line.AccountCode == row.AccountCode && line.Description == row.Description && Math.Abs(line.NetAmount) == Math.Abs(row.Amount)) is { } source
+            ? (draft.DocumentType == FinancialDocumentKinds.SalesInvoice ? -source.TaxAmount : source.TaxAmount)
+            : 0m;
 
     private GardeVoImportResult ReportImportResult()
     {

@@ -97,6 +97,27 @@ public sealed class ReportsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AnInvoicePostedInTheCompanyFileCountsOnItsOwnDateWithItsTax()
+    {
+        var (_, shell) = OpenReport("Sales", "2026-05-01", "2026-05-31");
+        shell.RunPrimaryActionCommand.Execute(null);
+        (shell.SelectedInvoiceCustomer, shell.InvoiceDate) = (shell.InvoiceDraftCatalog.Customers[0], "2026-05-25");
+        foreach (var (description, quantity, unit) in new[] { ("Widgets", "3", "125"), ("Fittings", "2", "40") })
+        {
+            (shell.DraftDescription, shell.DraftQuantity, shell.DraftUnitAmount) = (description, quantity, unit);
+            shell.AddInvoiceDraftLineCommand.Execute(null);
+        }
+
+        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.PostInvoiceDraftCommand).ExecuteAsync(null);
+
+        shell.SetCurrentSection("Reports:Profit & Loss");
+        Assert.Equal(-Ledger("2026-05-01", "2026-05-31", line => line.AccountType == "REVENUE") + 455m, Amount(shell, "Total Income"));
+        shell.SetCurrentSection("Reports:Tax Reports");
+        Assert.Equal(-Ledger("2026-05-01", "2026-05-31", line => line.AccountType == "REVENUE", tax: true) + 45.50m, Amount(shell, "Tax on sales"));
+        Assert.Equal(-Ledger("2026-05-01", "2026-05-31", line => line.AccountCode == "820") + 45.50m, Amount(shell, "Net tax payable"));
+    }
+
+    [AvaloniaFact]
     public void AnAccountDrillsDownToItsLedgerLinesAndALineToItsSourceDocument()
     {
         var (_, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-05-31");
