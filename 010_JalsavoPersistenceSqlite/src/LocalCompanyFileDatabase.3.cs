@@ -627,7 +627,7 @@ order by CreatedAtUtc;
         while (reader.Read())
         {
             var account = System.Xml.Linq.XElement.Parse(reader.GetString(0));
-            if (ReadElementText(account, "AccountID") is { } accountId && ReadElementText(account, "Code") is { } code)
+            if (ReadElementText(account, "XeroId") is { } accountId && ReadElementText(account, "Code") is { } code)
             {
                 codes[accountId] = code;
             }

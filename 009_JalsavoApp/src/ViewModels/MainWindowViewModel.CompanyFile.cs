@@ -402,7 +402,8 @@ public partial class MainWindowViewModel
         var database = new LocalCompanyFileDatabase(path);
         database.OpenOrCreate(companyName, slug);
         database.AssignSourceDialect(JalsavoSourceDialect.XeroBlue);
-        database.SaveImportBatch(sourceFileName, Checksum(rawXml), rawXml);
+        var checksum = Checksum(rawXml);
+        database.UpsertSourceRecords(database.SaveImportBatch(sourceFileName, checksum, rawXml), DemoAccountingWorkspace.LoadImportResultFromRawXml(rawXml, sourceFileName, checksum).SourceSnapshots);
         return OpenCompanyFileAtPath(path, isDemoCompany);
     }
 

@@ -93,7 +93,7 @@ public sealed class CompanyFileTests : IDisposable
         db.OpenOrCreate("Import Co", "import-co");
         var xmlPath = PathOf("backup.xml");
         File.WriteAllText(xmlPath, """
-            <BackupSet><Accounts><Account><AccountID>a-200</AccountID><Code>200</Code></Account></Accounts>
+            <BackupSet><Accounts><Account><XeroId>a-200</XeroId><Code>200</Code></Account></Accounts>
             <StoredReports><Report><ReportJson>{"Reports":[{"ReportID":"TrialBalance","ReportName":"Trial Balance","Rows":[]}]}</ReportJson></Report></StoredReports></BackupSet>
             """);
         var import = await new GardeVoBackupImporter().ImportAsync(xmlPath);

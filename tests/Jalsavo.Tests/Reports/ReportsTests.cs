@@ -181,20 +181,23 @@ public sealed class ReportsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void ASavedSourceReportIsComparedOpenedInTheArchiveAndReviewed()
+    public async Task ASavedSourceReportInAnImportedBackupIsComparedOpenedInTheArchiveAndReviewed()
     {
         var (window, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-04-30");
-        var database = new LocalCompanyFileDatabase(shell.CompanyFileLocation);
-        var batch = database.GetLatestImportBatch()!.ImportBatchId;
+        var ids = _demo.Accounts.Where(account => account.XeroId is not null).ToDictionary(account => account.Code!, account => account.XeroId);
         var rows = string.Concat(shell.SimpleReportRows.Where(row => row.Reference != "").Select(row =>
-            $"<Row><RowType>Row</RowType><Cells><Cell><Value>{row.Title}</Value><Attributes><Attribute><Id>account</Id><Value>A{row.Reference}</Value></Attribute></Attributes></Cell><Cell><Value>{row.NetAmount:0.00}</Value></Cell></Cells></Row>"));
-        foreach (var code in shell.SimpleReportRows.Where(row => row.Reference != "").Select(row => row.Reference))
-            database.UpsertSourceRecord(batch, "Accounts", "Account", "acc-" + code, null, null, $"<Account><AccountID>A{code}</AccountID><Code>{code}</Code></Account>");
-        database.UpsertSourceRecord(batch, "Reports", "Report", "pl-apr", null, null,
-            $"<Report><AccountingBasis>Accrual</AccountingBasis><ReportScope>AllAccounts</ReportScope><CurrencyCode>AUD</CurrencyCode><ReportName>Profit and Loss</ReportName><ReportTitles><ReportTitle>For the month ended 30 April 2026</ReportTitle></ReportTitles><Rows>{rows}</Rows></Report>");
+            $"<Row><RowType>Row</RowType><Cells><Cell><Value>{row.Title}</Value><Attributes><Attribute><Id>account</Id><Value>{ids[row.Reference]}</Value></Attribute></Attributes></Cell><Cell><Value>{row.NetAmount - (row.Reference == "200" ? 10m : 0m):0.00}</Value></Cell></Cells></Row>"));
+        var backup = Path.Combine(_folder, "backup.xml");
+        File.WriteAllText(backup, DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("</GardeVoBackup>",
+            $"<StoredReports><Report><AccountingBasis>Accrual</AccountingBasis><ReportScope>AllAccounts</ReportScope><CurrencyCode>AUD</CurrencyCode><ReportName>Profit and Loss</ReportName><ReportTitles><ReportTitle>For the month ended 30 April 2026</ReportTitle></ReportTitles><Rows>{rows}</Rows></Report></StoredReports></GardeVoBackup>"));
+        shell.OpenGardeVoImportSourcePickerHandlerAsync = _ => Task.FromResult<string?>(backup);
+        shell.SaveCompanyFilePickerHandlerAsync = _ => Task.FromResult<string?>(Path.Combine(_folder, "imported.jalsavo"));
+        await shell.ImportSnapshotCommand.ExecuteAsync(null);
+        shell.SetCurrentSection("Reports:Profit & Loss");
 
-        var comparison = new FinancialReportsWorkspaceViewModel(shell, database);
-        Assert.Equal("Account balances match", comparison.ComparisonStatus);
+        var comparison = new FinancialReportsWorkspaceViewModel(shell, new LocalCompanyFileDatabase(shell.CompanyFileLocation));
+        Assert.Equal("1 difference", comparison.ComparisonStatus);
+        Assert.Equal(10m, comparison.ComparisonRows.Single(row => row.Code == "200").Difference);
         comparison.ToggleOriginalCommand.Execute(null);
         Assert.True(comparison.ShowOriginal);
 
