@@ -26,7 +26,7 @@ public partial class MainWindowViewModel
     {
         var result = RecordsImport() ?? EmptyImportResult(CompanyFileName);
         var asAt = dashboard.PeriodEnd;
-        var source = BuildDashboardSource(result);
+        var source = BuildDashboardSource(result, asAt);
         var p = new DashboardProjectionQuery().Build(new DashboardProjectionRequest(asAt, dashboard.PeriodStart, asAt, source));
         dashboard.Projection = p;
         dashboard.Title = CompanyFileName;
@@ -84,7 +84,7 @@ public partial class MainWindowViewModel
         FillDashboardSystemHealth(dashboard, p);
     }
 
-    private DashboardProjectionSource BuildDashboardSource(GardeVoImportResult result)
+    private DashboardProjectionSource BuildDashboardSource(GardeVoImportResult result, DateTime asAt)
     {
         var contacts = result.Contacts.Where(contact => contact.XeroId is not null)
             .GroupBy(contact => contact.XeroId!.Value)
@@ -106,7 +106,7 @@ public partial class MainWindowViewModel
                 contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
                 posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))
             .ToArray();
-        var accounts = result.Journals.SelectMany(journal => journal.Lines)
+        var accounts = result.Journals.Where(journal => (journal.JournalDate ?? DateTime.MinValue).Date <= asAt).SelectMany(journal => journal.Lines)
             .GroupBy(line => (line.AccountCode ?? string.Empty, line.AccountName ?? string.Empty, line.AccountType ?? string.Empty))
             .Select(ToDashboardLedgerAccount)
             .ToArray();

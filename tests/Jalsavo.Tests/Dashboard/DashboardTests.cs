@@ -72,6 +72,17 @@ public sealed class DashboardTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void J8_TheCashPositionCountsOnlyTheJournalsUpToTheAsAtDate()
+    {
+        var (_, shell) = OpenDemo("Dashboard");
+        shell.Dashboard.AsAtDate = new DateTime(2026, 5, 10);
+
+        var held = DemoData().Journals.Where(journal => journal.JournalDate <= new DateTime(2026, 5, 10)).SelectMany(journal => journal.Lines)
+            .Where(line => line.AccountType == "BANK").Sum(line => line.NetAmount!.Value);
+        Assert.Equal(N2(held), shell.Dashboard.KpiCard1!.Value);
+    }
+
+    [AvaloniaFact]
     public void J8_ThePagesShowTheirQueuesActivityAndHealth()
     {
         var (_, shell) = OpenDemo("Dashboard:Tasks & Alerts");
