@@ -58,6 +58,10 @@ public partial class MainWindowViewModel
                 InsertOrUpdateLocalOverlayWorkItem(draft, string.Equals(draft.Status, "Draft", StringComparison.OrdinalIgnoreCase));
             }
         }
+        else if (value is "Sales:Credit Notes" or "Purchases:Supplier Credits" && IsCompanyOpen)
+        {
+            AddLocalCreditNoteRows(value, value == "Sales:Credit Notes");
+        }
 
         SelectedDocumentRow = null;
         SelectedDocumentStatusFilter = "All";
@@ -65,6 +69,33 @@ public partial class MainWindowViewModel
         OnPropertyChanged(nameof(IsDocumentWorkspaceVisible));
         DocumentWorkspace.NotifyChanged();
     }
+
+    /// <summary>
+    /// The credit notes raised in the company file on its posted invoices (or bills), listed in
+    /// the section beside the imported ones; a later credit on the same document is numbered.
+    /// </summary>
+    private void AddLocalCreditNoteRows(string sectionKey, bool sales)
+    {
+        var drafts = _accountingClient.ListDraftsAsync().GetAwaiter().GetResult()
+            .Where(draft => draft.DocumentType == (sales ? FinancialDocumentKinds.SalesInvoice : FinancialDocumentKinds.PurchaseBill)).ToDictionary(draft => draft.DraftId);
+        var notes = _accountingClient.ListCorrectionsAsync().GetAwaiter().GetResult().Where(note => note.CorrectionType == "CreditNote" && drafts.ContainsKey(note.SourceDraftId)).ToList();
+        foreach (var note in notes)
+        {
+            var earlier = notes.Count(other => other.Reference == note.Reference && other.CreatedAtUtc < note.CreatedAtUtc);
+            InsertOrReplaceWorkItem(sectionKey, new WorkItemRowViewModel(
+                earlier == 0 ? note.Reference : $"{note.Reference} ({earlier + 1})", DocumentContactName(drafts[note.SourceDraftId].ContactId), "Local overlay " + note.CorrectionType,
+                MoneyDisplay(note.Amount), "Posted", "neutral", "Local", "Posted", note.CreatedAtUtc.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), LocalOverlayCount: 1));
+        }
+    }
+
+    /// <summary>
+    /// The name of a local document's contact: the editor's customers are the imported contacts;
+    /// a local contact is read from the client.
+    /// </summary>
+    private string DocumentContactName(Guid? contactId) =>
+        contactId is not { } id ? "-"
+            : RecordsImport()?.Contacts.FirstOrDefault(item => item.XeroId == id)?.Name
+              ?? _accountingClient.GetContactAsync(id).GetAwaiter().GetResult().DisplayName ?? "-";
 
     partial void OnSelectedDocumentStatusFilterChanged(string value) => SearchText = value is null or "All" ? string.Empty : value;
 
@@ -179,12 +210,8 @@ public partial class MainWindowViewModel
             _settlementsByDraftId[draft.DraftId] = settlement;
             if (settlement.DueAmount > 0m)
             {
-                // The editor's customers are the imported contacts; a local contact is read from the client.
-                var contact = draft.ContactId is not { } contactId ? "-"
-                    : RecordsImport()?.Contacts.FirstOrDefault(item => item.XeroId == contactId)?.Name
-                      ?? _accountingClient.GetContactAsync(contactId).GetAwaiter().GetResult().DisplayName ?? "-";
                 workspace.WriteOffRows.Add(new WriteOffDocumentRowViewModel(
-                    draft.DraftId, SourceReferenceForDraft(draft), contact, MoneyDisplay(draft.GrossTotal), MoneyDisplay(settlement.DueAmount)));
+                    draft.DraftId, SourceReferenceForDraft(draft), DocumentContactName(draft.ContactId), MoneyDisplay(draft.GrossTotal), MoneyDisplay(settlement.DueAmount)));
             }
         }
 

@@ -165,4 +165,20 @@ public sealed class DocumentTests : IDisposable
         shell.SelectedWorkItemRow = shell.GetSectionRows("Ledger:Journal Entries").Single(item => item.Type == "WriteOff");
         Assert.Equal("Posted in Jalsavo · Read only", shell.LedgerWorkspace.SelectedAuthority);
     }
+
+    [AvaloniaFact]
+    public async Task J11_ACreditNoteRaisedOnAPostedInvoiceIsListedUnderCreditNotes()
+    {
+        var (_, shell) = OpenDemo();
+        await LocalInvoiceAsync(shell, "INV-L3");
+        shell.CreditNoteAmountText = "100";
+        await shell.CreateCreditNoteForSelectedDocumentCommand.ExecuteAsync(null);
+
+        shell.SetCurrentSection("Sales:Credit Notes");
+        var note = Assert.Single(shell.CurrentSectionPageRows, row => row.RowReferenceDisplay == "Credit INV-L3");
+        shell.SelectedWorkItemRow = note;
+        Assert.Equal((Customer.Name, "100.00", "Posted in Jalsavo"), (note.Name, note.Amount, shell.DocumentWorkspace.Provenance!.Label));
+        shell.SetCurrentSection("Purchases:Supplier Credits");
+        Assert.DoesNotContain(shell.CurrentSectionPageRows, row => row.RowReferenceDisplay == "Credit INV-L3");
+    }
 }
