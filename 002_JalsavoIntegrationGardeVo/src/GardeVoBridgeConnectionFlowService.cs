@@ -37,11 +37,13 @@ public sealed class GardeVoBridgeConnectionFlowService : IGardeVoEvidencePullGat
         ArgumentException.ThrowIfNullOrWhiteSpace(request.AccessToken);
         ArgumentException.ThrowIfNullOrWhiteSpace(request.DownloadDirectory);
         var attachment = await _setup.AttachAsync(request, cancellationToken);
-        // The idempotency key is fixed per attachment, so retrying the connection resumes the
-        // bridge's durable initial export instead of starting another.
+        // The idempotency key is fixed per attachment (and cursor), so retrying the connection
+        // resumes the bridge's durable initial export instead of starting another. A file that
+        // already holds accepted evidence asks for the export that continues from its cursor.
+        var cursor = string.IsNullOrWhiteSpace(request.AcceptedCursor) ? null : request.AcceptedCursor;
         var (job, path) = await ExportAndDownloadAsync(
-            new GardeVoBridgeEvidenceExportRequest(attachment.AttachmentId, FullMode(request.SourceDialect), null, null, true, true, Guid.NewGuid().ToString("N")),
-            $"initial-export-{attachment.AttachmentId:N}",
+            new GardeVoBridgeEvidenceExportRequest(attachment.AttachmentId, cursor is null ? FullMode(request.SourceDialect) : GardeVoBridgeEvidenceExportMode.DeltaSince, cursor, null, true, true, Guid.NewGuid().ToString("N")),
+            cursor is null ? $"initial-export-{attachment.AttachmentId:N}" : $"continuing-export-{attachment.AttachmentId:N}-{cursor}",
             request.AccessToken,
             request.DownloadDirectory,
             cancellationToken);

@@ -3,7 +3,7 @@ namespace Jalsavo.Integration.GardeVo;
 /// <summary>
 /// Input for an organisation's first export; AccessToken authenticates calls to ApiBaseUri.
 /// SourceDialect defaults to "xero-blue" and SourceOrganisationRef may be null when callers omit
-/// them.
+/// them. AcceptedCursor is the cursor of a file that already holds accepted evidence.
 /// </summary>
 public sealed record GardeVoBridgeAuthenticatedInitialExportRequest(
     Uri ApiBaseUri,
@@ -13,7 +13,8 @@ public sealed record GardeVoBridgeAuthenticatedInitialExportRequest(
     string LocalDatabaseFingerprint,
     string DownloadDirectory,
     string SourceDialect = "xero-blue",
-    string? SourceOrganisationRef = null);
+    string? SourceOrganisationRef = null,
+    string? AcceptedCursor = null);
 
 public sealed record GardeVoBridgeInitialExportResult(
     GardeVoBridgeAttachmentIdentity Attachment,

@@ -1,12 +1,13 @@
 // Stand-in for the GardeVo XB (Xero "xero-blue") bridge API under api/v1/jalsavo/, as
 // HttpGardeVoBridgeClient calls it: organisations, attachments and disconnect, evidence exports
-// (each a Jalsavo datapack built at request time from the GardeVo backup XML it was given), their
-// status and download, and sync-operations (recorded and answered from what was sent). JSON is
-// camelCase with enums as numbers.
+// (each a Jalsavo datapack built at request time from the GardeVo backup XML it was given, with the
+// records it accepted since), their status and download, and sync-operations (recorded and
+// answered from what was sent). JSON is camelCase with enums as numbers.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using System.Xml.Linq;
 using Jalsavo.Import.GardeVo;
 
 namespace Jalsavo.Stubs;
@@ -21,6 +22,8 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
 
     private readonly ConcurrentDictionary<Guid, object> _syncJobs = new();
     private readonly ConcurrentDictionary<string, object> _syncKeys = new();
+    // The records sync-operations created, by remote id, in the backup XML's shape.
+    private readonly ConcurrentDictionary<string, (int OrganisationId, DateTimeOffset AcceptedUtc, XElement Record)> _accepted = new();
 
     private sealed record Backup(string Path, GardeVoImportResult Result, int OrganisationId);
 
@@ -57,10 +60,10 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
             if (_syncKeys.TryGetValue(key, out var recorded))
                 return Results.Json(recorded);
             var body = document.RootElement;
-            if (FindLiveAttachment(body, out _) is { } refusal)
+            if (FindLiveAttachment(body, out var attachment) is { } refusal)
                 return refusal;
 
-            var items = body.GetProperty("operations").EnumerateArray().Select(Execute).ToArray();
+            var items = body.GetProperty("operations").EnumerateArray().Select(operation => Execute(operation, attachment)).ToArray();
             var jobId = Guid.NewGuid();
             var response = new
             {
@@ -83,9 +86,9 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
     /// <summary>
     /// Answers one operation from its payload: a contact needs a name, an invoice a contact, a
     /// number and lines. The remote id is derived from the operation's idempotency key, so a
-    /// replay gets the same id.
+    /// replay gets the same id. What it creates shows in the organisation's later exports.
     /// </summary>
-    private static XbOperationResult Execute(JsonElement operation)
+    private XbOperationResult Execute(JsonElement operation, Attachment attachment)
     {
         var payload = operation.GetProperty("payload");
         var idempotencyKey = operation.TryGetProperty("idempotencyKey", out var keyElement) ? keyElement.GetString() ?? string.Empty : string.Empty;
@@ -106,6 +109,13 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
         var remoteId = new Guid(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"xb:{kind}:{idempotencyKey}"))[..16]).ToString("D");
         var message = kind == 1 ? $"Contact '{Text(payload, "name")}' created." : $"Invoice {Text(payload, "invoiceNumber")} created.";
         Console.WriteLine($"xb sync-operation: {message} remote id {remoteId}");
+        _accepted.TryAdd(remoteId, (attachment.OrganisationId, now, kind == 1
+            ? new XElement("Contact", new XElement("XeroId", remoteId), new XElement("Name", Text(payload, "name")),
+                Text(payload, "emailAddress") is { } email ? new XElement("EmailAddress", email) : null, new XElement("ContactsStatus", "ACTIVE"))
+            : new XElement("Invoice", new XElement("XeroId", remoteId), new XElement("ContactId", Text(payload.GetProperty("contact"), "contactID")),
+                new XElement("InvoiceNumber", Text(payload, "invoiceNumber")), new XElement("Type", "ACCREC"), new XElement("Status", "AUTHORISED"),
+                new XElement("CurrencyCode", Text(payload, "currencyCode")), new XElement("Date", Text(payload, "date")),
+                new XElement("DueDate", Text(payload, "dueDate")), new XElement("Total", payload.GetProperty("total").GetRawText()))));
         // The client reads the message as the error message, so a success carries none.
         return new XbOperationResult(OperationSucceeded, remoteId, now, null);
     }
@@ -115,7 +125,8 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
     /// <summary>
     /// Reads the attachment's backup XML now and packs it as a datapack: FullLatest for a full
     /// export, IncrementalSince when the backup completed after the cursor, else
-    /// IncrementalNoChanges with no snapshot. The cursor is the backup's completion time.
+    /// IncrementalNoChanges with no snapshot. The records accepted for the organisation join the
+    /// backup; the cursor is the backup's completion time or, when later, the latest acceptance.
     /// </summary>
     private async Task<ExportJob> BuildExportAsync(Attachment attachment, Guid jobId, DateTimeOffset ready, ExportRequest request)
     {
@@ -128,6 +139,20 @@ public sealed class XbBridgeStandIn(string backupSource, SignInStandIn signIn, T
             var xmlBytes = await File.ReadAllBytesAsync(backup.Path);
             var metadata = backup.Result.Metadata;
             var completed = new DateTimeOffset(DateTime.SpecifyKind(metadata.BackupCompletedUtc ?? File.GetLastWriteTimeUtc(backup.Path), DateTimeKind.Utc));
+            var accepted = _accepted.Values.Where(item => item.OrganisationId == attachment.OrganisationId).OrderBy(item => item.AcceptedUtc).ToArray();
+            if (accepted.Length > 0)
+            {
+                var root = XDocument.Load(new MemoryStream(xmlBytes)).Root!;
+                foreach (var item in accepted)
+                {
+                    var section = $"{item.Record.Name}s";
+                    if (root.Element(section) is null)
+                        root.Add(new XElement(section));
+                    root.Element(section)!.Add(item.Record);
+                }
+                xmlBytes = Encoding.UTF8.GetBytes(root.ToString(SaveOptions.DisableFormatting));
+                completed = accepted[^1].AcceptedUtc > completed ? accepted[^1].AcceptedUtc : completed;
+            }
             var changed = isFull
                 || !DateTimeOffset.TryParse(request.Cursor, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var since)
                 || completed > since;

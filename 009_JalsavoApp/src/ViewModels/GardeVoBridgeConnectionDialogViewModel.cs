@@ -170,6 +170,11 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
 
     public event EventHandler? InitialImportCompleted;
 
+    /// <summary>
+    /// Raised after Sync now landed new temporal versions in the company file.
+    /// </summary>
+    public event EventHandler? EvidenceLanded;
+
     public IReadOnlyList<string> ProviderChoices { get; } = ["Xero", "QuickBooks"];
     public ObservableCollection<string> RegionChoices { get; } = [];
 
@@ -380,12 +385,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             var syncState = _syncStateStore is null
                 ? null
                 : await _syncStateStore.GetStateAsync(_localOrganisationId, cancellationToken);
-            // For QBO, an accepted source identity stored in the company file counts as an
-            // established frontier even without a sync cursor. Xero needs a non-empty accepted
-            // cursor.
-            _hasAcceptedEvidenceFrontier =
-                !string.IsNullOrWhiteSpace(syncState?.AcceptedCursor) ||
-                (IsQbo && new LocalCompanyFileDatabase(LocalCompanyFileLocation!).GetAcceptedQboSourceIdentity() is not null);
+            _hasAcceptedEvidenceFrontier = HasAcceptedEvidenceFrontier(syncState);
             // The stored attachment only becomes the binding that later connections must match
             // once evidence has been accepted. A downloaded but never imported export does not
             // lock the file to an organisation.
@@ -414,6 +414,14 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         // A bound company asks the user to sign in rather than to choose an organisation.
         if (IsSourceBound) StatusMessage = "This company is bound to its canonical accounting source. Sign in to check for updates.";
     }
+
+    /// <summary>
+    /// For QBO, an accepted source identity stored in the company file counts as an established
+    /// frontier even without a sync cursor. Xero needs a non-empty accepted cursor.
+    /// </summary>
+    private bool HasAcceptedEvidenceFrontier(GardeVoEvidenceSyncState? syncState) =>
+        !string.IsNullOrWhiteSpace(syncState?.AcceptedCursor) ||
+        (IsQbo && new LocalCompanyFileDatabase(LocalCompanyFileLocation!).GetAcceptedQboSourceIdentity() is not null);
 
     [RelayCommand(CanExecute = nameof(CanLoadOrganisations))]
     private async Task LoadOrganisationsAsync()
@@ -457,10 +465,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
                 var syncState = _syncStateStore is null
                     ? null
                     : await _syncStateStore.GetStateAsync(_localOrganisationId, operation.Token);
-                // After sign-in the frontier comes from the sync cursor alone. The QBO
-                // company-file identity is not consulted here; ConnectAndDownloadAsync checks it
-                // directly instead.
-                _hasAcceptedEvidenceFrontier = !string.IsNullOrWhiteSpace(syncState?.AcceptedCursor);
+                _hasAcceptedEvidenceFrontier = HasAcceptedEvidenceFrontier(syncState);
                 _sourceBindingAttachment = _hasAcceptedEvidenceFrontier ? attachment : null;
                 _activeAttachment = attachment?.Status == GardeVoBridgeAttachmentStatus.Active ? attachment : null;
                 // Without an active attachment, the dialog stays disconnected even when a binding
@@ -559,6 +564,9 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         {
             var tokens = await _sessionFactory(EnsureTrailingSlash(apiBaseUri)).GetTokensAsync(_localOrganisationId, cancellationToken: operation.Token);
             _accessToken = tokens.AccessToken;
+            // A file bound to Xero evidence continues from its accepted cursor, the only window the
+            // landing committer accepts.
+            var acceptedCursor = IsQbo || _syncStateStore is null ? null : (await _syncStateStore.GetStateAsync(_localOrganisationId, operation.Token))?.AcceptedCursor;
             var result = await _serviceFactory(EnsureTrailingSlash(apiBaseUri)).ConnectAndDownloadInitialExportAsync(
                 new GardeVoBridgeAuthenticatedInitialExportRequest(
                     EnsureTrailingSlash(apiBaseUri),
@@ -568,7 +576,8 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
                     LocalDatabaseFingerprint!,
                     DefaultDownloadDirectory(),
                     SelectedOrganisation.SourceDialect,
-                    SelectedOrganisation.SourceOrganisationRef),
+                    SelectedOrganisation.SourceOrganisationRef,
+                    acceptedCursor),
                 operation.Token);
 
             AttachmentId = result.Attachment.AttachmentId.ToString("D");
@@ -633,6 +642,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         IsBusy = true;
         SyncStage = "Restoring GardeVo authorisation";
         StatusMessage = "Checking GardeVo for new evidence and importing the verified incremental window...";
+        var landedNewVersions = false;
 
         try
         {
@@ -645,6 +655,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             // The evidence pull runs before publishing. Queued contacts and invoices are then
             // judged against the latest landed source state.
             var result = await RunEvidenceSyncAsync(attachment, tokens.AccessToken, apiBaseUri, operation.Token);
+            landedNewVersions = result.Landing.NewRecordCount > 0;
             SyncStage = "Verifying inbound evidence";
             ExportJobId = result.Pull.ExportJobId.ToString("D");
             DownloadedFilePath = result.Pull.DownloadedFilePath;
@@ -679,9 +690,9 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
                 tokens.AccessToken,
                 async cancellationToken =>
                 {
-                    // This reassigns the outer result. The summary below then reports the last
-                    // pull, which may be a confirmation pull rather than the first one.
-                    result = await RunEvidenceSyncAsync(attachment, tokens.AccessToken, apiBaseUri, cancellationToken);
+                    // The summary below reports what this sync landed, not the confirmation pull.
+                    var confirmation = await RunEvidenceSyncAsync(attachment, tokens.AccessToken, apiBaseUri, cancellationToken);
+                    landedNewVersions |= confirmation.Landing.NewRecordCount > 0;
                 },
                 operation.Token,
                 stage => SyncStage = stage switch
@@ -725,6 +736,8 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             _operationCancellation = null;
             IsBusy = false;
         }
+
+        if (landedNewVersions) EvidenceLanded?.Invoke(this, EventArgs.Empty);
     }
 
     private async Task<GardeVoEvidenceSyncResult> RunEvidenceSyncAsync(
@@ -1027,7 +1040,17 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         }
         DownloadedDatapackImportStatus = "Verifying QBO evidence";
         StatusMessage = "Verifying and importing the downloaded QBO evidence window...";
-        var import = await _qboDownloadedEvidenceImporter.ImportAsync(LocalCompanyFileLocation!, result.DownloadedFilePath);
+        QboDownloadedEvidenceImportResult import;
+        try
+        {
+            import = await _qboDownloadedEvidenceImporter.ImportAsync(LocalCompanyFileLocation!, result.DownloadedFilePath);
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException)
+        {
+            // The connection's failure message tells why the window was refused.
+            DownloadedDatapackImportStatus = "Import refused";
+            throw;
+        }
         WasDownloadedDatapackImported = true;
         ImportSummaryTitle = $"Verified {import.IncomingEvidenceObjectCount:N0} QBO evidence object(s)";
         ImportSummarySourceRows = $"{import.IncomingEvidenceObjectCount:N0}";

@@ -243,6 +243,11 @@ public partial class MainWindowViewModel
             return;
         }
 
+        if (await CreateCompanyFromQboWindowAsync(datapackPath))
+        {
+            return;
+        }
+
         var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(datapackPath));
         var path = await ChooseNewCompanyFileAsync(name);
         if (path is null)

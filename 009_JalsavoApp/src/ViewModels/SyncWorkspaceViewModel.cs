@@ -26,6 +26,7 @@ public sealed partial class SyncWorkspaceViewModel : ViewModelBase, IDisposable
         Connection = connection;
         _navigate = navigate;
         Connection.InitialImportCompleted += OnInitialImportCompleted;
+        Connection.EvidenceLanded += OnInitialImportCompleted;
         Connection.PropertyChanged += OnConnectionChanged;
         Connection.SyncRuns.CollectionChanged += OnSyncRunsChanged;
     }
@@ -93,6 +94,7 @@ public sealed partial class SyncWorkspaceViewModel : ViewModelBase, IDisposable
     public void Dispose()
     {
         Connection.InitialImportCompleted -= OnInitialImportCompleted;
+        Connection.EvidenceLanded -= OnInitialImportCompleted;
         Connection.PropertyChanged -= OnConnectionChanged;
         Connection.SyncRuns.CollectionChanged -= OnSyncRunsChanged;
         if (Connection.CancelOperationCommand.CanExecute(null)) Connection.CancelOperationCommand.Execute(null);

@@ -1,5 +1,7 @@
 using System.IO.Compression;
+using Avalonia.Headless.XUnit;
 using Jalsavo.App.Services;
+using Jalsavo.App.ViewModels;
 using Jalsavo.Import.Qbo;
 using Jalsavo.Persistence.Sqlite;
 
@@ -31,6 +33,20 @@ public sealed class QboDownloadedWindowTests : IDisposable
         }
 
         await Assert.ThrowsAsync<InvalidDataException>(() => new QboDownloadedEvidenceImportService().ImportAsync(companyPath, unsafeZip));
+    }
+
+    [AvaloniaFact]
+    public async Task AWindowFolderChosenAsADownloadedFolderBecomesAQboCompany()
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_root, "recent.txt"), Path.Combine(_root, "demo.jalsavo"));
+        shell.OpenGardeVoImportSourcePickerHandlerAsync = _ => Task.FromResult<string?>(QboEvidenceWindowTests.WriteWindow(_root, agedReceivablesTotal: "100.00"));
+        shell.SaveCompanyFilePickerHandlerAsync = name => Task.FromResult<string?>(Path.Combine(_root, name));
+
+        await shell.ImportDatapackCommand.ExecuteAsync(null);
+
+        Assert.Equal("Imported and verified 1 QBO run(s); accepted cursor advanced.", shell.StartScreenStatus);
+        Assert.Equal("quickbooks-realm-1.jalsavo", Path.GetFileName(shell.CompanyFileLocation));
+        Assert.Equal("1001", Assert.Single(shell.GetSectionRows("Sales")).Reference);
     }
 
     [Fact]

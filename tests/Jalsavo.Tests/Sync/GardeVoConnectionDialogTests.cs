@@ -26,16 +26,18 @@ namespace Jalsavo.Tests.Sync;
 public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("jalsavo-sync-").FullName;
+    private readonly InMemoryGardeVoBridgeAttachmentStore _attachments = new();
     private WebApplication? _standIn;
     private string _backupPath = "";
+    private string _window = "";
 
     public async Task InitializeAsync()
     {
         _backupPath = Path.Combine(_folder, "backup.xml");
         await File.WriteAllTextAsync(_backupPath, GardeVoBackupTestData.Backup(GardeVoBackupTestData.Journal(1, ("610", "Accounts Receivable", 110m), ("200", "Sales", -110m)))
             .Replace("<GardeVoMetadata>", $"<GardeVoMetadata><OrgID>7</OrgID><XeroTenantId>{Guid.NewGuid()}</XeroTenantId>"));
-        var window = QboEvidenceWindowTests.WriteWindow(_folder, agedReceivablesTotal: "100.00");
-        _standIn = await StandInServer.StartAsync(["--xml", _backupPath, "--qbo-window", window, "--qbo-name", "Qbo Co",
+        _window = QboEvidenceWindowTests.WriteWindow(_folder, agedReceivablesTotal: "100.00");
+        _standIn = await StandInServer.StartAsync(["--xml", _backupPath, "--qbo-window", _window, "--qbo-name", "Qbo Co",
             "--port", "0", "--trust-user-store", "true", "--cert-dir", _folder]);
         // The program finds the bridge through the desktop channel's setting, never a fixed address.
         Environment.SetEnvironmentVariable("JALSAVO_DESKTOP_CHANNEL", "Uat");
@@ -72,14 +74,22 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal(JalsavoDesktopChannel.Uat, GardeVoSourceEndpointCatalog.CurrentDesktopChannel);
         Assert.Equal(vm.ApiBaseUrl, new LocalCompanyFileDatabase(path).GetHeader().SourceApiBaseUrl);
 
-        // Sync now: an incremental pull, then the publishing cycle sends the queued local contact.
+        // Sync now: an incremental pull of a later backup that changed the invoice and the customer,
+        // then the publishing cycle sends the queued local contact and pulls again to confirm it.
+        await File.WriteAllTextAsync(_backupPath, (await File.ReadAllTextAsync(_backupPath)).Replace("<Total>110</Total>", "<Total>132</Total>")
+            .Replace("Acme Pty", "Acme Pty Ltd").Replace("2026-05-27T10:00:00Z", "2026-05-28T10:00:00Z"));
+        using var workspace = new SyncWorkspaceViewModel(vm, _ => { });
+        var reloads = 0;
+        workspace.CompanyDataChanged += (_, _) => reloads++;
         await vm.SyncNowCommand.ExecuteAsync(null);
         Assert.True(vm.SyncStage == "Complete", vm.StatusMessage);
         Assert.Contains(vm.RecentSyncRuns, run => run.Mode == "IncrementalSince" && run.Status == "Completed");
         Assert.StartsWith("Last sync Completed", vm.LastSyncSummary);
-        // The bridge ran the contact; it stays awaiting evidence until an export shows it.
+        Assert.Equal("GardeVo update complete · 3 already present · 3 new temporal version(s). Attempted 1; confirmed 1; awaiting evidence 0; failed 0.", vm.StatusMessage);
+        Assert.Equal(1, reloads);
+        // The bridge ran the contact and its next export shows it, so the contact is confirmed.
         var contact = Assert.Single(new LocalCompanyFileDatabase(path).ListProviderOperations(org));
-        Assert.Equal(ProviderOutboundOperationStatuses.ExecutedAwaitingConfirmation, contact.Status);
+        Assert.Equal(ProviderOutboundOperationStatuses.Confirmed, contact.Status);
         Assert.Single(new LocalCompanyFileDatabase(path).LoadProviderOutboundAttempts(contact.OperationId));
 
         await vm.SignOutCommand.ExecuteAsync(null);
@@ -90,6 +100,12 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         await vm.DisconnectCommand.ExecuteAsync(null);
         Assert.False(vm.IsConnected || vm.IsAuthenticated);
         Assert.StartsWith("GardeVo is disconnected.", vm.StatusMessage);
+
+        // Reconnecting the bound file asks for the export that continues from its accepted cursor.
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+        await vm.ConfirmDownloadedDatapackImportCommand.ExecuteAsync(null);
+        Assert.Equal("GardeVo is attached, the initial export was downloaded, and the confirmed datapack import completed.", vm.StatusMessage);
     }
 
     [Fact]
@@ -102,8 +118,26 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
 
         Assert.True(vm.WasDownloadedDatapackImported, vm.StatusMessage);
         Assert.Equal("realm-1", new LocalCompanyFileDatabase(path).GetAcceptedQboSourceIdentity()?.RealmId);
+        // Opened again, as the Sync workspace does, the file's accepted QBO window lets Sync now run.
+        (vm, _, _) = await OpenDialogAsync(withLocalContact: false, qbo: true, path: path);
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        Assert.True(vm.SyncNowCommand.CanExecute(null), vm.StatusMessage);
         await vm.SyncNowCommand.ExecuteAsync(null);
         Assert.True(vm.SyncStage == "Complete", vm.StatusMessage);
+    }
+
+    [Fact]
+    public async Task ARefusedQboWindowSaysTheImportWasRefused()
+    {
+        var (vm, path, _) = await OpenDialogAsync(withLocalContact: false, qbo: true);
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        await File.AppendAllTextAsync(Directory.GetFiles(_window, "*.zip").Single(), "tampered");
+
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+
+        Assert.EndsWith("size does not match its manifest.", vm.StatusMessage);
+        Assert.Equal("Import refused", vm.DownloadedDatapackImportStatus);
+        Assert.Null(new LocalCompanyFileDatabase(path).GetAcceptedQboSourceIdentity());
     }
 
     [Fact]
@@ -149,10 +183,10 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         window.Close();
     }
 
-    private async Task<(GardeVoBridgeConnectionDialogViewModel, string, Guid)> OpenDialogAsync(bool withLocalContact, Action<string>? browser = null, bool qbo = false)
+    /// <summary>Opens the dialog on a new company file, or again on the file at path.</summary>
+    private async Task<(GardeVoBridgeConnectionDialogViewModel, string, Guid)> OpenDialogAsync(bool withLocalContact, Action<string>? browser = null, bool qbo = false, string? path = null)
     {
-        var path = Path.Combine(_folder, $"{Guid.NewGuid():N}.jalsavo");
-        var database = new LocalCompanyFileDatabase(path);
+        var database = new LocalCompanyFileDatabase(path ??= Path.Combine(_folder, $"{Guid.NewGuid():N}.jalsavo"));
         database.OpenOrCreate("Test Co", "test-co");
         var header = database.GetHeader();
         if (withLocalContact)
@@ -164,19 +198,18 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         }
 
         var callback = new Uri($"http://{IPAddress.Loopback}:{FreePort()}/callback/");
-        var attachments = new InMemoryGardeVoBridgeAttachmentStore();
         var tokens = new SecureGardeVoPartnerTokenStore(Path.Combine(_folder, "tokens"), new byte[32]);
         var vm = new GardeVoBridgeConnectionDialogViewModel(
             "Test Co", path, header.CompanyGuid,
             api => new GardeVoBridgeConnectionFlowService(
-                qbo ? new QboGardeVoBridgeClient(new HttpClient { BaseAddress = api }) : new HttpGardeVoBridgeClient(new HttpClient { BaseAddress = api }), attachments,
+                qbo ? new QboGardeVoBridgeClient(new HttpClient { BaseAddress = api }) : new HttpGardeVoBridgeClient(new HttpClient { BaseAddress = api }), _attachments,
                 new GardeVoBridgeExportPollingOptions(TimeSpan.FromMilliseconds(50), TimeSpan.FromSeconds(30))),
             api => new GardeVoPartnerSessionService(new OidcGardeVoPartnerAuthorizationClient(
                 new GardeVoPartnerAuthorizationOptions(api, callback, "test-client", "openid offline_access jalsavo.sync.execute"),
                 new LoopbackSystemBrowser(browser ?? (url => _ = FollowSignInAsync(url)))), tokens),
             new GardeVoBridgeDownloadedDatapackImportService(),
             new GardeVoEvidenceSyncStateStore(path),
-            attachments,
+            _attachments,
             qbo ? "qbo" : "xero-blue",
             new QboDownloadedEvidenceImportService(),
             desktopChannel: GardeVoSourceEndpointCatalog.CurrentDesktopChannel,
