@@ -56,7 +56,7 @@ public partial class MainWindowViewModel
             // The QBO dialect makes the workspaces show the window's projection.
             outcome.Database.AssignSourceDialect(JalsavoSourceDialect.QuickBooksOnline);
             OpenCompanyFileAtPath(outcome.Database.DatabasePath, false);
-            StartScreenStatus = outcome.Status;
+            WorkItemWorkflowGuidance = outcome.Status;
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or InvalidOperationException or System.Text.Json.JsonException)
         {

@@ -44,7 +44,7 @@ public sealed class QboDownloadedWindowTests : IDisposable
 
         await shell.ImportDatapackCommand.ExecuteAsync(null);
 
-        Assert.Equal("Imported and verified 1 QBO run(s); accepted cursor advanced.", shell.StartScreenStatus);
+        Assert.Equal("Imported and verified 1 QBO run(s); accepted cursor advanced.", shell.WorkItemWorkflowGuidance);
         Assert.Equal("quickbooks-realm-1.jalsavo", Path.GetFileName(shell.CompanyFileLocation));
         Assert.Equal("1001", Assert.Single(shell.GetSectionRows("Sales")).Reference);
     }
