@@ -131,6 +131,10 @@ public partial class MainWindowViewModel
         {
             AddLocalProjectRows();
         }
+        else if (value?.IsItemMasterSurface == true)
+        {
+            RefreshItemMasterFilterStateFromWorkspace();
+        }
 
         _contactWorkspace?.NotifyChanged();
         _itemWorkspace?.NotifyVisibilityChanged();

@@ -172,11 +172,10 @@ public sealed class RecordsTests : IDisposable
         viewModel.CloseCompanyCommand.Execute(null);
         Assert.True(viewModel.OpenCompanyFileAtPath(Demo, true));
         viewModel.SetCurrentSection("Items:Products & Services");
-        items.LocalStateFilter = "Source only";
-        Assert.DoesNotContain(items.PageRows, row => edited.Contains(row.Reference));
-        items.LocalStateFilter = "With local overlay";
         Assert.Equal(edited, items.PageRows.Select(row => row.Reference));
         Assert.All(items.PageRows, row => Assert.Equal(1, row.LocalOverlayCount));
+        items.LocalStateFilter = "Source only";
+        Assert.DoesNotContain(items.PageRows, row => edited.Contains(row.Reference));
     }
 
     [AvaloniaFact]
