@@ -62,6 +62,7 @@ public sealed partial class EmployeeDetailViewModel
         }
 
         shell.SavePayrollEmployeeOverlay("note", payroll.PayrollEmployeeNoteText.Trim(), "Active");
+        payroll.PayrollEmployeeNoteText = string.Empty;
         payroll.PayrollEmployeeOverlayStatus = "Local payroll note saved. Source employee evidence was not changed.";
         shell.NotifyPayrollEmployeeDetailChanged();
     }
@@ -161,6 +162,8 @@ public sealed partial class EmployeeDetailViewModel
         shell.RefreshPayrollEmployeeOverlayCache(shell.SelectedReferenceDetailRow.Reference);
         shell.HydratePayrollEmployeeEditorFields(shell.SelectedReferenceDetailRow);
         payroll.IsPayrollEmployeeEditMode = false;
+        payroll.PayrollEmployeeEditorTitle = payroll.PayrollEmployeeDisplayName;
+        payroll.PayrollEmployeeEditorSubtitle = "Payroll / Employees / " + payroll.PayrollEmployeeNumberDisplay;
         payroll.PayrollEmployeeOverlayStatus = "Local payroll employee edit overlay discarded. Source evidence was not changed.";
         shell.DraftWorkflowStatus = payroll.PayrollEmployeeOverlayStatus;
         shell.NotifyPayrollEmployeeDetailChanged();

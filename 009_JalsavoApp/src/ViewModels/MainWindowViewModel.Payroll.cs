@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.Json;
 using CommunityToolkit.Mvvm.Input;
 using Jalsavo.Application;
 using Jalsavo.Application.Security;
@@ -90,16 +91,29 @@ public partial class MainWindowViewModel
     /// </summary>
     public string PayrollSnapshotRawXmlFor(string entityType, string reference)
     {
-        var companyId = _companyFileDatabase?.GetLatestTemporalCompanyId();
-        if (string.IsNullOrWhiteSpace(companyId))
+        if (_companyFileDatabase is null)
         {
             return string.Empty;
         }
 
-        var snapshot = _companyFileDatabase!.LoadLatestEntitySnapshots(companyId, PayrollSourceSystem, entityType)
+        var snapshot = LatestPayrollSnapshots(_companyFileDatabase, PayrollSourceSystem, entityType)
             .FirstOrDefault(item => string.Equals(item.EntityId, reference, StringComparison.OrdinalIgnoreCase));
         return snapshot is null ? string.Empty : PayrollEmployeeDetailHydrator.ExtractRawXml(snapshot.PayloadJson);
     }
+
+    /// <summary>
+    /// The newest payroll snapshots of that type: the latest imported company's entity snapshots or,
+    /// for a company made from a backup XML, which has none, that backup's source records of the
+    /// type, carried as a datapack's entity snapshots carry them.
+    /// </summary>
+    internal static IReadOnlyList<EntitySnapshotRecord> LatestPayrollSnapshots(LocalCompanyFileDatabase database, string sourceSystem, string entityType) =>
+        database.GetLatestTemporalCompanyId() is { Length: > 0 } companyId
+            ? database.LoadLatestEntitySnapshots(companyId, sourceSystem, entityType)
+            : (LoadCompanyImport(database)?.SourceSnapshots ?? [])
+                .Where(source => source.RecordElementName == entityType)
+                .Select(source => new EntitySnapshotRecord(Guid.Empty, string.Empty, entityType, source.SourceKey, sourceSystem, source.SourceKey,
+                    null, default, default, null, string.Empty, JsonSerializer.Serialize(new { source.RawXml }), null, null, null))
+                .ToArray();
 
     [RelayCommand]
     private void RevealPayrollSensitiveMetric(DetailMetricViewModel metric) => PayrollReveals.RevealMetric(metric);
@@ -117,6 +131,15 @@ public partial class MainWindowViewModel
     }
 
     public void ClearPayrollSensitiveRevealState() => PayrollReveals.Clear();
+
+    /// <summary>
+    /// The selected employee's latest saved local note, or empty when none was saved.
+    /// </summary>
+    public string SelectedPayrollEmployeeNote =>
+        _companyFileDatabase?.LoadPayrollEmployeeOverlays(JalsavoDemoSeed.OrganisationId.Value)
+            .LastOrDefault(overlay => overlay.OverlayType == "note" && string.Equals(overlay.SourceEmployeeId, SelectedReferenceDetailRow?.Reference, StringComparison.OrdinalIgnoreCase)) is { } note
+            ? PayrollEmployeeOverlayCoordinator.ReadOverlayString(PayrollEmployeeOverlayCoordinator.DeserializePayload(note.PayloadJson), "overlayDetail", string.Empty)
+            : string.Empty;
 
     public bool HasPayrollEmployeeOverlay(string sourceEmployeeId) => _payrollEmployeeOverlays.ContainsKey(sourceEmployeeId);
 

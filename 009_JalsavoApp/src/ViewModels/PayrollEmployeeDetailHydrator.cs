@@ -60,7 +60,7 @@ internal static class PayrollEmployeeDetailHydrator
         payroll.PayrollEmployeeAccountNumber = ReadPayrollOverlayString(overlay, "accountNumber", string.Empty);
         payroll.PayrollEmployeeSplitPayments = ReadPayrollOverlayString(overlay, "splitPayments", row.DueState == "-" ? string.Empty : row.DueState);
         payroll.PayrollEmployeeLeaveAdjustments = ReadPayrollOverlayString(overlay, "leaveAdjustments", string.Empty);
-        payroll.PayrollEmployeeNoteText = ReadPayrollOverlayString(overlay, "note", string.Empty);
+        payroll.PayrollEmployeeNoteText = string.Empty;
 
         // Source-only fields are blanked on every call, so values from a previously shown employee
         // never linger. Imported details are merged only when no saved edits exist. With an
@@ -155,11 +155,9 @@ internal static class PayrollEmployeeDetailHydrator
 
     private static EntitySnapshotRecord? FindLatestPayrollEmployeeSnapshot(WorkItemRowViewModel row, LocalCompanyFileDatabase database, string temporalSourceSystem)
     {
-        var latestCompanyId = database.GetLatestTemporalCompanyId();
-        if (string.IsNullOrWhiteSpace(latestCompanyId)) return null;
         // The first snapshot whose name or email matches is used. With duplicates, the result
         // depends on the order LoadLatestEntitySnapshots returns.
-        return database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "PayrollEmployee")
+        return MainWindowViewModel.LatestPayrollSnapshots(database, temporalSourceSystem, "PayrollEmployee")
             .FirstOrDefault(snapshot => PayrollSourceRawXmlMatchesEmployee(ExtractRawXml(snapshot.PayloadJson), row));
     }
 
@@ -301,9 +299,7 @@ internal static class PayrollEmployeeDetailHydrator
         // Without an employee id no related records can be linked, so salary and bank details keep
         // their earlier values.
         if (string.IsNullOrWhiteSpace(context.EmployeeId)) return Array.Empty<EntitySnapshotRecord>();
-        var latest = database.GetLatestTemporalCompanyId();
-        if (string.IsNullOrWhiteSpace(latest)) return Array.Empty<EntitySnapshotRecord>();
-        return database.LoadLatestEntitySnapshots(latest, temporalSourceSystem, entityType)
+        return MainWindowViewModel.LatestPayrollSnapshots(database, temporalSourceSystem, entityType)
             .Where(snapshot => string.Equals(ReadXmlText(ExtractRawXml(snapshot.PayloadJson), "EmployeeId", "EmployeeID"), context.EmployeeId, StringComparison.OrdinalIgnoreCase))
             .ToArray();
     }
@@ -311,9 +307,7 @@ internal static class PayrollEmployeeDetailHydrator
     private static string ResolvePayrollCalendarName(PayrollWorkspaceViewModel payroll, string calendarId, LocalCompanyFileDatabase database, string temporalSourceSystem)
     {
         if (string.IsNullOrWhiteSpace(calendarId)) return payroll.PayrollEmployeePayrollCalendar;
-        var latestCompanyId = database.GetLatestTemporalCompanyId();
-        if (string.IsNullOrWhiteSpace(latestCompanyId)) return calendarId;
-        var match = database.LoadLatestEntitySnapshots(latestCompanyId, temporalSourceSystem, "PayrollCalendar")
+        var match = MainWindowViewModel.LatestPayrollSnapshots(database, temporalSourceSystem, "PayrollCalendar")
             .Select(snapshot => ExtractRawXml(snapshot.PayloadJson))
             .FirstOrDefault(rawXml => string.Equals(ReadXmlText(rawXml, "PayrollCalendarId", "PayrollCalendarID", "CalendarId", "CalendarID"), calendarId, StringComparison.OrdinalIgnoreCase));
         return match is null ? calendarId : DisplayIfSet(ReadXmlText(match, "Name", "CalendarName") ?? string.Empty, calendarId);

@@ -175,7 +175,7 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
             overlayModifiedAt.Remove(sourceEmployeeId);
             // With no active overlay left, the row returns to its imported values for the fields
             // left alone when the payload is null, and its count is reset to zero.
-            UpdateRowOverlayState(sourceEmployeeId, "None", "Read-only evidence", 0, null);
+            UpdateRowOverlayState(sourceEmployeeId, "Read-only evidence", 0, null);
             return;
         }
 
@@ -189,7 +189,7 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
         // Stored times are UTC and are shown in local time. Culture-invariant "dd/MM/yyyy HH:mm"
         // keeps the format the same on every machine, for example 05/03/2025 14:07.
         overlayModifiedAt[sourceEmployeeId] = latest.CreatedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
-        UpdateRowOverlayState(sourceEmployeeId, "Overlay", "Local overlay", overlays.Length, payload);
+        UpdateRowOverlayState(sourceEmployeeId, "Local overlay", overlays.Length, payload);
     }
 
     internal void HydratePersistedState(
@@ -216,7 +216,7 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
             this.overlays[group.Key] = payload;
             overlayRevisions[group.Key] = overlays.Max(overlay => overlay.Revision);
             overlayModifiedAt[group.Key] = latest.CreatedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
-            UpdateRowOverlayState(group.Key, "Overlay", "Local overlay", overlays.Length, payload);
+            UpdateRowOverlayState(group.Key, "Local overlay", overlays.Length, payload);
         }
 
         // Audit events are appended without clearing revealEvents first, so calling this twice
@@ -253,7 +253,6 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
             SentState = DisplayIfSet(payroll.PayrollEmployeeStartDate, selected.SentState),
             PaymentState = DisplayIfSet(payroll.PayrollEmployeeEmail, selected.PaymentState),
             AmountPaid = payroll.PayrollEmployeeEmploymentTypeDisplay,
-            LocalOperationalStatus = "Locally modified",
             CapabilityState = "Local overlay",
             LocalOverlayCount = Math.Max(selected.LocalOverlayCount, 1)
         };
@@ -273,7 +272,6 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
 
     private void UpdateRowOverlayState(
         string sourceEmployeeId,
-        string localOperationalStatus,
         string capabilityState,
         int overlayCount,
         IReadOnlyDictionary<string, string>? payload)
@@ -300,7 +298,6 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
             SentState = payload is null ? row.SentState : ReadOverlayString(payload, "startDate", row.SentState),
             PaymentState = payload is null ? row.PaymentState : ReadOverlayString(payload, "email", row.PaymentState),
             AmountPaid = payload is null ? row.AmountPaid : ReadOverlayString(payload, "employmentType", row.AmountPaid),
-            LocalOperationalStatus = localOperationalStatus,
             CapabilityState = capabilityState,
             LocalOverlayCount = overlayCount
         };

@@ -502,10 +502,10 @@ public sealed partial class PayrollWorkspaceViewModel : ObservableObject
         PayrollEmployeeHasOverlay ? "Reviewed locally" : "Needs review";
 
     /// <summary>
-    /// The draft holds a single note field, so the count is only ever "0 notes" or "1 note".
+    /// An employee keeps a single saved note, so the count is only ever "0 notes" or "1 note".
     /// </summary>
     public string PayrollEmployeeLocalNotesCount =>
-        string.IsNullOrWhiteSpace(PayrollEmployeeNoteText) ? "0 notes" : "1 note";
+        string.IsNullOrWhiteSpace(_shell.SelectedPayrollEmployeeNote) ? "0 notes" : "1 note";
 
     /// <summary>
     /// These are rebuilt on each read. The order fixes the card order in the header strip.
@@ -668,6 +668,7 @@ public sealed partial class PayrollWorkspaceViewModel : ObservableObject
             DetailCard(
                 "Activity",
                 new DetailMetricViewModel("Employee opened", System.DateTime.Now.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
+                new DetailMetricViewModel("Note", DisplayIfSet(_shell.SelectedPayrollEmployeeNote, "No note saved")),
                 new DetailMetricViewModel("Local overlay", PayrollEmployeeLocalOverlayBadge),
                 new DetailMetricViewModel("Sensitive reveal", _shell.LastPayrollSensitiveRevealSummary),
                 new DetailMetricViewModel("Review", PayrollEmployeeOverlayStatus))

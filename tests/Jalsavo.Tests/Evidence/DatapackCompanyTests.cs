@@ -58,4 +58,21 @@ public sealed class DatapackCompanyTests : IDisposable
         Assert.Equal("morgan.hale@demo.example", pack.Payroll.PayrollEmployeeEmail);
         Assert.Equal("19 source row(s)", pack.GetSectionRows("Payroll:Payroll Reports").Single(row => row.Reference == "PAYR-SUMMARY").Amount);
     }
+
+    [AvaloniaFact]
+    public async Task ABackupCompanyRevealsAnEmployeesAccountAsItsDatapackCompanyDoes()
+    {
+        foreach (var datapack in new[] { true, false })
+        {
+            var shell = await CompanyFromAsync(datapack);
+            shell.SetCurrentSection("Payroll:Employees");
+            shell.OpenPayrollReferenceCommand.Execute(shell.Payroll.RegisterPageRows.Single(row => row.Name == "Priya Nandakumar"));
+            DetailMetricViewModel Account() => shell.Payroll.PayrollEmployeeBankingTabCards.SelectMany(card => card.Metrics).Single(metric => metric.Label == "Account number");
+            Assert.Equal("***3419", Account().DisplayValue);
+
+            shell.RevealPayrollSensitiveMetricCommand.Execute(Account());
+
+            Assert.Equal("20733419", Account().DisplayValue);
+        }
+    }
 }

@@ -104,7 +104,7 @@ public sealed class PayrollWorkspaceTests : IDisposable
         Assert.Equal("Payroll employee fields validated.", payroll.PayrollEmployeeValidationStatus);
         payroll.SavePayrollEmployeeChangesCommand.Execute(null);
         Assert.False(payroll.IsPayrollEmployeeEditMode);
-        Assert.Equal("Locally modified", viewModel.SelectedReferenceDetailRow.LocalOperationalStatus);
+        Assert.Equal(("Template recorded", "Local overlay"), (viewModel.SelectedReferenceDetailRow.LocalOperationalStatus, viewModel.SelectedReferenceDetailRow.CapabilityState));
         payroll.ClosePayrollEmployeeDetailModalCommand.Execute(null);
 
         SqliteConnection.ClearAllPools();
@@ -239,6 +239,21 @@ public sealed class PayrollWorkspaceTests : IDisposable
 
         Assert.Equal(row.Reference, viewModel.SelectedReferenceDetailRow?.Reference);
         Assert.Equal(string.Empty, payroll.PayrollEmployeeRole);
+        Assert.Equal(("Template recorded", row.Name), (payroll.PayrollEmployeePayTemplate, payroll.PayrollEmployeeEditorTitle));
+    }
+
+    [AvaloniaFact]
+    public void J17_AnAddedNoteShowsWithTheEmployeesActivityAndTheBoxEmpties()
+    {
+        var viewModel = OpenDemo("Payroll:Employees");
+        var (window, _) = OpenFirstRowInTheView(viewModel);
+        viewModel.Payroll.PayrollEmployeeNoteText = "Check leave balance";
+
+        viewModel.Payroll.AddPayrollEmployeeNoteCommand.Execute(null);
+        window.UpdateLayout();
+
+        Assert.Equal(string.Empty, viewModel.Payroll.PayrollEmployeeNoteText);
+        Assert.Contains("Check leave balance", window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text));
     }
 
     [AvaloniaFact]
