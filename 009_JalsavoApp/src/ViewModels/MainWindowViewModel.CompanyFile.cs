@@ -295,6 +295,7 @@ public partial class MainWindowViewModel
         CloseContactDetail();
         CloseItemDetail();
         CloseReferenceDetail();
+        Payroll.ClosePayrollEmployeeDetailModalCommand.Execute(null);
         _draftsById.Clear();
         _settlementsByDraftId.Clear();
         DraftRows.Clear();
@@ -306,6 +307,7 @@ public partial class MainWindowViewModel
         NavigationItems.Clear();
         CurrentSection = null;
         CurrentSectionKey = string.Empty;
+        DashboardAsAtDatePickerDate = null;
         CurrentSectionPageRows.Clear();
         var name = CompanyFileName;
         CompanyFileLocation = string.Empty;

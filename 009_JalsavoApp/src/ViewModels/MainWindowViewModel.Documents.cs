@@ -199,6 +199,7 @@ public partial class MainWindowViewModel
     private void LoadDocumentDetail(WorkItemRowViewModel? row)
     {
         var workspace = DocumentWorkspace;
+        CreditNoteAmountText = string.Empty;
         workspace.DetailRows.Clear();
         workspace.Lines.Clear();
         workspace.TimelineRows.Clear();

@@ -179,7 +179,7 @@ public partial class MainWindowViewModel
         ContactEditorTitle = ContactOverlayDisplayName;
         ContactEditorSubtitle = row.Reference;
         ContactEditorSaveLabel = "Save contact";
-        ContactValidationStatus = string.Empty;
+        ContactValidationStatus = ContactOverlayStatus = string.Empty;
         IsContactEditMode = false;
         LoadContactAuditEvents(payload.GetValueOrDefault("localContactId"));
         IsContactDetailModalOpen = true;

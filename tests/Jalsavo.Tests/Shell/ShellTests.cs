@@ -160,6 +160,31 @@ public sealed class ShellTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void J5_NoContactStatusEmployeePanelAsAtDateOrCreditAmountCarriesIntoTheNextCompany()
+    {
+        var (_, viewModel) = OpenShell();
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        viewModel.OpenContactCommand.Execute(viewModel.GetSectionRows("Contacts:All Contacts")[0]);
+        viewModel.SaveContactCommand.Execute(null);
+        viewModel.SetCurrentSection("Payroll:Employees");
+        viewModel.OpenPayrollReferenceCommand.Execute(viewModel.Payroll.RegisterPageRows[0]);
+        viewModel.DashboardAsAtDatePickerDate = new DateTimeOffset(2026, 1, 31, 0, 0, 0, TimeSpan.Zero);
+        viewModel.SetCurrentSection("Sales");
+        viewModel.SelectedDocumentRow = viewModel.GetSectionRows("Sales")[0];
+        viewModel.CreditNoteAmountText = "10.00";
+        viewModel.SelectedDocumentRow = viewModel.GetSectionRows("Sales")[1];
+        Assert.Equal(string.Empty, viewModel.CreditNoteAmountText);
+        viewModel.CreditNoteAmountText = "10.00";
+
+        viewModel.CloseCompanyCommand.Execute(null);
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        viewModel.OpenContactCommand.Execute(viewModel.GetSectionRows("Contacts:All Contacts")[1]);
+
+        Assert.Equal((string.Empty, false, string.Empty), (viewModel.ContactOverlayStatus, viewModel.Payroll.IsPayrollEmployeeDetailModalOpen, viewModel.CreditNoteAmountText));
+        Assert.Null(viewModel.DashboardAsAtDatePickerDate);
+    }
+
+    [AvaloniaFact]
     public async Task J10_AnInvoiceToTheEditorsFallbackCustomerOpensInAnEmptyCompany()
     {
         var (_, viewModel) = OpenShell(savePath: PathOf("empty.jalsavo"));
