@@ -71,7 +71,7 @@ public sealed class CanonicalSourceBindingProjectionService
             GardeVoOrganisationId: storedAttachment?.GardeVoOrganisationId ?? qboSourceIdentity?.GardeVoCompanyId,
             ExternalOrganisationId: externalOrganisationId,
             ExternalOrganisationName: storedAttachment?.OrganisationName
-                ?? (isBound ? "Bound source organisation" : "Not connected"),
+                ?? (qboSourceIdentity is not null ? $"QBO realm {qboSourceIdentity.RealmId}" : isBound ? "Bound source organisation" : "Not connected"),
             BindingStatus: isBound ? "Active" : "Unbound",
             AuthenticationStatus: isAuthenticated ? "Available" : isBound ? "Signed out" : "Unavailable",
             AttachmentStatus: storedAttachment?.Status.ToString() ?? "Unavailable",

@@ -75,7 +75,15 @@ public sealed class QboDesktopEvidenceService(QboEvidenceWindowReader? reader = 
             CompanyEvidenceImportPolicy.EnsureCompatible(database, CompanyEvidenceImportKind.Datapack);
         }
 
+        // The window is recorded as a completed sync run of the company, so the accounting gate
+        // advances that run's accepted cursor and the Sync workspace shows the window's sync.
+        var syncState = new GardeVoEvidenceSyncStateStore(database.DatabasePath);
+        var organisationId = database.GetHeader().CompanyGuid;
+        var run = await syncState.BeginRunAsync(organisationId, window.AttachmentId, window.ExportMode, string.IsNullOrEmpty(window.WindowStartCursor) ? null : window.WindowStartCursor, DateTime.UtcNow, cancellationToken);
         var result = ImportAndProject(database, window, cancellationToken);
+        await (result.Import.Finalization.Status == "AccountingVerified"
+            ? syncState.CompleteRunAfterVerifiedCursorAdvanceAsync(run.RunId, organisationId, result.Import.Finalization.AcceptedCursor, Guid.Empty, result.Import.Landing.DatapackImportId, DateTime.UtcNow, cancellationToken)
+            : syncState.FailRunAsync(run.RunId, result.Import.Finalization.FailureCode ?? result.Import.Finalization.Status, "The QBO accounting gate held the window's cursor.", DateTime.UtcNow, cancellationToken));
         // Any status other than "AccountingVerified" still counts as a completed import. The
         // evidence is kept, the cursor is reported as held, and the failure code is shown, falling
         // back to the status.

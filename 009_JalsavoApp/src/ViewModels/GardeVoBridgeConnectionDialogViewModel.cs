@@ -210,6 +210,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         _canChooseProvider = string.Equals(sourceDialect, "none", StringComparison.Ordinal);
         _desktopChannel = desktopChannel;
         _qboDownloadedEvidenceImporter = qboDownloadedEvidenceImporter;
+        SyncNowCommand.CanExecuteChanged += (_, _) => OnPropertyChanged(nameof(CanSyncNow));
         SelectedProvider = IsQbo ? "QuickBooks" : "Xero";
         foreach (var environment in GardeVoSourceEndpointCatalog.SelectableEnvironments(desktopChannel))
         {
@@ -1041,6 +1042,10 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         DownloadedDatapackImportStatus = "Verifying QBO evidence";
         StatusMessage = "Verifying and importing the downloaded QBO evidence window...";
         QboDownloadedEvidenceImportResult import;
+        // The download is recorded as a full run, as Sync now records its pulls, so the accounting
+        // gate advances that run's accepted cursor and the history lists it.
+        var stateStore = _syncStateStore as GardeVoEvidenceSyncStateStore;
+        var run = stateStore is null ? null : await stateStore.BeginRunAsync(_localOrganisationId, result.Attachment.AttachmentId, "FullLatest", null, DateTime.UtcNow, CancellationToken.None);
         try
         {
             import = await _qboDownloadedEvidenceImporter.ImportAsync(LocalCompanyFileLocation!, result.DownloadedFilePath);
@@ -1049,8 +1054,10 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
         {
             // The connection's failure message tells why the window was refused.
             DownloadedDatapackImportStatus = "Import refused";
+            if (run is not null) await stateStore!.FailRunAsync(run.RunId, exception.GetType().Name, exception.Message, DateTime.UtcNow, CancellationToken.None);
             throw;
         }
+        if (run is not null) await stateStore!.CompleteRunAfterVerifiedCursorAdvanceAsync(run.RunId, _localOrganisationId, import.AcceptedCursor, result.ExportJob.JobId, import.ImportId, DateTime.UtcNow, CancellationToken.None);
         WasDownloadedDatapackImported = true;
         ImportSummaryTitle = $"Verified {import.IncomingEvidenceObjectCount:N0} QBO evidence object(s)";
         ImportSummarySourceRows = $"{import.IncomingEvidenceObjectCount:N0}";

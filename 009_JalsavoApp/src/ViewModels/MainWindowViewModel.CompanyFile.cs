@@ -124,6 +124,9 @@ public partial class MainWindowViewModel
         ApplyItemOverlayCounts();
         LoadPayrollCompanyState(database);
         LoadLocalLedgerState(database);
+        var connection = GardeVoBridgeConnectionDialogViewModel.CreateLive(header.CompanyName, database.DatabasePath, header.CompanyGuid, header.SourceDialect);
+        Task.Run(() => connection.InitializeAsync()).GetAwaiter().GetResult();
+        ShowSyncConnection(connection);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
         CompanyLogoPath = header.CompanyLogoPath ?? string.Empty;

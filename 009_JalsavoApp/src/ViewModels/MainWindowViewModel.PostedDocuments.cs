@@ -57,4 +57,32 @@ public partial class MainWindowViewModel
             await new FileGardeVoBridgeAttachmentStore().GetAttachmentAsync(organisationId, CancellationToken.None),
             await new GardeVoEvidenceSyncStateStore(path).GetStateAsync(organisationId, CancellationToken.None), false)).GetAwaiter().GetResult().IsBound;
     }
+
+    /// <summary>
+    /// Lists the connection as the Sync workspace's cards show it: its source binding in the
+    /// connection rows of the dashboard, the Sync overview and Connections, and its runs, newest
+    /// first, in Sync History.
+    /// </summary>
+    public void ShowSyncConnection(GardeVoBridgeConnectionDialogViewModel connection)
+    {
+        var binding = connection.IsSourceBound ? connection.SourceBinding : null;
+        var row = new WorkItemRowViewModel("SYNC-XERO", connection.ProviderName + " connection", "Sync sidecar",
+            binding?.ExternalOrganisationName ?? "Not connected", binding is null ? "Waiting" : "Connected", binding is null ? "warning" : "success");
+        foreach (var key in new[] { "Dashboard", "Sync", "Sync:Connections" })
+        {
+            InsertOrReplaceWorkItem(key, row);
+        }
+
+        if (_sections.TryGetValue("Sync:Sync History", out var history))
+        {
+            history.Rows.Clear();
+            foreach (var run in connection.SyncRuns)
+            {
+                history.Rows.Add(new WorkItemRowViewModel($"RUN-{connection.SyncRuns.Count - history.Rows.Count}", run.Mode, "Sync run", run.StartedAt, run.Status,
+                    run.Status == "Completed" ? "success" : "warning"));
+            }
+        }
+
+        RefreshCurrentSectionPage();
+    }
 }

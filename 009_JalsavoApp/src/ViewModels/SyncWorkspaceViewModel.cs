@@ -10,6 +10,7 @@ namespace Jalsavo.App.ViewModels;
 public sealed partial class SyncWorkspaceViewModel : ViewModelBase, IDisposable
 {
     private readonly Action<string> _navigate;
+    private readonly Action<GardeVoBridgeConnectionDialogViewModel>? _showConnection;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PageTitle), nameof(IsOverviewPage), nameof(IsConnectionsPage), nameof(IsHistoryPage), nameof(IsStatusPage))]
@@ -21,10 +22,14 @@ public sealed partial class SyncWorkspaceViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string _errorMessage = string.Empty;
 
-    public SyncWorkspaceViewModel(GardeVoBridgeConnectionDialogViewModel connection, Action<string> navigate)
+    /// <summary>
+    /// The shell lists the connection and its runs through showConnection whenever they change.
+    /// </summary>
+    public SyncWorkspaceViewModel(GardeVoBridgeConnectionDialogViewModel connection, Action<string> navigate, Action<GardeVoBridgeConnectionDialogViewModel>? showConnection = null)
     {
         Connection = connection;
         _navigate = navigate;
+        _showConnection = showConnection;
         Connection.InitialImportCompleted += OnInitialImportCompleted;
         Connection.EvidenceLanded += OnInitialImportCompleted;
         Connection.PropertyChanged += OnConnectionChanged;
@@ -85,11 +90,15 @@ public sealed partial class SyncWorkspaceViewModel : ViewModelBase, IDisposable
         {
             OnPropertyChanged(nameof(StatusTitle));
             OnPropertyChanged(nameof(StatusSummary));
+            _showConnection?.Invoke(Connection);
         }
     }
 
-    private void OnSyncRunsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+    private void OnSyncRunsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
         OnPropertyChanged(nameof(HasNoSyncRuns));
+        _showConnection?.Invoke(Connection);
+    }
 
     public void Dispose()
     {

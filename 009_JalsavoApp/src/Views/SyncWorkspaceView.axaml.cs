@@ -77,7 +77,7 @@ public partial class SyncWorkspaceView : UserControl
 				var header = database.GetHeader();
 				var connection = GardeVoBridgeConnectionDialogViewModel.CreateLive(shell.CompanyFileName,
 					_companyPath, header.CompanyGuid, header.SourceDialect);
-				_workspace = new SyncWorkspaceViewModel(connection, shell.SetCurrentSection);
+				_workspace = new SyncWorkspaceViewModel(connection, shell.SetCurrentSection, shell.ShowSyncConnection);
 				_workspace.CompanyDataChanged += OnCompanyDataChanged;
 				WorkspaceContent.DataContext = _workspace;
 				_workspace.Page = PageFor(shell.CurrentSection);

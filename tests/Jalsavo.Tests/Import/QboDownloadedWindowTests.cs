@@ -47,6 +47,13 @@ public sealed class QboDownloadedWindowTests : IDisposable
         Assert.Equal("Imported and verified 1 QBO run(s); accepted cursor advanced.", shell.WorkItemWorkflowGuidance);
         Assert.Equal("quickbooks-realm-1.jalsavo", Path.GetFileName(shell.CompanyFileLocation));
         Assert.Equal("1001", Assert.Single(shell.GetSectionRows("Sales")).Reference);
+        // The Sync workspace shows the window's organisation, sync and cursor.
+        var header = new LocalCompanyFileDatabase(shell.CompanyFileLocation).GetHeader();
+        using var sync = new SyncWorkspaceViewModel(GardeVoBridgeConnectionDialogViewModel.CreateLive(shell.CompanyFileName, shell.CompanyFileLocation, header.CompanyGuid, header.SourceDialect), _ => { });
+        await sync.InitializeAsync();
+        Assert.Equal("Bound to QBO realm realm-1", sync.StatusTitle);
+        Assert.EndsWith(" · FullLatest", sync.Connection.LastSuccessfulSyncSummary);
+        Assert.Equal("Accepted · 2026-07-09T10:00:0…", sync.Connection.AcceptedCursorSummary);
     }
 
     [Fact]

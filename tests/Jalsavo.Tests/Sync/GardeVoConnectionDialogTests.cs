@@ -108,6 +108,24 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal("GardeVo is attached, the initial export was downloaded, and the confirmed datapack import completed.", vm.StatusMessage);
     }
 
+    [AvaloniaFact]
+    public async Task TheShellsSyncListsFollowTheConnectionAndItsRuns()
+    {
+        var (vm, path, _) = await OpenDialogAsync(withLocalContact: false);
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        Assert.True(shell.OpenCompanyFileAtPath(path, false));
+        using var workspace = new SyncWorkspaceViewModel(vm, shell.SetCurrentSection, shell.ShowSyncConnection);
+
+        await vm.LoadOrganisationsCommand.ExecuteAsync(null);
+        await vm.ConnectAndDownloadCommand.ExecuteAsync(null);
+        await vm.SyncNowCommand.ExecuteAsync(null);
+
+        var connection = Assert.Single(shell.GetSectionRows("Sync:Connections"));
+        Assert.Equal(("Test Co Ltd", "Connected"), (connection.Amount, connection.Status));
+        Assert.Equal(connection, shell.GetSectionRows("Dashboard").Single(row => row.Reference == "SYNC-XERO"));
+        Assert.Equal(vm.RecentSyncRuns.Select(run => (run.Mode, run.Status)), shell.GetSectionRows("Sync:Sync History").Select(row => (row.Name, row.Status)));
+    }
+
     [Fact]
     public async Task AQboDownloadIsAnEvidenceWindowLandedThroughTheQboImporter()
     {
@@ -120,10 +138,16 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal("realm-1", new LocalCompanyFileDatabase(path).GetAcceptedQboSourceIdentity()?.RealmId);
         // Opened again, as the Sync workspace does, the file's accepted QBO window lets Sync now run.
         (vm, _, _) = await OpenDialogAsync(withLocalContact: false, qbo: true, path: path);
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         await vm.LoadOrganisationsCommand.ExecuteAsync(null);
         Assert.True(vm.SyncNowCommand.CanExecute(null), vm.StatusMessage);
+        // The Sync workspace's Overview shows its Sync now button by this property.
+        Assert.Contains(nameof(vm.CanSyncNow), changed);
         await vm.SyncNowCommand.ExecuteAsync(null);
         Assert.True(vm.SyncStage == "Complete", vm.StatusMessage);
+        // The first download heads the history, and Sync now continues from its cursor.
+        Assert.Equal(["IncrementalSince", "FullLatest"], vm.RecentSyncRuns.Select(run => run.Mode));
     }
 
     [Fact]
