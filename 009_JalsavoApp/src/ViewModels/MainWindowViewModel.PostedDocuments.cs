@@ -59,16 +59,17 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Lists the connection as the Sync workspace's cards show it: its source binding in the
-    /// connection rows of the dashboard, the Sync overview and Connections, and its runs, newest
-    /// first, in Sync History.
+    /// Lists the connection as the Sync workspace's cards show it: its source binding in
+    /// Connections and in the connection row of the dashboard and the Sync overview, and its runs,
+    /// newest first, in Sync History.
     /// </summary>
     public void ShowSyncConnection(GardeVoBridgeConnectionDialogViewModel connection)
     {
         var binding = connection.IsSourceBound ? connection.SourceBinding : null;
         var row = new WorkItemRowViewModel("SYNC-XERO", connection.ProviderName + " connection", "Sync sidecar",
             binding?.ExternalOrganisationName ?? "Not connected", binding is null ? "Waiting" : "Connected", binding is null ? "warning" : "success");
-        foreach (var key in new[] { "Dashboard", "Sync", "Sync:Connections" })
+        InsertOrReplaceWorkItem("Sync:Connections", row);
+        foreach (var key in new[] { "Dashboard", "Sync" }.Where(key => GetSectionRows(key).Any(item => item.Reference == row.Reference)))
         {
             InsertOrReplaceWorkItem(key, row);
         }
