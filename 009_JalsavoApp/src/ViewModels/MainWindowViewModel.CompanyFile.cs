@@ -124,6 +124,9 @@ public partial class MainWindowViewModel
         ApplyItemOverlayCounts();
         LoadPayrollCompanyState(database);
         LoadLocalLedgerState(database);
+        var connection = GardeVoBridgeConnectionDialogViewModel.CreateLive(header.CompanyName, database.DatabasePath, header.CompanyGuid, header.SourceDialect);
+        Task.Run(() => connection.InitializeAsync()).GetAwaiter().GetResult();
+        ShowSyncConnection(connection);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
         CompanyLogoPath = header.CompanyLogoPath ?? string.Empty;
@@ -295,6 +298,7 @@ public partial class MainWindowViewModel
         CloseContactDetail();
         CloseItemDetail();
         CloseReferenceDetail();
+        Payroll.ClosePayrollEmployeeDetailModalCommand.Execute(null);
         _draftsById.Clear();
         _settlementsByDraftId.Clear();
         DraftRows.Clear();
@@ -306,6 +310,7 @@ public partial class MainWindowViewModel
         NavigationItems.Clear();
         CurrentSection = null;
         CurrentSectionKey = string.Empty;
+        DashboardAsAtDatePickerDate = null;
         CurrentSectionPageRows.Clear();
         var name = CompanyFileName;
         CompanyFileLocation = string.Empty;
