@@ -90,7 +90,7 @@ public partial class MainWindowViewModel
             .GroupBy(contact => contact.XeroId!.Value)
             .ToDictionary(group => group.Key, group => group.First().Name);
         var documents = result.Invoices
-            .Where(invoice => invoice.Type is "ACCREC" or "ACCPAY")
+            .Where(invoice => invoice.Type is "ACCREC" or "ACCPAY" && (invoice.Date ?? DateTime.MinValue).Date <= asAt)
             .Select(invoice => new DashboardSourceDocument(
                 invoice.Type == "ACCREC" ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill,
                 FirstNonEmpty(invoice.Number, invoice.Reference, invoice.SourceKey),
@@ -101,7 +101,7 @@ public partial class MainWindowViewModel
                 invoice.Total ?? 0m,
                 invoice.AmountDue ?? 0m,
                 invoice.AmountPaid ?? 0m))
-            .Concat(new[] { true, false }.SelectMany(sales => PostedDocuments(sales, DateTime.MaxValue).Select(posted => new DashboardSourceDocument(
+            .Concat(new[] { true, false }.SelectMany(sales => PostedDocuments(sales, asAt).Select(posted => new DashboardSourceDocument(
                 sales ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill, FirstNonEmpty(posted.Draft.DocumentNumber, posted.Draft.Reference),
                 contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
                 posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))

@@ -80,4 +80,19 @@ public sealed class PostedDocumentsTests : IDisposable
         var row = Assert.Single(shell.SimpleReportRows, row => row.Title == shell.InvoiceDraftCatalog.Customers[0].Name);
         Assert.Equal((379.50m, 1), (row.NetAmount, row.Count));
     }
+
+    [AvaloniaFact]
+    public async Task J8_TheDashboardCountsOnlyTheDocumentsDatedUpToItsAsAtDate()
+    {
+        var shell = await PostInvoice();
+        var asAt = new DateTime(2026, 5, 10);
+        var held = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x").Invoices
+            .Where(invoice => invoice is { AmountDue: > 0m } && invoice.Status != "VOIDED" && invoice.Date <= asAt).ToArray();
+
+        shell.Dashboard.AsAtDate = asAt;
+        shell.SetCurrentSection("Dashboard");
+        var p = shell.Dashboard.Projection!;
+        decimal Owed(string type) => held.Where(invoice => invoice.Type == type).Sum(invoice => invoice.AmountDue!.Value);
+        Assert.Equal((Owed("ACCREC"), held.Count(invoice => invoice.Type == "ACCREC"), Owed("ACCPAY")), (p.Receivables.OpenAmount, p.Receivables.OpenCount, p.Payables.OpenAmount));
+    }
 }
