@@ -118,6 +118,7 @@ public partial class MainWindowViewModel
             header.CompanyName);
         _draftsById.Clear();
         _settlementsByDraftId.Clear();
+        _recordsImport = null;
         DraftRows.Clear();
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);

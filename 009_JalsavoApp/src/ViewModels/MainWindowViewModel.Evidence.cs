@@ -9,8 +9,8 @@ namespace Jalsavo.App.ViewModels;
 
 /// <summary>
 /// What the open company holds beside its sections' source: its imported evidence as one backup
-/// (the imported XML, or for a company made from a datapack the backup set its current entity
-/// snapshots project), the journals posted in its store and its bank reconciliation decisions.
+/// (the backup set its current entity snapshots project, as a datapack or a sync landed them, or
+/// else the imported XML), the journals posted in its store and its bank reconciliation decisions.
 /// </summary>
 public partial class MainWindowViewModel
 {
@@ -21,13 +21,13 @@ public partial class MainWindowViewModel
 
     private static GardeVoImportResult? LoadCompanyImport(LocalCompanyFileDatabase database)
     {
-        if (database.GetLatestImportBatch() is { } batch)
+        if (database.LoadCurrentTemporalProjection() is { } projection)
         {
-            return DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
+            return DemoAccountingWorkspace.LoadImportResultFromRawXml(projection.RawXml, projection.SourceFileName, projection.SourceChecksumSha256);
         }
 
-        return database.LoadCurrentTemporalProjection() is { } projection
-            ? DemoAccountingWorkspace.LoadImportResultFromRawXml(projection.RawXml, projection.SourceFileName, projection.SourceChecksumSha256)
+        return database.GetLatestImportBatch() is { } batch
+            ? DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256)
             : null;
     }
 

@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using Jalsavo.App.ViewModels;
+using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -57,5 +58,21 @@ public sealed class DatapackCompanyTests : IDisposable
         pack.OpenPayrollReferenceCommand.Execute(pack.Payroll.RegisterPageRows[0]);
         Assert.Equal("morgan.hale@demo.example", pack.Payroll.PayrollEmployeeEmail);
         Assert.Equal("19 source row(s)", pack.GetSectionRows("Payroll:Payroll Reports").Single(row => row.Reference == "PAYR-SUMMARY").Amount);
+    }
+
+    [AvaloniaFact]
+    public async Task AVersionLandedOnTheOpenCompanyIsWhatItsDashboardReadsAfterTheReload()
+    {
+        var shell = await CompanyFromAsync(datapack: false);
+        shell.Dashboard.AsAtDate = new DateTime(2026, 5, 27);
+        shell.SetCurrentSection("Dashboard");
+        var owed = shell.Dashboard.Projection!.Receivables.OpenAmount;
+
+        // A later INV-0004 lands as Sync now lands it, then the shell reloads the file as the Sync view does.
+        var later = DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("<Total>847.00</Total><AmountDue>847.00</AmountDue>", "<Total>1105.50</Total><AmountDue>1105.50</AmountDue>");
+        await new JalsavoDatapackPersistenceImporter().ImportAsync(new LocalCompanyFileDatabase(shell.CompanyFileLocation), Import.JalsavoDatapackReaderTests.WriteDatapack(_folder, later));
+        shell.OpenCompanyFileAtPath(shell.CompanyFileLocation, false);
+        shell.SetCurrentSection("Dashboard");
+        Assert.Equal(owed + 258.50m, shell.Dashboard.Projection!.Receivables.OpenAmount);
     }
 }
