@@ -1,13 +1,17 @@
 using System.Globalization;
 using Jalsavo.Application.Accounting;
+using Jalsavo.Application.SourceEvidence;
+using Jalsavo.Domain.Integration;
 using Jalsavo.Import.GardeVo;
+using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Reporting;
 
 namespace Jalsavo.App.ViewModels;
 
 /// <summary>
-/// The dashboard's figures, projected from the open company's imported source and the documents
-/// posted in the company file through DashboardProjectionQuery and ActivityFeedQuery.
+/// The dashboard's figures, projected from the open company's imported source (a QBO company's
+/// accepted evidence) and the documents posted in the company file through DashboardProjectionQuery
+/// and ActivityFeedQuery.
 /// </summary>
 public partial class MainWindowViewModel
 {
@@ -105,6 +109,7 @@ public partial class MainWindowViewModel
                 sales ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill, FirstNonEmpty(posted.Draft.DocumentNumber, posted.Draft.Reference),
                 contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
                 posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))
+            .Concat(QboDashboardDocuments(asAt))
             .ToArray();
         var accounts = result.Journals.Where(journal => (journal.JournalDate ?? DateTime.MinValue).Date <= asAt).SelectMany(journal => journal.Lines)
             .GroupBy(line => (line.AccountCode ?? string.Empty, line.AccountName ?? string.Empty, line.AccountType ?? string.Empty))
@@ -329,6 +334,21 @@ public partial class MainWindowViewModel
             [new("Open diagnostics settings", "Settings:Diagnostics", string.Empty, string.Empty)])
         ];
     }
+
+    /// <summary>
+    /// A QBO company's invoices and bills dated on or before the date, from the accepted evidence
+    /// its workspaces list; none for any other company.
+    /// </summary>
+    private IEnumerable<DashboardSourceDocument> QboDashboardDocuments(DateTime asAt) =>
+        _companyFileDatabase?.GetHeader().SourceDialect != JalsavoSourceDialect.QuickBooksOnline ? [] :
+            new QboEvidencePersistenceImporter().LoadAcceptedProjection(_companyFileDatabase).Documents
+                .Where(document => document.Kind is CanonicalSourceDocumentKind.SalesInvoice or CanonicalSourceDocumentKind.PurchaseBill
+                    && (document.DocumentDate?.ToDateTime(TimeOnly.MinValue) ?? DateTime.MinValue) <= asAt)
+                .Select(document => new DashboardSourceDocument(
+                    document.Kind == CanonicalSourceDocumentKind.SalesInvoice ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill,
+                    document.DocumentNumber ?? document.Provenance.SourceId, document.PartyName ?? document.PartySourceId, document.Status,
+                    document.DocumentDate?.ToDateTime(TimeOnly.MinValue), document.DueDate?.ToDateTime(TimeOnly.MinValue),
+                    document.GrossTotal, document.OpenBalance, document.GrossTotal - document.OpenBalance));
 
     private static DashboardKpiCardViewModel Kpi(string label, string value, string detail, string trend, string tone, string target, string link, int row, int column, int span) =>
         new(label, value, detail, trend, tone, string.Empty, target, link, "bars", string.Empty, [], string.Empty, string.Empty, string.Empty, row, column, span);

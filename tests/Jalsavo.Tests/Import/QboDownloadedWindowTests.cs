@@ -47,6 +47,10 @@ public sealed class QboDownloadedWindowTests : IDisposable
         Assert.Equal("Imported and verified 1 QBO run(s); accepted cursor advanced.", shell.WorkItemWorkflowGuidance);
         Assert.Equal("quickbooks-realm-1.jalsavo", Path.GetFileName(shell.CompanyFileLocation));
         Assert.Equal("1001", Assert.Single(shell.GetSectionRows("Sales")).Reference);
+        shell.SetCurrentSection("Dashboard");
+        shell.Dashboard.Refresh();
+        var p = shell.Dashboard.Projection!;
+        Assert.Equal((100m, 1, 40m, 1), (p.Receivables.OpenAmount, p.Receivables.OpenCount, p.Payables.OpenAmount, p.Payables.OpenCount));
     }
 
     [Fact]
