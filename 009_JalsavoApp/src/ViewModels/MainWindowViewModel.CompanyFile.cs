@@ -443,16 +443,21 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Sections come from the company's latest imported backup or datapack; a company without one
-    /// gets the empty workspace.
+    /// gets the empty workspace. The source report archive lists the saved source reports.
     /// </summary>
     private static Dictionary<string, WorkspaceSectionViewModel> BuildCompanySections(LocalCompanyFileDatabase database, LocalCompanyFileHeader header)
     {
         var result = LoadCompanyImport(database) ?? EmptyImportResult(header.CompanyName);
         var sections = DemoAccountingWorkspace.BuildSections(result);
+        WorkspaceRouteFactory.EnsureSections(sections);
         if (header.SourceDialect == JalsavoSourceDialect.QuickBooksOnline)
         {
-            WorkspaceRouteFactory.EnsureSections(sections);
             QboWorkspaceProjectionApplicator.Apply(sections, new QboEvidencePersistenceImporter().LoadAcceptedProjection(database));
+        }
+
+        foreach (var report in database.LoadStoredSourceReports())
+        {
+            sections["Evidence:Source reports"].Rows.Add(new WorkItemRowViewModel(report.Period, report.Name, report.Kind, report.BasisDisplay, "Saved", "info"));
         }
 
         return sections;

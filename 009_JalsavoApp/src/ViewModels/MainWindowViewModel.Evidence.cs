@@ -68,10 +68,12 @@ public partial class MainWindowViewModel
             LocalOverlayCount: 1);
 
     /// <summary>
-    /// Lists posted journals in the ledger's journals and the posted balances in its trial balance.
+    /// Lists posted journals in the ledger's journals and the posted balances in its trial balance,
+    /// and counts them in the Reports overview.
     /// </summary>
     private async Task ShowPostedLedgerAsync(IEnumerable<WorkItemRowViewModel> journals)
     {
+        await CountPostedInReportRowsAsync();
         foreach (var row in journals)
         {
             if (row.Type == "Manual Journal")

@@ -523,13 +523,14 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// The imported backup's journals and the entries posted in this company file, as activity
-    /// lines. A posted line takes the account type the imported chart gives its code, and the
-    /// date of the document or journal it posts (its posting day where that has none).
+    /// lines. A posted line takes the account name and type the imported chart gives its code,
+    /// and the date of the document or journal it posts (its posting day where that has none).
     /// </summary>
     private IReadOnlyList<LedgerActivityLine> ReportLedgerLines(GardeVoImportResult result)
     {
         var drafts = _accountingClient.ListDraftsAsync().GetAwaiter().GetResult().ToDictionary(draft => draft.DraftId);
         var types = result.Accounts.Where(account => account.Code is not null).GroupBy(account => account.Code!).ToDictionary(group => group.Key, group => group.First().Type);
+        var names = result.Accounts.Where(account => account.Code is not null).GroupBy(account => account.Code!).ToDictionary(group => group.Key, group => group.First().Name);
         var imported = result.Journals.SelectMany(journal => journal.Lines.Select((line, index) => new LedgerActivityLine(
             line.AccountCode, line.AccountName, line.AccountType ?? types.GetValueOrDefault(line.AccountCode ?? string.Empty), line.NetAmount ?? 0m,
             (journal.JournalDate ?? DateTime.MinValue).Date, journal.JournalNumber, journal.SourceType, journal.Reference, journal.SourceId?.ToString(),
@@ -538,7 +539,7 @@ public partial class MainWindowViewModel
         {
             var draft = row.SourceDraftId is { } id && drafts.GetValueOrDefault(id) is { } source && source.DocumentType == row.SourceType ? source : null;
             return new LedgerActivityLine(
-                row.AccountCode, row.AccountName, types.GetValueOrDefault(row.AccountCode), row.Amount, draft?.TransactionDate?.ToDateTime(TimeOnly.MinValue) ?? row.PostedAtUtc.Date, row.JournalNumber,
+                row.AccountCode, names.GetValueOrDefault(row.AccountCode) ?? row.AccountName, types.GetValueOrDefault(row.AccountCode), row.Amount, draft?.TransactionDate?.ToDateTime(TimeOnly.MinValue) ?? row.PostedAtUtc.Date, row.JournalNumber,
                 row.SourceType, row.Reference, row.LedgerEntryId.ToString(), row.Description, index, LocalLedgerLayer, PostedLineTax(draft, row));
         });
         return imported.Concat(posted).ToArray();
@@ -553,6 +554,30 @@ public partial class MainWindowViewModel
         && draft.Lines.FirstOrDefault(line => line.AccountCode == row.AccountCode && line.Description == row.Description && Math.Abs(line.NetAmount) == Math.Abs(row.Amount)) is { } source
             ? (draft.DocumentType == FinancialDocumentKinds.SalesInvoice ? -source.TaxAmount : source.TaxAmount)
             : 0m;
+
+    /// <summary>
+    /// The Reports overview's profit and loss and ageing rows count the journals, invoices and
+    /// bills posted in the company file beside the imported ones, as those reports include them.
+    /// </summary>
+    private async Task CountPostedInReportRowsAsync()
+    {
+        var result = RecordsImport() ?? EmptyImportResult(CompanyFileName);
+        var journals = (await _accountingClient.ListLedgerEntriesAsync()).Count;
+        foreach (var row in GetSectionRows("Reports").ToArray())
+        {
+            var amount = row.Reference switch
+            {
+                "RPT-PL" => $"{result.Journals.Count + journals:N0} journal(s)",
+                "RPT-AR" => $"{result.Invoices.Count(invoice => invoice.Type == "ACCREC") + PostedDocuments(true, DateTime.MaxValue).Count:N0} invoices",
+                "RPT-AP" => $"{result.Invoices.Count(invoice => invoice.Type == "ACCPAY") + PostedDocuments(false, DateTime.MaxValue).Count:N0} bills",
+                _ => row.Amount
+            };
+            if (amount != row.Amount)
+            {
+                InsertOrReplaceWorkItem("Reports", row with { Amount = amount });
+            }
+        }
+    }
 
     private GardeVoImportResult ReportImportResult()
     {

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
@@ -118,6 +119,23 @@ public sealed class ReportsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ABillPostedInTheCompanyFileIsNamedByItsAccountAndCountedOnTheReportCards()
+    {
+        var (_, shell) = OpenReport("Purchases:Bills", "2026-05-01", "2026-05-31");
+        shell.RunPrimaryActionCommand.Execute(null);
+        (shell.SelectedInvoiceCustomer, shell.InvoiceDate) = (shell.InvoiceDraftCatalog.Customers[^1], "2026-05-20");
+        shell.SelectedInvoiceAccount = shell.InvoiceDraftCatalog.Accounts.Single(account => account.Code == "400");
+        (shell.DraftDescription, shell.DraftQuantity, shell.DraftUnitAmount) = ("Flyers", "1", "120");
+        shell.AddInvoiceDraftLineCommand.Execute(null);
+        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.PostInvoiceDraftCommand).ExecuteAsync(null);
+
+        shell.SetCurrentSection("Reports:Profit & Loss");
+        Assert.Equal("Advertising", shell.SimpleReportRows.Single(row => row.Reference == "400").Title);
+        string Card(string reference) => shell.GetSectionRows("Reports").Single(row => row.Reference == reference).Amount;
+        Assert.Equal(($"{_demo.Journals.Count + 1} journal(s)", $"{_demo.Invoices.Count(invoice => invoice.Type == "ACCPAY") + 1} bills"), (Card("RPT-PL"), Card("RPT-AP")));
+    }
+
+    [AvaloniaFact]
     public void AnAccountDrillsDownToItsLedgerLinesAndALineToItsSourceDocument()
     {
         var (_, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-05-31");
@@ -209,5 +227,7 @@ public sealed class ReportsTests : IDisposable
         var archive = window.GetVisualDescendants().OfType<SourceReportsWorkspaceView>().Single();
         Assert.True(archive.IsVisible);
         Assert.Equal("Profit and Loss", Assert.IsType<SourceReportsWorkspaceViewModel>(archive.FindControl<Grid>("ContentRoot")!.DataContext).SelectedReport!.Name);
+        Assert.Equal("1-1 of 1", shell.WorkItemPageSummary);
+        Assert.Contains(new FinancialReportsWorkspaceView().GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == "Local ledger");
     }
 }
