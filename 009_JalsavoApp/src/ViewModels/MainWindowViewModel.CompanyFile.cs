@@ -127,6 +127,7 @@ public partial class MainWindowViewModel
         LoadLocalLedgerState(database);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
+        ShowCompanyProfileRow();
         CompanyLogoPath = header.CompanyLogoPath ?? string.Empty;
         IsDemoCompanyOpen = isDemoCompany;
         OnPropertyChanged(nameof(CompanyFileLocation));
@@ -343,6 +344,7 @@ public partial class MainWindowViewModel
 
         var header = _companyFileDatabase.UpdateCompanyName(CompanyNameDraft);
         CompanyFileName = header.CompanyName;
+        ShowCompanyProfileRow();
         OnPropertyChanged(nameof(CompanyFileName));
         IsCompanyNameEditorOpen = false;
         RememberCompanyFile(CompanyFileLocation, header.CompanyName);

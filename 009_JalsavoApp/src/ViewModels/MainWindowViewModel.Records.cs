@@ -448,7 +448,7 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void CloseReferenceDetail() => IsReferenceDetailModalOpen = false;
 
-    private GardeVoImportResult? RecordsImport()
+    internal GardeVoImportResult? RecordsImport()
     {
         if (_companyFileDatabase is not { } database)
         {

@@ -51,6 +51,17 @@ public partial class MainWindowViewModel
     internal LocalCompanyFileHeader? CompanyHeader() => _companyFileDatabase?.GetHeader();
 
     /// <summary>
+    /// The Company settings list's profile row names the open company as its header does.
+    /// </summary>
+    private void ShowCompanyProfileRow()
+    {
+        if (GetSectionRows("Settings:Company").FirstOrDefault(row => row.Reference == "CO-PROFILE") is { } row)
+        {
+            InsertOrReplaceWorkItem("Settings:Company", row with { Amount = CompanyFileName });
+        }
+    }
+
+    /// <summary>
     /// Fills the profile editor from the open company's header.
     /// </summary>
     internal void LoadCompanyProfileDraft()

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Jalsavo.Import.GardeVo;
 using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.App.ViewModels;
@@ -61,7 +62,8 @@ public static class SettingsWorkspaceFactory
     public static IReadOnlyList<SettingsWorkspaceGroupViewModel> BuildGroups(
         WorkspaceSectionViewModel section,
         string selectedSubsection,
-        LocalCompanyFileHeader? header = null)
+        LocalCompanyFileHeader? header = null,
+        GardeVoImportResult? import = null)
     {
         // A null, empty or whitespace selection falls back to the page's first subsection. For
         // example, "Security" falls back to "Identity". A non-blank selection is passed through
@@ -80,7 +82,7 @@ public static class SettingsWorkspaceFactory
             "Security" => SecurityGroups(selected),
             "Templates" => TemplateGroups(selected),
             "Diagnostics" => DiagnosticsGroups(selected),
-            "Company" => CompanyGroups(section, selected, header),
+            "Company" => CompanyGroups(section, selected, header, import),
             "Users & Access" => UsersAccessGroups(selected),
             "Currencies" => CurrenciesGroups(selected),
             "GardeVo Connection" => GardeVoConnectionGroups(selected),
@@ -603,12 +605,13 @@ public static class SettingsWorkspaceFactory
 
     /// <summary>
     /// Only the four Company subsections have fixed content here. Anything else falls through to
-    /// GenericGroups, built from the section's rows. The Overview's name, country, tax mode, base
-    /// currency and financial year end come from the open company file's header (the saved
-    /// profile); every other value is literal display text, as is the whole page with no company
-    /// file open.
+    /// GenericGroups, built from the section's rows. The name, country, tax mode, base currency and
+    /// financial year end come from the open company file's header (the saved profile), the
+    /// tenant, last import and imported name from its import; a value the file does not hold
+    /// shows as "-". The rest is literal display text, as is the whole page with no company file
+    /// open.
     /// </summary>
-    private static IReadOnlyList<SettingsWorkspaceGroupViewModel> CompanyGroups(WorkspaceSectionViewModel section, string selected, LocalCompanyFileHeader? header) =>
+    private static IReadOnlyList<SettingsWorkspaceGroupViewModel> CompanyGroups(WorkspaceSectionViewModel section, string selected, LocalCompanyFileHeader? header, GardeVoImportResult? import) =>
         selected switch
         {
             "Overview" =>
@@ -618,25 +621,25 @@ public static class SettingsWorkspaceFactory
                     Item("Legal name", header?.CompanyName ?? "Harbourview Demo AU Company Pty Ltd", "Local override planned; source remains preserved.", "success"),
                     Item("Trading name", header?.CompanyName ?? "Harbourview Demo AU Company", "Imported source value with local override path.", "success"),
                     Item("Country / Jurisdiction", header?.CountryRegion ?? "Australia", "GST jurisdiction shown from current company context.", "success"),
-                    Item("ABN / GST", "12 345 678 901", "Demo company tax identifier for setup reference.", "info"),
-                    Item("Company reg. no.", "ACN 123 456 789", "Local override persistence is planned.", "info"),
-                    Item("Address", "1 Demo Street, Brisbane QLD 4000 Australia", "Displayed as configuration, not source evidence row.", "info")
+                    Item("ABN / GST", "-", "Demo company tax identifier for setup reference.", "info"),
+                    Item("Company reg. no.", "-", "Local override persistence is planned.", "info"),
+                    Item("Address", "-", "Displayed as configuration, not source evidence row.", "info")
                 ]),
                 Group("Local override", "Jalsavo-owned company profile values will be edited and audited here.",
                 [
                     Item("Legal name", header?.CompanyName ?? "Harbourview Demo AU Company Pty Ltd", "Local authority badge remains visible before editing lands.", "success"),
                     Item("Trading name", header?.CompanyName ?? "Harbourview Demo AU Company", "Save/discard/reset controls are planned until persistence exists.", "info"),
-                    Item("Phone", "+61 400 000 000", "Company contact field from the reference pattern.", "info"),
-                    Item("Email", "admin@harbourviewdemo.example", "Company contact field from the reference pattern.", "info"),
-                    Item("Website", "www.harbourviewdemo.example", "Company contact field from the reference pattern.", "info")
+                    Item("Phone", "-", "Company contact field from the reference pattern.", "info"),
+                    Item("Email", "-", "Company contact field from the reference pattern.", "info"),
+                    Item("Website", "-", "Company contact field from the reference pattern.", "info")
                 ]),
                 Group("Source summary", "Imported data is read-only. Local overrides are applied on top.",
                 [
                     Item("Authority mode", "Local Authoritative", "Jalsavo owns local configuration and future posting rules.", "success"),
                     Item("Source system", "Xero", "Xero remains integration/source context.", "info"),
-                    Item("Connected tenant", "Harbourview Demo Company (AU)", "Demo tenant shown for build-out reference.", "info"),
-                    Item("Last import", "7 Jun 2026, 09:15 AM", "Reference timestamp for the UI example.", "info"),
-                    Item("Imported company name", "Harbourview Test Company (Xero)", "Source value must remain distinct from local override.", "info")
+                    Item("Connected tenant", import?.Organisation?.Name ?? "-", "Demo tenant shown for build-out reference.", "info"),
+                    Item("Last import", LastImport(import), "Reference timestamp for the UI example.", "info"),
+                    Item("Imported company name", import?.Metadata.CompanyName ?? "-", "Source value must remain distinct from local override.", "info")
                 ]),
                 Group("Company snapshot", "High-signal setup facts that also appear in the Settings rail summary.",
                 [
@@ -645,18 +648,18 @@ public static class SettingsWorkspaceFactory
                     Item("Base currency", header?.BaseCurrency ?? "AUD Australian Dollar", "Current base currency.", "success"),
                     Item("Tax basis", "Accrual", "Tax setup value.", "info"),
                     Item("Payment terms", "30 days", "Default terms are configuration, not ledger data.", "info"),
-                    Item("Lock dates", "30 June 2026", "Posting lock workflow is planned.", "warning")
+                    Item("Lock dates", "-", "Posting lock workflow is planned.", "warning")
                 ])
             ],
             "Accounting" =>
             [
                 Group("Accounting", "Financial year, base currency, tax basis, payment terms, and lock-date readiness.",
                 [
-                    Item("Financial year end", "30 June", "Shown from the reference company setup.", "info"),
-                    Item("Base currency", "AUD", "Imported source currency; local override persistence is planned.", "success"),
+                    Item("Financial year end", header is null ? "30 June" : FinancialYearEnd(header.FinancialYearStartMonth), "Shown from the reference company setup.", "info"),
+                    Item("Base currency", header?.BaseCurrency ?? "AUD", "Imported source currency; local override persistence is planned.", "success"),
                     Item("Tax basis", "Accrual", "Tax basis feeds future tax/posting validation.", "info"),
                     Item("Payment terms", "30 days", "Default payment terms are configuration.", "info"),
-                    Item("Lock dates", "30 June 2026", "Posting blockers land with posting authority.", "warning")
+                    Item("Lock dates", "-", "Posting blockers land with posting authority.", "warning")
                 ])
             ],
             "Xero Relationship" =>
@@ -664,10 +667,10 @@ public static class SettingsWorkspaceFactory
                 Group("Xero / Import Relationship", "Imported company identity is source evidence; Xero does not own local configuration.",
                 [
                     Item("Source system", "Xero", "Xero is integration metadata and sync sidecar.", "info"),
-                    Item("Connected tenant", "Harbourview Demo Company (AU)", "Tenant display is contextual, not permission authority.", "info"),
-                    Item("Last import", "7 Jun 2026, 09:15 AM", "Displayed for source relationship clarity.", "success"),
-                    Item("Imported company name", "Harbourview Test Company (Xero)", "Source value remains read-only.", "info"),
-                    Item("Imported ABN", "12 987 654 321", "Imported tax identifier remains source evidence.", "info"),
+                    Item("Connected tenant", import?.Organisation?.Name ?? "-", "Tenant display is contextual, not permission authority.", "info"),
+                    Item("Last import", LastImport(import), "Displayed for source relationship clarity.", "success"),
+                    Item("Imported company name", import?.Metadata.CompanyName ?? "-", "Source value remains read-only.", "info"),
+                    Item("Imported ABN", "-", "Imported tax identifier remains source evidence.", "info"),
                     Item("Authority mode", "Local Authoritative", "Jalsavo local configuration is explicit.", "success")
                 ])
             ],
@@ -988,6 +991,23 @@ public static class SettingsWorkspaceFactory
     /// </summary>
     private static string FinancialYearEnd(int startMonth) =>
         new DateTime(2001, startMonth, 1).AddDays(-1).ToString("d MMMM", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// When the imported source was backed up, for example "27 May 2026, 02:04 AM"; "-" without one.
+    /// </summary>
+    private static string LastImport(GardeVoImportResult? import) =>
+        import?.Metadata.BackupCompletedUtc?.ToString("d MMM yyyy, hh:mm tt", CultureInfo.InvariantCulture) ?? "-";
+
+    /// <summary>
+    /// The Company page's jurisdiction and financial year end badges as the open company's saved
+    /// profile holds them; any other badge keeps its value.
+    /// </summary>
+    internal static string CompanyBadgeValue(StatusCardViewModel card, LocalCompanyFileHeader header) => card.Label switch
+    {
+        "Jurisdiction" => header.CountryRegion,
+        "Financial year end" => FinancialYearEnd(header.FinancialYearStartMonth),
+        _ => card.Value
+    };
 
     /// <summary>
     /// Static description of one settings page, turned into a WorkspaceSectionViewModel by

@@ -31,10 +31,11 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
             }
             else if (e.PropertyName is nameof(MainWindowViewModel.CompanyFileName))
             {
-                // The invoice preview shows the company under its current name; the Overview its
-                // saved profile.
+                // The invoice preview shows the company under its current name; the Overview and
+                // the badges its saved profile.
                 _shell.RefreshInvoiceTemplatePreview();
                 OnPropertyChanged(nameof(Sections));
+                OnPropertyChanged(nameof(StatusBadges));
             }
         };
     }
@@ -54,11 +55,12 @@ public sealed class SettingsWorkspaceViewModel : ObservableObject
     public string HeaderSubtitle => _shell.CurrentSection?.Description ?? string.Empty;
 
     public IReadOnlyList<SettingsWorkspaceBadgeViewModel> StatusBadges => IsVisible
-        ? _shell.CurrentSection.Cards.Select(card => new SettingsWorkspaceBadgeViewModel($"{card.Label}: {card.Value}", ToneBrush(card.Tone))).ToArray()
+        ? _shell.CurrentSection.Cards.Select(card => new SettingsWorkspaceBadgeViewModel(
+            $"{card.Label}: {(IsCompanyPage && _shell.CompanyHeader() is { } header ? SettingsWorkspaceFactory.CompanyBadgeValue(card, header) : card.Value)}", ToneBrush(card.Tone))).ToArray()
         : [];
 
     public IReadOnlyList<SettingsWorkspaceGroupViewModel> Sections => IsVisible
-        ? SettingsWorkspaceFactory.BuildGroups(_shell.CurrentSection, string.Empty, _shell.CompanyHeader())
+        ? SettingsWorkspaceFactory.BuildGroups(_shell.CurrentSection, string.Empty, _shell.CompanyHeader(), _shell.RecordsImport())
         : [];
 
     public void SetCurrentSection(string sectionKey) => _shell.SetCurrentSection(sectionKey);

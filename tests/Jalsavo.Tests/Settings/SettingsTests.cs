@@ -78,15 +78,23 @@ public sealed class SettingsTests : IDisposable
     {
         var (viewModel, _) = await OpenSettings();
 
+        viewModel.CompanyNameDraft = "Kauri Studio Ltd";
         viewModel.CompanyCountryRegionDraft = "NZ";
         viewModel.CompanyFinancialYearStartDraft = "4";
         viewModel.SaveCompanyProfileCommand.Execute(null);
 
         var items = viewModel.SettingsWorkspace.Sections.SelectMany(group => group.Items).ToArray();
         string Value(string label) => items.First(item => item.Label == label).Value;
-        Assert.Equal(("Acme", "Acme", "NZ", "NZ (AU-GST)", "31 March", "AUD"),
+        Assert.Equal(("Kauri Studio Ltd", "Kauri Studio Ltd", "NZ", "NZ (AU-GST)", "31 March", "AUD"),
             (Value("Legal name"), Value("Trading name"), Value("Country / Jurisdiction"), Value("Jurisdiction"), Value("Financial year end"), Value("Base currency")));
-        Assert.Equal(("12 345 678 901", "Accrual"), (Value("ABN / GST"), Value("Tax basis")));
+        Assert.Equal(("-", "-", "-", "-", "-", "Accrual"), (Value("ABN / GST"), Value("Phone"), Value("Connected tenant"), Value("Last import"), Value("Lock dates"), Value("Tax basis")));
+        Assert.Equal(["Jurisdiction: NZ", "Financial year end: 31 March", "Authority mode: Local Authoritative"], viewModel.SettingsWorkspace.StatusBadges.Select(badge => badge.Text));
+        Assert.Equal("Kauri Studio Ltd", viewModel.GetSectionRows("Settings:Company").Single(row => row.Reference == "CO-PROFILE").Amount);
+
+        viewModel.OpenDemoCompanyCommand.Execute(null);
+        viewModel.SetCurrentSection("Settings:Company");
+        items = viewModel.SettingsWorkspace.Sections.SelectMany(group => group.Items).ToArray();
+        Assert.Equal(("Demo Company (AU)", "27 May 2026, 02:04 AM"), (Value("Connected tenant"), Value("Last import")));
     }
 
     [AvaloniaFact]
