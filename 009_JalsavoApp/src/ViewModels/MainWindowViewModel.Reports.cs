@@ -583,10 +583,7 @@ public partial class MainWindowViewModel
     {
         if (!ReferenceEquals(_reportImportDatabase, _companyFileDatabase) || _reportImportResult is null)
         {
-            var batch = _companyFileDatabase!.GetLatestImportBatch();
-            _reportImportResult = batch is null
-                ? EmptyImportResult(CompanyFileName)
-                : DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
+            _reportImportResult = LoadCompanyImport(_companyFileDatabase!) ?? EmptyImportResult(CompanyFileName);
             _reportImportDatabase = _companyFileDatabase;
         }
 

@@ -46,6 +46,9 @@ public sealed class DatapackCompanyTests : IDisposable
 
         pack.SetCurrentSection("Banking");
         Assert.Equal(8, pack.BankingWorkspace.BankingQueueRows.Count);
+        pack.SetCurrentSection("Reports:Trial Balance");
+        xml.SetCurrentSection("Reports:Trial Balance");
+        Assert.Equal(xml.SimpleReportRows.Select(row => (row.Reference, row.NetAmount)), pack.SimpleReportRows.Select(row => (row.Reference, row.NetAmount)));
     }
 
     [AvaloniaFact]
