@@ -118,6 +118,7 @@ public partial class MainWindowViewModel
             header.CompanyName);
         _draftsById.Clear();
         _settlementsByDraftId.Clear();
+        _recordsImport = null;
         DraftRows.Clear();
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
@@ -129,6 +130,7 @@ public partial class MainWindowViewModel
         ShowSyncConnection(connection);
         CompanyFileLocation = database.DatabasePath;
         CompanyFileName = header.CompanyName;
+        ShowCompanyProfileRow();
         CompanyLogoPath = header.CompanyLogoPath ?? string.Empty;
         IsDemoCompanyOpen = isDemoCompany;
         OnPropertyChanged(nameof(CompanyFileLocation));
@@ -347,6 +349,7 @@ public partial class MainWindowViewModel
 
         var header = _companyFileDatabase.UpdateCompanyName(CompanyNameDraft);
         CompanyFileName = header.CompanyName;
+        ShowCompanyProfileRow();
         OnPropertyChanged(nameof(CompanyFileName));
         IsCompanyNameEditorOpen = false;
         RememberCompanyFile(CompanyFileLocation, header.CompanyName);
@@ -447,16 +450,21 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Sections come from the company's latest imported backup or datapack; a company without one
-    /// gets the empty workspace.
+    /// gets the empty workspace. The source report archive lists the saved source reports.
     /// </summary>
     private static Dictionary<string, WorkspaceSectionViewModel> BuildCompanySections(LocalCompanyFileDatabase database, LocalCompanyFileHeader header)
     {
         var result = LoadCompanyImport(database) ?? EmptyImportResult(header.CompanyName);
         var sections = DemoAccountingWorkspace.BuildSections(result);
+        WorkspaceRouteFactory.EnsureSections(sections);
         if (header.SourceDialect == JalsavoSourceDialect.QuickBooksOnline)
         {
-            WorkspaceRouteFactory.EnsureSections(sections);
             QboWorkspaceProjectionApplicator.Apply(sections, new QboEvidencePersistenceImporter().LoadAcceptedProjection(database));
+        }
+
+        foreach (var report in database.LoadStoredSourceReports())
+        {
+            sections["Evidence:Source reports"].Rows.Add(new WorkItemRowViewModel(report.Period, report.Name, report.Kind, report.BasisDisplay, "Saved", "info"));
         }
 
         return sections;

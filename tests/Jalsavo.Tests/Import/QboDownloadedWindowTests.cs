@@ -54,6 +54,10 @@ public sealed class QboDownloadedWindowTests : IDisposable
         Assert.Equal("Bound to QBO realm realm-1", sync.StatusTitle);
         Assert.EndsWith(" · FullLatest", sync.Connection.LastSuccessfulSyncSummary);
         Assert.Equal("Accepted · 2026-07-09T10:00:0…", sync.Connection.AcceptedCursorSummary);
+        shell.SetCurrentSection("Dashboard");
+        shell.Dashboard.Refresh();
+        var p = shell.Dashboard.Projection!;
+        Assert.Equal((100m, 1, 40m, 1), (p.Receivables.OpenAmount, p.Receivables.OpenCount, p.Payables.OpenAmount, p.Payables.OpenCount));
     }
 
     [Fact]
