@@ -85,10 +85,17 @@ public sealed partial class LedgerWorkspaceViewModel : ObservableObject
     public bool IsLedgerList => _shell.IsLedgerListLayout;
     public bool IsRegisterList => _shell.IsLedgerRegisterListLayout;
     public IReadOnlyList<WorkItemRowViewModel> PageRows => _shell.CurrentSectionPageRows;
+    /// <summary>
+    /// A local journal draft the user selects opens in the journal editor.
+    /// </summary>
     public WorkItemRowViewModel? SelectedRow
     {
         get => _shell.SelectedWorkItemRow;
-        set => _shell.SelectedWorkItemRow = value;
+        set
+        {
+            _shell.SelectedWorkItemRow = value;
+            _shell.OpenJournalDraft(value);
+        }
     }
     public string SearchText
     {

@@ -39,6 +39,37 @@ public partial class MainWindowViewModel
         ledger.IsJournalDraftModalOpen = true;
     }
 
+    /// <summary>
+    /// A selected local journal draft opens in the editor with its reference, date, revision and
+    /// lines, so its next save is a revision and it can be posted.
+    /// </summary>
+    internal void OpenJournalDraft(WorkItemRowViewModel? row)
+    {
+        if (row is not { IsLocalOverlay: true }
+            || _accountingClient.ListDraftsAsync().GetAwaiter().GetResult().FirstOrDefault(draft =>
+                draft is { DocumentType: FinancialDocumentKinds.ManualJournal, Status: "Draft" } && SourceReferenceForDraft(draft) == row.Reference) is not { } draft)
+        {
+            return;
+        }
+
+        NewJournalDraft();
+        var ledger = LedgerWorkspace;
+        ledger.JournalDraftLines.Clear();
+        _journalDraft = draft;
+        DraftReference = draft.Reference;
+        ledger.JournalDate = draft.TransactionDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? ledger.JournalDate;
+        ledger.JournalDraftOverlayStripStatus = "Overlay Revision: " + draft.Revision.ToString(CultureInfo.InvariantCulture);
+        foreach (var source in draft.Lines)
+        {
+            AddJournalDraftLine();
+            var line = ledger.JournalDraftLines[^1];
+            line.Description = source.Description;
+            line.SelectedAccount = line.AccountOptions.FirstOrDefault(option => option.Code == source.AccountCode);
+            var amount = Math.Abs(source.UnitAmount).ToString("0.00", CultureInfo.InvariantCulture);
+            (line.DebitText, line.CreditText) = source.UnitAmount >= 0m ? (amount, string.Empty) : (string.Empty, amount);
+        }
+    }
+
     [RelayCommand]
     private void AddJournalDraftLine()
     {
@@ -161,7 +192,7 @@ public partial class MainWindowViewModel
     }
 
     private static WorkItemRowViewModel JournalDraftRow(DraftAccountingDocumentRecord draft) => new(
-        SourceReferenceForDraft(draft), draft.Reference, "Manual Journal", MoneyDisplay(draft.Lines.Where(line => line.UnitAmount > 0).Sum(line => line.UnitAmount)),
+        SourceReferenceForDraft(draft), draft.Reference, "Local overlay Manual Journal", MoneyDisplay(draft.Lines.Where(line => line.UnitAmount > 0).Sum(line => line.UnitAmount)),
         draft.Status, "warning", "Local", draft.Status, LocalOverlayCount: 1);
 
     /// <summary>

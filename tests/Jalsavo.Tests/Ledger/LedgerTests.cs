@@ -145,7 +145,7 @@ public sealed class LedgerTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task ASavedJournalDraftIsListedAfterTheCompanyIsReopened()
+    public async Task ASavedJournalDraftIsListedAfterTheCompanyIsReopenedAndOpensInTheEditorToBePosted()
     {
         var shell = OpenDemo();
         NewBalancedJournal(shell, "MJ-V5-002", "25");
@@ -153,9 +153,20 @@ public sealed class LedgerTests : IDisposable
         var path = shell.CompanyFileLocation;
         shell.CloseCompanyCommand.Execute(null);
 
+        shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), path);
         Assert.True(shell.OpenCompanyFileAtPath(path, true));
         var draft = Assert.Single(LocalJournalRows(shell));
         Assert.Equal(("MJ-V5-002", "Draft", "25.00"), (draft.Reference, draft.Status, draft.Amount));
+
+        var ledger = shell.LedgerWorkspace;
+        ledger.SelectedRow = draft;
+        Assert.Equal((true, "Local journal draft", "MJ-V5-002", "25.00", 2), (ledger.IsJournalDraftModalOpen, ledger.SelectedAuthority, ledger.DraftReference, ledger.JournalCreditTotal, ledger.JournalDraftLines.Count(line => line.SelectedAccount is not null)));
+        await Run(ledger.SaveJournalDraftRevisionFromModalCommand);
+        Assert.Equal("Overlay Revision: 2", ledger.JournalDraftOverlayStripStatus);
+        await Run(ledger.PostJournalDraftFromModalCommand);
+        ledger.CloseJournalDraftModalCommand.Execute(null);
+        ledger.SelectedRow = Assert.Single(LocalJournalRows(shell));
+        Assert.Equal((false, "Posted in Jalsavo · Read only"), (ledger.IsJournalDraftModalOpen, ledger.SelectedAuthority));
     }
 
     [AvaloniaFact]
