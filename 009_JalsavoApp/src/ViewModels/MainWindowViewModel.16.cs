@@ -39,15 +39,15 @@ public partial class MainWindowViewModel : ViewModelBase
         new(scenario.ScenarioId, scenario.Name, scenario.Detail);
 
     /// <summary>
-    /// Missing net amounts count as zero, so a group with only null amounts sums to zero rather
-    /// than being skipped.
+    /// Missing net amounts come in as zero, so a group with only such lines sums to zero rather
+    /// than being skipped. An account takes the name and type of its first line, as the reports do.
     /// </summary>
-    private Jalsavo.Application.Accounting.DashboardSourceLedgerAccount ToDashboardLedgerAccount(IGrouping<(string Code, string Name, string Type), GardeVoJournalLineRecord> group) =>
+    private Jalsavo.Application.Accounting.DashboardSourceLedgerAccount ToDashboardLedgerAccount(IGrouping<string, LedgerActivityLine> group) =>
         new(
-            group.Key.Code,
-            group.Key.Name,
-            group.Key.Type,
-            group.Sum(line => line.NetAmount ?? 0m));
+            group.Key,
+            group.First().AccountName ?? string.Empty,
+            group.First().AccountType ?? string.Empty,
+            group.Sum(line => line.Amount));
 
     private Jalsavo.Application.Accounting.DashboardSourceContact ToDashboardSourceContact(GardeVoContactRecord contact) =>
         new(

@@ -106,8 +106,9 @@ public partial class MainWindowViewModel
                 contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
                 posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))
             .ToArray();
-        var accounts = result.Journals.Where(journal => (journal.JournalDate ?? DateTime.MinValue).Date <= asAt).SelectMany(journal => journal.Lines)
-            .GroupBy(line => (line.AccountCode ?? string.Empty, line.AccountName ?? string.Empty, line.AccountType ?? string.Empty))
+        var ledger = ReportLedgerLines(result);
+        var accounts = ledger.Where(line => line.Date <= asAt)
+            .GroupBy(line => line.AccountCode ?? string.Empty)
             .Select(ToDashboardLedgerAccount)
             .ToArray();
         var validation = new LedgerReportBuilder().ValidateJournals(result.Journals);
@@ -118,7 +119,7 @@ public partial class MainWindowViewModel
             IsCompanyOpen ? $"{CompanyFileName} is open" : "No company file open",
             $"{result.SourceSnapshots.Count:N0} source snapshots preserved",
             result.ImportedReferenceRecordCount,
-            validation.TotalJournals,
+            validation.TotalJournals + ledger.Where(line => line.SourceLayer == LocalLedgerLayer).Select(line => line.SourceId).Distinct().Count(),
             validation.UnbalancedJournals,
             null,
             IsCompanyOpen && IsCompanySourceBound(),

@@ -284,6 +284,9 @@ public partial class MainWindowViewModel
         {
             var movement = RoundReportMoney(all.Where(line => line.AccountCode == account.Code && line.Date >= periodStart).Sum(line => line.Amount));
             SimpleReportRows.Add(AccountRow(account.Code, account.Name, account.Balance, Math.Max(account.Balance, 0m), Math.Max(-account.Balance, 0m)) with { Cell6 = MoneyDisplay(movement) });
+            var listed = GetSectionRows(CurrentSectionKey).FirstOrDefault(row => row.Reference == account.Code);
+            InsertOrReplaceWorkItem(CurrentSectionKey, (listed ?? new WorkItemRowViewModel(account.Code, account.Name, SafeText(account.Type, "Account"), string.Empty, "Has balance", "sync"))
+                with { Amount = MoneyDisplay(account.Balance), AmountPaid = MoneyDisplay(Math.Max(account.Balance, 0m)), AmountDue = MoneyDisplay(Math.Max(-account.Balance, 0m)) });
         }
 
         var debits = RoundReportMoney(SimpleReportRows.Sum(row => row.GrossAmount));

@@ -157,4 +157,28 @@ public sealed class DashboardTests : IDisposable
         await dashboard.ExportActivityCommand.ExecuteAsync(null);
         Assert.False(File.Exists(path));
     }
+
+    [AvaloniaFact]
+    public async Task APostedJournalMovesTheCashAsAtItsDateTheJournalCountAndTheTrialBalanceList()
+    {
+        var (_, shell) = OpenDemo("Dashboard");
+        var (cash, journals) = (shell.Dashboard.Projection!.Cash.Balance!.Value, shell.Dashboard.Projection.SystemHealth.JournalCount);
+        shell.Dashboard.AsAtDate = new DateTime(2026, 5, 19);
+        var earlierCash = shell.Dashboard.KpiCard1!.Value;
+        shell.NewJournalDraftCommand.Execute(null);
+        var lines = shell.LedgerWorkspace.JournalDraftLines;
+        (lines[0].SelectedAccount, lines[0].DebitText) = (lines[0].AccountOptions.First(option => option.Code == "489"), "123.45");
+        (lines[1].SelectedAccount, lines[1].CreditText) = (lines[1].AccountOptions.First(option => option.Code == "090"), "123.45");
+        shell.LedgerWorkspace.JournalDate = "2026-05-20";
+        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.LedgerWorkspace.PostJournalDraftFromModalCommand).ExecuteAsync(null);
+
+        shell.Dashboard.AsAtDate = AsAt;
+        Assert.Equal((N2(cash - 123.45m), $"{journals + 1} journals"), (shell.Dashboard.KpiCard1!.Value, shell.Dashboard.KpiCard6!.Detail));
+        shell.Dashboard.AsAtDate = new DateTime(2026, 5, 19);
+        Assert.Equal(earlierCash, shell.Dashboard.KpiCard1!.Value);
+
+        shell.SetCurrentSection("Reports:Trial Balance");
+        var bank = DemoData().Journals.SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "090").Sum(line => line.NetAmount!.Value);
+        Assert.Equal(N2(bank - 123.45m), shell.GetSectionRows("Reports:Trial Balance").Single(row => row.Reference == "090").Amount);
+    }
 }
