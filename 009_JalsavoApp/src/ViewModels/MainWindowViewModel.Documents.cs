@@ -218,7 +218,7 @@ public partial class MainWindowViewModel
 
         if (row is not null && TryGetDraftForLocalOverlayRow(row, out var local))
         {
-            AddDetail(workspace, ("Document number", local.DocumentNumber), ("Reference", local.Reference), ("Type", local.DocumentType),
+            AddDetail(workspace, ("Document number", local.DocumentNumber), ("Reference", local.Reference), ("Contact Name", DocumentContactName(local.ContactId)), ("Type", local.DocumentType),
                 ("Status", local.Status), ("Currency", local.CurrencyCode), ("Date", local.TransactionDate?.ToString(DocumentDateFormat, CultureInfo.InvariantCulture)),
                 ("Due date", local.DueDate?.ToString(DocumentDateFormat, CultureInfo.InvariantCulture)), ("Net", MoneyDisplay(local.NetTotal)),
                 ("Tax", MoneyDisplay(local.TaxTotal)), ("Total", MoneyDisplay(local.GrossTotal)), ("Amount due", MoneyDisplay(TryGetSettlementOrDue(local))));

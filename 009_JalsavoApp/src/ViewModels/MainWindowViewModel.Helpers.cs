@@ -113,14 +113,15 @@ public partial class MainWindowViewModel
             _sections.ContainsKey(CurrentSectionKey) ? CurrentSectionKey : CurrentSectionKey.Split(':')[0],
             new WorkItemRowViewModel(
                 SourceReferenceForDraft(draft),
-                draft.DocumentNumber,
+                DocumentContactName(draft.ContactId),
                 "Local overlay " + draft.DocumentType,
                 MoneyDisplay(draft.GrossTotal),
                 draft.Status,
                 isDraft ? "warning" : "neutral",
                 "Local",
                 draft.Status,
-                LocalOverlayCount: 1));
+                LocalOverlayCount: 1,
+                DisplayReference: SafeText(draft.Reference, draft.DocumentNumber)));
 
     private void ApplySettlementToLocalOverlayWorkItem(DraftAccountingDocumentRecord draft, SettlementStateRecord settlement, bool notify)
     {

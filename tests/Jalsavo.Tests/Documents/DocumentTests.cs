@@ -181,4 +181,16 @@ public sealed class DocumentTests : IDisposable
         shell.SetCurrentSection("Purchases:Supplier Credits");
         Assert.DoesNotContain(shell.CurrentSectionPageRows, row => row.RowReferenceDisplay == "Credit INV-L3");
     }
+
+    [AvaloniaFact]
+    public async Task APostedInvoiceShowsItsCustomerInItsRowHeaderAndDetails()
+    {
+        var (_, shell) = OpenDemo();
+        await LocalInvoiceAsync(shell, "INV-L4");
+
+        var documents = shell.DocumentWorkspace;
+        Assert.Equal(Customer.Name, documents.Row!.Name);
+        Assert.StartsWith(Customer.Name + " · ", documents.Subtitle);
+        Assert.Contains(documents.DetailRows, detail => detail.Label == "Contact Name" && detail.Value == Customer.Name);
+    }
 }
