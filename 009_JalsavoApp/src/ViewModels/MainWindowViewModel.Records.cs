@@ -362,8 +362,9 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Gives each item row the number of overlays the company file holds for its item, both in
-    /// the item pages and in the unfiltered rows the item filters keep.
+    /// Gives each item row the number of overlays the company file holds for its item, and the
+    /// code, name and (on the rows that take overlays) sales price its newest overlay saved, both
+    /// in the item pages and in the unfiltered rows the item filters keep.
     /// </summary>
     private void ApplyItemOverlayCounts()
     {
@@ -372,16 +373,23 @@ public partial class MainWindowViewModel
             return;
         }
 
-        var counts = database.LoadItemOverlays(_accountingClient.OrganisationId)
+        var overlays = database.LoadItemOverlays(_accountingClient.OrganisationId)
             .GroupBy(overlay => overlay.SourceItemId, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(group => group.Key, group => (Count: group.Count(), Payload: ReadPayload(group.MaxBy(overlay => overlay.Revision)!.PayloadJson)), StringComparer.OrdinalIgnoreCase);
         foreach (var rows in _sections.Values.Where(section => section.IsItemMasterSurface).Select(section => (IList<WorkItemRowViewModel>)section.Rows).Concat(_itemFilterBaseRows.Values))
         {
             for (var index = 0; index < rows.Count; index++)
             {
-                if (counts.TryGetValue(rows[index].Reference, out var count) && rows[index].LocalOverlayCount != count)
+                var row = rows[index];
+                if (overlays.TryGetValue(row.Reference, out var overlay) && row with
+                    {
+                        LocalOverlayCount = overlay.Count,
+                        DisplayReference = overlay.Payload.GetValueOrDefault("code") ?? row.DisplayReference,
+                        Name = overlay.Payload.GetValueOrDefault("name") ?? row.Name,
+                        DueState = row.CapabilityState.EndsWith("Overlay", StringComparison.Ordinal) && decimal.TryParse(overlay.Payload.GetValueOrDefault("salesUnitPrice"), NumberStyles.Number, CultureInfo.InvariantCulture, out var price) ? price.ToString("C", ReportCulture) : row.DueState
+                    } is var updated && updated != row)
                 {
-                    rows[index] = rows[index] with { LocalOverlayCount = count };
+                    rows[index] = updated;
                 }
             }
         }
@@ -550,7 +558,7 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Puts the company file's local contacts at the top of the contact pages their roles belong
-    /// to.
+    /// to, and lists an imported contact under the name its overlay saved.
     /// </summary>
     private void AddLocalContactRows()
     {
@@ -559,10 +567,22 @@ public partial class MainWindowViewModel
             return;
         }
 
-        foreach (var overlay in database.LoadContactOverlays(_accountingClient.OrganisationId)
-                     .Where(item => item.SourceContactId.StartsWith(LocalContactPrefix, StringComparison.OrdinalIgnoreCase)))
+        foreach (var overlay in database.LoadContactOverlays(_accountingClient.OrganisationId))
         {
             var payload = ReadPayload(overlay.PayloadJson);
+            if (!overlay.SourceContactId.StartsWith(LocalContactPrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (var (key, section) in _sections.Where(pair => pair.Key.StartsWith("Contacts", StringComparison.Ordinal) || pair.Value.IsContactSurface).ToList())
+                {
+                    if (section.Rows.FirstOrDefault(row => row.Reference == overlay.SourceContactId) is { } listed && payload.GetValueOrDefault("displayName") is { } name)
+                    {
+                        InsertOrReplaceWorkItem(key, listed with { Name = name });
+                    }
+                }
+
+                continue;
+            }
+
             var isCustomer = payload.GetValueOrDefault("isCustomer") == "true";
             var isSupplier = payload.GetValueOrDefault("isSupplier") == "true";
             var role = isCustomer && isSupplier ? "Customer / Supplier" : isSupplier ? "Supplier" : isCustomer ? "Customer" : "Contact";

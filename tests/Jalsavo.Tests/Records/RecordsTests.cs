@@ -124,6 +124,23 @@ public sealed class RecordsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void J12_ASavedContactNameAndItemPriceShowInTheirListsAtOnce()
+    {
+        var viewModel = OpenDemo();
+        var contact = Bellbird(viewModel);
+        viewModel.OpenContactCommand.Execute(contact);
+        viewModel.ContactOverlayDisplayName = "Bellbird Dental Group";
+        viewModel.SaveContactCommand.Execute(null);
+        Assert.Equal("Bellbird Dental Group", viewModel.CurrentSectionPageRows.Single(row => row.Reference == contact.Reference).Name);
+
+        viewModel.SetCurrentSection("Items:Products & Services");
+        viewModel.OpenItemCommand.Execute(viewModel.GetSectionRows(viewModel.CurrentSectionKey).Single(row => row.DisplayReference == "DESK-LAMP"));
+        viewModel.ItemOverlaySalesUnitPrice = "91.35";
+        viewModel.SaveItemCommand.Execute(null);
+        Assert.Equal("$91.35", viewModel.ItemWorkspace.PageRows.Single(row => row.DisplayReference == "DESK-LAMP").DueState);
+    }
+
+    [AvaloniaFact]
     public void J13_ItemsFilterOpenATransactionAndKeepAnEdit()
     {
         var viewModel = OpenDemo();
