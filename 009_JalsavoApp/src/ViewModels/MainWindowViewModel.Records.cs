@@ -175,7 +175,7 @@ public partial class MainWindowViewModel
         ContactTaxNumberDisplay = ContactOverlayTaxNumber;
         ContactReceivablesAmountDisplay = MoneyDisplay(source?.OverdueReceivableAmount);
         ContactPayablesAmountDisplay = MoneyDisplay(source?.OverduePayableAmount);
-        ShowContactDocuments(source);
+        ShowContactDocuments(source, Guid.TryParse(payload.GetValueOrDefault("localContactId"), out var localContactId) ? localContactId : null);
         ContactEditorTitle = ContactOverlayDisplayName;
         ContactEditorSubtitle = row.Reference;
         ContactEditorSaveLabel = "Save contact";
@@ -498,24 +498,27 @@ public partial class MainWindowViewModel
                     document.Reference)));
 
     /// <summary>
-    /// Fills the contact's Documents tab: its source invoices and bills, one a line, and the
-    /// payments received and made.
+    /// Fills the contact's Documents tab: its source invoices and bills and those posted in the
+    /// company file (for an imported contact or a local one), one a line, and the payments
+    /// received and made.
     /// </summary>
-    private void ShowContactDocuments(ContactSourceDocumentViewModel? contact)
+    private void ShowContactDocuments(ContactSourceDocumentViewModel? contact, Guid? localContactId = null)
     {
         var result = contact?.XeroId is null ? null : RecordsImport();
         var contactId = contact?.XeroId?.ToString("D");
-        string Lines(IEnumerable<InvoiceSourceDocumentViewModel> documents, string none)
+        string Lines(IEnumerable<InvoiceSourceDocumentViewModel> documents, bool sales, string none)
         {
             var lines = documents
                 .Where(document => document.XeroContactId == contactId)
                 .Select(document => $"{document.Reference}   {document.InvoiceDate}   {document.Total}   {document.PaymentState}")
+                .Concat(PostedDocuments(sales, DateTime.MaxValue).Where(posted => posted.Draft.ContactId == (contact?.XeroId ?? localContactId))
+                    .Select(posted => $"{posted.Draft.DocumentNumber}   {posted.Date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)}   {posted.Draft.GrossTotal.ToString("C", ReportCulture)}   {posted.Draft.Status}"))
                 .ToArray();
             return lines.Length == 0 ? none : string.Join(Environment.NewLine, lines);
         }
 
-        ContactDocumentsSalesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values, "No sales invoices.");
-        ContactDocumentsPurchasesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildPurchaseBillSourceDocuments(result).Values, "No purchase bills.");
+        ContactDocumentsSalesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values, true, "No sales invoices.");
+        ContactDocumentsPurchasesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildPurchaseBillSourceDocuments(result).Values, false, "No purchase bills.");
         ContactDocumentsPaymentsDisplay = contact is null ? "No payments." : $"Received {MoneyDisplay(contact.PaymentsReceived)}, paid {MoneyDisplay(contact.PaymentsMade)}";
     }
 

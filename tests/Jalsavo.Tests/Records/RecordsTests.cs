@@ -141,6 +141,23 @@ public sealed class RecordsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task J12_AContactsDocumentsTabListsTheInvoicesPostedForItBesideItsSourceOnes()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Sales");
+        viewModel.RunPrimaryActionCommand.Execute(null);
+        viewModel.SelectedInvoiceCustomer = viewModel.InvoiceDraftCatalog.Customers.Single(customer => customer.Name == "Bellbird Dental Studio");
+        (viewModel.DraftDescription, viewModel.DraftQuantity, viewModel.DraftUnitAmount) = ("Check-up", "1", "300");
+        viewModel.AddInvoiceDraftLineCommand.Execute(null);
+        await viewModel.PostInvoiceDraftCommand.ExecuteAsync(null);
+
+        viewModel.OpenContactCommand.Execute(Bellbird(viewModel));
+        var lines = viewModel.ContactDocumentsSalesDisplay.Split(Environment.NewLine);
+        Assert.Contains(lines, line => line.StartsWith("INV-0002", StringComparison.Ordinal));
+        Assert.Contains(lines, line => line.StartsWith("INV-000001", StringComparison.Ordinal) && line.Contains("$330.00"));
+    }
+
+    [AvaloniaFact]
     public void J13_ItemsFilterOpenATransactionAndKeepAnEdit()
     {
         var viewModel = OpenDemo();
