@@ -119,6 +119,7 @@ public partial class MainWindowViewModel
         _draftsById.Clear();
         _settlementsByDraftId.Clear();
         DraftRows.Clear();
+        _recordsImport = null;
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
         ApplyItemOverlayCounts();

@@ -561,7 +561,9 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Puts the company file's local contacts at the top of the contact pages their roles belong
-    /// to, and lists an imported contact under the name its overlay saved.
+    /// to, and lists an imported contact under the name its overlay saved. A local contact that
+    /// Sync published, whose remote id is among the exported contacts, is listed by that exported
+    /// row alone.
     /// </summary>
     private void AddLocalContactRows()
     {
@@ -570,6 +572,13 @@ public partial class MainWindowViewModel
             return;
         }
 
+        var exported = RecordsImport()?.Contacts.Select(contact => contact.XeroId).ToHashSet() ?? [];
+        var published = database.ListProviderOperations(_accountingClient.OrganisationId)
+            .Where(operation => operation.EntityType == "Contact")
+            .Select(operation => database.GetProviderRemoteMapping(operation.OrganisationId, operation.BindingId, operation.EntityType, operation.LocalEntityId))
+            .Where(mapping => Guid.TryParse(mapping?.RemoteEntityId, out var remoteId) && exported.Contains(remoteId))
+            .Select(mapping => mapping!.LocalEntityId)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var overlay in database.LoadContactOverlays(_accountingClient.OrganisationId))
         {
             var payload = ReadPayload(overlay.PayloadJson);
@@ -583,6 +592,11 @@ public partial class MainWindowViewModel
                     }
                 }
 
+                continue;
+            }
+
+            if (published.Contains(payload.GetValueOrDefault("localContactId") ?? string.Empty))
+            {
                 continue;
             }
 

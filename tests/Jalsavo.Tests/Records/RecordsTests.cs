@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
+using Jalsavo.Application.Sync;
 using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
@@ -155,6 +156,29 @@ public sealed class RecordsTests : IDisposable
         var lines = viewModel.ContactDocumentsSalesDisplay.Split(Environment.NewLine);
         Assert.Contains(lines, line => line.StartsWith("INV-0002", StringComparison.Ordinal));
         Assert.Contains(lines, line => line.StartsWith("INV-000001", StringComparison.Ordinal) && line.Contains("$330.00"));
+    }
+
+    [AvaloniaFact]
+    public void J12_ALocalContactThatSyncPublishedIsListedOnlyByItsExportedRow()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+        viewModel.NewContactCommand.Execute(null);
+        viewModel.ContactOverlayDisplayName = "Pelican Reef Chandlery";
+        viewModel.SaveContactCommand.Execute(null);
+
+        // Sync now queues the contact, the bridge creates it, and the source's next export holds it.
+        var database = new LocalCompanyFileDatabase(Demo);
+        var organisation = database.GetHeader().CompanyGuid;
+        var operation = Assert.Single(new ProviderPublishingCandidateService(database, database).QueueEligibleContacts(organisation, Guid.NewGuid()));
+        var exported = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "records-test").Contacts[0].XeroId!.Value;
+        database.SaveProviderRemoteMapping(new ProviderRemoteMappingRecord(Guid.NewGuid(), organisation, operation.BindingId, "Contact", operation.LocalEntityId,
+            operation.RecordAuthority, "XB", "tenant", exported.ToString("D"), "1", RemoteMappingState.Confirmed, DateTime.UtcNow, DateTime.UtcNow));
+        viewModel.CloseCompanyCommand.Execute(null);
+        Assert.True(viewModel.OpenCompanyFileAtPath(Demo, true));
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+
+        Assert.DoesNotContain(viewModel.GetSectionRows("Contacts:All Contacts"), row => row.Reference.StartsWith("LOCAL-CON-", StringComparison.Ordinal));
     }
 
     [AvaloniaFact]
