@@ -111,8 +111,9 @@ public partial class MainWindowViewModel
                 posted.Draft.GrossTotal, posted.Draft.GrossTotal - posted.Paid - posted.Credited, posted.Paid))))
             .Concat(QboDashboardDocuments(asAt))
             .ToArray();
-        var accounts = result.Journals.Where(journal => (journal.JournalDate ?? DateTime.MinValue).Date <= asAt).SelectMany(journal => journal.Lines)
-            .GroupBy(line => (line.AccountCode ?? string.Empty, line.AccountName ?? string.Empty, line.AccountType ?? string.Empty))
+        var ledger = ReportLedgerLines(result);
+        var accounts = ledger.Where(line => line.Date <= asAt)
+            .GroupBy(line => line.AccountCode ?? string.Empty)
             .Select(ToDashboardLedgerAccount)
             .ToArray();
         var validation = new LedgerReportBuilder().ValidateJournals(result.Journals);
@@ -123,7 +124,7 @@ public partial class MainWindowViewModel
             IsCompanyOpen ? $"{CompanyFileName} is open" : "No company file open",
             $"{result.SourceSnapshots.Count:N0} source snapshots preserved",
             result.ImportedReferenceRecordCount,
-            validation.TotalJournals,
+            validation.TotalJournals + ledger.Where(line => line.SourceLayer == LocalLedgerLayer).Select(line => line.SourceId).Distinct().Count(),
             validation.UnbalancedJournals,
             null,
             IsCompanyOpen && IsCompanySourceBound(),

@@ -175,7 +175,7 @@ public partial class MainWindowViewModel
         ContactTaxNumberDisplay = ContactOverlayTaxNumber;
         ContactReceivablesAmountDisplay = MoneyDisplay(source?.OverdueReceivableAmount);
         ContactPayablesAmountDisplay = MoneyDisplay(source?.OverduePayableAmount);
-        ShowContactDocuments(source);
+        ShowContactDocuments(source, Guid.TryParse(payload.GetValueOrDefault("localContactId"), out var localContactId) ? localContactId : null);
         ContactEditorTitle = ContactOverlayDisplayName;
         ContactEditorSubtitle = row.Reference;
         ContactEditorSaveLabel = "Save contact";
@@ -362,8 +362,9 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Gives each item row the number of overlays the company file holds for its item, both in
-    /// the item pages and in the unfiltered rows the item filters keep.
+    /// Gives each item row the number of overlays the company file holds for its item, and the
+    /// code, name and (on the rows that take overlays) sales price its newest overlay saved, both
+    /// in the item pages and in the unfiltered rows the item filters keep.
     /// </summary>
     private void ApplyItemOverlayCounts()
     {
@@ -372,16 +373,23 @@ public partial class MainWindowViewModel
             return;
         }
 
-        var counts = database.LoadItemOverlays(_accountingClient.OrganisationId)
+        var overlays = database.LoadItemOverlays(_accountingClient.OrganisationId)
             .GroupBy(overlay => overlay.SourceItemId, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(group => group.Key, group => (Count: group.Count(), Payload: ReadPayload(group.MaxBy(overlay => overlay.Revision)!.PayloadJson)), StringComparer.OrdinalIgnoreCase);
         foreach (var rows in _sections.Values.Where(section => section.IsItemMasterSurface).Select(section => (IList<WorkItemRowViewModel>)section.Rows).Concat(_itemFilterBaseRows.Values))
         {
             for (var index = 0; index < rows.Count; index++)
             {
-                if (counts.TryGetValue(rows[index].Reference, out var count) && rows[index].LocalOverlayCount != count)
+                var row = rows[index];
+                if (overlays.TryGetValue(row.Reference, out var overlay) && row with
+                    {
+                        LocalOverlayCount = overlay.Count,
+                        DisplayReference = overlay.Payload.GetValueOrDefault("code") ?? row.DisplayReference,
+                        Name = overlay.Payload.GetValueOrDefault("name") ?? row.Name,
+                        DueState = row.CapabilityState.EndsWith("Overlay", StringComparison.Ordinal) && decimal.TryParse(overlay.Payload.GetValueOrDefault("salesUnitPrice"), NumberStyles.Number, CultureInfo.InvariantCulture, out var price) ? price.ToString("C", ReportCulture) : row.DueState
+                    } is var updated && updated != row)
                 {
-                    rows[index] = rows[index] with { LocalOverlayCount = count };
+                    rows[index] = updated;
                 }
             }
         }
@@ -490,24 +498,27 @@ public partial class MainWindowViewModel
                     document.Reference)));
 
     /// <summary>
-    /// Fills the contact's Documents tab: its source invoices and bills, one a line, and the
-    /// payments received and made.
+    /// Fills the contact's Documents tab: its source invoices and bills and those posted in the
+    /// company file (for an imported contact or a local one), one a line, and the payments
+    /// received and made.
     /// </summary>
-    private void ShowContactDocuments(ContactSourceDocumentViewModel? contact)
+    private void ShowContactDocuments(ContactSourceDocumentViewModel? contact, Guid? localContactId = null)
     {
         var result = contact?.XeroId is null ? null : RecordsImport();
         var contactId = contact?.XeroId?.ToString("D");
-        string Lines(IEnumerable<InvoiceSourceDocumentViewModel> documents, string none)
+        string Lines(IEnumerable<InvoiceSourceDocumentViewModel> documents, bool sales, string none)
         {
             var lines = documents
                 .Where(document => document.XeroContactId == contactId)
                 .Select(document => $"{document.Reference}   {document.InvoiceDate}   {document.Total}   {document.PaymentState}")
+                .Concat(PostedDocuments(sales, DateTime.MaxValue).Where(posted => posted.Draft.ContactId == (contact?.XeroId ?? localContactId))
+                    .Select(posted => $"{posted.Draft.DocumentNumber}   {posted.Date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)}   {posted.Draft.GrossTotal.ToString("C", ReportCulture)}   {posted.Draft.Status}"))
                 .ToArray();
             return lines.Length == 0 ? none : string.Join(Environment.NewLine, lines);
         }
 
-        ContactDocumentsSalesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values, "No sales invoices.");
-        ContactDocumentsPurchasesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildPurchaseBillSourceDocuments(result).Values, "No purchase bills.");
+        ContactDocumentsSalesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).Values, true, "No sales invoices.");
+        ContactDocumentsPurchasesDisplay = Lines(result is null ? [] : DemoAccountingWorkspace.BuildPurchaseBillSourceDocuments(result).Values, false, "No purchase bills.");
         ContactDocumentsPaymentsDisplay = contact is null ? "No payments." : $"Received {MoneyDisplay(contact.PaymentsReceived)}, paid {MoneyDisplay(contact.PaymentsMade)}";
     }
 
@@ -550,7 +561,9 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Puts the company file's local contacts at the top of the contact pages their roles belong
-    /// to.
+    /// to, and lists an imported contact under the name its overlay saved. A local contact that
+    /// Sync published, whose remote id is among the exported contacts, is listed by that exported
+    /// row alone.
     /// </summary>
     private void AddLocalContactRows()
     {
@@ -559,10 +572,34 @@ public partial class MainWindowViewModel
             return;
         }
 
-        foreach (var overlay in database.LoadContactOverlays(_accountingClient.OrganisationId)
-                     .Where(item => item.SourceContactId.StartsWith(LocalContactPrefix, StringComparison.OrdinalIgnoreCase)))
+        var exported = RecordsImport()?.Contacts.Select(contact => contact.XeroId).ToHashSet() ?? [];
+        var published = database.ListProviderOperations(_accountingClient.OrganisationId)
+            .Where(operation => operation.EntityType == "Contact")
+            .Select(operation => database.GetProviderRemoteMapping(operation.OrganisationId, operation.BindingId, operation.EntityType, operation.LocalEntityId))
+            .Where(mapping => Guid.TryParse(mapping?.RemoteEntityId, out var remoteId) && exported.Contains(remoteId))
+            .Select(mapping => mapping!.LocalEntityId)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var overlay in database.LoadContactOverlays(_accountingClient.OrganisationId))
         {
             var payload = ReadPayload(overlay.PayloadJson);
+            if (!overlay.SourceContactId.StartsWith(LocalContactPrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (var (key, section) in _sections.Where(pair => pair.Key.StartsWith("Contacts", StringComparison.Ordinal) || pair.Value.IsContactSurface).ToList())
+                {
+                    if (section.Rows.FirstOrDefault(row => row.Reference == overlay.SourceContactId) is { } listed && payload.GetValueOrDefault("displayName") is { } name)
+                    {
+                        InsertOrReplaceWorkItem(key, listed with { Name = name });
+                    }
+                }
+
+                continue;
+            }
+
+            if (published.Contains(payload.GetValueOrDefault("localContactId") ?? string.Empty))
+            {
+                continue;
+            }
+
             var isCustomer = payload.GetValueOrDefault("isCustomer") == "true";
             var isSupplier = payload.GetValueOrDefault("isSupplier") == "true";
             var role = isCustomer && isSupplier ? "Customer / Supplier" : isSupplier ? "Supplier" : isCustomer ? "Customer" : "Contact";

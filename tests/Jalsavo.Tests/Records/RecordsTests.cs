@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
+using Jalsavo.Application.Sync;
 using Jalsavo.Persistence.Sqlite;
 using Jalsavo.Tests.Persistence;
 using Microsoft.Data.Sqlite;
@@ -121,6 +122,63 @@ public sealed class RecordsTests : IDisposable
         var shown = view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty).ToArray();
         Assert.Contains(shown, text => text.StartsWith("INV-0002", StringComparison.Ordinal));
         Assert.Contains("No purchase bills.", shown);
+    }
+
+    [AvaloniaFact]
+    public void J12_ASavedContactNameAndItemPriceShowInTheirListsAtOnce()
+    {
+        var viewModel = OpenDemo();
+        var contact = Bellbird(viewModel);
+        viewModel.OpenContactCommand.Execute(contact);
+        viewModel.ContactOverlayDisplayName = "Bellbird Dental Group";
+        viewModel.SaveContactCommand.Execute(null);
+        Assert.Equal("Bellbird Dental Group", viewModel.CurrentSectionPageRows.Single(row => row.Reference == contact.Reference).Name);
+
+        viewModel.SetCurrentSection("Items:Products & Services");
+        viewModel.OpenItemCommand.Execute(viewModel.GetSectionRows(viewModel.CurrentSectionKey).Single(row => row.DisplayReference == "DESK-LAMP"));
+        viewModel.ItemOverlaySalesUnitPrice = "91.35";
+        viewModel.SaveItemCommand.Execute(null);
+        Assert.Equal("$91.35", viewModel.ItemWorkspace.PageRows.Single(row => row.DisplayReference == "DESK-LAMP").DueState);
+    }
+
+    [AvaloniaFact]
+    public async Task J12_AContactsDocumentsTabListsTheInvoicesPostedForItBesideItsSourceOnes()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Sales");
+        viewModel.RunPrimaryActionCommand.Execute(null);
+        viewModel.SelectedInvoiceCustomer = viewModel.InvoiceDraftCatalog.Customers.Single(customer => customer.Name == "Bellbird Dental Studio");
+        (viewModel.DraftDescription, viewModel.DraftQuantity, viewModel.DraftUnitAmount) = ("Check-up", "1", "300");
+        viewModel.AddInvoiceDraftLineCommand.Execute(null);
+        await viewModel.PostInvoiceDraftCommand.ExecuteAsync(null);
+
+        viewModel.OpenContactCommand.Execute(Bellbird(viewModel));
+        var lines = viewModel.ContactDocumentsSalesDisplay.Split(Environment.NewLine);
+        Assert.Contains(lines, line => line.StartsWith("INV-0002", StringComparison.Ordinal));
+        Assert.Contains(lines, line => line.StartsWith("INV-000001", StringComparison.Ordinal) && line.Contains("$330.00"));
+    }
+
+    [AvaloniaFact]
+    public void J12_ALocalContactThatSyncPublishedIsListedOnlyByItsExportedRow()
+    {
+        var viewModel = OpenDemo();
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+        viewModel.NewContactCommand.Execute(null);
+        viewModel.ContactOverlayDisplayName = "Pelican Reef Chandlery";
+        viewModel.SaveContactCommand.Execute(null);
+
+        // Sync now queues the contact, the bridge creates it, and the source's next export holds it.
+        var database = new LocalCompanyFileDatabase(Demo);
+        var organisation = database.GetHeader().CompanyGuid;
+        var operation = Assert.Single(new ProviderPublishingCandidateService(database, database).QueueEligibleContacts(organisation, Guid.NewGuid()));
+        var exported = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "records-test").Contacts[0].XeroId!.Value;
+        database.SaveProviderRemoteMapping(new ProviderRemoteMappingRecord(Guid.NewGuid(), organisation, operation.BindingId, "Contact", operation.LocalEntityId,
+            operation.RecordAuthority, "XB", "tenant", exported.ToString("D"), "1", RemoteMappingState.Confirmed, DateTime.UtcNow, DateTime.UtcNow));
+        viewModel.CloseCompanyCommand.Execute(null);
+        Assert.True(viewModel.OpenCompanyFileAtPath(Demo, true));
+        viewModel.SetCurrentSection("Contacts:All Contacts");
+
+        Assert.DoesNotContain(viewModel.GetSectionRows("Contacts:All Contacts"), row => row.Reference.StartsWith("LOCAL-CON-", StringComparison.Ordinal));
     }
 
     [AvaloniaFact]
