@@ -120,7 +120,6 @@ public partial class MainWindowViewModel
         _settlementsByDraftId.Clear();
         _recordsImport = null;
         DraftRows.Clear();
-        _recordsImport = null;
 
         LoadWorkspace(BuildCompanySections(database, header), header.SourceDialect);
         ApplyItemOverlayCounts();
