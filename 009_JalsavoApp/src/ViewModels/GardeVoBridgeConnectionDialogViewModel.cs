@@ -836,6 +836,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             Organisations.Clear();
             SelectedOrganisation = null;
             OnPropertyChanged(nameof(HasOrganisations));
+            await RefreshSourceBindingAsync(operation.Token);
             StatusMessage = "GardeVo is disconnected. Imported accounting evidence remains in this company file.";
         }
         catch (OperationCanceledException)

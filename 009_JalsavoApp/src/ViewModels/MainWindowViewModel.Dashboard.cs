@@ -93,6 +93,8 @@ public partial class MainWindowViewModel
         var contacts = result.Contacts.Where(contact => contact.XeroId is not null)
             .GroupBy(contact => contact.XeroId!.Value)
             .ToDictionary(group => group.Key, group => group.First().Name);
+        var aged = new[] { true, false }.SelectMany(sales => AgeingDocuments(result, sales, asAt))
+            .Where(document => document.InvoiceId is not null).DistinctBy(document => document.InvoiceId).ToDictionary(document => document.InvoiceId!.Value);
         var documents = result.Invoices
             .Where(invoice => invoice.Type is "ACCREC" or "ACCPAY" && (invoice.Date ?? DateTime.MinValue).Date <= asAt)
             .Select(invoice => new DashboardSourceDocument(
@@ -103,8 +105,8 @@ public partial class MainWindowViewModel
                 invoice.Date,
                 invoice.DueDate,
                 invoice.Total ?? 0m,
-                invoice.AmountDue ?? 0m,
-                invoice.AmountPaid ?? 0m))
+                aged.GetValueOrDefault(invoice.XeroId ?? Guid.Empty)?.Open ?? invoice.AmountDue ?? 0m,
+                aged.GetValueOrDefault(invoice.XeroId ?? Guid.Empty)?.Paid ?? invoice.AmountPaid ?? 0m))
             .Concat(new[] { true, false }.SelectMany(sales => PostedDocuments(sales, asAt).Select(posted => new DashboardSourceDocument(
                 sales ? DashboardSourceDocumentKind.SalesInvoice : DashboardSourceDocumentKind.PurchaseBill, FirstNonEmpty(posted.Draft.DocumentNumber, posted.Draft.Reference),
                 contacts.GetValueOrDefault(posted.Draft.ContactId!.Value), posted.Draft.Status, posted.Date, posted.Draft.DueDate?.ToDateTime(TimeOnly.MinValue),
@@ -116,7 +118,7 @@ public partial class MainWindowViewModel
             .GroupBy(line => line.AccountCode ?? string.Empty)
             .Select(ToDashboardLedgerAccount)
             .ToArray();
-        var validation = new LedgerReportBuilder().ValidateJournals(result.Journals);
+        var validation = new LedgerReportBuilder().ValidateJournals(result.Journals.Where(journal => (journal.JournalDate ?? DateTime.MinValue).Date <= asAt));
         var missingEvidence = result.Invoices.Count(invoice => string.IsNullOrWhiteSpace(invoice.RawXml))
                               + result.BankTransactions.Count(transaction => string.IsNullOrWhiteSpace(transaction.RawXml));
         var health = new DashboardSourceHealth(
@@ -124,7 +126,7 @@ public partial class MainWindowViewModel
             IsCompanyOpen ? $"{CompanyFileName} is open" : "No company file open",
             $"{result.SourceSnapshots.Count:N0} source snapshots preserved",
             result.ImportedReferenceRecordCount,
-            validation.TotalJournals + ledger.Where(line => line.SourceLayer == LocalLedgerLayer).Select(line => line.SourceId).Distinct().Count(),
+            validation.TotalJournals + ledger.Where(line => line.SourceLayer == LocalLedgerLayer && line.Date <= asAt).Select(line => line.SourceId).Distinct().Count(),
             validation.UnbalancedJournals,
             null,
             IsCompanyOpen && IsCompanySourceBound(),
@@ -135,7 +137,7 @@ public partial class MainWindowViewModel
             false);
         return new DashboardProjectionSource(
             documents,
-            result.BankTransactions.Select(ToDashboardBankTransaction).ToArray(),
+            result.BankTransactions.Where(transaction => (transaction.Date ?? DateTime.MinValue).Date <= asAt).Select(ToDashboardBankTransaction).ToArray(),
             accounts,
             result.Contacts.Select(ToDashboardSourceContact).ToArray(),
             [],

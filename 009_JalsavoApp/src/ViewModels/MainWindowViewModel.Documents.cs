@@ -287,18 +287,16 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The imported source document behind a row of the open section, read from the company
-    /// file's latest backup.
+    /// The imported source document behind a row of the open section, read from the company's
+    /// current evidence as its workspaces read it.
     /// </summary>
     private object? SourceDocumentFor(WorkItemRowViewModel row)
     {
-        var batch = _companyFileDatabase?.GetLatestImportBatch();
-        if (batch is null)
+        if (RecordsImport() is not { } result)
         {
             return null;
         }
 
-        var result = DemoAccountingWorkspace.LoadImportResultFromRawXml(batch.RawXml, batch.SourceFileName, batch.SourceChecksumSha256);
         IReadOnlyDictionary<string, object> documents = CurrentSectionKey switch
         {
             "Sales" => DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments(result).ToDictionary(pair => pair.Key, pair => (object)pair.Value),

@@ -66,8 +66,9 @@ public partial class MainWindowViewModel
     public void ShowSyncConnection(GardeVoBridgeConnectionDialogViewModel connection)
     {
         var binding = connection.IsSourceBound ? connection.SourceBinding : null;
+        var status = binding is null ? "Waiting" : binding.AttachmentStatus is "Revoked" or "Detached" or "Rejected" ? binding.AttachmentStatus : "Connected";
         var row = new WorkItemRowViewModel("SYNC-XERO", connection.ProviderName + " connection", "Sync sidecar",
-            binding?.ExternalOrganisationName ?? "Not connected", binding is null ? "Waiting" : "Connected", binding is null ? "warning" : "success");
+            binding?.ExternalOrganisationName ?? "Not connected", status, status == "Connected" ? "success" : "warning");
         InsertOrReplaceWorkItem("Sync:Connections", row);
         foreach (var key in new[] { "Dashboard", "Sync" }.Where(key => GetSectionRows(key).Any(item => item.Reference == row.Reference)))
         {

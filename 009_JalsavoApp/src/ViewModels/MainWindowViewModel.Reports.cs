@@ -66,14 +66,15 @@ public partial class MainWindowViewModel
     public bool IsSimpleReportVisible => IsCompanyOpen && (IsSimpleStandardFinancialStatementReportVisible || IsSimpleReportTableVisible);
 
     /// <summary>
-    /// The range a period stands for on a given day. The financial year runs from 1 July; a custom
-    /// period takes the picked dates.
+    /// The range a period stands for on a given day. The financial year runs from the month the
+    /// company file's header holds, or from 1 July; a custom period takes the picked dates.
     /// </summary>
-    internal static (DateTime Start, DateTime End) ReportPeriodRange(string? period, DateTime today, DateTimeOffset? from, DateTimeOffset? to)
+    internal (DateTime Start, DateTime End) ReportPeriodRange(string? period, DateTime today, DateTimeOffset? from, DateTimeOffset? to)
     {
         var month = new DateTime(today.Year, today.Month, 1);
         var quarter = new DateTime(today.Year, (today.Month - 1) / 3 * 3 + 1, 1);
-        var year = new DateTime(today.Month >= 7 ? today.Year : today.Year - 1, 7, 1);
+        var startMonth = CompanyHeader()?.FinancialYearStartMonth ?? 7;
+        var year = new DateTime(today.Month >= startMonth ? today.Year : today.Year - 1, startMonth, 1);
         return period switch
         {
             "This month" => (month, month.AddMonths(1).AddDays(-1)),
@@ -559,18 +560,22 @@ public partial class MainWindowViewModel
             : 0m;
 
     /// <summary>
-    /// The Reports overview's profit and loss and ageing rows count the journals, invoices and
-    /// bills posted in the company file beside the imported ones, as those reports include them.
+    /// The Reports overview's profit and loss, account transactions, general ledger and ageing rows
+    /// count the journals, journal lines, invoices and bills posted in the company file beside the
+    /// imported ones, as those reports include them.
     /// </summary>
     private async Task CountPostedInReportRowsAsync()
     {
         var result = RecordsImport() ?? EmptyImportResult(CompanyFileName);
         var journals = (await _accountingClient.ListLedgerEntriesAsync()).Count;
+        var ledger = ReportLedgerLines(result);
         foreach (var row in GetSectionRows("Reports").ToArray())
         {
             var amount = row.Reference switch
             {
                 "RPT-PL" => $"{result.Journals.Count + journals:N0} journal(s)",
+                "RPT-AT" => $"{ledger.Count:N0} journal lines",
+                "RPT-GL" => $"{ledger.Count(line => row.Name.StartsWith($"General ledger - {line.AccountCode} ", StringComparison.Ordinal)):N0} rows",
                 "RPT-AR" => $"{result.Invoices.Count(invoice => invoice.Type == "ACCREC") + PostedDocuments(true, DateTime.MaxValue).Count:N0} invoices",
                 "RPT-AP" => $"{result.Invoices.Count(invoice => invoice.Type == "ACCPAY") + PostedDocuments(false, DateTime.MaxValue).Count:N0} bills",
                 _ => row.Amount

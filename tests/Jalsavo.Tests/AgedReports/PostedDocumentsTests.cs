@@ -42,12 +42,17 @@ public sealed class PostedDocumentsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J18_APostedInvoiceIsAgedWithTheImportedOnesAndListedOnItsCustomersStatement()
+    public async Task J18_APostedInvoiceIsAgedWithTheImportedOnesListedOnItsCustomersStatementAndCountedOnTheReportCards()
     {
         var shell = await PostInvoice();
         var today = new DateTimeOffset(DateTime.Today);
-        var imported = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x").Journals
-            .Where(journal => journal.JournalDate <= DateTime.Today).SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "610").Sum(line => line.NetAmount ?? 0m);
+        var journals = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x").Journals;
+        var imported = journals.Where(journal => journal.JournalDate <= DateTime.Today).SelectMany(journal => journal.Lines).Where(line => line.AccountCode == "610").Sum(line => line.NetAmount ?? 0m);
+
+        // The invoice posts its sale to 200, its tax to 820 and its total to 610.
+        string Card(string reference) => shell.GetSectionRows("Reports").Single(row => row.Reference == reference).Amount;
+        var lines = journals.SelectMany(journal => journal.Lines).ToArray();
+        Assert.Equal(($"{lines.Length + 3} journal lines", $"{lines.Count(line => line.AccountCode == "200") + 1} rows"), (Card("RPT-AT"), Card("RPT-GL")));
 
         shell.SetCurrentSection("Reports:Aged Receivables Summary");
         shell.AgedReceivablesAsAtDatePickerDate = today;
@@ -82,17 +87,24 @@ public sealed class PostedDocumentsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task J8_TheDashboardCountsOnlyTheDocumentsDatedUpToItsAsAtDate()
+    public async Task J8_TheDashboardCountsOnlyWhatIsDatedUpToItsAsAtDateAndOwesWhatTheAgeingReportsDo()
     {
         var shell = await PostInvoice();
         var asAt = new DateTime(2026, 5, 10);
-        var held = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x").Invoices
-            .Where(invoice => invoice is { AmountDue: > 0m } && invoice.Status != "VOIDED" && invoice.Date <= asAt).ToArray();
+        var data = DemoAccountingWorkspace.LoadImportResultFromRawXml(DemoAccountingWorkspace.ReadDemoBackupRawXml(), "demo.xml", "x");
 
         shell.Dashboard.AsAtDate = asAt;
         shell.SetCurrentSection("Dashboard");
         var p = shell.Dashboard.Projection!;
-        decimal Owed(string type) => held.Where(invoice => invoice.Type == type).Sum(invoice => invoice.AmountDue!.Value);
-        Assert.Equal((Owed("ACCREC"), held.Count(invoice => invoice.Type == "ACCREC"), Owed("ACCPAY")), (p.Receivables.OpenAmount, p.Receivables.OpenCount, p.Payables.OpenAmount));
+        var bank = data.BankTransactions.Where(transaction => transaction.Date <= asAt).ToArray();
+        Assert.Equal((data.Journals.Count(journal => journal.JournalDate <= asAt), bank.Length, bank.Count(transaction => !transaction.IsReconciled)),
+            (p.SystemHealth.JournalCount, p.Cash.BankTransactionCount, p.Attention.UnreconciledBankTransactionCount));
+
+        shell.SetCurrentSection(ReportRouteRegistry.AgedReceivablesSummaryRoute);
+        shell.AgedReceivablesAsAtDatePickerDate = new DateTimeOffset(asAt);
+        shell.RunSalesPurchaseReportCommand.Execute(null);
+        Assert.Equal("Total outstanding " + p.Receivables.OpenAmount.ToString("C", CultureInfo.GetCultureInfo("en-AU")), shell.ReportTotalText);
+        // SS-4471 616.00 and QT-88213 198.00, whose payment is dated 15 May.
+        Assert.Equal(814.00m, p.Payables.OpenAmount);
     }
 }

@@ -95,4 +95,26 @@ public sealed class DatapackCompanyTests : IDisposable
         shell.SetCurrentSection("Dashboard");
         Assert.Equal(owed + 258.50m, shell.Dashboard.Projection!.Receivables.OpenAmount);
     }
+
+    [AvaloniaFact]
+    public async Task AnInvoiceOfADatapackCompanyListsItsLinesAndDetailsAndThenTheVersionLandedOnIt()
+    {
+        var shell = await CompanyFromAsync(datapack: true);
+        DocumentWorkspaceViewModel Open()
+        {
+            shell.SetCurrentSection("Sales");
+            shell.SelectedWorkItemRow = null;
+            shell.SelectedWorkItemRow = shell.GetSectionRows("Sales").Single(row => row.Reference == "INV-0002");
+            return shell.DocumentWorkspace;
+        }
+
+        var invoice = DemoAccountingWorkspace.BuildSalesInvoiceSourceDocuments()["INV-0002"];
+        Assert.Equal(invoice.Lines, Open().Lines);
+        Assert.Contains(shell.DocumentWorkspace.DetailRows, detail => detail.Label == "Total" && detail.Value == invoice.Total);
+
+        var later = DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("Website starter package - new clinic site", "Website starter package - clinic site and booking page");
+        await new JalsavoDatapackPersistenceImporter().ImportAsync(new LocalCompanyFileDatabase(shell.CompanyFileLocation), Import.JalsavoDatapackReaderTests.WriteDatapack(_folder, later));
+        shell.OpenCompanyFileAtPath(shell.CompanyFileLocation, false);
+        Assert.Equal("Website starter package - clinic site and booking page", Assert.Single(Open().Lines).Description);
+    }
 }

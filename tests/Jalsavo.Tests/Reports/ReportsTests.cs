@@ -199,6 +199,20 @@ public sealed class ReportsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ThisFinancialYearRunsFromTheMonthTheCompanyFileHolds()
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        shell.SaveCompanyFilePickerHandlerAsync = _ => Task.FromResult<string?>(Path.Combine(_folder, "kauri.jalsavo"));
+        (shell.NewCompanyOrganisationName, shell.NewCompanyFinancialYearStart) = ("Kauri Studio Ltd", "4");
+        await shell.CreateEmptyCompanyCommand.ExecuteAsync(null);
+
+        shell.SetCurrentSection(ReportRouteRegistry.ProfitAndLossRoute);
+        shell.SimpleReportPeriod = "This financial year";
+        var start = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
+        Assert.StartsWith($"{start:dd MMM yyyy} to {start.AddYears(1).AddDays(-1):dd MMM yyyy}", shell.SimpleReportSubtitle);
+    }
+
+    [AvaloniaFact]
     public async Task ASavedSourceReportInAnImportedBackupIsComparedOpenedInTheArchiveAndReviewed()
     {
         var (window, shell) = OpenReport("Reports:Profit & Loss", "2026-04-01", "2026-04-30");

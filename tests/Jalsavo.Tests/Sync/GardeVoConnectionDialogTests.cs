@@ -109,7 +109,7 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task TheShellsSyncListsFollowTheConnectionAndItsRuns()
+    public async Task TheShellsSyncListsFollowTheConnectionItsRunsAndItsDisconnect()
     {
         var (vm, path, _) = await OpenDialogAsync(withLocalContact: false);
         var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
@@ -124,6 +124,10 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal(("Test Co Ltd", "Connected"), (connection.Amount, connection.Status));
         Assert.Equal(connection, shell.GetSectionRows("Dashboard").Single(row => row.Reference == "SYNC-XERO"));
         Assert.Equal(vm.RecentSyncRuns.Select(run => (run.Mode, run.Status)), shell.GetSectionRows("Sync:Sync History").Select(row => (row.Name, row.Status)));
+
+        await vm.DisconnectCommand.ExecuteAsync(null);
+        Assert.Contains("attachment Revoked", workspace.StatusSummary);
+        Assert.Equal(("Test Co Ltd", "Revoked"), (shell.GetSectionRows("Sync:Connections").Single().Amount, shell.GetSectionRows("Dashboard").Single(row => row.Reference == "SYNC-XERO").Status));
     }
 
     [Fact]
