@@ -183,10 +183,24 @@ public static partial class DemoAccountingWorkspace
     /// The lines of the imported credit note that a credit note row names.
     /// </summary>
     public static IReadOnlyList<InvoiceSourceLineViewModel> BuildCreditNoteSourceLines(GardeVoImportResult result, string reference) =>
-        result.CreditNotes
-            .Where(note => DocumentReference(IsSalesCredit(note.Type) ? "CR" : "SC", note.Number, note.GardeVoId) == reference)
-            .Select(note => BuildXmlSourceLineViewModels(note.RawXml ?? string.Empty, "CreditNoteLineItem", note.CurrencyCode ?? "AUD", BuildAccountNameByCodeMap(result), "Source credit note line"))
-            .FirstOrDefault() ?? [];
+        CreditNoteFor(result, reference) is { } note
+            ? BuildXmlSourceLineViewModels(note.RawXml ?? string.Empty, "CreditNoteLineItem", note.CurrencyCode ?? "AUD", BuildAccountNameByCodeMap(result), "Source credit note line")
+            : [];
+
+    /// <summary>
+    /// The details of the imported credit note that a credit note row names, each labelled by what it is.
+    /// </summary>
+    public static (string Label, string? Value)[] BuildCreditNoteSourceDetails(GardeVoImportResult result, string reference) =>
+        CreditNoteFor(result, reference) is not { } note ? [] :
+        [
+            ("Credit Note Number", note.Number), ("Contact Name", ContactName(note.ContactId, BuildContactNameMap(result))),
+            ("Date", note.Date?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)), ("Status", DisplayStatus(note.Status)),
+            ("Currency Code", note.CurrencyCode), ("Sub Total", Money(note.SubTotal, note.CurrencyCode ?? "AUD")), ("Total Tax", Money(note.TotalTax, note.CurrencyCode ?? "AUD")),
+            ("Total", Money(note.Total, note.CurrencyCode ?? "AUD")), ("Remaining Credit", Money(note.RemainingCredit, note.CurrencyCode ?? "AUD"))
+        ];
+
+    private static GardeVoCreditNoteRecord? CreditNoteFor(GardeVoImportResult result, string reference) =>
+        result.CreditNotes.FirstOrDefault(note => DocumentReference(IsSalesCredit(note.Type) ? "CR" : "SC", note.Number, note.GardeVoId) == reference);
 
     private static ObservableCollection<WorkItemRowViewModel> BuildCreditNoteRows(GardeVoImportResult result, IReadOnlyDictionary<Guid, string> contactsById, bool sales)
     {

@@ -129,7 +129,7 @@ public partial class MainWindowViewModel
             validation.TotalJournals + ledger.Where(line => line.SourceLayer == LocalLedgerLayer && line.Date <= asAt).Select(line => line.SourceId).Distinct().Count(),
             validation.UnbalancedJournals,
             null,
-            IsCompanyOpen && IsCompanySourceBound(),
+            IsCompanyOpen && _isSyncConnected,
             "Unavailable",
             missingEvidence,
             !string.IsNullOrWhiteSpace(result.SourceFileName),

@@ -226,9 +226,9 @@ public partial class MainWindowViewModel
             var number = 1;
             foreach (var line in local.Lines)
             {
-                var (quantity, unit, tax, gross) = (MoneyDisplay(line.Quantity), MoneyDisplay(line.UnitAmount), MoneyDisplay(line.TaxAmount), MoneyDisplay(line.GrossAmount));
+                var (quantity, unit, tax, net) = (MoneyDisplay(line.Quantity), MoneyDisplay(line.UnitAmount), MoneyDisplay(line.TaxAmount), MoneyDisplay(line.NetAmount));
                 workspace.Lines.Add(new InvoiceSourceLineViewModel((number++).ToString(CultureInfo.InvariantCulture), line.Description, line.AccountCode,
-                    quantity, unit, string.Empty, tax, gross, string.Empty, line.AccountCode, string.Empty, quantity, unit, tax, gross, string.Empty));
+                    quantity, unit, string.Empty, tax, net, string.Empty, line.AccountCode, string.Empty, quantity, unit, tax, net, string.Empty));
             }
 
             if (_companyFileDatabase is { } database && local.DocumentType == FinancialDocumentKinds.SalesInvoice)
@@ -241,12 +241,15 @@ public partial class MainWindowViewModel
         else if (row is not null)
         {
             var source = SourceDocumentFor(row);
-            AddDetail(workspace, (source ?? row).GetType().GetProperties()
-                .Where(property => property.PropertyType == typeof(string) && property.Name is not ("RawXml" or "SearchText"))
-                .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source ?? row)))
-                .ToArray());
+            var creditNotes = source is null && row.Type.EndsWith("credit note", StringComparison.Ordinal) ? RecordsImport() : null;
+            AddDetail(workspace, source?.GetType().GetProperties()
+                .Where(property => property.PropertyType == typeof(string) && property.Name is not "RawXml")
+                .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source)))
+                .ToArray()
+                ?? (creditNotes is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceDetails(creditNotes, row.Reference)
+                    : [("Reference", row.RowReferenceDisplay), ("Contact Name", row.Name), ("Type", row.Type), ("Amount", row.Amount), ("Status", row.Status)]));
             foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>)
-                     ?? (row.Type.EndsWith("credit note", StringComparison.Ordinal) && RecordsImport() is { } import ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(import, row.Reference) : []))
+                     ?? (creditNotes is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(creditNotes, row.Reference) : []))
             {
                 workspace.Lines.Add(line);
             }

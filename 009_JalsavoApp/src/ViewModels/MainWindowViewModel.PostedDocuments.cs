@@ -1,8 +1,4 @@
-using Jalsavo.App.Services;
 using Jalsavo.Application.Accounting;
-using Jalsavo.Domain.Integration;
-using Jalsavo.Integration.GardeVo;
-using Jalsavo.Persistence.Sqlite;
 
 namespace Jalsavo.App.ViewModels;
 
@@ -45,23 +41,14 @@ public partial class MainWindowViewModel
             .ToLookup(item => item.SourceDraftId, item => item.Row);
 
     /// <summary>
-    /// Whether the open company file is bound to its source through the bridge, as the Sync
-    /// workspace shows it: the stored attachment and the file's accepted sync state. Read off the
-    /// window's thread, as the attachment store reads its file asynchronously.
+    /// Whether the open company's connection row reads Connected, for the dashboard's System Health.
     /// </summary>
-    private bool IsCompanySourceBound()
-    {
-        var (path, organisationId) = (CompanyFileLocation, _accountingClient.OrganisationId);
-        var dialect = _companyFileDatabase?.GetHeader().SourceDialect == JalsavoSourceDialect.QuickBooksOnline ? SourceDialectCore.Qbo : "xero-blue";
-        return File.Exists(path) && Task.Run(async () => new CanonicalSourceBindingProjectionService().Build(path, dialect,
-            await new FileGardeVoBridgeAttachmentStore().GetAttachmentAsync(organisationId, CancellationToken.None),
-            await new GardeVoEvidenceSyncStateStore(path).GetStateAsync(organisationId, CancellationToken.None), false)).GetAwaiter().GetResult().IsBound;
-    }
+    private bool _isSyncConnected;
 
     /// <summary>
     /// Lists the connection as the Sync workspace's cards show it: its source binding in
-    /// Connections and in the connection row of the dashboard and the Sync overview, and its runs,
-    /// newest first, in Sync History.
+    /// Connections, in the connection row of the dashboard and the Sync overview and in the
+    /// dashboard's Sync tile, and its runs, newest first, in Sync History.
     /// </summary>
     public void ShowSyncConnection(GardeVoBridgeConnectionDialogViewModel connection)
     {
@@ -69,6 +56,7 @@ public partial class MainWindowViewModel
         var status = binding is null ? "Waiting" : binding.AttachmentStatus is "Revoked" or "Detached" or "Rejected" ? binding.AttachmentStatus : "Connected";
         var row = new WorkItemRowViewModel("SYNC-XERO", connection.ProviderName + " connection", "Sync sidecar",
             binding?.ExternalOrganisationName ?? "Not connected", status, status == "Connected" ? "success" : "warning");
+        _isSyncConnected = status == "Connected";
         InsertOrReplaceWorkItem("Sync:Connections", row);
         foreach (var key in new[] { "Dashboard", "Sync" }.Where(key => GetSectionRows(key).Any(item => item.Reference == row.Reference)))
         {

@@ -94,6 +94,8 @@ public sealed class DocumentTests : IDisposable
         shell.SetCurrentSection("Sales:Credit Notes");
         shell.SelectedWorkItemRow = shell.CurrentSectionPageRows[0];
         Assert.Equal("Returned - A4 copy paper (damaged)", Assert.Single(documents.Lines).Description);
+        Assert.Equal([("Credit Note Number", "CN-0001"), ("Contact Name", "Tern Harbour Cafe"), ("Date", "08/05/2026"), ("Status", "Paid"), ("Currency Code", "AUD"), ("Sub Total", "$90.00"), ("Total Tax", "$9.00"), ("Total", "$99.00"), ("Remaining Credit", "$0.00")],
+            documents.DetailRows.Select(detail => (detail.Label, detail.Value)));
         shell.RunPrimaryActionCommand.Execute(null);
         Assert.StartsWith("New Credit Note: ", shell.DraftWorkflowStatus);
         shell.SetCurrentSection("Sales");
@@ -178,12 +180,13 @@ public sealed class DocumentTests : IDisposable
         var note = Assert.Single(shell.CurrentSectionPageRows, row => row.RowReferenceDisplay == "Credit INV-L3");
         shell.SelectedWorkItemRow = note;
         Assert.Equal((Customer.Name, "100.00", "Posted in Jalsavo"), (note.Name, note.Amount, shell.DocumentWorkspace.Provenance!.Label));
+        Assert.Equal(["Reference", "Contact Name", "Type", "Amount", "Status"], shell.DocumentWorkspace.DetailRows.Select(detail => detail.Label));
         shell.SetCurrentSection("Purchases:Supplier Credits");
         Assert.DoesNotContain(shell.CurrentSectionPageRows, row => row.RowReferenceDisplay == "Credit INV-L3");
     }
 
     [AvaloniaFact]
-    public async Task APostedInvoiceShowsItsCustomerInItsRowHeaderAndDetails()
+    public async Task APostedInvoiceShowsItsCustomerInItsRowHeaderAndDetailsAndItsLineAmountsBeforeTax()
     {
         var (_, shell) = OpenDemo();
         await LocalInvoiceAsync(shell, "INV-L4");
@@ -192,5 +195,6 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(Customer.Name, documents.Row!.Name);
         Assert.StartsWith(Customer.Name + " · ", documents.Subtitle);
         Assert.Contains(documents.DetailRows, detail => detail.Label == "Contact Name" && detail.Value == Customer.Name);
+        Assert.Equal([("100.00", "10.00"), ("100.00", "10.00")], documents.Lines.Select(line => (line.LineAmount, line.TaxAmount)));
     }
 }

@@ -124,10 +124,15 @@ public sealed class GardeVoConnectionDialogTests : IAsyncLifetime
         Assert.Equal(("Test Co Ltd", "Connected"), (connection.Amount, connection.Status));
         Assert.Equal(connection, shell.GetSectionRows("Dashboard").Single(row => row.Reference == "SYNC-XERO"));
         Assert.Equal(vm.RecentSyncRuns.Select(run => (run.Mode, run.Status)), shell.GetSectionRows("Sync:Sync History").Select(row => (row.Name, row.Status)));
+        shell.SetCurrentSection("Dashboard");
+        shell.Dashboard.Refresh();
+        Assert.Equal("Connected", shell.Dashboard.SystemHealthStatusCards.Single(card => card.Title == "Sync").Status);
 
         await vm.DisconnectCommand.ExecuteAsync(null);
         Assert.Contains("attachment Revoked", workspace.StatusSummary);
         Assert.Equal(("Test Co Ltd", "Revoked"), (shell.GetSectionRows("Sync:Connections").Single().Amount, shell.GetSectionRows("Dashboard").Single(row => row.Reference == "SYNC-XERO").Status));
+        shell.Dashboard.Refresh();
+        Assert.Equal("Not connected", shell.Dashboard.SystemHealthStatusCards.Single(card => card.Title == "Sync").Status);
     }
 
     [Fact]
