@@ -190,14 +190,22 @@ public static partial class DemoAccountingWorkspace
     /// <summary>
     /// The details of the imported credit note that a credit note row names, each labelled by what it is.
     /// </summary>
-    public static (string Label, string? Value)[] BuildCreditNoteSourceDetails(GardeVoImportResult result, string reference) =>
-        CreditNoteFor(result, reference) is not { } note ? [] :
+    public static (string Label, string? Value)[] BuildCreditNoteSourceDetails(GardeVoImportResult result, string reference)
+    {
+        if (CreditNoteFor(result, reference) is not { } note)
+        {
+            return [];
+        }
+
+        var currency = note.CurrencyCode ?? "AUD";
+        return
         [
             ("Credit Note Number", note.Number), ("Contact Name", ContactName(note.ContactId, BuildContactNameMap(result))),
             ("Date", note.Date?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)), ("Status", DisplayStatus(note.Status)),
-            ("Currency Code", note.CurrencyCode), ("Sub Total", Money(note.SubTotal, note.CurrencyCode ?? "AUD")), ("Total Tax", Money(note.TotalTax, note.CurrencyCode ?? "AUD")),
-            ("Total", Money(note.Total, note.CurrencyCode ?? "AUD")), ("Remaining Credit", Money(note.RemainingCredit, note.CurrencyCode ?? "AUD"))
+            ("Currency Code", note.CurrencyCode), ("Sub Total", Money(note.SubTotal, currency)), ("Total Tax", Money(note.TotalTax, currency)),
+            ("Total", Money(note.Total, currency)), ("Remaining Credit", Money(note.RemainingCredit, currency))
         ];
+    }
 
     private static GardeVoCreditNoteRecord? CreditNoteFor(GardeVoImportResult result, string reference) =>
         result.CreditNotes.FirstOrDefault(note => DocumentReference(IsSalesCredit(note.Type) ? "CR" : "SC", note.Number, note.GardeVoId) == reference);

@@ -241,15 +241,15 @@ public partial class MainWindowViewModel
         else if (row is not null)
         {
             var source = SourceDocumentFor(row);
-            var creditNotes = source is null && row.Type.EndsWith("credit note", StringComparison.Ordinal) ? RecordsImport() : null;
+            var creditNoteImport = source is null && row.Type.EndsWith("credit note", StringComparison.Ordinal) ? RecordsImport() : null;
             AddDetail(workspace, source?.GetType().GetProperties()
                 .Where(property => property.PropertyType == typeof(string) && property.Name is not "RawXml")
                 .Select(property => (Regex.Replace(property.Name, "(?<=[a-z])(?=[A-Z])", " "), (string?)property.GetValue(source)))
                 .ToArray()
-                ?? (creditNotes is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceDetails(creditNotes, row.Reference)
+                ?? (creditNoteImport is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceDetails(creditNoteImport, row.Reference)
                     : [("Reference", row.RowReferenceDisplay), ("Contact Name", row.Name), ("Type", row.Type), ("Amount", row.Amount), ("Status", row.Status)]));
             foreach (var line in (source?.GetType().GetProperty("Lines")?.GetValue(source) as IEnumerable<InvoiceSourceLineViewModel>)
-                     ?? (creditNotes is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(creditNotes, row.Reference) : []))
+                     ?? (creditNoteImport is not null ? DemoAccountingWorkspace.BuildCreditNoteSourceLines(creditNoteImport, row.Reference) : []))
             {
                 workspace.Lines.Add(line);
             }
