@@ -145,9 +145,9 @@ public sealed class GardeVoPublishingOutboxDispatcher
     {
         var localStatus = MapStatus(response.Status);
         MoveTo(operation.OperationId, localStatus, response.ErrorMessage, completedAtUtc);
-        // A remote mapping is saved only when GardeVo reports execution and returns a remote
-        // entity ID.
-        if (localStatus == "ExecutedAwaitingConfirmation" && !string.IsNullOrWhiteSpace(response.RemoteEntityId))
+        // A remote mapping is saved only when GardeVo reports execution or confirmation and
+        // returns a remote entity ID; a confirmed operation's mapping is saved as confirmed.
+        if (localStatus is "ExecutedAwaitingConfirmation" or "Confirmed" && !string.IsNullOrWhiteSpace(response.RemoteEntityId))
         {
             _store.SaveProviderRemoteMapping(new ProviderRemoteMappingRecord(
                 Guid.NewGuid(),
@@ -160,7 +160,7 @@ public sealed class GardeVoPublishingOutboxDispatcher
                 remoteOrganisationId,
                 response.RemoteEntityId,
                 response.RemoteRevision,
-                RemoteMappingState.AwaitingConfirmation,
+                localStatus == "Confirmed" ? RemoteMappingState.Confirmed : RemoteMappingState.AwaitingConfirmation,
                 completedAtUtc,
                 completedAtUtc));
         }
