@@ -80,7 +80,7 @@ public sealed class HttpGardeVoBridgeClient(HttpClient httpClient) : IGardeVoBri
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationPath);
         // GetDirectoryName returns null for a root path, and the fallback then targets the current
         // directory.
-        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath) ?? ".");
+        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath) is { Length: > 0 } directory ? directory : ".");
         using var message = CreateRequest(HttpMethod.Get, $"api/v1/jalsavo/evidence-exports/{jobId:D}/download", accessToken);
         // ResponseHeadersRead returns before the body is buffered, so the size checks below work
         // on a stream rather than an in-memory copy.
