@@ -14,6 +14,7 @@ public sealed class OidcGardeVoPartnerAuthorizationClient : IGardeVoPartnerAutho
 {
     private readonly OidcClient _client;
     private readonly GardeVoPartnerAuthorizationOptions _options;
+    private readonly HttpClient _http;
 
     public OidcGardeVoPartnerAuthorizationClient(
         GardeVoPartnerAuthorizationOptions options,
@@ -39,6 +40,9 @@ public sealed class OidcGardeVoPartnerAuthorizationClient : IGardeVoPartnerAutho
         if (backchannelHandler is not null)
             clientOptions.BackchannelHandler = backchannelHandler;
         _client = new OidcClient(clientOptions);
+        _http = backchannelHandler is null
+            ? new HttpClient()
+            : new HttpClient(backchannelHandler, disposeHandler: false);
     }
 
     public async Task<GardeVoPartnerTokenSet> SignInAsync(CancellationToken cancellationToken)
@@ -88,17 +92,16 @@ public sealed class OidcGardeVoPartnerAuthorizationClient : IGardeVoPartnerAutho
     public async Task RevokeRefreshTokenAsync(string refreshToken, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(refreshToken);
-        // The relative path resolves against the Authority URI, so an authority with a path and no
-        // trailing slash loses its last segment.
-        var revocationEndpoint = new Uri(_options.Authority, "connect/revoke");
-        using var http = new HttpClient();
+        // The relative path resolves against the Authority URI with a trailing slash, so any path in
+        // the authority is kept.
+        var revocationEndpoint = new Uri(new Uri(_options.Authority.AbsoluteUri.TrimEnd('/') + "/"), "connect/revoke");
         using var content = new FormUrlEncodedContent(new Dictionary<string, string?>
         {
             ["client_id"] = _options.ClientId,
             ["token"] = refreshToken,
             ["token_type_hint"] = "refresh_token"
         });
-        using var response = await http.PostAsync(revocationEndpoint, content, cancellationToken);
+        using var response = await _http.PostAsync(revocationEndpoint, content, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
