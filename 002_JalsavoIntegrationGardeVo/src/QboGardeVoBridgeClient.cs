@@ -187,8 +187,9 @@ public sealed class QboGardeVoBridgeClient : IGardeVoBridgeClient, IGardeVoPubli
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationPath);
         // GetDirectoryName returns null for a root path and empty for a bare file name. The
-        // fallback covers only the null case, because an empty string makes CreateDirectory throw.
-        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath) ?? ".");
+        // fallback covers both cases, because an empty string makes CreateDirectory throw.
+        var directoryName = Path.GetDirectoryName(destinationPath);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directoryName) ? "." : directoryName);
         using var request = CreateRequest(HttpMethod.Get, $"api/v1/jalsavo/operations/{jobId:D}/download", accessToken);
         // ResponseHeadersRead keeps the body from being buffered in memory, so the size limit can
         // be enforced while streaming.
