@@ -24,17 +24,21 @@ public sealed class QboAccountingVerificationService
         var state = window.Runs
             .SelectMany(run => run.Objects)
             .GroupBy(item => (item.EntityType, SourceId: item.SourceId ?? item.CaptureId.ToString("D")))
-            .Select(group => group
-                .OrderBy(item => item.CapturedAtUtc)
-                .Last())
-            .Select(item => new QboAccountingStateObject(
-                item.EntityType,
-                item.SourceId ?? item.CaptureId.ToString("D"),
-                item.RawJson,
-                item.CapturedAtUtc.UtcDateTime,
-                ReadSourceUpdatedAt(item.RawJson),
-                item.ContentSha256,
-                true))
+            .SelectMany(group =>
+            {
+                var latest = group
+                    .OrderBy(item => item.CapturedAtUtc)
+                    .Last();
+                return group.Select(item => (Item: item, IsCurrent: item.CaptureId == latest.CaptureId));
+            })
+            .Select(entry => new QboAccountingStateObject(
+                entry.Item.EntityType,
+                entry.Item.SourceId ?? entry.Item.CaptureId.ToString("D"),
+                entry.Item.RawJson,
+                entry.Item.CapturedAtUtc.UtcDateTime,
+                ReadSourceUpdatedAt(entry.Item.RawJson),
+                entry.Item.ContentSha256,
+                entry.IsCurrent))
             .ToArray();
         return Verify(window, state);
     }
@@ -214,7 +218,9 @@ public sealed class QboAccountingVerificationService
             // The lifted comparison is false whenever a landed row has no source-updated time.
             // Incoming objects without a LastUpdatedTime skip this test entirely.
             if (incomingUpdated is not null &&
-                landed.Any(candidate => candidate.SourceUpdatedAtUtc > incomingUpdated))
+                landed.Any(candidate => candidate.SourceUpdatedAtUtc > incomingUpdated
+                    && !objects.Any(later => later.CapturedAtUtc > item.CapturedAtUtc
+                        && string.Equals(later.ContentSha256, candidate.PayloadHash, StringComparison.OrdinalIgnoreCase))))
             {
                 return new(
                     "snapshotMovement",
