@@ -47,7 +47,7 @@ public sealed class QboEvidenceWindowReader
             throw new DirectoryNotFoundException($"QBO evidence window was not found: {windowPath}");
         }
 
-        var rootPath = Path.GetFullPath(windowPath);
+        var rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(windowPath));
         var manifestPath = Path.Combine(rootPath, "manifest.json");
         if (!File.Exists(manifestPath))
         {
