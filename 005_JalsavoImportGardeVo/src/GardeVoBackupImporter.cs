@@ -283,7 +283,10 @@ public sealed class GardeVoBackupImporter
         string rawXml)
     {
         var localId = ReadInt(element, "Id");
-        var xeroId = ReadStableSourceGuid(element);
+        // A record's own ID field from the stable list outranks the IDs of records it refers to.
+        var ownIdFieldNames = StableSourceGuidFieldNames.Where(name => name.Equals(element.Name.LocalName + "Id", StringComparison.OrdinalIgnoreCase));
+        var xeroId = ReadFirstGuid(element, ["XeroId", "TenantId", .. ownIdFieldNames])
+            ?? ReadStableSourceGuid(element);
         var sourceKey = xeroId.HasValue
             ? $"xero:{xeroId.Value:D}"
             : localId.HasValue
