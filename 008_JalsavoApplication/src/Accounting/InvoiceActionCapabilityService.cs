@@ -424,9 +424,8 @@ public sealed class InvoiceActionCapabilityService
                 "Posted ledger linkage");
         }
 
-        // The ledger check applies only to posted invoices. A local document that is neither a
-        // draft nor posted falls through to Available at the end.
-        if (request.IsPostedLocalInvoice && !request.HasLocalPostedLedger)
+        // A local document that is not posted, or has no ledger link, has nothing to reverse.
+        if (!request.IsPostedLocalInvoice || !request.HasLocalPostedLedger)
         {
             return InvoiceAccountingActionCapability.Unavailable(
                 "A posted local invoice needs linked ledger entries before reversal can be created.",
@@ -442,8 +441,7 @@ public sealed class InvoiceActionCapabilityService
                 "Document reversal service");
         }
 
-        // Reached for any local document that is not a draft overlay and is not a posted invoice
-        // missing its ledger link or the reversal service.
+        // Reached only for a posted local invoice with its ledger link and the reversal service.
         return InvoiceAccountingActionCapability.Available("Open the local reversal workflow.", "Phase 6B", "Document reversal service");
     }
 
