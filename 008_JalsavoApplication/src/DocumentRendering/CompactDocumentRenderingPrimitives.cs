@@ -249,7 +249,7 @@ internal static class CompactDocumentRenderingPrimitives
         DrawPdfContext(page, spec, ref y);
         DrawPdfTableHeader(page, spec, ref y);
 
-        foreach (var row in spec.Table.Rows)
+        foreach (var (row, rowIndex) in spec.Table.Rows.Select((row, index) => (row, index)))
         {
             // Only the description wraps, at 54 characters. The other cells draw on one line.
             var descriptionLines = Wrap(row.FirstOrDefault() ?? string.Empty, 54);
@@ -258,6 +258,7 @@ internal static class CompactDocumentRenderingPrimitives
             var rowHeight = Math.Max(20, 8 + descriptionLines.Count * 9);
             EnsureSpace(rowHeight);
             DrawPdfRow(page, row, descriptionLines, y);
+            page.DrawTextCentered(50, y, 7, (rowIndex + 1).ToString(CultureInfo.InvariantCulture), "#06132B");
             y -= rowHeight;
         }
 
@@ -641,7 +642,7 @@ internal static class CompactDocumentRenderingPrimitives
     /// </summary>
     private static string CssFontStack(string? fontFamily)
     {
-        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{safeFamily}\", Arial, Helvetica, sans-serif";
     }
 
