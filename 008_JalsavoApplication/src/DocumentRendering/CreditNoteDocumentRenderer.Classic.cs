@@ -435,9 +435,9 @@ public sealed partial class CreditNoteDocumentRenderer
             }
         }
 
-        // The meta column starts 45 points above where the company details ended, so it is aligned
-        // relative to that block, not to the top of the page.
-        var metaY = y + 45;
+        // When company details are shown, the meta column starts 45 points above where they ended,
+        // so it is aligned relative to that block; otherwise it starts at the top of the details area.
+        var metaY = settings.ShowCompanyDetails ? y + 45 : y;
         page.DrawText(365, metaY, 8, "Credit Note No:", "#000000");
         page.DrawTextRight(555, metaY, 8, model.CreditNoteNumber, "#000000");
         metaY -= 15;
@@ -485,6 +485,7 @@ public sealed partial class CreditNoteDocumentRenderer
         string primary,
         ref int y)
     {
+        var introTop = y;
         page.DrawText(40, y, 8, "BILL TO", primary);
         page.DrawText(220, y, 8, "REASON FOR CREDIT", primary);
         y -= 14;
@@ -515,7 +516,7 @@ public sealed partial class CreditNoteDocumentRenderer
             page.DrawText(40, y, 8, "Email: " + model.CustomerEmail, "#000000");
         }
 
-        var reasonY = y + 42;
+        var reasonY = introTop - 26;
         foreach (var line in Wrap(model.ReasonDescription, 42).Take(3))
         {
             page.DrawText(220, reasonY, 8, line, "#000000");
@@ -531,10 +532,10 @@ public sealed partial class CreditNoteDocumentRenderer
             }
         }
 
-        // The total box is placed relative to y after the customer block, so a longer address
-        // moves the box down with it.
+        // The total box is placed relative to the top of the intro, so it hangs down from the
+        // label row and stays below the header rule.
         var totalBoxX = 405;
-        var totalBoxY = y + 12;
+        var totalBoxY = introTop - 92;
         page.StrokeRect(totalBoxX, totalBoxY, 150, 92, primary, 0.8m);
         page.DrawTextCentered(totalBoxX + 75, totalBoxY + 72, 8, "CREDIT AMOUNT (EX GST)", primary);
         page.DrawTextCentered(totalBoxX + 75, totalBoxY + 53, 16, Money(model.Totals.SubtotalExTax, model.CurrencyCode), "#000000");
