@@ -541,9 +541,9 @@ internal static class FormalDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the family name cannot close the quoted CSS string. A blank
-        // name falls back to Georgia.
-        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Georgia" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal); return $"\"{primary}\", Georgia, \"Times New Roman\", serif";
+        // Double quotes, backslashes and angle brackets are removed so the family name cannot close
+        // the quoted CSS string or the style element. A blank name falls back to Georgia.
+        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Georgia" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal); return $"\"{primary}\", Georgia, \"Times New Roman\", serif";
     }
 
     /// <summary>
