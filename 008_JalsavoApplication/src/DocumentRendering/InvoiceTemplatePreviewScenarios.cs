@@ -54,7 +54,7 @@ public static class InvoiceTemplatePreviewScenarios
     public static IReadOnlyList<InvoiceTemplatePreviewScenario> BuiltIn { get; } =
     [
         Scenario("simple-unpaid", "Simple unpaid invoice", "Single-page unpaid invoice.", 0, "AUTHORISED", "TAX INVOICE"),
-        Scenario("paid", "Paid invoice", "Paid invoice with paid stamp.", 2145, "PAID", "PAID"),
+        Scenario("paid", "Paid invoice", "Paid invoice with paid stamp.", 2359.50m, "PAID", "PAID"),
         Scenario("part-paid", "Part-paid invoice", "Outstanding balance remains visible.", 1000, "AUTHORISED", "PART PAID"),
         Scenario("multi-line-gst", "Multi-line GST invoice", "Multiple GST lines with normal descriptions.", 0, "AUTHORISED", "TAX INVOICE", 6),
         Scenario("discounted", "Discounted invoice", "Discount line represented as document data.", 0, "AUTHORISED", "TAX INVOICE", 3, true),
