@@ -405,7 +405,7 @@ internal static class LedgerDocumentRenderingPrimitives
     {
         page.DrawText(62, y, 6, descriptionLines[0], "#06132B");
         for (var i = 1; i < descriptionLines.Count; i++) page.DrawText(62, y - i * 8, 6, descriptionLines[i], "#06132B");
-        for (var i = 1; i < row.Count; i++) page.DrawTextRight(ColumnRight(i, row.Count), y, 6, row[i], "#06132B");
+        for (var i = 1; i < row.Count; i++) page.DrawTextRight(ColumnRight(i + 1, row.Count + 1), y, 6, row[i], "#06132B");
         page.DrawLine(40, y - rowHeight + 5, 555, y - rowHeight + 5, "#CED6DF", .3m);
     }
 
@@ -554,9 +554,9 @@ internal static class LedgerDocumentRenderingPrimitives
     private static string TextAlign(string value) => value switch { "centre" or "center" or "Centre" or "Center" => "center", "left" or "Left" => "left", _ => "right" };
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the name cannot break out of the quoted CSS family string.
-        // An empty family falls back to Courier New.
-        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        // Double quotes and angle brackets are removed so the name cannot break out of the quoted
+        // CSS family string or the style element. An empty family falls back to Courier New.
+        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return $"\"{primary}\", \"IBM Plex Mono\", \"Courier New\", Courier, monospace";
     }
     /// <summary>
