@@ -595,9 +595,10 @@ internal static class MinimalDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the name cannot close the quoted CSS font string. A blank
+        // Quotes, backslashes, angle brackets, semicolons, braces and control characters are removed
+        // so the name cannot close the quoted CSS font string or the style block. A blank
         // name falls back to Helvetica.
-        var clean = string.IsNullOrWhiteSpace(fontFamily) ? "Helvetica" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        var clean = string.IsNullOrWhiteSpace(fontFamily) ? "Helvetica" : new string(fontFamily.Where(c => c is not ('"' or '\\' or '<' or '>' or ';' or '{' or '}') && !char.IsControl(c)).ToArray());
         return $"\"{clean}\", \"Avenir Next\", Helvetica, Arial, sans-serif";
     }
 
