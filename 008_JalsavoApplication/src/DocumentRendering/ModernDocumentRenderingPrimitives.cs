@@ -393,7 +393,7 @@ internal static class ModernDocumentRenderingPrimitives
             var x = spec.Settings.LogoPlacement switch
             {
                 "top-centre" or "top-center" or "TopCentre" or "TopCenter" => 245,
-                "top-right" or "TopRight" => 330,
+                "top-right" or "TopRight" => 382 - 12 - logoSize,
                 _ => 40
             };
             var logoY = y - logoSize;
@@ -408,9 +408,9 @@ internal static class ModernDocumentRenderingPrimitives
                 page.FillRect(x, logoY, logoSize, logoSize, secondary);
                 page.DrawTextCentered(x + logoSize / 2, logoY + logoSize / 2 - 5, typography.LogoInitials, Initials(spec.Company.Name), primary);
             }
-            // Caps the wordmark's x at 350 so the text starts left of the divider drawn at x =
-            // 382.
-            page.DrawText(Math.Min(x + logoSize + 12, 350), y - 15, typography.Wordmark, DisplayName(spec.Company.Name), primary);
+            // The wordmark follows the logo when it can start at x = 350 or less, left of the
+            // divider drawn at x = 382. Otherwise it starts at the left edge.
+            page.DrawText(x + logoSize + 12 <= 350 ? x + logoSize + 12 : 40, y - 15, typography.Wordmark, DisplayName(spec.Company.Name), primary);
         }
         else
         {
@@ -500,7 +500,7 @@ internal static class ModernDocumentRenderingPrimitives
 
         // Card text is limited to four wrapped body lines and four fields, so it stays inside the
         // fixed card height.
-        foreach (var line in Wrap(card.Body ?? string.Empty, 30).Take(4))
+        foreach (var line in (card.Body ?? string.Empty).Split('\n').SelectMany(part => Wrap(part, 30)).Take(4))
         {
             page.DrawText(x + 10, textY, typography.Tiny, line, "#071126");
             textY -= 10;
