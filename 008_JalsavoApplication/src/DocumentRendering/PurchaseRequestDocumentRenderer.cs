@@ -322,6 +322,16 @@ public sealed class PurchaseRequestDocumentRenderer
             y -= rowHeight;
         }
 
+        // When the totals block (12 points of gap plus 41 points of rows) would come within 22
+        // points of the bottom sections at 190, move totals and bottom sections to a new page.
+        if (y - 12 - 41 < 190 + 22)
+        {
+            page = new InvoiceDocumentRenderer.PdfPageContent(PdfBaseFontFor(settings.FontFamily));
+            pages.Add(page);
+            y = 770;
+            page.StrokeRect(18, 24, 559, 792, "#CBD5E1", 0.6m);
+        }
+
         // Totals and bottom sections are drawn only on the last page. The bottom sections sit at
         // fixed y positions (190 down to 24), so they do not follow the running cursor.
         y -= 12;
@@ -406,8 +416,9 @@ public sealed class PurchaseRequestDocumentRenderer
         }
 
         // The meta column is anchored 46 points above where the company details ended, and each
-        // row then moves down 14. More company lines therefore push the meta rows lower too.
-        var metaY = y + 46;
+        // row then moves down 14. More company lines therefore push the meta rows lower too. With
+        // company details off, it is placed as if only the company name line had been drawn.
+        var metaY = settings.ShowCompanyDetails ? y + 46 : y + 46 - 12;
         DrawPdfMeta(page, ref metaY, "Request No:", model.RequestNumber);
         DrawPdfMeta(page, ref metaY, "Request Date:", model.RequestDate.ToString("dd MMM yyyy", CultureInfo.InvariantCulture));
         DrawPdfMeta(page, ref metaY, "Required By:", model.RequiredBy.ToString("dd MMM yyyy", CultureInfo.InvariantCulture));
