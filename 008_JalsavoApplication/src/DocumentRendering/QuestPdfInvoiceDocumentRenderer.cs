@@ -117,7 +117,7 @@ internal static class QuestPdfInvoiceDocumentRenderer
                 {
                     left.Item().Text(text =>
                     {
-                        text.Span(model.Company.Name).Bold();
+                        text.Line(model.Company.Name).Bold();
                         // At most four company address lines are printed; the rest are dropped to
                         // keep the header height bounded.
                         foreach (var line in model.Company.AddressLines.Take(4))
