@@ -693,9 +693,10 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
     {
         lock (_syncRoot)
         {
-            // Matches on the document id only. The organisationId argument is not compared against
-            // anything here.
-            return Task.FromResult(_settlementStates.TryGetValue(sourceDraftId, out var state) && state.SourceDraftId == sourceDraftId.Value
+            // Matches on the document id, and only returns state for a document owned by the
+            // given organisation.
+            return Task.FromResult(_settlementStates.TryGetValue(sourceDraftId, out var state) && state.SourceDraftId == sourceDraftId.Value &&
+                _draftAccountingDocuments.TryGetValue(sourceDraftId, out var draft) && draft.OrganisationId == organisationId
                 ? state
                 : null);
         }
