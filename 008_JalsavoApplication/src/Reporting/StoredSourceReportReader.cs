@@ -117,9 +117,9 @@ namespace Jalsavo.Application.Reporting
             if (kind is "BalanceSheet" or "TrialBalance") return (null, end);
             // "month ended 31 March 2025" gives 1 March 2025 to 31 March 2025.
             if (title.Contains("month ended", StringComparison.OrdinalIgnoreCase)) return (new DateTime(end.Year, end.Month, 1), end);
-            // A single end date with "year ended" gives the year after the same day a year
-            // earlier: "30 June 2025" gives 1 July 2024 to 30 June 2025.
-            if (title.Contains("year ended", StringComparison.OrdinalIgnoreCase)) return (end.AddYears(-1).AddDays(1), end);
+            // A single end date with "year ended" gives the year starting one year before the day
+            // after it: "30 June 2025" gives 1 July 2024 to 30 June 2025.
+            if (title.Contains("year ended", StringComparison.OrdinalIgnoreCase)) return (end.AddDays(1).AddYears(-1), end);
             return (null, null);
         }
     }
