@@ -160,11 +160,9 @@ namespace Jalsavo.App
             await PayrollWorkspaceVm.LoadAsync(host);
 
             SelectedWorkspace = ClientWorkspaceTab.Payroll;
-            // This assigns CurrentWorkspace directly instead of going through SetCurrentWorkspace,
-            // so PreviousWorkspace is not updated, the toolbar and navigation are not refreshed,
-            // and the selection flags keep their prior values even though change notifications are
-            // raised for them.
-            CurrentWorkspace = PayrollWorkspaceVm;
+            // Going through SetCurrentWorkspace updates PreviousWorkspace, the selection flags,
+            // the toolbar and navigation.
+            SetCurrentWorkspace(PayrollWorkspaceVm);
             WorkspaceBackground = new SolidColorBrush(Color.FromRgb(245, 245, 245));
             RaisePropertyChanged(nameof(CurrentWorkspace));
             RaisePropertyChanged(nameof(IsHomeWorkspaceSelected));
