@@ -39,14 +39,14 @@ public sealed class LocalContactCustomerProjectionService
         IEnumerable<LocalContactOverlayRecord> overlays)
     {
         var recovered = 0;
-        // Only non-discarded LOCAL-CON- overlays count. The prefix, type and status checks ignore
-        // case, and each source id keeps just its newest overlay.
+        // Only LOCAL-CON- overlays count. The prefix, type and status checks ignore case, and each
+        // source id keeps just its newest overlay, which is skipped when it is discarded.
         foreach (var overlay in overlays
             .Where(item => item.SourceContactId.StartsWith("LOCAL-CON-", StringComparison.OrdinalIgnoreCase))
             .Where(item => string.Equals(item.OverlayType, LocalContactOverlayType.LocalContact.ToString(), StringComparison.OrdinalIgnoreCase))
-            .Where(item => !string.Equals(item.Status, "Discarded", StringComparison.OrdinalIgnoreCase))
             .GroupBy(item => item.SourceContactId, StringComparer.OrdinalIgnoreCase)
-            .Select(group => group.OrderByDescending(item => item.CreatedAt).First()))
+            .Select(group => group.OrderByDescending(item => item.CreatedAt).First())
+            .Where(item => !string.Equals(item.Status, "Discarded", StringComparison.OrdinalIgnoreCase)))
         {
             // A JSON null payload becomes an empty dictionary, so the record is skipped below
             // because it has no display name.
