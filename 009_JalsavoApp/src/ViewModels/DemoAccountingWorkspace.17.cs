@@ -133,13 +133,11 @@ public static partial class DemoAccountingWorkspace
                 || string.Equals(snapshot.SectionName, "FixedAssetSnapshots", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(snapshot.SectionName, "FixedAssets", StringComparison.OrdinalIgnoreCase))
             .ToArray();
-        var hasDetailRows = fixedAssetSnapshots.Any(snapshot => string.Equals(snapshot.SectionName, "FixedAssetDetails", StringComparison.OrdinalIgnoreCase));
-        // When any FixedAssetDetails snapshot exists, snapshot-only and FixedAssets rows are
-        // dropped entirely rather than merged. Within each identity group, a details row beats any
-        // other section, then the larger CapturedDateUtc wins. That comparison is ordinal on the
+        // Snapshot-only and FixedAssets rows are kept for assets that have no FixedAssetDetails
+        // snapshot. Within each identity group, a details row beats any other section, then the
+        // larger CapturedDateUtc wins. That comparison is ordinal on the
         // raw text, and a missing capture date counts as an empty string, so it sorts last.
         var latestSnapshots = fixedAssetSnapshots
-            .Where(snapshot => !hasDetailRows || string.Equals(snapshot.SectionName, "FixedAssetDetails", StringComparison.OrdinalIgnoreCase))
             .GroupBy(FixedAssetIdentity, StringComparer.OrdinalIgnoreCase)
             .Select(group => group
                 .OrderByDescending(snapshot => string.Equals(snapshot.SectionName, "FixedAssetDetails", StringComparison.OrdinalIgnoreCase))
@@ -159,10 +157,13 @@ public static partial class DemoAccountingWorkspace
             var status = FirstXmlText(snapshot.RawXml, ["AssetStatus", "Status"], "Imported");
             var category = FirstXmlText(snapshot.RawXml, ["AssetType", "AssetCategory", "AssetClass"], "No category");
             var method = FirstXmlText(snapshot.RawXml, ["DepreciationMethod", "DepreciationCalculationMethod"], "No depreciation method");
-            var rateText = FirstXmlText(snapshot.RawXml, ["DepreciationRate", "EffectiveLifeYears"], string.Empty);
-            // The rate is appended only when one of the two rate fields has non-blank text;
+            var rateText = FirstXmlText(snapshot.RawXml, ["DepreciationRate"], string.Empty);
+            var lifeText = FirstXmlText(snapshot.RawXml, ["EffectiveLifeYears"], string.Empty);
+            // The rate is appended as a percentage when present, else the effective life in years;
             // otherwise the method stands alone.
-            var methodRate = string.IsNullOrWhiteSpace(rateText) ? method : $"{method} {FormatRawPercent(rateText)}";
+            var methodRate = !string.IsNullOrWhiteSpace(rateText)
+                ? $"{method} {FormatRawPercent(rateText)}"
+                : string.IsNullOrWhiteSpace(lifeText) ? method : $"{method} {lifeText} years";
             // Current accumulated depreciation is preferred over the prior amount. "0" is used
             // when neither is present, so the column never shows "-".
             var accumulated = FirstXmlText(snapshot.RawXml, ["CurrentAccumDepreciationAmount", "PriorAccumDepreciationAmount"], "0");
