@@ -936,7 +936,7 @@ public sealed partial class GardeVoBridgeConnectionDialogViewModel : ViewModelBa
             await CompleteDownloadedDatapackImportAsync(result, confirmed: true);
             initialImportCompleted = WasDownloadedDatapackImported;
         }
-        catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException or UnauthorizedAccessException or ArgumentException)
         {
             DownloadedDatapackImportStatus = "Import failed";
             StatusMessage = $"Downloaded datapack import failed: {exception.Message}";
