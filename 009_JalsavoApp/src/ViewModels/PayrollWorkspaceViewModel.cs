@@ -531,7 +531,7 @@ public sealed partial class PayrollWorkspaceViewModel : ObservableObject
                 new DetailMetricViewModel("Email", DisplayIfSet(PayrollEmployeeEmail, "No email captured")),
                 new DetailMetricViewModel("Phone", DisplayIfSet(PayrollEmployeePhone, "No phone captured")),
                 new DetailMetricViewModel("Mobile", DisplayIfSet(PayrollEmployeeMobile, "No mobile captured")),
-                SensitiveMetric("Date of birth", DisplayIfSet(PayrollEmployeeDateOfBirth, "Not captured"), "DateOfBirth", PayrollEmployeeDateOfBirth),
+                SensitiveMetric("Date of birth", string.IsNullOrWhiteSpace(PayrollEmployeeDateOfBirth) ? "Not captured" : "Masked by default", "DateOfBirth", PayrollEmployeeDateOfBirth),
                 SensitiveMetric("Address", PayrollEmployeeAddressMaskedDisplay, "Address", PayrollEmployeeAddress)),
             DetailCard(
                 "Employment",
