@@ -32,7 +32,11 @@ public partial class DashboardWorkspaceView : UserControl
             };
             // The row's DataContext is the item, so the command is found through the element named
             // "Root", whose DataContext is the dashboard.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenItemCommand") { ElementName = "Root" });
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenItemCommand")
+            {
+                ElementName = "Root",
+                NameScope = new WeakReference<INameScope?>(serviceProvider.GetService(typeof(INameScope)) as INameScope)
+            });
             // An empty path binds to the DataContext itself, so the command receives the item.
             button.Bind(Button.CommandParameterProperty, new Binding());
 
