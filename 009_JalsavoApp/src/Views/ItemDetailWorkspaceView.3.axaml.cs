@@ -43,8 +43,11 @@ public partial class ItemDetailWorkspaceView : UserControl
             openButton.Bind(ContentControl.ContentProperty, new Binding("DocumentNumber"));
             openButton.Classes.Add("secondary");
             // The row's DataContext is one transaction, so the command comes from the DataContext
-            // of the element named "Root" instead.
-            openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenTransactionCommand") { ElementName = "Root" });
+            // of the enclosing ItemDetailWorkspaceView instead.
+            openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenTransactionCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemDetailWorkspaceView) }
+            });
             // An empty binding passes the row's own DataContext, the transaction, as the command
             // parameter.
             openButton.Bind(Button.CommandParameterProperty, new Binding());
