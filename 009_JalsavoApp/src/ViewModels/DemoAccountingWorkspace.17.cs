@@ -135,8 +135,8 @@ public static partial class DemoAccountingWorkspace
             .ToArray();
         // Snapshot-only and FixedAssets rows are kept for assets that have no FixedAssetDetails
         // snapshot. Within each identity group, a details row beats any other section, then the
-        // larger CapturedDateUtc wins. That comparison is ordinal on the
-        // raw text, and a missing capture date counts as an empty string, so it sorts last.
+        // larger CapturedDateUtc wins. That comparison is ordinal on the raw text, and a missing
+        // capture date counts as an empty string, so it sorts last.
         var latestSnapshots = fixedAssetSnapshots
             .GroupBy(FixedAssetIdentity, StringComparer.OrdinalIgnoreCase)
             .Select(group => group

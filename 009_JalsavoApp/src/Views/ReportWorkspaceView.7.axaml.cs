@@ -9,6 +9,8 @@ namespace Jalsavo.App.Views;
 
 public partial class ReportWorkspaceView : UserControl
 {
+    private readonly Dictionary<Control, Action> _scrollCleanups = new();
+
     public ReportWorkspaceView()
     {
         InitializeComponent();
@@ -17,10 +19,23 @@ public partial class ReportWorkspaceView : UserControl
             // Only containers whose item is a ReportMessage get wired; other items are left alone.
             if (DataContext is ReportWorkspaceViewModel vm && e.Container is Control container && container.DataContext is ReportMessage message)
             {
-                message.RequestScrollIntoView += () => container.BringIntoView();
+                if (_scrollCleanups.Remove(container, out var previous))
+                {
+                    previous();
+                }
+                void Scroll() => container.BringIntoView();
+                message.RequestScrollIntoView += Scroll;
+                _scrollCleanups[container] = () => message.RequestScrollIntoView -= Scroll;
                 // Each newly prepared message becomes the selection, so the latest one shown stays
                 // selected.
                 vm.SelectedMessage = message;
+            }
+        };
+        MessagesList.ContainerClearing += (_, e) =>
+        {
+            if (_scrollCleanups.Remove(e.Container, out var cleanup))
+            {
+                cleanup();
             }
         };
     }
