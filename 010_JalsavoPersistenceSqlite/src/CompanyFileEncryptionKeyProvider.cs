@@ -62,7 +62,6 @@ internal sealed class CompanyFileEncryptionKeyProvider : ICompanyFileEncryptionK
         // makes the caller use the key file.
         return RunSecurity(
             "add-generic-password",
-            "-U",
             "-a",
             KeyId,
             "-s",
