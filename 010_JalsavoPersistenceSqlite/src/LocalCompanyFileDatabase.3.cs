@@ -430,14 +430,15 @@ order by RenderedAtUtc desc;
         RunMigrations(connection);
 
         using var command = connection.CreateCommand();
-        // On conflict only Status and PayloadJson change. OrganisationId, source, type, creation
-        // time, creator and the stored Revision keep their first values.
+        // On conflict only Revision, Status and PayloadJson change. OrganisationId, source, type,
+        // creation time and creator keep their first values.
         command.CommandText = """
 insert into LocalInvoiceOverlay (
     OverlayId, OrganisationId, SourceInvoiceId, OverlayType, CreatedAtUtc,
     CreatedBy, Revision, Status, PayloadJson)
 values ($id, $org, $source, $type, $created, $actor, $revision, $status, $payload)
 on conflict(OverlayId) do update set
+    Revision = excluded.Revision,
     Status = excluded.Status,
     PayloadJson = excluded.PayloadJson;
 
