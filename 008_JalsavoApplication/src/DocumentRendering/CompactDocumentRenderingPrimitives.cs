@@ -689,9 +689,9 @@ internal static class CompactDocumentRenderingPrimitives
     }
 
     /// <summary>
-    /// A word longer than maxChars stays whole on its own line. For example, "alpha beta gamma" at
-    /// 10 gives "alpha beta" and "gamma". Blank input returns one empty line, so callers can always
-    /// read line 0.
+    /// A word longer than maxChars stays whole on its own line, and each newline starts a new line.
+    /// For example, "alpha beta gamma" at 10 gives "alpha beta" and "gamma". Blank input returns one
+    /// empty line, so callers can always read line 0.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
@@ -699,6 +699,8 @@ internal static class CompactDocumentRenderingPrimitives
         {
             return [string.Empty];
         }
+
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
 
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();

@@ -565,8 +565,10 @@ internal static class FormalDocumentRenderingPrimitives
 
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
-        // Returns one empty line instead of none, so callers can always read element 0.
+        // Returns one empty line instead of none, so callers can always read element 0. Each
+        // newline starts a new line.
         if (string.IsNullOrWhiteSpace(value)) return new[] { string.Empty };
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new StringBuilder();

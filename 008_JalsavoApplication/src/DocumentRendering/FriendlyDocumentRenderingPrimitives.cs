@@ -760,12 +760,14 @@ internal static class FriendlyDocumentRenderingPrimitives
     }
 
     /// <summary>
-    /// Greedy word wrap on spaces only. A single word longer than maxChars stays on one line and is
-    /// never split. Blank input gives one empty line, so callers can always index line 0.
+    /// Greedy word wrap on spaces; each newline starts a new line. A single word longer than
+    /// maxChars stays on one line and is never split. Blank input gives one empty line, so callers
+    /// can always index line 0.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
         if (string.IsNullOrWhiteSpace(value)) return [string.Empty];
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new System.Text.StringBuilder();

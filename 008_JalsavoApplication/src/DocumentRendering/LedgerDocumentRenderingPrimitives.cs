@@ -580,14 +580,15 @@ internal static class LedgerDocumentRenderingPrimitives
         : index switch { 1 => 276, 2 => 334, 3 => 392, 4 => 450, _ => 548 };
 
     /// <summary>
-    /// Greedy word wrap on spaces only; newlines and tabs stay inside words. A single word longer
-    /// than maxChars is never split and overflows its line. Blank input returns one empty line, so
-    /// callers can always index [0]. For example, "Office rent March quarter" at 10 chars gives
-    /// "Office", "rent March", "quarter".
+    /// Greedy word wrap on spaces; each newline starts a new line and tabs stay inside words. A
+    /// single word longer than maxChars is never split and overflows its line. Blank input returns
+    /// one empty line, so callers can always index [0]. For example, "Office rent March quarter" at
+    /// 10 chars gives "Office", "rent March", "quarter".
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
         if (string.IsNullOrWhiteSpace(value)) return [string.Empty];
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new StringBuilder();

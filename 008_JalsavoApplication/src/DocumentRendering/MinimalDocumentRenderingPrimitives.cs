@@ -630,8 +630,8 @@ internal static class MinimalDocumentRenderingPrimitives
             : index switch { 1 => 300, 2 => 380, 3 => 465, _ => 555 };
 
     /// <summary>
-    /// This splits only on spaces. A single word longer than maxChars is kept whole on its own line
-    /// rather than broken.
+    /// This splits on spaces, and each newline starts a new line. A single word longer than
+    /// maxChars is kept whole on its own line rather than broken.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
@@ -639,6 +639,8 @@ internal static class MinimalDocumentRenderingPrimitives
         {
             return [string.Empty];
         }
+
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
 
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
