@@ -329,7 +329,7 @@ internal static class FriendlyDocumentRenderingPrimitives
         NewPage(false);
         DrawCards(page, spec, ref y);
         DrawTableHeader(page, spec, ref y);
-        foreach (var row in spec.Table.Rows)
+        foreach (var (row, rowIndex) in spec.Table.Rows.Select((row, index) => (row, index)))
         {
             // Only the first cell (the description) wraps, at 54 characters; the other cells are
             // drawn on a single line at right-aligned column positions.
@@ -339,6 +339,7 @@ internal static class FriendlyDocumentRenderingPrimitives
             var rowHeight = Math.Max(22, 10 + descriptionLines.Count * 9);
             EnsureSpace(rowHeight);
             DrawRow(page, row, descriptionLines, y, rowHeight);
+            page.DrawTextCentered(50, y, 7, (rowIndex + 1).ToString(global::System.Globalization.CultureInfo.InvariantCulture), "#17231D");
             y -= rowHeight;
         }
 

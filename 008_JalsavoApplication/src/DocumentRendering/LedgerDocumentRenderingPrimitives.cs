@@ -269,7 +269,7 @@ internal static class LedgerDocumentRenderingPrimitives
         NewPage(false);
         DrawPdfBlocks(page, spec, ref y);
         DrawPdfTableHeader(page, spec.Lines, ref y);
-        foreach (var row in spec.Lines.Rows)
+        foreach (var (row, rowIndex) in spec.Lines.Rows.Select((row, index) => (row, index)))
         {
             // The first cell is treated as the description and wrapped at 34 characters. Only this
             // column wraps in the PDF; the other cells are drawn on one line.
@@ -279,6 +279,7 @@ internal static class LedgerDocumentRenderingPrimitives
             var rowHeight = Math.Max(18, 8 + descriptionLines.Count * 8);
             EnsureSpace(rowHeight);
             DrawPdfRow(page, row, descriptionLines, y, rowHeight);
+            page.DrawTextCentered(50, y, 6, (rowIndex + 1).ToString(CultureInfo.InvariantCulture), "#06132B");
             y -= rowHeight;
         }
         // Reserves room for the summary and totals so they start on the same page. Audit panels
