@@ -599,7 +599,9 @@ th { background: #FFFFFF !important; color: #111111 !important; border-bottom: 1
             }
         }
 
-        var metaY = y + 45;
+        // With company details off, the meta column starts at the top of the details area instead
+        // of 45 points above where the details ended.
+        var metaY = settings.ShowCompanyDetails ? y + 45 : y;
         page.DrawText(390, metaY, typography.Fine, "Invoice No:", primary);
         page.DrawTextRight(555, metaY, typography.Fine, model.InvoiceNumber, "#000000");
         metaY -= 16;

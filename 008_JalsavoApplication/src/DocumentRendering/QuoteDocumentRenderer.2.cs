@@ -435,9 +435,10 @@ public sealed class QuoteDocumentRenderer
             }
         }
 
-        // The meta column is placed relative to where the company details ended, 45 units above
-        // that point. It has six rows 15 apart, so it spans 75 units downward from there.
-        var meta = y + 45;
+        // When company details are shown, the meta column starts 45 units above where they ended;
+        // otherwise it starts at the top of the details area. It has six rows 15 apart, so it
+        // spans 75 units downward from there.
+        var meta = settings.ShowCompanyDetails ? y + 45 : y;
         page.DrawText(390, meta, 8, "Quote No:", "#000000");
         page.DrawTextRight(555, meta, 8, model.QuoteNumber, "#000000");
         meta -= 15;
@@ -467,6 +468,7 @@ public sealed class QuoteDocumentRenderer
 
     private static void DrawPdfIntro(PdfPageContent page, QuoteRenderModel model, InvoiceTemplateSettings settings, string primary, ref int y)
     {
+        var introTop = y;
         page.DrawText(40, y, 8, "BILL TO", primary);
         page.DrawText(220, y, 8, "PROJECT SUMMARY", primary);
         y -= 14;
@@ -497,9 +499,9 @@ public sealed class QuoteDocumentRenderer
             page.DrawText(40, y, 8, "Email: " + model.CustomerEmail, "#000000");
         }
 
-        // The project description lines start 42 units above the end of the bill-to column. At
-        // most 4 lines of 42 characters are drawn, so a long description is cut.
-        var projectY = y + 42;
+        // The project description lines start under the project title. At most 4 lines of 42
+        // characters are drawn, so a long description is cut.
+        var projectY = introTop - 26;
         foreach (var line in Wrap(model.ProjectDescription ?? string.Empty, 42).Take(4))
         {
             page.DrawText(220, projectY, 8, line, "#000000");
@@ -507,9 +509,9 @@ public sealed class QuoteDocumentRenderer
         }
 
         const int boxX = 420;
-        // The totals box is anchored to the bottom of the bill-to column, so it moves down when
-        // that column has more lines. The box is 135×92.
-        var boxBottom = y + 12;
+        // The totals box hangs down from the label row, so it stays below the header rule. The box
+        // is 135×92.
+        var boxBottom = introTop - 92;
         page.StrokeRect(boxX, boxBottom, 135, 92, primary, 0.8m);
         page.DrawTextCentered(boxX + 67, boxBottom + 72, 8, "TOTAL (EX GST)", primary);
         page.DrawTextCentered(boxX + 67, boxBottom + 53, 16, Money(model.Totals.SubtotalExTax, model.CurrencyCode), "#000000");
