@@ -402,9 +402,9 @@ public sealed partial class CreditNoteDocumentRenderer
                 page.DrawTextCentered(logoX + (logoSize / 2), logoY + (logoSize / 2) - 5, 13, CompanyInitials(model.Company.Name), primary);
             }
 
-            // The name's x is capped at 360 so a right-placed logo does not push it into the meta
-            // column.
-            page.DrawText(Math.Min(logoX + logoSize + 12, 360), y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
+            // The name follows the logo when it can start at x 360 or less, so it stays out of the
+            // meta column; otherwise it starts at the left edge.
+            page.DrawText(logoX + logoSize + 12 <= 360 ? logoX + logoSize + 12 : 40, y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
         }
         else
         {

@@ -380,9 +380,9 @@ public sealed class PurchaseRequestDocumentRenderer
                 page.DrawTextCentered(x + (logoSize / 2), topY + (logoSize / 2) - 5, 13, CompanyInitials(model.Company.Name), primary);
             }
 
-            // Keep the company name's x at 350 or lower, so a top-right logo does not push the
-            // name into the right-aligned title.
-            page.DrawText(Math.Min(x + logoSize + 12, 350), y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
+            // The company name follows the logo when it can start at x 350 or lower, so it stays out
+            // of the right-aligned title; otherwise it starts at the left edge.
+            page.DrawText(x + logoSize + 12 <= 350 ? x + logoSize + 12 : 40, y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
         }
         else
         {

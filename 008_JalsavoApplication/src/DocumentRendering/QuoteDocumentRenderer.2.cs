@@ -402,8 +402,9 @@ public sealed class QuoteDocumentRenderer
                 page.DrawTextCentered(logoX + (logoSize / 2), logoY + (logoSize / 2) - 5, 13, CompanyInitials(model.Company.Name), primary);
             }
 
-            // The company name follows the logo but never starts right of x=360.
-            page.DrawText(Math.Min(logoX + logoSize + 12, 360), y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
+            // The company name follows the logo when it can start at x=360 or less; otherwise it
+            // starts at the left edge.
+            page.DrawText(logoX + logoSize + 12 <= 360 ? logoX + logoSize + 12 : 40, y - 15, 16, CompanyDisplayName(model.Company.Name), primary);
         }
         else
         {
