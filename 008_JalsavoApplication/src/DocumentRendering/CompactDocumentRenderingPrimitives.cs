@@ -637,12 +637,12 @@ internal static class CompactDocumentRenderingPrimitives
         };
 
     /// <summary>
-    /// Double quotes are removed so the family name cannot close its quoted CSS string. A blank
-    /// name uses Arial.
+    /// Double quotes and backslashes are removed so the family name cannot close its quoted CSS
+    /// string, and "<" so it cannot close the style element. A blank name uses Arial.
     /// </summary>
     private static string CssFontStack(string? fontFamily)
     {
-        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
+        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{safeFamily}\", Arial, Helvetica, sans-serif";
     }
 

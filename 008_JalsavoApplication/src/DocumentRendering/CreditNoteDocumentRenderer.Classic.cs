@@ -922,9 +922,9 @@ public sealed partial class CreditNoteDocumentRenderer
     private static string CssFontStack(string fontFamily)
     {
         var trimmed = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Trim();
-        // Backslashes and double quotes are escaped before the family name is wrapped in CSS
-        // quotes.
-        var escaped = trimmed.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal);
+        // Backslashes and double quotes are escaped, and "<" is removed so the name cannot close
+        // the style element, before the family name is wrapped in CSS quotes.
+        var escaped = trimmed.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{escaped}\", Arial, sans-serif";
     }
 }

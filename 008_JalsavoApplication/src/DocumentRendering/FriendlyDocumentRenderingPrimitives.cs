@@ -722,15 +722,15 @@ internal static class FriendlyDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes and angle brackets are removed so the family name cannot close the quoted
-        // CSS string or the style element; blank input falls back to Trebuchet MS.
-        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
+        // Double quotes, backslashes and angle brackets are removed so the family name cannot close
+        // the quoted CSS string or the style element; blank input falls back to Trebuchet MS.
+        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return "\"" + safe + "\", \"Avenir Next\", \"Segoe UI\", Arial, sans-serif";
     }
 
     private static string TitleFontStack(string fontFamily)
     {
-        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
+        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return "\"" + safe + "\", \"Avenir Next\", \"Segoe UI\", Arial, sans-serif";
     }
 

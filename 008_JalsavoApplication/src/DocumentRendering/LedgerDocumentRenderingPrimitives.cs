@@ -555,9 +555,10 @@ internal static class LedgerDocumentRenderingPrimitives
     private static string TextAlign(string value) => value switch { "centre" or "center" or "Centre" or "Center" => "center", "left" or "Left" => "left", _ => "right" };
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes and angle brackets are removed so the name cannot break out of the quoted
-        // CSS family string or the style element. An empty family falls back to Courier New.
-        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
+        // Double quotes, backslashes and angle brackets are removed so the name cannot break out of
+        // the quoted CSS family string or the style element. An empty family falls back to Courier
+        // New.
+        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return $"\"{primary}\", \"IBM Plex Mono\", \"Courier New\", Courier, monospace";
     }
     /// <summary>

@@ -810,12 +810,13 @@ public sealed class PurchaseRequestDocumentRenderer
 
     /// <summary>
     /// Backslashes are escaped before quotes, so the backslash added in front of a quote is not
-    /// doubled. A blank family falls back to Arial.
+    /// doubled, and "<" is removed so the name cannot close the style element. A blank family falls
+    /// back to Arial.
     /// </summary>
     private static string CssFontStack(string fontFamily)
     {
         var cssName = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Trim();
-        var escaped = cssName.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal);
+        var escaped = cssName.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{escaped}\", Arial, sans-serif";
     }
 }

@@ -866,9 +866,9 @@ public sealed class QuoteDocumentRenderer
         // A blank family falls back to Arial.
         var safeFont = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Trim();
         // Backslashes are doubled before quotes are escaped. Otherwise the backslash added for a
-        // quote would be doubled too. The font is then quoted with Arial and sans-serif as
-        // fallbacks.
-        safeFont = safeFont.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal);
+        // quote would be doubled too. "<" is removed so the name cannot close the style element.
+        // The font is then quoted with Arial and sans-serif as fallbacks.
+        safeFont = safeFont.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{safeFont}\", Arial, sans-serif";
     }
 }
