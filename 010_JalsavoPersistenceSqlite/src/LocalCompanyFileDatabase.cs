@@ -55,8 +55,9 @@ public sealed partial class LocalCompanyFileDatabase :
         int financialYearStartMonth = 7,
         string taxModeRegion = "AU-GST")
     {
-        // GetDirectoryName returns null for a root path, so the current directory is used instead.
-        Directory.CreateDirectory(Path.GetDirectoryName(_databasePath) ?? ".");
+        // GetDirectoryName returns null for a root path and an empty string for a plain file name,
+        // so the current directory is used for both.
+        Directory.CreateDirectory(Path.GetDirectoryName(_databasePath) is { Length: > 0 } directory ? directory : ".");
         // This is checked before OpenConnection, which may create the file, so it reports whether
         // this call made a new file.
         var createdNew = !File.Exists(_databasePath);
