@@ -131,6 +131,14 @@ public class DocumentRenderingTests
     }
 
     [Fact]
+    public void The_paid_preview_invoice_owes_nothing()
+    {
+        var paid = InvoiceTemplatePreviewScenarios.BuiltIn.Single(scenario => scenario.ScenarioId == "paid").Model;
+
+        Assert.Equal((0m, "Paid"), (paid.Totals.Due, paid.State.PaymentState));
+    }
+
+    [Fact]
     public void Unknown_template_falls_back_to_the_registry_default()
     {
         // An invoice id that does not parse renders as Classic; a purchase order style with no renderer renders as Modern.

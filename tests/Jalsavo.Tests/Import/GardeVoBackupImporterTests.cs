@@ -22,6 +22,20 @@ public sealed class GardeVoBackupImporterTests
     }
 
     [Fact]
+    public async Task ARecordIsKeyedByItsOwnIdNotByTheContactItNames()
+    {
+        var (contact, invoice) = (Guid.NewGuid(), Guid.NewGuid());
+        var path = await GardeVoBackupTestData.WriteAsync(GardeVoBackupTestData.Backup()
+            .Replace("<Contact><Name>", $"<Contact><ContactId>{contact}</ContactId><Name>")
+            .Replace("<Invoice><InvoiceNumber>", $"<Invoice><ContactId>{contact}</ContactId><InvoiceId>{invoice}</InvoiceId><InvoiceNumber>"));
+
+        var snapshots = (await new GardeVoBackupImporter().ImportAsync(path)).SourceSnapshots;
+
+        Assert.Equal($"xero:{contact:D}", snapshots.Single(snapshot => snapshot.RecordElementName == "Contact").SourceKey);
+        Assert.Equal($"xero:{invoice:D}", snapshots.Single(snapshot => snapshot.RecordElementName == "Invoice").SourceKey);
+    }
+
+    [Fact]
     public async Task LedgerReportsAreBuiltFromTheImportedJournals()
     {
         var path = await GardeVoBackupTestData.WriteAsync(GardeVoBackupTestData.Backup(

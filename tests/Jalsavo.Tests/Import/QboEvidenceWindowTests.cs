@@ -45,6 +45,39 @@ public sealed class QboEvidenceWindowTests : IDisposable
         Assert.Equal("accountsReceivable", verification.FailureCode);
     }
 
+    [Fact]
+    public async Task AWindowFolderNamedWithATrailingSeparatorIsRead()
+    {
+        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(_root, agedReceivablesTotal: "100.00") + Path.DirectorySeparatorChar);
+
+        Assert.Single(window.Runs);
+    }
+
+    [Fact]
+    public async Task AnIncrementalWindowWhoseInvoiceChangedBetweenRunsVerifies()
+    {
+        var window = await new QboEvidenceWindowReader().ReadAsync(WriteWindow(_root, agedReceivablesTotal: "100.00"));
+        var run = window.Runs[0];
+        var invoice = run.Objects.Single(item => item.EntityType == "Invoice");
+        QboEvidenceObject Version(string updated, int hours) => invoice with
+        {
+            CaptureId = Guid.NewGuid(),
+            CapturedAtUtc = invoice.CapturedAtUtc.AddHours(hours),
+            RawJson = invoice.RawJson.TrimEnd('}') + $$$""","MetaData":{"LastUpdatedTime":"{{{updated}}}"}}""",
+            ContentSha256 = Sha256(updated),
+        };
+        var incremental = window with
+        {
+            ExportMode = "IncrementalSince",
+            Runs = [run with { Objects = [Version("2026-07-08T09:00:00Z", -2)] }, run with { Objects = [.. run.Objects.Select(item => item == invoice ? Version("2026-07-09T09:00:00Z", 0) : item)] }],
+        };
+
+        var verification = new QboAccountingVerificationService().Verify(incremental);
+
+        Assert.True(verification.Passed, verification.FailureCode);
+        Assert.Equal("Pass", verification.Checks.Single(check => check.Name == "snapshotMovement").Status);
+    }
+
     internal static string WriteWindow(string root, string agedReceivablesTotal)
     {
         var folder = Directory.CreateDirectory(Path.Combine(root, Guid.NewGuid().ToString("N"))).FullName;

@@ -33,11 +33,15 @@ public sealed class GardeVoBridgeTests : IDisposable
             new(Guid.NewGuid(), GardeVoBridgeEvidenceExportMode.FullLatest, null, null, true, true, "c"), "key-1", "token", default);
         var path = Path.Combine(_dir, "export.zip");
         await client.DownloadEvidenceExportAsync(jobId, path, "token", default);
+        var plainName = $"export-{jobId:N}.zip";
+        await client.DownloadEvidenceExportAsync(jobId, plainName, "token", default);
 
         Assert.Equal("4f2c2c02-b34f-45e8-9d63-76e7de66f101", organisation.EffectiveSourceOrganisationRef);
         Assert.Equal((jobId, GardeVoBridgeJobStatus.Pending, GardeVoBridgeEvidenceExportMode.FullLatest), (job.JobId, job.Status, job.Mode));
         Assert.Contains("POST /api/v1/jalsavo/evidence-exports Bearer token key-1", handler.Seen);
         Assert.Equal([1, 2, 3], File.ReadAllBytes(path));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(plainName));
+        File.Delete(plainName);
     }
 
     [Fact]

@@ -54,6 +54,19 @@ public sealed class GardeVoSessionAndPublishingTests
     }
 
     [Fact]
+    public async Task AContactGardeVoConfirmsAtOnceKeepsAConfirmedLinkToItsRemoteRecord()
+    {
+        var (store, operation) = Queue();
+        var cycle = Cycle(store, () => StubHandler.Json($$"""{"jobId":"{{Guid.NewGuid()}}","status":3,"operations":[{"status":"Confirmed","remoteEntityId":"remote-1","message":""}]}"""));
+
+        await cycle.RunAsync(Org, Guid.NewGuid(), "XB", "tenant-1", "token", _ => Task.CompletedTask, default);
+
+        Assert.Equal("Confirmed", store.GetProviderOperation(operation.OperationId)!.Status);
+        var mapping = store.GetProviderRemoteMapping(Org, operation.BindingId, "Contact", "contact-1");
+        Assert.Equal(("remote-1", RemoteMappingState.Confirmed), (mapping?.RemoteEntityId, mapping?.State));
+    }
+
+    [Fact]
     public async Task AConflictFromGardeVoIsRecordedWithAFailureTask()
     {
         var (store, operation) = Queue();

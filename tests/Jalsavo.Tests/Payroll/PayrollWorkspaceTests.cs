@@ -227,6 +227,20 @@ public sealed class PayrollWorkspaceTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void J17_ADateOfBirthShowsMaskedUntilItIsRevealed()
+    {
+        var viewModel = OpenPayrollSnapshotCompany(("PayrollEmployee", "e7",
+            "<PayrollEmployee><EmployeeID>e7</EmployeeID><FirstName>Zoe</FirstName><LastName>Young</LastName><DateOfBirth>1990-03-04T00:00:00</DateOfBirth></PayrollEmployee>"));
+        OpenFirstRow(viewModel);
+        DetailMetricViewModel DateOfBirth() =>
+            viewModel.Payroll.PayrollEmployeeSummaryTabCards.SelectMany(card => card.Metrics).Single(metric => metric.Label == "Date of birth");
+
+        Assert.Equal("Masked by default", DateOfBirth().DisplayValue);
+        viewModel.RevealPayrollSensitiveMetricCommand.Execute(DateOfBirth());
+        Assert.Contains("1990", DateOfBirth().DisplayValue);
+    }
+
+    [AvaloniaFact]
     public void J17_DiscardingAnEditKeepsTheEmployeeOpen()
     {
         var viewModel = OpenDemo("Payroll:Employees");

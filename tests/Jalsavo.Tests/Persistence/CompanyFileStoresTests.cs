@@ -28,12 +28,16 @@ public sealed class CompanyFileStoresTests : IDisposable
         var item = Guid.NewGuid();
         _db.SaveItemOverlay(new(item, Org, "ITEM-1", "Note", now, Actor, 1, "Active", """{"note":"a"}"""));
         _db.SaveItemOverlay(new(item, Org, "ITEM-1", "Note", now, Actor, 2, "Active", """{"note":"b"}"""));
+        var invoice = Guid.NewGuid();
+        _db.SaveInvoiceOverlay(new(invoice, Org, "INV-1", "Draft", now, Actor, 1, "Draft", """{"reference":"a"}"""));
+        _db.SaveInvoiceOverlay(new(invoice, Org, "INV-1", "Draft", now, Actor, 2, "Draft", """{"reference":"b"}"""));
         _db.SavePayrollEmployeeOverlay(new(Guid.NewGuid(), Org, "EMP-1", "Draft", now, Actor, 1, "Draft", "{}"));
         _db.SavePayrollAuditEvent(new(Guid.NewGuid(), Org, "EMP-1", "FieldChanged", "PayRate", "{}", now, Actor));
         _db.SaveActivityEvent(new(Guid.NewGuid(), Org, "INV-1", "Invoice", "Reviewed", "Local", now));
 
         Assert.Equal("LocalContact", _db.LoadContactOverlays(Org).Single().OverlayType);
         Assert.Equal((2, """{"note":"b"}"""), (_db.LoadItemOverlays(Org).Single().Revision, _db.LoadItemOverlays(Org).Single().PayloadJson));
+        Assert.Equal((2, """{"reference":"b"}"""), (_db.LoadInvoiceOverlays(Org).Single().Revision, _db.LoadInvoiceOverlays(Org).Single().PayloadJson));
         Assert.Equal("EMP-1", _db.LoadPayrollEmployeeOverlays(Org).Single().SourceEmployeeId);
         Assert.Equal("PayRate", _db.LoadPayrollAuditEvents(Org).Single().FieldName);
         Assert.Equal("Reviewed", _db.LoadActivityEvents(Org, "INV-1").Single().Description);

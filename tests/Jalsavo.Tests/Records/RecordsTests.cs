@@ -262,6 +262,18 @@ public sealed class RecordsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void J14_AnAssetWithoutDetailsStaysInTheRegisterWithItsEffectiveLife()
+    {
+        var raw = DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("</FixedAssetSnapshots>",
+            "<XeroFixedAssetSnapshot><Id>2</Id><AssetNumber>FA-0002</AssetNumber><AssetName>Delivery van</AssetName><DepreciationMethod>DiminishingValue</DepreciationMethod><EffectiveLifeYears>8</EffectiveLifeYears></XeroFixedAssetSnapshot></FixedAssetSnapshots>");
+
+        var rows = DemoAccountingWorkspace.BuildSections(DemoAccountingWorkspace.LoadImportResultFromRawXml(raw, "assets.xml", "x"))["Fixed Assets:Asset Register"].Rows;
+
+        Assert.Equal(["FA-0001", "FA-0002"], rows.Select(row => row.Reference));
+        Assert.Equal("DiminishingValue 8 years", rows[1].AmountDue);
+    }
+
+    [AvaloniaFact]
     public void AReferenceDetailOpensAndCloses()
     {
         var viewModel = OpenDemo();

@@ -212,6 +212,16 @@ public sealed class ReportsTests : IDisposable
         Assert.StartsWith($"{start:dd MMM yyyy} to {start.AddYears(1).AddDays(-1):dd MMM yyyy}", shell.SimpleReportSubtitle);
     }
 
+    [Fact]
+    public void ASavedReportForTheYearEndedTheLastDayOfFebruaryStartsOnTheFirstOfMarch()
+    {
+        var report = Jalsavo.Application.Reporting.StoredSourceReportReader.Read("pnl",
+            "<Report><ReportName>Profit and Loss</ReportName><ReportTitles><ReportTitle>For the year ended 28 February 2025</ReportTitle></ReportTitles>"
+            + "<Rows><Row><RowType>Row</RowType><Cells><Cell><Value>Sales</Value></Cell></Cells></Row></Rows></Report>", DateTime.UtcNow);
+
+        Assert.Equal((new DateTime(2024, 3, 1), new DateTime(2025, 2, 28)), (report.From, report.To));
+    }
+
     [AvaloniaFact]
     public async Task ASavedSourceReportInAnImportedBackupIsComparedOpenedInTheArchiveAndReviewed()
     {
