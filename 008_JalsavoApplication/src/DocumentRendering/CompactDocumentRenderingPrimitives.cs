@@ -249,7 +249,7 @@ internal static class CompactDocumentRenderingPrimitives
         DrawPdfContext(page, spec, ref y);
         DrawPdfTableHeader(page, spec, ref y);
 
-        foreach (var row in spec.Table.Rows)
+        foreach (var (row, rowIndex) in spec.Table.Rows.Select((row, index) => (row, index)))
         {
             // Only the description wraps, at 54 characters. The other cells draw on one line.
             var descriptionLines = Wrap(row.FirstOrDefault() ?? string.Empty, 54);
@@ -258,6 +258,7 @@ internal static class CompactDocumentRenderingPrimitives
             var rowHeight = Math.Max(20, 8 + descriptionLines.Count * 9);
             EnsureSpace(rowHeight);
             DrawPdfRow(page, row, descriptionLines, y);
+            page.DrawTextCentered(50, y, 7, (rowIndex + 1).ToString(CultureInfo.InvariantCulture), "#06132B");
             y -= rowHeight;
         }
 
@@ -636,12 +637,12 @@ internal static class CompactDocumentRenderingPrimitives
         };
 
     /// <summary>
-    /// Double quotes are removed so the family name cannot close its quoted CSS string. A blank
-    /// name uses Arial.
+    /// Double quotes and backslashes are removed so the family name cannot close its quoted CSS
+    /// string, and "<" so it cannot close the style element. A blank name uses Arial.
     /// </summary>
     private static string CssFontStack(string? fontFamily)
     {
-        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        var safeFamily = string.IsNullOrWhiteSpace(fontFamily) ? "Arial" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal);
         return $"\"{safeFamily}\", Arial, Helvetica, sans-serif";
     }
 
@@ -688,9 +689,9 @@ internal static class CompactDocumentRenderingPrimitives
     }
 
     /// <summary>
-    /// A word longer than maxChars stays whole on its own line. For example, "alpha beta gamma" at
-    /// 10 gives "alpha beta" and "gamma". Blank input returns one empty line, so callers can always
-    /// read line 0.
+    /// A word longer than maxChars stays whole on its own line, and each newline starts a new line.
+    /// For example, "alpha beta gamma" at 10 gives "alpha beta" and "gamma". Blank input returns one
+    /// empty line, so callers can always read line 0.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
@@ -698,6 +699,8 @@ internal static class CompactDocumentRenderingPrimitives
         {
             return [string.Empty];
         }
+
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
 
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();

@@ -541,9 +541,9 @@ internal static class FormalDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the family name cannot close the quoted CSS string. A blank
-        // name falls back to Georgia.
-        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Georgia" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal); return $"\"{primary}\", Georgia, \"Times New Roman\", serif";
+        // Double quotes, backslashes and angle brackets are removed so the family name cannot close
+        // the quoted CSS string or the style element. A blank name falls back to Georgia.
+        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Georgia" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal); return $"\"{primary}\", Georgia, \"Times New Roman\", serif";
     }
 
     /// <summary>
@@ -565,8 +565,10 @@ internal static class FormalDocumentRenderingPrimitives
 
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
-        // Returns one empty line instead of none, so callers can always read element 0.
+        // Returns one empty line instead of none, so callers can always read element 0. Each
+        // newline starts a new line.
         if (string.IsNullOrWhiteSpace(value)) return new[] { string.Empty };
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new StringBuilder();

@@ -329,7 +329,7 @@ internal static class FriendlyDocumentRenderingPrimitives
         NewPage(false);
         DrawCards(page, spec, ref y);
         DrawTableHeader(page, spec, ref y);
-        foreach (var row in spec.Table.Rows)
+        foreach (var (row, rowIndex) in spec.Table.Rows.Select((row, index) => (row, index)))
         {
             // Only the first cell (the description) wraps, at 54 characters; the other cells are
             // drawn on a single line at right-aligned column positions.
@@ -339,6 +339,7 @@ internal static class FriendlyDocumentRenderingPrimitives
             var rowHeight = Math.Max(22, 10 + descriptionLines.Count * 9);
             EnsureSpace(rowHeight);
             DrawRow(page, row, descriptionLines, y, rowHeight);
+            page.DrawTextCentered(50, y, 7, (rowIndex + 1).ToString(global::System.Globalization.CultureInfo.InvariantCulture), "#17231D");
             y -= rowHeight;
         }
 
@@ -721,15 +722,15 @@ internal static class FriendlyDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the family name cannot close the quoted CSS string; blank
-        // input falls back to Trebuchet MS.
-        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        // Double quotes, backslashes and angle brackets are removed so the family name cannot close
+        // the quoted CSS string or the style element; blank input falls back to Trebuchet MS.
+        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return "\"" + safe + "\", \"Avenir Next\", \"Segoe UI\", Arial, sans-serif";
     }
 
     private static string TitleFontStack(string fontFamily)
     {
-        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        var safe = string.IsNullOrWhiteSpace(fontFamily) ? "Trebuchet MS" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return "\"" + safe + "\", \"Avenir Next\", \"Segoe UI\", Arial, sans-serif";
     }
 
@@ -760,12 +761,14 @@ internal static class FriendlyDocumentRenderingPrimitives
     }
 
     /// <summary>
-    /// Greedy word wrap on spaces only. A single word longer than maxChars stays on one line and is
-    /// never split. Blank input gives one empty line, so callers can always index line 0.
+    /// Greedy word wrap on spaces; each newline starts a new line. A single word longer than
+    /// maxChars stays on one line and is never split. Blank input gives one empty line, so callers
+    /// can always index line 0.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
         if (string.IsNullOrWhiteSpace(value)) return [string.Empty];
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new System.Text.StringBuilder();

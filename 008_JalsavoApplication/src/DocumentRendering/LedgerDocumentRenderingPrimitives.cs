@@ -269,7 +269,7 @@ internal static class LedgerDocumentRenderingPrimitives
         NewPage(false);
         DrawPdfBlocks(page, spec, ref y);
         DrawPdfTableHeader(page, spec.Lines, ref y);
-        foreach (var row in spec.Lines.Rows)
+        foreach (var (row, rowIndex) in spec.Lines.Rows.Select((row, index) => (row, index)))
         {
             // The first cell is treated as the description and wrapped at 34 characters. Only this
             // column wraps in the PDF; the other cells are drawn on one line.
@@ -279,6 +279,7 @@ internal static class LedgerDocumentRenderingPrimitives
             var rowHeight = Math.Max(18, 8 + descriptionLines.Count * 8);
             EnsureSpace(rowHeight);
             DrawPdfRow(page, row, descriptionLines, y, rowHeight);
+            page.DrawTextCentered(50, y, 6, (rowIndex + 1).ToString(CultureInfo.InvariantCulture), "#06132B");
             y -= rowHeight;
         }
         // Reserves room for the summary and totals so they start on the same page. Audit panels
@@ -405,7 +406,7 @@ internal static class LedgerDocumentRenderingPrimitives
     {
         page.DrawText(62, y, 6, descriptionLines[0], "#06132B");
         for (var i = 1; i < descriptionLines.Count; i++) page.DrawText(62, y - i * 8, 6, descriptionLines[i], "#06132B");
-        for (var i = 1; i < row.Count; i++) page.DrawTextRight(ColumnRight(i, row.Count), y, 6, row[i], "#06132B");
+        for (var i = 1; i < row.Count; i++) page.DrawTextRight(ColumnRight(i + 1, row.Count + 1), y, 6, row[i], "#06132B");
         page.DrawLine(40, y - rowHeight + 5, 555, y - rowHeight + 5, "#CED6DF", .3m);
     }
 
@@ -554,9 +555,10 @@ internal static class LedgerDocumentRenderingPrimitives
     private static string TextAlign(string value) => value switch { "centre" or "center" or "Centre" or "Center" => "center", "left" or "Left" => "left", _ => "right" };
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the name cannot break out of the quoted CSS family string.
-        // An empty family falls back to Courier New.
-        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        // Double quotes, backslashes and angle brackets are removed so the name cannot break out of
+        // the quoted CSS family string or the style element. An empty family falls back to Courier
+        // New.
+        var primary = string.IsNullOrWhiteSpace(fontFamily) ? "Courier New" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\\", string.Empty, StringComparison.Ordinal).Replace("<", string.Empty, StringComparison.Ordinal).Replace(">", string.Empty, StringComparison.Ordinal);
         return $"\"{primary}\", \"IBM Plex Mono\", \"Courier New\", Courier, monospace";
     }
     /// <summary>
@@ -580,14 +582,15 @@ internal static class LedgerDocumentRenderingPrimitives
         : index switch { 1 => 276, 2 => 334, 3 => 392, 4 => 450, _ => 548 };
 
     /// <summary>
-    /// Greedy word wrap on spaces only; newlines and tabs stay inside words. A single word longer
-    /// than maxChars is never split and overflows its line. Blank input returns one empty line, so
-    /// callers can always index [0]. For example, "Office rent March quarter" at 10 chars gives
-    /// "Office", "rent March", "quarter".
+    /// Greedy word wrap on spaces; each newline starts a new line and tabs stay inside words. A
+    /// single word longer than maxChars is never split and overflows its line. Blank input returns
+    /// one empty line, so callers can always index [0]. For example, "Office rent March quarter" at
+    /// 10 chars gives "Office", "rent March", "quarter".
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
         if (string.IsNullOrWhiteSpace(value)) return [string.Empty];
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
         var current = new StringBuilder();

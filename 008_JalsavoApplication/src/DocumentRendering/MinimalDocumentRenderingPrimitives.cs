@@ -595,9 +595,10 @@ internal static class MinimalDocumentRenderingPrimitives
 
     private static string CssFontStack(string fontFamily)
     {
-        // Double quotes are removed so the name cannot close the quoted CSS font string. A blank
+        // Quotes, backslashes, angle brackets, semicolons, braces and control characters are removed
+        // so the name cannot close the quoted CSS font string or the style block. A blank
         // name falls back to Helvetica.
-        var clean = string.IsNullOrWhiteSpace(fontFamily) ? "Helvetica" : fontFamily.Replace("\"", string.Empty, StringComparison.Ordinal);
+        var clean = string.IsNullOrWhiteSpace(fontFamily) ? "Helvetica" : new string(fontFamily.Where(c => c is not ('"' or '\\' or '<' or '>' or ';' or '{' or '}') && !char.IsControl(c)).ToArray());
         return $"\"{clean}\", \"Avenir Next\", Helvetica, Arial, sans-serif";
     }
 
@@ -629,8 +630,8 @@ internal static class MinimalDocumentRenderingPrimitives
             : index switch { 1 => 300, 2 => 380, 3 => 465, _ => 555 };
 
     /// <summary>
-    /// This splits only on spaces. A single word longer than maxChars is kept whole on its own line
-    /// rather than broken.
+    /// This splits on spaces, and each newline starts a new line. A single word longer than
+    /// maxChars is kept whole on its own line rather than broken.
     /// </summary>
     private static IReadOnlyList<string> Wrap(string value, int maxChars)
     {
@@ -638,6 +639,8 @@ internal static class MinimalDocumentRenderingPrimitives
         {
             return [string.Empty];
         }
+
+        if (value.Contains('\n')) return value.Split('\n').SelectMany(part => Wrap(part, maxChars)).ToArray();
 
         var words = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var lines = new List<string>();
