@@ -25,7 +25,7 @@ public partial class DashboardWorkspaceView : UserControl
             Text("Detail", muted: true),
             Text("Trend"),
             Text("LinkLabel", bold: true))));
-        XamlIlPopulate(null!, this);
+        PopulatePages(this);
     }
 
     private static Control BuildAttentionItem() => BuildListItem();

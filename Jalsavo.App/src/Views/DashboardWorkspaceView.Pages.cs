@@ -9,7 +9,7 @@ using Jalsavo.App.ViewModels;
 
 namespace Jalsavo.App.Views {
     public partial class DashboardWorkspaceView : UserControl {
-        private static void XamlIlPopulate(IServiceProvider serviceProvider, DashboardWorkspaceView view) {
+        private static void PopulatePages(DashboardWorkspaceView view) {
             // BeginInit and EndInit bracket the whole build, so the view's initialization
             // completes once, after every page has been added.
             view.BeginInit();

@@ -155,6 +155,6 @@ public sealed class PurchaseOrderDocumentRenderer
         // Decimal division keeps the remainder so Ceiling can round up: 19 lines give 19/18 ≈
         // 1.06, which becomes 2 pages. An empty list still reports 1 page. Lines must be non-null
         // here.
-        return Math.Max(1, (int)Math.Ceiling((decimal)model.Lines!.Count / rowsPerPage));
+        return Math.Max(1, (int)Math.Ceiling(model.Lines!.Count / rowsPerPage));
     }
 }

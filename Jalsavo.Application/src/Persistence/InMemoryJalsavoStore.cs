@@ -611,8 +611,8 @@ public sealed class InMemoryJalsavoStore : IJalsavoStore
             foreach (var group in allocationsWithDocuments.GroupBy(item => item.sourceDraftId))
             {
                 var sourceDraft = group.First().sourceDraft;
-                var priorState = _settlementStates.TryGetValue(group.Key, out var existingState2)
-                    ? existingState2
+                var priorState = _settlementStates.TryGetValue(group.Key, out var state)
+                    ? state
                     : null;
                 var priorPaid = priorState?.PaidAmount ?? decimal.Zero;
                 var credited = priorState?.CreditedAmount ?? decimal.Zero;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.Input;
 using Jalsavo.App.ViewModels;
 using Jalsavo.App.Views;
 using Jalsavo.Tests.Persistence;
@@ -36,7 +35,7 @@ public sealed class PostedDocumentsTests : IDisposable
         shell.DraftReference = "Site visit";
         (shell.DraftDescription, shell.DraftQuantity, shell.DraftUnitAmount) = ("Site survey", "1", "345");
         shell.AddInvoiceDraftLineCommand.Execute(null);
-        await ((IAsyncRelayCommand)shell.PostInvoiceDraftCommand).ExecuteAsync(null);
+        await shell.PostInvoiceDraftCommand.ExecuteAsync(null);
         Assert.Equal("379.50", Assert.Single(shell.GetSectionRows("Ledger:Trial Balance"), row => row.Reference == "610 (posted)").AmountPaid);
         return shell;
     }

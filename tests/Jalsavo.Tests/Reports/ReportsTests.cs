@@ -109,7 +109,7 @@ public sealed class ReportsTests : IDisposable
             shell.AddInvoiceDraftLineCommand.Execute(null);
         }
 
-        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.PostInvoiceDraftCommand).ExecuteAsync(null);
+        await shell.PostInvoiceDraftCommand.ExecuteAsync(null);
 
         shell.SetCurrentSection("Reports:Profit & Loss");
         Assert.Equal(-Ledger("2026-05-01", "2026-05-31", line => line.AccountType == "REVENUE") + 455m, Amount(shell, "Total Income"));
@@ -127,7 +127,7 @@ public sealed class ReportsTests : IDisposable
         shell.SelectedInvoiceAccount = shell.InvoiceDraftCatalog.Accounts.Single(account => account.Code == "400");
         (shell.DraftDescription, shell.DraftQuantity, shell.DraftUnitAmount) = ("Flyers", "1", "120");
         shell.AddInvoiceDraftLineCommand.Execute(null);
-        await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)shell.PostInvoiceDraftCommand).ExecuteAsync(null);
+        await shell.PostInvoiceDraftCommand.ExecuteAsync(null);
 
         shell.SetCurrentSection("Reports:Profit & Loss");
         Assert.Equal("Advertising", shell.SimpleReportRows.Single(row => row.Reference == "400").Title);
