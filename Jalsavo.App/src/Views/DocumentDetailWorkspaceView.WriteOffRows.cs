@@ -17,7 +17,7 @@ public partial class DocumentDetailWorkspaceView : UserControl
         {
             // Binding paths are strings resolved against each row's DataContext at run time, so a
             // renamed view-model property is not caught at compile time.
-            var grid = new Grid
+            return new Grid
             {
                 ColumnDefinitions = 
                 new ColumnDefinitions
@@ -89,7 +89,6 @@ public partial class DocumentDetailWorkspaceView : UserControl
                         [!TextBox.TextProperty] = new Binding("WriteOffAmount") { Mode = global::Avalonia.Data.BindingMode.TwoWay }, [!InputElement.IsEnabledProperty] = new Binding("IsWrittenOff"), HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Right }
                 }
             };
-            return grid;
         }
     }
 }
