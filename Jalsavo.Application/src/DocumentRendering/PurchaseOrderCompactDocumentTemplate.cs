@@ -46,8 +46,8 @@ internal sealed class PurchaseOrderCompactDocumentTemplate : IPurchaseOrderDocum
 
         headers.Add("Amount");
 
-        // Each row is built in header order. Every row gets the same cells, so the column counts
-        // match the headers.
+        // Each row is built in header order. The "#" column has no value here, since the renderer
+        // numbers the rows, so each row holds one fewer entry than the headers.
         var rows = model.Lines.Select(line =>
         {
             var cells = new List<string> { line.Description };
