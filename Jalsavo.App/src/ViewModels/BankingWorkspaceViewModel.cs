@@ -600,8 +600,7 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
 
     /// <summary>
     /// Reconciled and unreconciled are exact complements, so every row lands in one of the two
-    /// counts. A status containing "Unreconciled" also contains "Reconciled" under this
-    /// case-insensitive test, so such a row counts as reconciled.
+    /// counts.
     /// </summary>
     internal static bool IsBankingUnreconciledRow(WorkItemRowViewModel row)
         => !IsBankingReconciledRow(row);
@@ -609,11 +608,13 @@ public sealed partial class BankingWorkspaceViewModel : ObservableObject
     /// <summary>
     /// These are substring tests, not equality tests. "Matched" in the local status is treated the
     /// same as "Reconciled", so a locally matched row leaves the unreconciled view before the
-    /// source reconciles it; "Unmatched" is not a match.
+    /// source reconciles it; "Unmatched" is not a match, nor is "Unreconciled".
     /// </summary>
     internal static bool IsBankingReconciledRow(WorkItemRowViewModel row)
-        => row.Status.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
-           || row.LocalOperationalStatus.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
+        => (row.Status.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
+            && !row.Status.Contains("Unreconciled", StringComparison.OrdinalIgnoreCase))
+           || (row.LocalOperationalStatus.Contains("Reconciled", StringComparison.OrdinalIgnoreCase)
+               && !row.LocalOperationalStatus.Contains("Unreconciled", StringComparison.OrdinalIgnoreCase))
            || (row.LocalOperationalStatus.Contains("Matched", StringComparison.OrdinalIgnoreCase)
                && !row.LocalOperationalStatus.Contains("Unmatched", StringComparison.OrdinalIgnoreCase));
 }

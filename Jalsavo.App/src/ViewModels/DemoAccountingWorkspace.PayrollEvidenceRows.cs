@@ -242,8 +242,8 @@ public static partial class DemoAccountingWorkspace
             var units = FirstXmlText(raw, ["NumberOfUnitsPerWeek"], string.Empty);
             // Trailing zeros and then a trailing dot are trimmed for display, e.g. "38.000"
             // becomes "38" and "37.50" becomes "37.5". A value with no decimal point such as "40"
-            // would also lose its zero and show as "4".
-            var hours = !string.IsNullOrWhiteSpace(units) ? units.TrimEnd('0').TrimEnd('.') + " units/week" : "Source frequency";
+            // is shown as given.
+            var hours = !string.IsNullOrWhiteSpace(units) ? (units.Contains('.') ? units.TrimEnd('0').TrimEnd('.') : units) + " units/week" : "Source frequency";
             return new WorkItemRowViewModel(
                 DocumentReference(prefix, employee, snapshot.GardeVoId),
                 type,

@@ -23,9 +23,9 @@ public static partial class DemoAccountingWorkspace
         // The trial balance is shared by the Ledger, Reports and Banking surfaces. Its Variance
         // and IsBalanced values drive the "Balanced" or "Review" labels.
         var trialBalance = builder.BuildTrialBalance(result.Journals);
-        // This general ledger is built for account code "200" only. The same result is passed to
-        // the report and ledger submenus, so those drilldowns show the one account.
-        var accountsReceivable = builder.BuildGeneralLedger(result.Journals, "200");
+        // This general ledger is built for the receivable account code "610" only. The same result
+        // is passed to the report and ledger submenus, so those drilldowns show the one account.
+        var accountsReceivable = builder.BuildGeneralLedger(result.Journals, "610");
 
         // Contacts without an imported Xero id are dropped, because they cannot be looked up from
         // invoices or bank rows. Grouping before ToDictionary stops duplicate ids from throwing.

@@ -41,6 +41,11 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
     private Dictionary<string, Dictionary<string, string>> overlays = overlays;
     private Dictionary<string, int> overlayRevisions = overlayRevisions;
     private Dictionary<string, string> overlayModifiedAt = overlayModifiedAt;
+    /// <summary>
+    /// Each employee row as imported, kept when an overlay is first applied to it, so the row can
+    /// return to it once no active overlay is left.
+    /// </summary>
+    private readonly Dictionary<string, WorkItemRowViewModel> importedRows = new(StringComparer.OrdinalIgnoreCase);
 
     private const string PayrollEmployeesSectionKey = "Payroll:Employees";
 
@@ -173,8 +178,8 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
             this.overlays.Remove(sourceEmployeeId);
             overlayRevisions.Remove(sourceEmployeeId);
             overlayModifiedAt.Remove(sourceEmployeeId);
-            // With no active overlay left, the row returns to its imported values for the fields
-            // left alone when the payload is null, and its count is reset to zero.
+            // With no active overlay left, the row returns to its imported values and its count is
+            // reset to zero.
             UpdateRowOverlayState(sourceEmployeeId, "Read-only evidence", 0, null);
             return;
         }
@@ -197,6 +202,7 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
         IReadOnlyList<LocalPayrollAuditEventRecord> persistedPayrollAuditEvents,
         ObservableCollection<PayrollSensitiveRevealAuditViewModel> revealEvents)
     {
+        importedRows.Clear();
         // Grouping ignores case to match the case-insensitive id comparisons used elsewhere, so
         // "E1" and "e1" count as one employee. Only the group key's casing becomes the dictionary
         // key.
@@ -289,8 +295,12 @@ internal sealed class PayrollEmployeeOverlayCoordinator(
 
         // The row property names do not match their meaning here. SentState holds the start date,
         // PaymentState the email and AmountPaid the employment type. An empty payload value
-        // replaces the row value for all fields except Name.
-        var updated = row with
+        // replaces the row value for all fields except Name. A null payload restores the row as
+        // imported.
+        importedRows.TryAdd(sourceEmployeeId, row);
+        var updated = payload is null && importedRows.Remove(sourceEmployeeId, out var imported)
+            ? imported with { CapabilityState = capabilityState, LocalOverlayCount = overlayCount }
+            : row with
         {
             Name = payload is null ? row.Name : DisplayIfSet(ReadOverlayString(payload, "displayName", row.Name), row.Name),
             DisplayReference = payload is null ? row.RowReferenceDisplay : ReadOverlayString(payload, "employeeNumber", row.RowReferenceDisplay),

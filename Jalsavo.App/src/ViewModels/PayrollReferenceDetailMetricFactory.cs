@@ -92,8 +92,8 @@ internal static class PayrollReferenceDetailMetricFactory
                 // The masked text shows at most the last four digits, while the full trimmed
                 // number is what a reveal displays.
                 yield return shell.CreatePayrollSensitiveMetric("Account number", MaskPayrollAccountNumber(bankAccountNumber), "BankPayment", bankAccountNumber);
-                yield return new DetailMetricViewModel("Payment split", row.PaymentState);
-                yield return new DetailMetricViewModel("Payment method", row.SentState);
+                yield return new DetailMetricViewModel("Payment split", row.Status);
+                yield return new DetailMetricViewModel("Payment method", "Bank transfer");
                 yield break;
 
             case "Payroll:Salary & Wages":

@@ -104,10 +104,10 @@ internal sealed class PayrollSensitiveRevealCoordinator
             return;
         }
 
-        _revealedFields.Add(metric.SensitiveRevealKey);
-        // The key is added before the audit event is saved, so if the save throws, the field still
-        // counts as revealed in memory.
+        // The key is added only after the audit event is saved, so if the save throws, the field
+        // stays masked.
         RecordReveal(row, metric.SensitiveFieldName);
+        _revealedFields.Add(metric.SensitiveRevealKey);
         _notifyRevealChanged();
     }
 

@@ -26,9 +26,12 @@ public partial class ReportWorkspaceView : UserControl
                 void Scroll() => container.BringIntoView();
                 message.RequestScrollIntoView += Scroll;
                 _scrollCleanups[container] = () => message.RequestScrollIntoView -= Scroll;
-                // Each newly prepared message becomes the selection, so the latest one shown stays
-                // selected.
-                vm.SelectedMessage = message;
+                // Only the last message becomes the selection when prepared, so the latest one stays
+                // selected while older ones are scrolled into view.
+                if (e.Index == MessagesList.ItemCount - 1)
+                {
+                    vm.SelectedMessage = message;
+                }
             }
         };
         MessagesList.ContainerClearing += (_, e) =>

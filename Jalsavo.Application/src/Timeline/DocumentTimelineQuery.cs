@@ -79,26 +79,29 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
     {
         var operation = fact.Operation;
         // Any authority other than JalsavoOwned counts as provider-owned, including values
-        // added later.
-        var providerOwned = operation.RecordAuthority != Application.Sync.ProviderRecordAuthority.JalsavoOwned;
+        // added later. A fact without an operation takes its mapping's authority.
+        var providerOwned = (operation?.RecordAuthority ?? fact.Mapping?.RecordAuthority) != Application.Sync.ProviderRecordAuthority.JalsavoOwned;
         var source = providerOwned ? "Provider-owned" : "Jalsavo-owned";
-        yield return new DocumentTimelineEvent(
-            $"provider-operation:{operation.OperationId:D}:created",
-            operation.CreatedAtUtc,
-            null,
-            "Provider publication queued",
-            providerOwned
-                ? $"A provider-owned record operation ({operation.OperationKind}) was queued for local revision {operation.LocalRevision}."
-                : $"Jalsavo queued {operation.OperationKind} for its local revision {operation.LocalRevision}.",
-            DocumentTimelineEvidenceLayer.LocalOverlay,
-            Origin: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
-            LocalRevision: operation.LocalRevision,
-            ProviderOperationReference: operation.OperationId.ToString("D"),
-            CompletenessState: DocumentTimelineCompletenessState.Complete);
+        // A fact without an operation has no queued or status event; its attempts, mapping and
+        // confirmation carry no operation revision or reference.
+        if (operation is not null)
+            yield return new DocumentTimelineEvent(
+                $"provider-operation:{operation.OperationId:D}:created",
+                operation.CreatedAtUtc,
+                null,
+                "Provider publication queued",
+                providerOwned
+                    ? $"A provider-owned record operation ({operation.OperationKind}) was queued for local revision {operation.LocalRevision}."
+                    : $"Jalsavo queued {operation.OperationKind} for its local revision {operation.LocalRevision}.",
+                DocumentTimelineEvidenceLayer.LocalOverlay,
+                Origin: providerOwned ? "Provider-owned sync operation" : "Jalsavo publishing outbox",
+                LocalRevision: operation.LocalRevision,
+                ProviderOperationReference: operation.OperationId.ToString("D"),
+                CompletenessState: DocumentTimelineCompletenessState.Complete);
 
         // The status event is emitted only when the operation changed after it was queued.
         // Otherwise it would repeat the queued event at the same instant.
-        if (operation.UpdatedAtUtc > operation.CreatedAtUtc)
+        if (operation is not null && operation.UpdatedAtUtc > operation.CreatedAtUtc)
             yield return new DocumentTimelineEvent(
                 $"provider-operation:{operation.OperationId:D}:current-status",
                 operation.UpdatedAtUtc,
@@ -127,8 +130,8 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                 null,
                 null,
                 attempt.ProviderRequestId,
-                operation.LocalRevision,
-                operation.OperationId.ToString("D"),
+                operation?.LocalRevision,
+                operation?.OperationId.ToString("D"),
                 null,
                 DocumentTimelineCompletenessState.Complete);
         }
@@ -148,8 +151,8 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                 null,
                 null,
                 mapping.RemoteRevision,
-                operation.LocalRevision,
-                operation.OperationId.ToString("D"),
+                operation?.LocalRevision,
+                operation?.OperationId.ToString("D"),
                 mapping.MappingId.ToString("D"),
                 DocumentTimelineCompletenessState.Complete);
 
@@ -168,8 +171,8 @@ public sealed class DocumentTimelineQuery(IDocumentTimelineEvidenceStore evidenc
                 null,
                 confirmation.EvidenceImportId?.ToString("D"),
                 confirmation.EvidenceFrontier,
-                operation.LocalRevision,
-                operation.OperationId.ToString("D"),
+                operation?.LocalRevision,
+                operation?.OperationId.ToString("D"),
                 fact.Mapping?.MappingId.ToString("D"),
                 DocumentTimelineCompletenessState.Complete);
     }

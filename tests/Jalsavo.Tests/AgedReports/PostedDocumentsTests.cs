@@ -51,7 +51,8 @@ public sealed class PostedDocumentsTests : IDisposable
         // The invoice posts its sale to 200, its tax to 820 and its total to 610.
         string Card(string reference) => shell.GetSectionRows("Reports").Single(row => row.Reference == reference).Amount;
         var lines = journals.SelectMany(journal => journal.Lines).ToArray();
-        Assert.Equal(($"{lines.Length + 3} journal lines", $"{lines.Count(line => line.AccountCode == "200") + 1} rows"), (Card("RPT-AT"), Card("RPT-GL")));
+        Assert.Equal(($"{lines.Length + 3} journal lines", $"{lines.Count(line => line.AccountCode == "610") + 1} rows"), (Card("RPT-AT"), Card("RPT-GL")));
+        Assert.Equal("General ledger - 610 Accounts Receivable", shell.GetSectionRows("Reports").Single(row => row.Reference == "RPT-GL").Name);
 
         shell.SetCurrentSection("Reports:Aged Receivables Summary");
         shell.AgedReceivablesAsAtDatePickerDate = today;

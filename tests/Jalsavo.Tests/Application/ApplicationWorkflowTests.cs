@@ -155,6 +155,13 @@ public sealed class ApplicationWorkflowTests : IDisposable
         Assert.Equal(DocumentTimelineEvidenceLayer.PostingLedger, all[2].EvidenceLayer);
         Assert.Equal(2, asAt.Count);
         Assert.Throws<ArgumentException>(() => query.Execute(request with { LocalEntityId = null }));
+
+        // A provider fact may come without its operation; its mapping still shows.
+        var mapping = new Jalsavo.Application.Sync.ProviderRemoteMappingRecord(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Invoice", "draft-1",
+            Jalsavo.Application.Sync.ProviderRecordAuthority.JalsavoOwned, "Xero", null, "remote-1", null, Jalsavo.Application.Sync.RemoteMappingState.Confirmed, Day, Day);
+        var mapped = new DocumentTimelineQuery(new TimelineStore([], [], [new(null, [], mapping, null)])).Execute(request);
+        Assert.Equal(("Provider mapping recorded", null), (Assert.Single(mapped).Category, mapped[0].LocalRevision));
+        Assert.StartsWith("Jalsavo-owned record mapping to Xero", mapped[0].Description);
     }
 
     [Fact]
@@ -176,11 +183,12 @@ public sealed class ApplicationWorkflowTests : IDisposable
 
     private sealed class TimelineStore(
         IReadOnlyList<DocumentTimelineSourceSnapshotFact> snapshots,
-        IReadOnlyList<DocumentTimelineLocalEventFact> events) : IDocumentTimelineEvidenceStore
+        IReadOnlyList<DocumentTimelineLocalEventFact> events,
+        IReadOnlyList<DocumentTimelineProviderFact>? providerFacts = null) : IDocumentTimelineEvidenceStore
     {
         public IReadOnlyList<DocumentTimelineSourceSnapshotFact> LoadSourceSnapshotFacts(DocumentTimelineQueryRequest request) => snapshots;
         public IReadOnlyList<DocumentTimelineLocalEventFact> LoadLocalEventFacts(DocumentTimelineQueryRequest request) => events;
-        public IReadOnlyList<DocumentTimelineProviderFact> LoadProviderFacts(DocumentTimelineQueryRequest request) => [];
+        public IReadOnlyList<DocumentTimelineProviderFact> LoadProviderFacts(DocumentTimelineQueryRequest request) => providerFacts ?? [];
     }
 
     private sealed class TemporalStore(IReadOnlyList<TemporalEntitySnapshot> snapshots) : ITemporalSnapshotStore

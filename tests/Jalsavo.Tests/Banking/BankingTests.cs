@@ -72,6 +72,20 @@ public sealed class BankingTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void ARowWhoseSourceStatusSaysUnreconciledStaysInTheUnreconciledView()
+    {
+        var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));
+        shell.OpenDemoCompanyCommand.Execute(null);
+        var source = (System.Collections.ObjectModel.ObservableCollection<WorkItemRowViewModel>)shell.GetSectionRows("Banking");
+        source.Add(source.First(row => row.LocalOperationalStatus == "Unmatched") with { Reference = "Deposit 7", Status = "Unreconciled" });
+        shell.SetCurrentSection("Banking");
+
+        shell.BankingWorkspace.SelectBankingQueueFilterCommand.Execute("Unreconciled");
+
+        Assert.Contains(shell.BankingWorkspace.BankingQueueRows, row => row.Reference == "Deposit 7");
+    }
+
+    [AvaloniaFact]
     public void J16_ABankRowIsSuggestedMatchedUnmatchedSplitAndTheReviewIsCompletedOnlyWhenNothingIsLeft()
     {
         var shell = new MainWindowViewModel(Path.Combine(_folder, "recent.txt"), Path.Combine(_folder, "demo.jalsavo"));

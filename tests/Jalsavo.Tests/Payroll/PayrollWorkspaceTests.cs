@@ -151,6 +151,18 @@ public sealed class PayrollWorkspaceTests : IDisposable
         var reveal = Assert.Single(viewModel.PayrollSensitiveRevealEvents);
         Assert.Equal(row.Reference, reveal.Reference);
         Assert.Equal("062-000 12345678", viewModel.CreatePayrollSensitiveMetric("Account number", "Masked", "BankPayment", "062-000 12345678").DisplayValue);
+
+        // A reveal whose audit event cannot be saved stays masked.
+        using (var connection = new SqliteConnection($"Data Source={Path.Combine(_folder, "demo.jalsavo")};Pooling=False;Password={CompanyFileTests.CompanyKeyPassword()}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "create trigger RefuseAudit before insert on LocalPayrollAuditEvent begin select raise(abort, 'audit refused'); end;";
+            command.ExecuteNonQuery();
+        }
+        var taxId = viewModel.CreatePayrollSensitiveMetric("Tax file number", "Masked", "TaxId", "123 456 789");
+        Assert.Throws<SqliteException>(() => viewModel.RevealPayrollSensitiveMetricCommand.Execute(taxId));
+        Assert.Equal("Masked", viewModel.CreatePayrollSensitiveMetric("Tax file number", "Masked", "TaxId", "123 456 789").DisplayValue);
         using (var database = new LocalCompanyFileDatabase(Path.Combine(_folder, "demo.jalsavo")))
         {
             Assert.Single(database.LoadPayrollAuditEvents(JalsavoDemoSeed.OrganisationId.Value));
@@ -254,6 +266,14 @@ public sealed class PayrollWorkspaceTests : IDisposable
         Assert.Equal(row.Reference, viewModel.SelectedReferenceDetailRow?.Reference);
         Assert.Equal(string.Empty, payroll.PayrollEmployeeRole);
         Assert.Equal(("Template recorded", row.Name), (payroll.PayrollEmployeePayTemplate, payroll.PayrollEmployeeEditorTitle));
+
+        // Discarding the only saved edit brings the listed row back to its imported name.
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        payroll.PayrollEmployeeFirstName = "Morgana";
+        payroll.SavePayrollEmployeeChangesCommand.Execute(null);
+        payroll.EditPayrollEmployeeCommand.Execute(null);
+        payroll.DiscardPayrollEmployeeChangesCommand.Execute(null);
+        Assert.Equal((row.Name, 0), (viewModel.GetSectionRows("Payroll:Employees")[0].Name, viewModel.GetSectionRows("Payroll:Employees")[0].LocalOverlayCount));
     }
 
     [AvaloniaFact]
@@ -302,6 +322,24 @@ public sealed class PayrollWorkspaceTests : IDisposable
         var shown = window.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? string.Empty).ToList();
         Assert.Contains("10458821", shown);
         Assert.Contains(shown, text => text.StartsWith("PayrollSensitiveFieldReveal: Account number for "));
+    }
+
+    [AvaloniaFact]
+    public void J17_ABankAccountShowsItsSplitAndPaymentMethodApartFromItsBsb()
+    {
+        var viewModel = OpenDemo("Payroll:Bank Accounts");
+        var row = OpenFirstRow(viewModel);
+
+        Assert.Equal((row.SentState, row.Status, "Bank transfer"), (Metric(viewModel, "BSB"), Metric(viewModel, "Payment split"), Metric(viewModel, "Payment method")));
+    }
+
+    [Fact]
+    public void J17_WholeUnitsPerWeekKeepTheirZeros()
+    {
+        var raw = DemoAccountingWorkspace.ReadDemoBackupRawXml().Replace("<NumberOfUnitsPerWeek>38.00</NumberOfUnitsPerWeek>", "<NumberOfUnitsPerWeek>40</NumberOfUnitsPerWeek>");
+        var sections = DemoAccountingWorkspace.BuildSections(DemoAccountingWorkspace.LoadImportResultFromRawXml(raw, "units.xml", "x"));
+
+        Assert.All(sections["Payroll:Salary & Wages"].Rows, row => Assert.Equal("40 units/week", row.LocalOperationalStatus));
     }
 
     [AvaloniaFact]
